@@ -1,0 +1,11 @@
+/*
+ * Still image output formats: JPEG or PNG.
+ */
+namespace SyvoMex.Common.Infrastructure
+{
+    public enum ImageOutputFormat
+    {
+        Jpg,
+        Png
+    }
+}

@@ -1,0 +1,6 @@
+namespace SyvoMex.Common.Infrastructure.OutputImage
+{
+    public class ClipStretch
+    {
+    }    
+}

@@ -1,0 +1,13 @@
+using ASCOM.DriverAccess;
+
+namespace SyvoMex.Common.Infrastructure.PropertyGridCustomEditors
+{
+    internal static class ObservingConditionsChooser
+    {
+       internal static string GetObservingConditionsSourceStringFromAscomChooser(string existingSourceString)
+        {
+            string sourceString = ObservingConditions.Choose(existingSourceString);
+            return sourceString;
+        }
+    }
+}

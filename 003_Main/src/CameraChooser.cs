@@ -1,0 +1,9 @@
+using ASCOM.DriverAccess;
+
+internal static class CameraChooser
+{
+    internal static string ChooseDriver(string CameraId)
+    {
+        return Camera.Choose(CameraId);
+    }
+}

@@ -1,0 +1,486 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using SyvoMex.Common.Infrastructure;
+using SyvoMex.Common.Infrastructure.Entities;
+using SyvoMex.Common.Infrastructure.Events;
+using SyvoMex.Common.Infrastructure.Interfaces;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Practices.Unity;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Mvvm;
+using Dispatcher = System.Windows.Threading.Dispatcher;
+using Timer = System.Threading.Timer;
+using Application = System.Windows.Application;
+using SyvoMex.Modules.Main.Model.CameraSelectors;
+
+namespace SyvoMex.Modules.Main.ViewModels
+{
+    public partial class RunViewModel : BindableBase
+    {
+
+        #region Private Members
+        private readonly AcquisitionController aquisitionRunner;
+        private readonly SxCameraSelector sxCameraSelector;
+        private readonly ZwoCameraSelector zwoCameraSelector;
+        private readonly QhyCameraSource qhyCameraSelector;
+        private readonly SvBonyCameraSelector svBonyCameraSelector;
+        private readonly AltairCameraSource altairCameraSelector;
+        private readonly IEventAggregator eventAggregator;
+        private readonly IAstroCalcService astroCalcService;
+        private readonly ISettingsService settingsService;
+        private readonly IExceptionHandlingService exceptionHandlingService;
+        private readonly ILoggingService loggingService;
+        private readonly IObservingConditionsService observingConditionsService;
+        private readonly IExternalProcessService externalProcessService;
+
+        private int selectedZwoCameraId = -1;
+        private string selectedQhyCameraId = string.Empty;
+        private int selectedSvBonyCameraId = -1;
+
+        private bool aquisitionInProgress;
+
+        private Dictionary<nint, string> availableSxCameras;
+        private Dictionary<int, CameraSelectionInfo> availableZwoCameras;
+        private Dictionary<string, CameraSelectionInfo> availableQhyCameras;
+        private Dictionary<int, CameraSelectionInfo> availableSvBonyCameras;
+        private Dictionary<string, string> availableAltairCameras;
+        private CancellationTokenSource cancellationTokenSource;
+        private CancellationTokenSource cancellationTokenSourceAdHocImages;
+        private bool isBusy;
+        private bool saveImages;
+
+        private Dictionary<string, string> indiGoCameraCaptureModes = new Dictionary<string, string>();
+        private string selectedIndiGoCameraCaptureMode = string.Empty;
+        private bool isAscomCamera;
+        private bool isRawFileReaderCamera;
+        private bool isZwoCamera;
+        private bool isQhyCamera;
+        private bool isSvBonyCamera;
+        private bool isAltairCamera;
+        private bool isSxCamera;
+        private nint? selectedSxCameraHandle;
+        private string selectedAscomCameraName;
+        private string selectedAltairCameraId;
+        private SettingsEntity settings;
+        private string settingsFileName;
+        private string pauseIntervalLabel;
+        private string systemOperationMessage;
+        private volatile bool stopLoopAquisition;
+        private bool processingInProgress;
+        private bool systemIsRunning;
+        private bool restartInProgress;
+
+        private AcquisitionStopStartTimes currentAcquisitionStopStartTimes;
+
+        private string lastUsedCameraInfo;
+        private string lastException;
+
+        private bool operationStoppedDueToUnknownExceptions;
+        private readonly Timer restartApplicationAfterSystemFailureTimer;
+        private bool systemHasBeenRestartedDueToExceptions;
+        private string restartMessage;
+        private CancellationTokenSource restartApplicationCancellationTokenSource;
+
+        private bool isIndiGoCamera;
+        private string selectedIndiGoCameraName;
+        private object indigoCamera;
+        private NativeWindow mainWindow;
+        private CameraType cameraTypeInUse;
+        private bool indigoCameraForceReconnect;
+
+        #endregion
+
+        #region Ctors
+        public RunViewModel(ISettingsService settingsService, IEventAggregator eventAggregator,
+            IFitsService fitsService, IAstroCalcService astroCalcService,
+            IImageProcessingService imageProcessingService, IExceptionHandlingService exceptionHandlingService,
+            IFtpService ftpService, ILoggingService loggingService, IUnityContainer container, IBadPixelMapService badPixelMapService,
+            IObservingConditionsService observingConditionsService, IExternalProcessService externalProcessService)
+        {
+            this.exceptionHandlingService = exceptionHandlingService;
+            this.loggingService = loggingService;
+            this.observingConditionsService = observingConditionsService;
+            this.externalProcessService = externalProcessService;
+            this.settingsService = settingsService;
+            this.settings = this.settingsService.CurrentSettings;
+            this.eventAggregator = eventAggregator;
+            this.astroCalcService = astroCalcService;
+            sxCameraSelector = new SxCameraSelector(exceptionHandlingService);
+            zwoCameraSelector = new ZwoCameraSelector(exceptionHandlingService);
+            qhyCameraSelector = new QhyCameraSource(eventAggregator, exceptionHandlingService);
+            altairCameraSelector = new AltairCameraSource(exceptionHandlingService);
+            svBonyCameraSelector = new SvBonyCameraSelector(eventAggregator, exceptionHandlingService);
+            
+            RunAquisitionCommand = new DelegateCommand(() => OnRunAquisition(false), CanStartAcquisition);
+            RunOneAquisitionCommand = new DelegateCommand(() => OnRunOneAquisition(SaveImages, null), CanStartAcquisition);
+            SearchForConnectedSxCamerasCommand = new DelegateCommand(OnSearchForConnectedSxCameras, () => !aquisitionInProgress);
+            SearchForConnectedZwoCamerasCommand = new DelegateCommand(OnSearchForConnectedZwoCameras, () => !aquisitionInProgress);
+            SearchForConnectedSvBonyCamerasCommand = new DelegateCommand(OnSearchForConnectedSvBonyCameras, () => !aquisitionInProgress);
+            SearchForConnectedQhyCamerasCommand = new DelegateCommand(OnSearchForConnectedQhyCameras, () => !aquisitionInProgress);
+            SearchForConnectedAltairCamerasCommand = new DelegateCommand(OnSearchForConnectedAltairCameras, () => !aquisitionInProgress);
+            SelectAscomCameraCommand = new DelegateCommand(OnSelectAscomCameraCommand, () => !aquisitionInProgress);
+            SelectIndiGoCameraCommand = new DelegateCommand(OnSelectIndiGoCameraCommand, () => !aquisitionInProgress);
+            AbortAquisitionCommand = new DelegateCommand(OnAbortAquisition, () => aquisitionInProgress);
+            AutoStartCommand = new DelegateCommand(async () => await OnAutoStartAsync(), () => !aquisitionInProgress);
+            LoopSingleAcquisitionsCommand = new DelegateCommand(() => OnLoopSingleAcquisitions(SaveImages, null), CanStartAcquisition);
+            StopSingleAcquisitionsCommand = new DelegateCommand(OnStopSingleAcquisitions, () => aquisitionInProgress && !SystemIsRunning);
+            ShowFoldersInUseCommand = new DelegateCommand(OnShowFoldersInUse, () => true);
+            ShowCameraInfoCommand = new DelegateCommand(OnShowCameraInfo, () => true);
+            OpenStatusWebPageCommand = new DelegateCommand(LaunchStatusWebpage, () => this.settingsService.HasValidLicense && settings.WebServerEnable);
+            PauseIntervalLabel = settings.FixedIntervalMode ? "Task interval" : "Task pause";
+            OnSettingsUpdated();
+            restartApplicationAfterSystemFailureTimer = new Timer(async x => await RestartApplicationAsync());
+            mainWindow = new NativeWindow();
+            mainWindow.AssignHandle(new WindowInteropHelper(Application.Current.MainWindow).Handle);
+
+            aquisitionRunner = new AcquisitionController(this.eventAggregator, fitsService, astroCalcService,
+                imageProcessingService, this.exceptionHandlingService, ftpService, settingsService, container,
+                badPixelMapService);
+
+            eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Subscribe(
+                x => OnAquisitionStatusChanged(x.Item1), ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<SettingsUpdatedEvent>().Subscribe(
+                x =>
+                {
+                    Settings = x;
+                    OnSettingsUpdated();
+                }, ThreadOption.UIThread);
+
+
+            eventAggregator.GetEvent<ImageProcessingStatusChangedEvent>().Subscribe(
+                x => OnImageProcessingStatusChanged(x.Item1), ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<AcquisitionStopStartTimeChangedEvent>().Subscribe(OnAcquisitionStartStopTimeChanged, ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<OperationStopDueExceptionEvent>().Subscribe(OnOperationStopDueException, ThreadOption.PublisherThread);
+
+            eventAggregator.GetEvent<ExposureTimeExceededEvent>().Subscribe(OnExposureTimeExceededEvent, ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<NewImageCreatedEvent>().Subscribe(OnNewImageCreated, ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<AcquireAdHocImagesEvent>().Subscribe(OnCreateAdHocImages, ThreadOption.UIThread);
+            eventAggregator.GetEvent<AcquireAdHocImagesCancellationEvent>().Subscribe(_ => cancellationTokenSourceAdHocImages?.Cancel(), ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<ApplicationRestartingCancelledEvent>().Subscribe(_ => OnCancelRestart(), ThreadOption.UIThread);
+
+            eventAggregator.GetEvent<SystemShutdownEvent>().Subscribe(OnSystemShutdown, ThreadOption.PublisherThread);
+
+            eventAggregator.GetEvent<RequestSingleAcquisitionsEvent>().Subscribe(OnRequestStartSingleAcquisition, ThreadOption.UIThread);
+            eventAggregator.GetEvent<RequestStopSingleAcquisitionsEvent>().Subscribe(OnRequestStopSingleAcquisition, ThreadOption.UIThread);
+
+            SaveImages = false;
+        }
+        #endregion
+
+        #region Commands
+        public ICommand OpenStatusWebPageCommand
+        {
+            get;
+            private set;
+        }
+
+        public ICommand AbortAquisitionCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand RunAquisitionCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand RunOneAquisitionCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand LoopSingleAcquisitionsCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand StopSingleAcquisitionsCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand ShowFoldersInUseCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand ShowCameraInfoCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SearchForConnectedSxCamerasCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SearchForConnectedZwoCamerasCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SearchForConnectedSvBonyCamerasCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SearchForConnectedQhyCamerasCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SearchForConnectedAltairCamerasCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SelectAscomCameraCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand SelectIndiGoCameraCommand
+        {
+            get;
+            private set;
+        }
+        public ICommand AutoStartCommand
+        {
+            get;
+            private set;
+        }
+
+        #endregion
+        #region Properties
+
+        public bool AquisitionInProgress
+        {
+            get => aquisitionInProgress;
+            set
+            {
+                SetProperty(ref aquisitionInProgress, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)AbortAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)SearchForConnectedSxCamerasCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)StopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)SelectAscomCameraCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)SelectIndiGoCameraCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public bool ProcessingInProgress
+        {
+            get => processingInProgress;
+            set
+            {
+                SetProperty(ref processingInProgress, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)AbortAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)SearchForConnectedSxCamerasCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)StopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)SelectAscomCameraCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)SelectIndiGoCameraCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public Dictionary<nint, string> AvailableSxCameras
+        {
+            get => availableSxCameras;
+            set => SetProperty(ref availableSxCameras, value);
+        }
+
+        public Dictionary<int, CameraSelectionInfo> AvailableZwoCameras
+        {
+            get => availableZwoCameras;
+            set => SetProperty(ref availableZwoCameras, value);
+        }
+
+        public Dictionary<int, CameraSelectionInfo> AvailableSvBonyCameras
+        {
+            get => availableSvBonyCameras;
+            set => SetProperty(ref availableSvBonyCameras, value);
+        }
+
+        public Dictionary<string, CameraSelectionInfo> AvailableQhyCameras
+        {
+            get => availableQhyCameras;
+            set => SetProperty(ref availableQhyCameras, value);
+        }
+
+        public Dictionary<string, string> AvailableAltairCameras
+        {
+            get => availableAltairCameras;
+            set => SetProperty(ref availableAltairCameras, value);
+        }
+
+        public Dictionary<string, string> IndiGoCameraCaptureModes
+        {
+            get => indiGoCameraCaptureModes;
+            set => SetProperty(ref indiGoCameraCaptureModes, value);
+        }
+
+        public bool IsBusy
+        {
+            get => isBusy;
+            set => SetProperty(ref isBusy, value);
+        }
+
+        public bool SystemIsRunning
+        {
+            get => systemIsRunning;
+            set => SetProperty(ref systemIsRunning, value);
+        }
+
+        public CameraType CameraTypeInUse
+        {
+            get => cameraTypeInUse;
+            set
+            {
+                SetProperty(ref cameraTypeInUse, value);
+                IsAscomCamera = false;
+                IsSxCamera = false;
+                IsZwoCamera = false;
+                IsSvBonyCamera = false;
+                IsAltairCamera = false;
+                IsIndiGoCamera = false;
+                IsRawFileReaderCamera = false;
+                IsQhyCamera = false;
+
+                switch (value)
+                {
+                    case CameraType.ALTAIR:
+                        IsAltairCamera = true;
+                        break;
+                    case CameraType.SX:
+                        IsSxCamera = true;
+                        break;
+                    case CameraType.ZWO:
+                        IsZwoCamera = true;
+                        break;
+                    case CameraType.ASCOM:
+                        IsAscomCamera = true;
+                        break;
+                    case CameraType.INDIGO:
+                        IsIndiGoCamera = true;
+                        break;
+                    case CameraType.FILEREADER:
+                        IsRawFileReaderCamera = true;
+                        break;
+                    case CameraType.QHY:
+                        IsQhyCamera = true;
+                        break;
+                    case CameraType.SVBONY:
+                        IsSvBonyCamera = true;
+                        break;
+                }
+            }
+        }
+
+        public bool IsAscomCamera
+        {
+            get => isAscomCamera;
+            set
+            {
+                SetProperty(ref isAscomCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+        public bool IsRawFileReaderCamera
+        {
+            get => isRawFileReaderCamera;
+            set
+            {
+                SetProperty(ref isRawFileReaderCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public bool IsIndiGoCamera
+        {
+            get => isIndiGoCamera;
+            set
+            {
+                SetProperty(ref isIndiGoCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public bool IndigoCameraForceReconnect
+        {
+            get => indigoCameraForceReconnect;
+            set => SetProperty(ref indigoCameraForceReconnect, value);
+        }
+
+        public bool IsSxCamera
+        {
+            get => isSxCamera;
+            set
+            {
+                SetProperty(ref isSxCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public bool IsZwoCamera
+        {
+            get => isZwoCamera;
+            set
+            {
+                SetProperty(ref isZwoCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public bool IsSvBonyCamera
+        {
+            get => isSvBonyCamera;
+            set
+            {
+                SetProperty(ref isSvBonyCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+
+        public bool IsQhyCamera
+        {
+            get => isQhyCamera;
+            set
+            {
+                SetProperty(ref isQhyCamera, value);
+                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+            }
+        }
+        #endregion
+    }
+}
