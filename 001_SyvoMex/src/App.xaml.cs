@@ -19,7 +19,6 @@ using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Events;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using Prism.Events;
-using SyvoMex.Common.Infrastructure.Helpers;
 using System.Linq;
 using System.IO;
 using System.Windows.Interop;
@@ -106,16 +105,16 @@ namespace SyvoMex
 
             eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Subscribe(x =>
             {
-                // Any status other than Stopped, for example a running or paused state, counts as
-                // in progress.
-                acquisitionInProgress = (x.Item1 != AcquisitionStatus.Stopped);
+                // Any status other than Idle (the status an ended acquisition sends), for example a
+                // running or paused state, counts as in progress.
+                acquisitionInProgress = (x.Item1 != AcquisitionStatus.Idle);
             }, ThreadOption.BackgroundThread);
 
             eventAggregator.GetEvent<ImageProcessingStatusChangedEvent>().Subscribe(x =>
             {
                 // Runs synchronously on the publisher's thread, unlike the acquisition handler,
                 // which runs on a background thread.
-                processingInProgress = (x.Item1 != ImageProcessingStatus.Off);
+                processingInProgress = (x.Item1 != ImageProcessingStatus.Stopped);
             }, ThreadOption.PublisherThread);
         }
 
@@ -129,7 +128,7 @@ namespace SyvoMex
             // Every unhandled UI-thread exception is passed to the resolved service with the
             // NotifyUser policy and tagged as UserInterface origin.
             ServiceLocator.Current.TryResolve<IExceptionHandlingService>().HandleException(e.Exception,
-            ExceptionHandlingPolicy.NotifyUser, MessageOrigin.UserInterface, null);
+            ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General, null);
         }
 
         private void SetSettingsFileNameIfValid(string fileNameToCheck, string origin)
@@ -180,7 +179,7 @@ namespace SyvoMex
         void ApplicationSessionEnding(object sender, SessionEndingCancelEventArgs e)
         {
             // The log records the reason, such as Logoff or Shutdown.
-            loggingService.LogEvent("Application is shutting down: " + e.ReasonSessionEnding, MessageOrigin.UserInterface, LogSeverity.Report);
+            loggingService.LogEvent("Application is shutting down: " + e.ReasonSessionEnding, MessageOrigin.General, LogSeverity.Status);
             eventAggregator.GetEvent<SystemShutdownEvent>().Publish("System Shutdown: " + e.ReasonSessionEnding);
 
             // Quick, get those change settings saved!

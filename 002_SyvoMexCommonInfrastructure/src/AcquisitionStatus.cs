@@ -1,6 +1,7 @@
 /*
  * Lists the states an image acquisition can report, from stopped through exposing and saving to
- * error.
+ * error. AdHocImageCompleted is reported after each image of an ad hoc series (bad-pixel map,
+ * star overlay wizard).
  */
 namespace SyvoMex.Common.Infrastructure
 {
@@ -14,6 +15,7 @@ namespace SyvoMex.Common.Infrastructure
         Saving,
         Pausing,
         Idle,
-        Error
+        Error,
+        AdHocImageCompleted
     }
 }

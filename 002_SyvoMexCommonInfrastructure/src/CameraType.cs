@@ -1,5 +1,6 @@
 /*
- * Serializable list of supported camera sources, numbered from 1, so zero names no camera type.
+ * Serializable list of supported camera sources, numbered from 1; None (zero) means no camera type
+ * has been chosen yet.
  */
 using System;
 
@@ -8,6 +9,7 @@ namespace SyvoMex.Common.Infrastructure
     [Serializable]
     public enum CameraType
     {
+        None = 0,
         StarlightXpress = 1,
         Ascom = 2,
         AsiZwo = 3,

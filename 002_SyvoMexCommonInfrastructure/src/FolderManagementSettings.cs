@@ -1,4 +1,3 @@
-using SyvoMex.Common.Infrastructure.Enums;
 using System.Collections.Generic;
 
 namespace SyvoMex.Common.Infrastructure

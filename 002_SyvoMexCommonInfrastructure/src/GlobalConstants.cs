@@ -25,6 +25,11 @@ namespace SyvoMex.Common.Infrastructure
         public const string DefaultHtmlTemplateFileName = "syvomexstatus.html";
 
         public const string SettingsFileName = "SyvoMexSettings.xml";
+        public const string DefaultSettingsFileName = SettingsFileName;
+        public const string DefaultInitialSettingsFileName = SettingsFileName;
+        public const string BackUpFileSuffix = ".bak";
+        public const string LnkExtension = ".lnk";
+        public const string AutostartDescription = "Auto start: ";
 
         public const string ExceptionLogFileName = "Exceptions.txt";
         public const string FtpLogFileName = "FtpLog.txt";
@@ -33,6 +38,8 @@ namespace SyvoMex.Common.Infrastructure
         public const string LicenseFileName = "SyvoMex.lic";
 
         public const string AutoStartAcquisitionCommandLineParameter = "autostartacquisition";
+        public const string CommandLineSplitParamater = " ";
+        public const string CommandLineStartAquisitionSplitParamater = "/" + AutoStartAcquisitionCommandLineParameter;
         public const string KeogramRecoveryFileName = "KeogramRecovery.xml";
 
         public const string FoldersCategoryName = "Folders";
@@ -64,6 +71,8 @@ namespace SyvoMex.Common.Infrastructure
 
         public static string SettingsFileDirectoryName =>
             $"SyvoMex_{Assembly.GetEntryAssembly().GetName().Version?.ToString()}_{(Environment.Is64BitProcess ? "x64" : "x32")}";
+
+        public static string InUseVersion => " " + Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
 
         public static string SettingsFileDirectoryFullPath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -8,7 +8,7 @@ namespace SyvoMex.Common.Infrastructure
 {
     public static class HelperMethods
     {
-        public static DateTime GetUtcDateTimeFromFileInfo(FileInfo fileInfo)
+        public static DateTime GetUtcDateTimeFromFileInfo(this FileInfo fileInfo)
         {
             var acquisitionDateRegex = new Regex(@"\d{4}-\d{2}-\d{2}T\d{2}-\d{2}-\d{2}-\d{3}Z");
 

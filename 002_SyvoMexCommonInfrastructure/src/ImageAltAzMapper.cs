@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
-using SyvoMex.Common.Infrastructure.CentralLogging;
 using SyvoMex.Common.Infrastructure.Exceptions;
 using BitFactory.Logging;
 
@@ -126,12 +126,12 @@ namespace SyvoMex.Common.Infrastructure
                         errorString = "The supplied mapping point data is invalid.";
                     }
 
-                    int x = (int)Convert.ToDouble(values[2]);
-                    int y = (int)Convert.ToDouble(values[3]);
-                    double az = Convert.ToDouble(values[0]);
-                    double alt = Convert.ToDouble(values[1]);
-                    double distFromCenter = Convert.ToDouble(values[4]);
-                    double angleFromVertical = Convert.ToDouble(values[5]);
+                    int x = (int)Convert.ToDouble(values[2], CultureInfo.InvariantCulture);
+                    int y = (int)Convert.ToDouble(values[3], CultureInfo.InvariantCulture);
+                    double az = Convert.ToDouble(values[0], CultureInfo.InvariantCulture);
+                    double alt = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
+                    double distFromCenter = Convert.ToDouble(values[4], CultureInfo.InvariantCulture);
+                    double angleFromVertical = Convert.ToDouble(values[5], CultureInfo.InvariantCulture);
 
                     newList.Add(new ImageAltAzMappingPoint(x, y, az, alt, distFromCenter, angleFromVertical));
                 }
@@ -149,7 +149,7 @@ namespace SyvoMex.Common.Infrastructure
             if (!string.IsNullOrWhiteSpace(errorString))
             {
                 this.IsInvalid = true;
-                this.IsInvalidString = this.IsInvalidString + Environment.NewLine + errorString;
+                this.IsInvalidString = errorString;
                 this.altAzMappingPointsList = null;
             }
             else
@@ -159,9 +159,9 @@ namespace SyvoMex.Common.Infrastructure
             }
         }
 
-        public bool CreateAltAzMapping(System.Windows.Point opticalCenter, int maxDistanceFromCenter, List<Tuple<int, int, double, double>> inputPointsXyAltAz, int fitZenithMaxSteps, out System.Windows.Point fittedZenithPoint, out string altAzMappingPoints)
+        public bool CreateAltAzMapping(System.Windows.Point opticalCenter, int maxDistanceFromCenter, List<Tuple<int, int, double, double>> inputPointsXyAltAz, int iterationCount, out System.Windows.Point fittedZenithPoint, out string altAzMappingPoints)
         {
-            fittedZenithPoint = this.FitZenithPoint(opticalCenter, inputPointsXyAltAz, fitZenithMaxSteps);
+            fittedZenithPoint = this.FitZenithPoint(opticalCenter, inputPointsXyAltAz, iterationCount);
 
             this.CreateAltAzMappingStrings(fittedZenithPoint, inputPointsXyAltAz, out altAzMappingPoints);
 
@@ -184,7 +184,7 @@ namespace SyvoMex.Common.Infrastructure
             {
                 Tuple<double, double> pixelDistanceAndAngle = GetPixelDistanceAndAngleFromVerticalForPoint(new System.Windows.Point(inputPoint.Item1, inputPoint.Item2), zenithPoint);
 
-                altAzMappingPoints += $"{Math.Round(inputPoint.Item3,2)},{Math.Round(inputPoint.Item4,2)},{inputPoint.Item1},{inputPoint.Item2},{Math.Round(pixelDistanceAndAngle.Item1,2)},{Math.Round(pixelDistanceAndAngle.Item2,2)};";
+                altAzMappingPoints += FormattableString.Invariant($"{Math.Round(inputPoint.Item3,2)},{Math.Round(inputPoint.Item4,2)},{inputPoint.Item1},{inputPoint.Item2},{Math.Round(pixelDistanceAndAngle.Item1,2)},{Math.Round(pixelDistanceAndAngle.Item2,2)};");
             }
 
             altAzMappingPoints = altAzMappingPoints.TrimEnd(';');

@@ -29,7 +29,7 @@ namespace SyvoMex.Common.Infrastructure
         /// This label has no spaces, unlike the three histogram labels above. Labels are free text
         /// with no single style, so code that matches on a label must use the exact string.
         /// </summary>
-        public static readonly ImageProcessingParameterType DarkFrameImagePath = new ImageProcessingParameterType(4, "DarkFrameImagePath", typeof (string));
+        public static readonly ImageProcessingParameterType DarkFrameImagePath = new ImageProcessingParameterType(4, "DarkFrameImagePath", typeof (ImageEntity));
         public static readonly ImageProcessingParameterType HoughTransformMinimumAccumulator = new ImageProcessingParameterType(5, "Hough Transform Minimum Accumulator", typeof (int));
         public static readonly ImageProcessingParameterType HoughTransformMaximumLines = new ImageProcessingParameterType(6, "Hough Transform Maximum Lines", typeof(int));
         public static readonly ImageProcessingParameterType LineCrawlerSeedThresholdPercent = new ImageProcessingParameterType(7, "Line Crawler Seed Threshold Percent", typeof (double));
@@ -63,11 +63,11 @@ namespace SyvoMex.Common.Infrastructure
         /// </summary>
         public static readonly ImageProcessingParameterType CircularMaskRadius = new ImageProcessingParameterType(23, "CircularMask Radius", typeof(int));
         public static readonly ImageProcessingParameterType CircularMaskCentreX = new ImageProcessingParameterType(24, "CircularMask Centre X", typeof(int));
-        public static readonly ImageProcessingParameterType CircularMaskCentreY = new ImageProcessingParameterType(25, "CircularMask Centre X", typeof(int));
+        public static readonly ImageProcessingParameterType CircularMaskCentreY = new ImageProcessingParameterType(25, "CircularMask Centre Y", typeof(int));
         public static readonly ImageProcessingParameterType CircularMaskFillBrightness = new ImageProcessingParameterType(26, "CircularMask Fill Brightness", typeof(int));
         public static readonly ImageProcessingParameterType LineCrawlerCircularMaskRadius = new ImageProcessingParameterType(27, "Detection CircularMask Radius", typeof(int));
         public static readonly ImageProcessingParameterType LineCrawlerCircularMaskCentreX = new ImageProcessingParameterType(28, "Detection CircularMask Centre X", typeof(int));
-        public static readonly ImageProcessingParameterType LineCrawlerCircularMaskCentreY = new ImageProcessingParameterType(29, "Detection CircularMask Centre X", typeof(int));
+        public static readonly ImageProcessingParameterType LineCrawlerCircularMaskCentreY = new ImageProcessingParameterType(29, "Detection CircularMask Centre Y", typeof(int));
         public static readonly ImageProcessingParameterType LineCrawlerApplyCircularMask = new ImageProcessingParameterType(30, "Apply Circular Mask", typeof(bool));
         public static readonly ImageProcessingParameterType LineCrawlerMaxNumberOfLineBreaks = new ImageProcessingParameterType(31, "Max Number of Line Breaks", typeof(int));
         /// <summary>
@@ -109,7 +109,7 @@ namespace SyvoMex.Common.Infrastructure
         public static readonly ImageProcessingParameterType LineCrawlerCheckStarBackgroundRadius = new ImageProcessingParameterType(52, "LineCrawlerCheckStarBackgroundRadius", typeof(int));
         public static readonly ImageProcessingParameterType ActiveImageAreaCircularMaskRadius = new ImageProcessingParameterType(53, "ActiveImageArea CircularMask Radius", typeof(int));
         public static readonly ImageProcessingParameterType ActiveImageAreaCircularMaskCentreX = new ImageProcessingParameterType(54, "ActiveImageArea CircularMask Centre X", typeof(int));
-        public static readonly ImageProcessingParameterType ActiveImageAreaCircularMaskCentreY = new ImageProcessingParameterType(55, "ActiveImageArea CircularMask Centre X", typeof(int));
+        public static readonly ImageProcessingParameterType ActiveImageAreaCircularMaskCentreY = new ImageProcessingParameterType(55, "ActiveImageArea CircularMask Centre Y", typeof(int));
         public static readonly ImageProcessingParameterType ActiveImageAreaApplyCircularMask = new ImageProcessingParameterType(56, "ActiveImageArea Apply Circular Mask", typeof(bool));
         /// <summary>
         /// Declared with the class of the same name, so the value is an object of that class rather

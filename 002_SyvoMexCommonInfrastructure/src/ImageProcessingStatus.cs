@@ -1,5 +1,6 @@
 /*
- * States an image processing run reports, including the Stopping transition.
+ * States an image processing run reports, including the Stopping transition. OperationFailed and
+ * Unavailable make a running acquisition stop.
  */
 namespace SyvoMex.Common.Infrastructure
 {
@@ -9,6 +10,8 @@ namespace SyvoMex.Common.Infrastructure
         Stopping,
         Processing,
         Idle,
-        Started
+        Started,
+        OperationFailed,
+        Unavailable
     }
 }

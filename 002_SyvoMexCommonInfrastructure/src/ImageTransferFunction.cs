@@ -10,6 +10,7 @@
 using SyvoMex.Common.Infrastructure.Exceptions;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 
@@ -292,8 +293,8 @@ namespace SyvoMex.Common.Infrastructure
                     isInvalidString = "Could not create image optics transfer function. The supplied string is invalid";
                     return null;
                 }
-                var altitude = 90 - Convert.ToDouble(pairSplits[0]);
-                var radialDist = Convert.ToDouble(pairSplits[1]);
+                var altitude = 90 - Convert.ToDouble(pairSplits[0], CultureInfo.InvariantCulture);
+                var radialDist = Convert.ToDouble(pairSplits[1], CultureInfo.InvariantCulture);
 
                 // Rejects zenith angles outside 0 to 90. The message reports the converted
                 // altitude, not the value as typed.
@@ -354,8 +355,8 @@ namespace SyvoMex.Common.Infrastructure
                         "Could not create azimuth image optics transfer function. The supplied string is invalid";
                     return null;
                 }
-                var azimuth = Convert.ToDouble(pairSplits[0]);
-                var angle = Convert.ToDouble(pairSplits[1]);
+                var azimuth = Convert.ToDouble(pairSplits[0], CultureInfo.InvariantCulture);
+                var angle = Convert.ToDouble(pairSplits[1], CultureInfo.InvariantCulture);
 
                 if ((azimuth >= 0 && azimuth < 360) && (angle >= 0 && angle < 360))
                 {
@@ -408,8 +409,8 @@ namespace SyvoMex.Common.Infrastructure
                         "Could not create image optics correction function. The supplied string is invalid";
                     return null;
                 }
-                var azimuth = Convert.ToDouble(pairSplits[0]);
-                var angle = Convert.ToDouble(pairSplits[1]);
+                var azimuth = Convert.ToDouble(pairSplits[0], CultureInfo.InvariantCulture);
+                var angle = Convert.ToDouble(pairSplits[1], CultureInfo.InvariantCulture);
 
                 // Only the azimuth is range-checked; the correction may be any number, including a
                 // negative one.

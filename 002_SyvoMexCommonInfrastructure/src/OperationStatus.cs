@@ -1,5 +1,6 @@
 /*
- * Overall run state, including running with acquisition idle or latest-image-only acquisition.
+ * Overall run state, including running with acquisition idle or latest-image-only acquisition,
+ * and Terminating while a stop is under way.
  */
 namespace SyvoMex.Common.Infrastructure
 {
@@ -8,6 +9,7 @@ namespace SyvoMex.Common.Infrastructure
         Stopped,
         Running,
         RunningAcquisitionIdle,
-        RunningLatestImageAcquisitionOnly
+        RunningLatestImageAcquisitionOnly,
+        Terminating
     }
 }

@@ -1,5 +1,6 @@
 /*
- * Serializable choice of weather data source, where None is 1, not 0.
+ * Serializable choice of weather data source, where None is 1, not 0. Ftp (weather data delivered
+ * by FTP) is not read by the observing conditions service, which treats it like None.
  */
 using System;
 
@@ -10,6 +11,7 @@ namespace SyvoMex.Common.Infrastructure
     {
         None = 1, 
         OpenWeatherMap = 2,
-        Ascom = 3
+        Ascom = 3,
+        Ftp = 4
     }
 }

@@ -15,6 +15,7 @@ using SyvoMex.Common.Infrastructure.Events;
 using SyvoMex.Common.Infrastructure.Exceptions;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using SyvoMex.Modules.Main.Model;
+using SyvoMex.Modules.Processing.ImageProcesses;
 using BitFactory.Logging;
 using Microsoft.Practices.Unity;
 using Prism.Events;
@@ -74,7 +75,7 @@ class AcquisitionController
   /// start camera acquisition of images for continuous mode
   /// </summary>
   /// <param name="settings">settings collection</param>
-  internal async Task RunAcquisitionAsync(SettingsEntity settings, ICameraDevice camera, CancellationToken cancellationToken, bool processingActive, bool unusedOption)
+  internal async Task RunAcquisitionAsync(SettingsEntity settings, ICameraDevice camera, CancellationToken cancellationToken, bool processingActive, bool isAutoStart)
   {
     #region exception timer object
 
@@ -87,7 +88,7 @@ class AcquisitionController
       #region initial setting checks
 
       _stopIssuedFlag = false; //reset stop flag
-      if (!await CheckAndReportInitialSettings(settings, camera))
+      if (!await CheckAndReportInitialSettings(settings, camera, isAutoStart))
       {
         _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Idle, 0));
         return;
@@ -99,7 +100,7 @@ class AcquisitionController
       ExposureCalculator exposureCalculator = new ExposureCalculator(_settingsEntity, _eventAggregator, _settingsService, _astroCalcService);
       ExposureCalculationResult exposureCalculationResult = exposureCalculator.GetExposureParameters();
 
-      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Starting image acqisition (Continuous Mode: " + _settingsEntity.ContinuousAcquisitionMode + @", Base exposure time sec.: " + baseExposureTimeSeconds + @", Exposure Mode: " + _settingsEntity.ExposureMode + @", Camera: " + camera.CameraInfo.CameraName + @") " + _acquisitionLogString, MessageOrigin.MainControl, LogSeverity.Status));
+      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Starting image acqisition (Continuous Mode: " + _settingsEntity.ContinuousAcquisitionMode + @", Base exposure time sec.: " + baseExposureTimeSeconds + @", Exposure Mode: " + _settingsEntity.ExposureMode + @", Camera: " + camera.CameraInfo.CameraName + @") " + _acquisitionLogString, MessageOrigin.Acquisition, LogSeverity.Status));
 
       #endregion
 
@@ -121,20 +122,20 @@ class AcquisitionController
           if (acquisitionRequired && _currenOperationStatus != OperationStatus.Running)
             _eventAggregator.GetEvent<OperationStatusChangedEvent>().Publish(new Tuple<OperationStatus, string>(OperationStatus.Running, operationStatusReason));
           else if (!acquisitionRequired && _settingsEntity.LatestImageRunContinuous && 
-                   _currenOperationStatus != OperationStatus.LatestImageCalulationContinuous)
+                   _currenOperationStatus != OperationStatus.RunningLatestImageAcquisitionOnly)
             _eventAggregator.GetEvent<OperationStatusChangedEvent>().Publish(
                 new Tuple<OperationStatus, string>(
-                    OperationStatus.LatestImageCalulationContinuous, operationStatusReason));
+                    OperationStatus.RunningLatestImageAcquisitionOnly, operationStatusReason));
           else if (!acquisitionRequired && !_settingsEntity.LatestImageRunContinuous &&
-                   _currenOperationStatus != OperationStatus.Idle)
+                   _currenOperationStatus != OperationStatus.RunningAcquisitionIdle)
             _eventAggregator.GetEvent<OperationStatusChangedEvent>().Publish(
                 new Tuple<OperationStatus, string>(
-                    OperationStatus.Idle, operationStatusReason));
+                    OperationStatus.RunningAcquisitionIdle, operationStatusReason));
 
           //***** check if acquisition loop should continue (latest image should always be calculated in Idle)
           bool fullAcquisitionRequired = 
               ((acquisitionRequired || _settingsEntity.LatestImageRunContinuous) &&
-               _settingsEntity.ContinuousAcquisitionMode != ContinuousAcquisitionMode.ManualAquisition);
+               _settingsEntity.ContinuousAcquisitionMode != ContinuousAcquisitionMode.NoAcquisitions);
           //prevent dead lock when continuous acquisition is turned off
           await Task.Delay(5);
 
@@ -149,10 +150,10 @@ class AcquisitionController
             bool? coolerActivation = null;
             switch (_settingsEntity.CoolingActivationMode)
             {
-              case CoolingActivationMode.WhenAcquisitionIsActive:
+              case CoolingActivationMode.CoolWhenAcquiring:
                 coolerActivation = acquisitionRequired;
                 break;
-              case CoolingActivationMode.AllTimesActivated:
+              case CoolingActivationMode.CoolWhenRunning:
                 coolerActivation = true;
                 break;
             }
@@ -188,10 +189,10 @@ class AcquisitionController
               int? coolingTargetTemperature = null;
               switch (_settingsEntity.CoolingControlMode)
               {
-                case CoolingControlMode.FixedTemperature:
+                case CoolingControlMode.TargetTemperature:
                   coolingTargetTemperature = _settingsEntity.CoolingTemperatureTarget;
                   break;
-                case CoolingControlMode.OffsetToOutsideTemperature:
+                case CoolingControlMode.OffsetTemperature:
                   if (outsideTemperature.HasValue)
                     coolingTargetTemperature = (int)outsideTemperature.Value + _settingsEntity.CoolingOffsetTargetTemperature;
                   break;
@@ -208,7 +209,7 @@ class AcquisitionController
                 double? cameraTemp = await camera.GetCcdTemperature();
                 _eventAggregator.GetEvent<CameraTemperatureUpdateEvent>().Publish(cameraTemp);
                 if (string.IsNullOrWhiteSpace(coolingMessage))
-                  _eventAggregator.GetEvent<CameraCoolingUpdateEvent>().Publish(new Tuple<CoolerState, string>(coolerState, ""));
+                  _eventAggregator.GetEvent<CameraCoolingUpdateEvent>().Publish(new Tuple<CoolerState, string>(coolerState, null));
                 else
                   _eventAggregator.GetEvent<CameraCoolingUpdateEvent>().Publish(new Tuple<CoolerState, string>(null, coolingMessage));
               }
@@ -225,15 +226,17 @@ class AcquisitionController
               if (_settingsEntity.RestartSystemIfExposureTimeIsExceeded)
                 exceptionTimer.Change( //only change to change next trigger event
                     (int)((exposureCalculationResult.ExposureTimeInSeconds + _settingsEntity.RestartSystemIfExposureTimeIsExceededSeconds) * 1000d), -1);
+              _eventAggregator.GetEvent<ExposureTimeChangedEvent>().Publish(exposureCalculationResult.ExposureTimeInSeconds);
+              _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Exposing, exposureCalculationResult.ExposureTimeInSeconds));
               ImageEntity imageEntity =
                   await camera.CaptureImage(exposureCalculationResult.ExposureTimeInSeconds,
                                             _gainCalculator.GetGainToUse(_settingsEntity),
                                             cancellationToken, false, null);
               exceptionTimer.Change(-1, -1); //change to not fire anymore
               Stopwatch durantionTimeCorrection = Stopwatch.StartNew();
-              _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format(@"Exposure time requested…: {0}", exposureCalculationResult.ExposureTimeInSeconds), MessageOrigin.MainControl, LogSeverity.Info));
-              _eventAggregator.GetEvent<CameraTemperatureUpdateEvent>().Publish(imageEntity.CameraTemperature);
-              _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.ImagePostProcessing, 0));
+              _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format(@"Exposure time requested…: {0}", exposureCalculationResult.ExposureTimeInSeconds), MessageOrigin.Acquisition, LogSeverity.Info));
+              _eventAggregator.GetEvent<CameraTemperatureUpdateEvent>().Publish(imageEntity?.CameraTemperature);
+              _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Processing, 0));
               if (imageEntity != null)
               {
                 imageEntity.AdditionalData = _triggerServiceExtractedValues;
@@ -243,15 +246,15 @@ class AcquisitionController
                 exposureCalculationResult = exposureCalculator.GetExposureParameters();
 
                 bool saveImage = processingActive && acquisitionRequired;
-                if (!(_settingsEntity.ExposureMode == ExposureMode.AutoExposureTime && _settingsEntity.DiscardImagesUntilExposureTimeIsCorrect &&
+                if (!(_settingsEntity.ExposureMode == ExposureMode.MedianTracker && _settingsEntity.DiscardImagesUntilExposureTimeIsCorrect &&
                       !exposureCalculationResult.HasReachedFirstTarget))
                 {
                   if (!exposureTimeHasReachedFirstTarget)
                     await CreateAndSaveImageToFile(imageEntity, settings, saveImage, _preDarkImageEntity, null);
-                  else
-                  {
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Not yet reached target exposure time – Images discarded…", MessageOrigin.MainControl, LogSeverity.Info));
-                  }
+                }
+                else
+                {
+                  _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Not yet reached target exposure time – Images discarded…", MessageOrigin.Acquisition, LogSeverity.Info));
                 }
               }
 
@@ -261,7 +264,7 @@ class AcquisitionController
               //***** pause after acquisition ***
               const int minTime = 100; //server has problem with too short durations
               long calculatedWaitTime = 0;
-              if (_settingsEntity.ExposureMode != ExposureMode.AutoExposureTime ||
+              if (_settingsEntity.ExposureMode != ExposureMode.MedianTracker ||
                   exposureCalculationResult.HasReachedFirstTarget)
               {
                 if (_settingsEntity.FixedIntervalMode)
@@ -284,14 +287,14 @@ class AcquisitionController
                   {
                     exposureTimeHasReachedFirstTarget = true;
                     offsetWaitTime += _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs;
-                    _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Waiting, _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs / 1000d));
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Robin: I'm going to sleep for at least " + _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs.ToString(), MessageOrigin.MainControl, LogSeverity.Info));
+                    _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Pausing, _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs / 1000d));
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Robin: I'm going to sleep for at least " + _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs.ToString(), MessageOrigin.Acquisition, LogSeverity.Info));
                     await Task.Delay(TimeSpan.FromMilliseconds(_settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs), cancellationToken);
                   }
                   else
                   {
-                    _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Waiting, _settingsEntity.PauseBetweenAquisitionsMilliseconds / 1000d));
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Robin: I'm going to sleep for at least " + _settingsEntity.PauseBetweenAquisitionsMilliseconds.ToString(), MessageOrigin.MainControl, LogSeverity.Info));
+                    _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Pausing, calculatedWaitTime / 1000d));
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Robin: I'm going to sleep for at least " + calculatedWaitTime.ToString(), MessageOrigin.Acquisition, LogSeverity.Info));
                     await Task.Delay(TimeSpan.FromMilliseconds(calculatedWaitTime), cancellationToken);
                   }
                 }
@@ -312,14 +315,14 @@ class AcquisitionController
             exposureTimeHasReachedFirstTarget = false;
             if (_stopIssuedFlag)
             {
-              _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(51114), MessageOrigin.MainControl, LogSeverity.Status));
+              _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(51114), MessageOrigin.Acquisition, LogSeverity.Status));
               break;
             }
 
-            _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.WaitingForAcquisitionTime, _settingsEntity.CheckAquisitionRequiredMinutes * 60));
+            _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Pausing, _settingsEntity.CheckAquisitionRequiredMinutes * 60));
             try
             {
-              _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(51073) + _settingsEntity.CheckAquisitionRequiredMinutes.ToString(), MessageOrigin.MainControl, LogSeverity.Info));
+              _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(51073) + _settingsEntity.CheckAquisitionRequiredMinutes.ToString(), MessageOrigin.Acquisition, LogSeverity.Info));
               await Task.Delay(new TimeSpan(0, _settingsEntity.CheckAquisitionRequiredMinutes, 0), cancellationToken);
             }
             catch (TaskCanceledException)
@@ -334,12 +337,12 @@ class AcquisitionController
           exceptionTimer.Change(-1, -1); //change to not fire anymore
           exposureTimeHasReachedFirstTarget = false;
           _exceptionCountWithinOperation++;
-          _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.ExceptionIntermittentRetry, 0));
+          _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Error, 0));
           if (_exceptionCountWithinOperation > _settingsEntity.MaxContinuousExceptionCount ||
               e is OutOfMemoryException || e is CriticalImagingLoopException)
           {
             _exceptionCountWithinOperation = 0;
-            _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogOnly, MessageOrigin.MainControl, null);
+            _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogRecover, MessageOrigin.Acquisition, null);
             _stopIssuedFlag = true;
             _eventAggregator.GetEvent<OperationStopDueExceptionEvent>().Publish(e);
             string message = e.InnerException == null
@@ -349,13 +352,13 @@ class AcquisitionController
             _eventAggregator.GetEvent<LogMessageEvent>()
                            .Publish(new Tuple<string, MessageOrigin, LogSeverity>(
                                @"Aquisition stopped due to exception: " + message,
-                               MessageOrigin.MainControl, LogSeverity.Critical));
+                               MessageOrigin.Acquisition, LogSeverity.Critical));
           } else
           {
             _eventAggregator.GetEvent<LogMessageEvent>()
                            .Publish(new Tuple<string, MessageOrigin, LogSeverity>(
                                @"Intermittent exception: " + e.Message + @" / Stack trace: " +
-                               e.StackTrace, MessageOrigin.MainControl, LogSeverity.Error));
+                               e.StackTrace, MessageOrigin.Acquisition, LogSeverity.Error));
           }
         }
 
@@ -366,7 +369,7 @@ class AcquisitionController
     }
     catch (Exception e)
     {
-      _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.Default, MessageOrigin.MainControl, null);
+      _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.Acquisition, null);
     }
 
     #region stop camera at end, exception timer object disposed
@@ -378,7 +381,7 @@ class AcquisitionController
         await camera.SetCooler(false, 20);
       }
       CoolerState result = await camera.GetCoolerState();
-      _eventAggregator.GetEvent<CameraCoolingUpdateEvent>().Publish(new Tuple<CoolerState, string>(result, ""));
+      _eventAggregator.GetEvent<CameraCoolingUpdateEvent>().Publish(new Tuple<CoolerState, string>(result, null));
       _eventAggregator.GetEvent<CameraTemperatureUpdateEvent>().Publish(null);
     }
     catch
@@ -408,7 +411,7 @@ class AcquisitionController
                                     ? settings.ExposureTimeMilliseconds / 1000d
                                     : (double)overrideSettings.ExposureTime;
       string operationProgressString = @"Acquiring image (Exposure time sec: " + exposureTimeToUse.ToString() + @", Camera: " + camera.CameraInfo.CameraName;
-      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(operationProgressString, MessageOrigin.MainControl, LogSeverity.Status));
+      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(operationProgressString, MessageOrigin.Acquisition, LogSeverity.Status));
 
       if (saveImage)
       {
@@ -488,9 +491,10 @@ class AcquisitionController
       try
       {
         ImageEntity imageEntity;
+        _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Exposing, exposureTimeToUse));
         try
         {
-          imageEntity = await camera.CaptureImage(exposureTimeToUse, _gainCalculator.GetGainToUse(settings),
+          imageEntity = await camera.CaptureImage(exposureTimeToUse, overrideSettings?.Gain ?? _gainCalculator.GetGainToUse(settings),
                                                   cancellationToken, false, overrideSettings);
         }
         catch (Exception captureException)
@@ -498,11 +502,11 @@ class AcquisitionController
           if (captureException is TaskCanceledException)
             throw;
           //retry once
-          imageEntity = await camera.CaptureImage(exposureTimeToUse, _gainCalculator.GetGainToUse(settings),
+          imageEntity = await camera.CaptureImage(exposureTimeToUse, overrideSettings?.Gain ?? _gainCalculator.GetGainToUse(settings),
                                                   cancellationToken, false, overrideSettings);
         }
 
-        _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.ImagePostProcessing, 0));
+        _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Processing, 0));
 
         if (imageEntity != null)
         {
@@ -522,7 +526,7 @@ class AcquisitionController
     }
     catch (Exception e)
     {
-      _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.Default, MessageOrigin.MainControl, null);
+      _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.Acquisition, null);
       return false;
     }
   }
@@ -538,15 +542,14 @@ class AcquisitionController
       List<ImageProcessingParameterEntry> imageProcessingParameterEntrycollection = new List<ImageProcessingParameterEntry>
                                                                              {
                                                                                new ImageProcessingParameterEntry(
-                                                                                   (int)MiscOperationEnum.NONE,
+                                                                                   0,
                                                                                    ImageProcessingParameters.DarkFrameImagePath.Id,
                                                                                    darkFrame)
                                                                              };
-      var imageProcessEntity = new ImageProcessEntity(innerOperationIndex: (int)OperationEnum.SubtractImage, operationScope: (int)ProcessingOperationScope.MainOperation,
-                                                      imageProcessingParameterEntries: imageProcessingParameterEntrycollection, sourceImageEntity: processedImageEntity);
+      var imageProcessEntity = new ImageProcessEntity(DarkFrameSubtraction.Id, 0, imageProcessingParameterEntrycollection, processedImageEntity, null);
       await _imageProcessingService.RunImageProcess(imageProcessEntity, settings.UseMultiCoreProcessing, settings.MaxDegreeOfParallelism);
       processedImageEntity = imageProcessEntity.ProcessedImageEntity;
-      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Dark image removed from image...", MessageOrigin.MainControl, LogSeverity.Info));
+      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Dark image removed from image...", MessageOrigin.Acquisition, LogSeverity.Info));
     }
 
     if (_badPixelMapService.BadPixelMapInUse != null)
@@ -576,36 +579,34 @@ class AcquisitionController
 
       List<ImageProcessingParameterEntry> imageProcessingParameterEntryCollection = new List<ImageProcessingParameterEntry>
                                                                                     {
-                                                                                    new ImageProcessingParameterEntry((int)MiscOperationEnum.NONE, ImageProcessingParameters.ColourBalanceRed.Id, whiteBalanceRed),
-                                                                                    new ImageProcessingParameterEntry((int)MiscOperationEnum.NONE, ImageProcessingParameters.ColourBalanceGreen.Id, whiteBalanceGreen),
-                                                                                    new ImageProcessingParameterEntry((int)MiscOperationEnum.NONE, ImageProcessingParameters.ColourBalanceBlue.Id, whiteBalanceBlue),
-                                                                                    new ImageProcessingParameterEntry((int)MiscOperationEnum.NONE, ImageProcessingParameters.ColourBalanceRemovePedestal.Id, settings.RemovePedestalValue),
-                                                                                    new ImageProcessingParameterEntry((int)MiscOperationEnum.NONE, ImageProcessingParameters.ColourBalanceImageMirroredHorizontal.Id, false),
-                                                                                    new ImageProcessingParameterEntry((int)MiscOperationEnum.NONE, ImageProcessingParameters.ColourBalanceImageMirroredVertical.Id, false)
+                                                                                    new ImageProcessingParameterEntry(0, ImageProcessingParameters.ColourBalanceRed.Id, whiteBalanceRed),
+                                                                                    new ImageProcessingParameterEntry(0, ImageProcessingParameters.ColourBalanceGreen.Id, whiteBalanceGreen),
+                                                                                    new ImageProcessingParameterEntry(0, ImageProcessingParameters.ColourBalanceBlue.Id, whiteBalanceBlue),
+                                                                                    new ImageProcessingParameterEntry(0, ImageProcessingParameters.ColourBalanceRemovePedestal.Id, settings.RemovePedestalValue),
+                                                                                    new ImageProcessingParameterEntry(0, ImageProcessingParameters.ColourBalanceImageMirroredHorizontal.Id, false),
+                                                                                    new ImageProcessingParameterEntry(0, ImageProcessingParameters.ColourBalanceImageMirroredVertical.Id, false)
                                                                                     };
-      var imageProcessEntity = new ImageProcessEntity(innerOperationIndex: (int)OperationEnum.ColorBalance,operationScope: (int)ProcessingOperationScope.MainOperation,
-                                                      imageProcessingParameterEntries: imageProcessingParameterEntryCollection, sourceImageEntity: processedImageEntity);
+      var imageProcessEntity = new ImageProcessEntity(ColourBalance.Id, 0, imageProcessingParameterEntryCollection, processedImageEntity, null);
       await _imageProcessingService.RunImageProcess(imageProcessEntity, settings.UseMultiCoreProcessing, settings.MaxDegreeOfParallelism);
       processedImageEntity = imageProcessEntity.ProcessedImageEntity;
     }
 
     if (settings.ReduceAcquiredImageSize) //reduce image size at the end to lowest external requested size
     {
-      var imageProcessEntity = new ImageProcessEntity(innerOperationIndex: (int)OperationEnum.SpatialResampleAndFilter,operationScope: (int)ProcessingOperationScope.MainOperation,
-                                                            imageProcessingParameterEntries: null, sourceImageEntity: processedImageEntity);
+      var imageProcessEntity = new ImageProcessEntity(Downscale.Id, 0, null, processedImageEntity, null);
       await _imageProcessingService.RunImageProcess(imageProcessEntity, settings.UseMultiCoreProcessing, settings.MaxDegreeOfParallelism);
       processedImageEntity = imageProcessEntity.ProcessedImageEntity;
     }
 
     if (saveFits)
     {
-      _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.SavingImageToFile, 0));
+      _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Saving, 0));
       string imageFileFullName = GetAcquisitionFileFullName(settings, inputImage);
       await
           _fitsService.CreateAndSaveFitsFile(processedImageEntity, imageFileFullName,
                                                     settings.AllowImageAcquisitionyOverwrites, settings.UseMultiCoreProcessing,
                                                     settings.MaxDegreeOfParallelism);
-      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Saved image: " + imageFileFullName, MessageOrigin.MainControl, LogSeverity.Info));
+      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Saved image: " + imageFileFullName, MessageOrigin.Acquisition, LogSeverity.Info));
     }
     _eventAggregator.GetEvent<NewImageCreatedEvent>().Publish(processedImageEntity);
   }
@@ -635,7 +636,7 @@ class AcquisitionController
         else
           localCorrectionToken = @"_n";
       }
-      resultingFileName = initialSettings.FileNamePrefix + @"_" + local.ToString(@"yyyyMMdd_HHmmss") + localCorrectionToken + local.ToString(@"zzzz") + @"." +
+      resultingFileName = initialSettings.FileNamePrefix + @"_" + local.ToString(@"yyyyMMdd_HHmmss") + localCorrectionToken + local.ToString(@"zzzz").Replace(@":", "") + @"." +
                           initialSettings.FitsFileExtensionToUse.ToString();
     }
     return Path.Combine(initialSettings.AcquisitionFileDirectory, resultingFileName);
@@ -658,25 +659,33 @@ class AcquisitionController
         Match azimuthRegexMatch = new Regex(azimuthRegex).Match(data);
         double? azimuth, altitude;
         if (dataIsDmsFormat) //convert dms format 
-          azimuth = double.Parse(azimuthRegexMatch.Groups[1].Value) + double.Parse(azimuthRegexMatch.Groups[2].Value) / 60 + double.Parse(azimuthRegexMatch.Groups[3].Value) / 3600;
+          azimuth = DmsToDegrees(azimuthRegexMatch);
         else
           azimuth = double.Parse(azimuthRegexMatch.Groups[1].Value);
         if (dataIsDmsFormat)
-          altitude = double.Parse(altitudeRegexMatch.Groups[1].Value) + double.Parse(altitudeRegexMatch.Groups[2].Value) / 60 + double.Parse(altitudeRegexMatch.Groups[3].Value) / 3600;
+          altitude = DmsToDegrees(altitudeRegexMatch);
         else
           altitude = double.Parse(altitudeRegexMatch.Groups[1].Value);
         return string.Format(@"{2} Azi.: {1:00.00} Alt.: {0:00.00}", altitude.Value, azimuth.Value, label);
       }
       catch (Exception e)
       {
-        _exceptionHandlingService.HandleException(new ApplicationException(@"Could not parse data." + e.Message, e), ExceptionHandlingPolicy.LogOnly, MessageOrigin.MainControl, null);
+        _exceptionHandlingService.HandleException(new ApplicationException(@"Could not parse data." + e.Message, e), ExceptionHandlingPolicy.LogRecover, MessageOrigin.Acquisition, null);
       }
     }
     else
     {
-      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Telescope data does not exist on supposed path.", MessageOrigin.MainControl, LogSeverity.Status));
+      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Telescope data does not exist on supposed path.", MessageOrigin.Acquisition, LogSeverity.Status));
     }
     return @"empty";
+  }
+
+  //minutes and seconds take the sign of the degrees (-10° 30' is -10.5)
+  private static double DmsToDegrees(Match match)
+  {
+    double degrees = double.Parse(match.Groups[1].Value);
+    double fraction = double.Parse(match.Groups[2].Value) / 60 + double.Parse(match.Groups[3].Value) / 3600;
+    return match.Groups[1].Value.TrimStart().StartsWith(@"-") ? degrees - fraction : degrees + fraction;
   }
 
   private void OperationStatusUpdated(Tuple<OperationStatus, string> state)
@@ -689,12 +698,13 @@ class AcquisitionController
     _currentObservingConditionsEntity = newConditions.Item1;
   }
 
+  //the trigger service publishes the same dictionary every cycle and clears it on the next one, so keep a copy
   private void TriggerServiceExtractedValuesUpdated(Dictionary<string, string> values)
   {
-    _triggerServiceExtractedValues = values;
+    _triggerServiceExtractedValues = values == null ? null : new Dictionary<string, string>(values);
   }
 
-  private async Task<bool> CheckAndReportInitialSettings(SettingsEntity settings, ICameraDevice camera)
+  private async Task<bool> CheckAndReportInitialSettings(SettingsEntity settings, ICameraDevice camera, bool isAutoStart)
   {
     List<string> errorsFound = new List<string>();
 
@@ -798,8 +808,9 @@ class AcquisitionController
     {
       string errorMessage = @"Problems in settings or camera found: " +
                             errorsFound.Aggregate((current, next) => current + @" / " + next);
-      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(errorMessage, MessageOrigin.MainControl, LogSeverity.Status));
-      Xceed.Wpf.Toolkit.MessageBox.Show(errorMessage, @"Start aquisition error", MessageBoxButton.OK, MessageBoxImage.Information);
+      _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(errorMessage, MessageOrigin.Acquisition, LogSeverity.Status));
+      if (!isAutoStart) //an unattended start must not wait for a click
+        Xceed.Wpf.Toolkit.MessageBox.Show(errorMessage, @"Start aquisition error", MessageBoxButton.OK, MessageBoxImage.Information);
       return false;
     }
     return true;
@@ -820,7 +831,7 @@ class AcquisitionController
         }
         catch (Exception e)
         {
-          _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogOnly, MessageOrigin.MainControl, null);
+          _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogRecover, MessageOrigin.Acquisition, null);
           errorMessage = @"Problem with image area mask image: " + e.Message;
         }
       }
@@ -842,22 +853,22 @@ class AcquisitionController
   {
     switch (_settingsEntity.ContinuousAcquisitionMode)
     {
-      case ContinuousAcquisitionMode.ContinuousRegardlessTime:
+      case ContinuousAcquisitionMode.Continuous:
         DateTime loopTime = DateTime.Now;
         //*****publish values for gui *****
         DateTime startTime = loopTime.Date;
         DateTime endTime = startTime.AddMinutes(_settingsEntity.DayCutoffMinutesFromMidnight);
-        _eventAggregator.GetEvent<AcquisitionStopStartTimeChangedEvent>().Publish(new AcquisitionStopStartTimes(endTime, endTime,endTime, endTime));
+        _eventAggregator.GetEvent<AcquisitionStopStartTimeChangedEvent>().Publish(new AcquisitionStopStartTimes(startTime, endTime, endTime, endTime));
         return true;
-      case ContinuousAcquisitionMode.FixedTimeBased:
+      case ContinuousAcquisitionMode.FixedTimes:
         if (IsInFixedAcquisitionTime())
           return !CheckForPause();
         return false;
-      case ContinuousAcquisitionMode.AstronomicalTwilightBased:
+      case ContinuousAcquisitionMode.NightTime:
         if (IsInAstronomicalAcquisitionTime())
           return !CheckForPause();
         return false;
-      case ContinuousAcquisitionMode.ManualAquisition:
+      case ContinuousAcquisitionMode.NoAcquisitions:
         return false;
       default:
         _stopIssuedFlag = true;
@@ -898,9 +909,10 @@ class AcquisitionController
     acquisitionStopStartTimeChangedEvent.Publish(new AcquisitionStopStartTimes(startTime, stopTime, pauseStartTime, pauseEndTime));
 
     TimeSpan timeCheck = DateTime.Now.TimeOfDay;
+    if (_settingsEntity.FixedTimeAquisitionStartMinutes <= _settingsEntity.FixedTimeAquisitionEndMinutes) //window within one day
+      return timeCheck.TotalMinutes >= _settingsEntity.FixedTimeAquisitionStartMinutes && timeCheck.TotalMinutes <= _settingsEntity.FixedTimeAquisitionEndMinutes;
     if (timeCheck.TotalMinutes >= _settingsEntity.FixedTimeAquisitionStartMinutes)
       return true;
-    timeCheck = DateTime.Now.TimeOfDay;
     return timeCheck.TotalMinutes <= _settingsEntity.FixedTimeAquisitionEndMinutes;
   }
 
@@ -931,7 +943,7 @@ class AcquisitionController
   {
     errorMessage = string.Empty;
     double minValueToCheck = settings.ExposureTimeMilliseconds;
-    if (settings.ExposureMode == ExposureMode.AutoExposureTime)
+    if (settings.ExposureMode == ExposureMode.MedianTracker)
     {
       if (settings.AutoExposureTimeMinValueMilliseconds < minValueToCheck)
         minValueToCheck = settings.AutoExposureTimeMinValueMilliseconds;

@@ -18,7 +18,7 @@ class AltairCameraSource
         this.mExceptionHandlingService = exceptionHandlingService;
     }
 
-    public async Task<Dictionary<string, string>> GetCamerasAsync(bool suppressNoCameraMsg)
+    public async Task<Dictionary<string, string>> BuildSelectionListAsync(bool suppressNoCameraMsg)
     {
         try
         {
@@ -28,14 +28,14 @@ class AltairCameraSource
         {
             mExceptionHandlingService.HandleException(
                 ex,
-                ExceptionHandlingPolicy.NotifyUser,
-                MessageOrigin.Main);
+                ExceptionHandlingPolicy.NotifyRecover,
+                MessageOrigin.Acquisition);
         }
 
 
         if (suppressNoCameraMsg == false && mCameras.Count == 0)
         {
-            Xceed.Wpf.Toolkit.MessageBox.Show("Did not detect any ASI-compatible cameras. Please connect a camera and try again.", "No Camera Detected",
+            Xceed.Wpf.Toolkit.MessageBox.Show("Did not detect any Altair-compatible cameras. Please connect a camera and try again.", "No Camera Detected",
                             MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 

@@ -54,7 +54,7 @@ class FrameStacker
         _imageCoordinateMapper = new ImageAltAzMapper();
         _imageCoordinateMapper.SetMappingData(settings.ImageAltAzMappingPoints, settings.ImageOpticalCircleRadius);
         _matrixOffs = _settingsEntity.LatestImageImageStackingMatrixReductionFactor;
-        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Exposure manager initialized with new settings.", MessageOrigin.ExposureManager, LogSeverity.Info));
+        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Exposure manager initialized with new settings.", MessageOrigin.ImageStacking, LogSeverity.Info));
     }
     /// <summary>
     /// Add an exposure to the stack.
@@ -67,7 +67,7 @@ class FrameStacker
     /// <param name="observationSampleTime">Time the image was taken.</param>
     internal void AccumulateFrame(byte[] exposure, int widthPixels, int heightPixels, double exposureMoveDegreesX, double exposureMoveDegreesY, DateTime observationSampleTime)
     {
-        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("AddExposureToStack", MessageOrigin.ExposureManager, LogSeverity.Info));
+        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("AddExposureToStack", MessageOrigin.ImageStacking, LogSeverity.Info));
         if (_exposureLinearCombination == null
             || widthPixels != _viewportWidth
             || heightPixels != _viewportHeight)
@@ -77,7 +77,7 @@ class FrameStacker
             _viewportHeight = heightPixels;
             _currentExposureCount = 0;
             InitializeStarRefXYFactors(exposureMoveDegreesX, exposureMoveDegreesY);
-            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Inialized image alt/az mapping for moving stars.", MessageOrigin.ExposureManager, LogSeverity.Info));
+            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Inialized image alt/az mapping for moving stars.", MessageOrigin.ImageStacking, LogSeverity.Info));
         }
         _currentExposureCount++;
 
@@ -86,18 +86,18 @@ class FrameStacker
             if (_exposureLinearCombination.ContainsKey(j))
             {
                 AddExposureLineToStack(exposure, observationSampleTime, _exposureLinearCombination[j]);
-                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Added a line from current image to line {0}.", j, _exposureLinearCombination[j].FrameCount), MessageOrigin.ExposureManager, LogSeverity.Info));
+                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Added a line from current image to line {0}.", j, _exposureLinearCombination[j].FrameCount), MessageOrigin.ImageStacking, LogSeverity.Info));
                 if (_exposureLinearCombination[j].FrameCount == _widthPixels)
                 {
                     ResultPixels = _exposureLinearCombination[j].Pixels;
                     _exposureLinearCombination.Remove(j);
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Line {0} is complete; removed from stacking buffer and added to result.", j), MessageOrigin.ExposureManager, LogSeverity.Info));
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Line {0} is complete; removed from stacking buffer and added to result.", j), MessageOrigin.ImageStacking, LogSeverity.Info));
                 }
             }
             else if (_currentExposureCount >= ((j * _expectedExposureCount) + 1))
             {
                 _exposureLinearCombination.Add(j, new PixelAccumulator(observationSampleTime, exposure) { FrameCount = 1 });
-                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Added a new exposure store for line {0}.", j), MessageOrigin.ExposureManager, LogSeverity.Info));
+                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Added a new exposure store for line {0}.", j), MessageOrigin.ImageStacking, LogSeverity.Info));
             }
         }
     }
@@ -258,7 +258,7 @@ class FrameStacker
                 _lastPixelXPerRaDecPixelX[rowOffs, colOffs] = lastPixelXPerRaDecPixelX;
             }
         }
-        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Motion offset matrice calculated with 1px discretization. Drift over frame X: {0} Y {1}. Observation latt: {2} Longt {3}", maxPixelXPerRaDecPixelX, maxPixelYPerRaDecPixelY, exposureMoveDegreesX, exposureMoveDegreesY), MessageOrigin.ExposureManager, LogSeverity.Info));
+        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Motion offset matrice calculated with 1px discretization. Drift over frame X: {0} Y {1}. Scale X: {2} Y: {3}", maxPixelXPerRaDecPixelX, maxPixelYPerRaDecPixelY, exposureMoveDegreesX, exposureMoveDegreesY), MessageOrigin.ImageStacking, LogSeverity.Info));
     }
 
     private class PixelAccumulator
@@ -270,7 +270,7 @@ class FrameStacker
         internal PixelAccumulator(DateTime exposureObservationTimeStamp, byte[] exposure)
         {
             _exposureObservationTimeStamp = exposureObservationTimeStamp;
-            Pixels = exposure;
+            Pixels = (byte[])exposure.Clone(); //own copy: it is averaged in place, and stacks started together must not share it
         }
 
         internal DateTime CapturedAt { get { return _exposureObservationTimeStamp; } }

@@ -13,7 +13,7 @@ internal interface ICameraDevice : IDisposable
 
     Task ApplySettings(SettingsEntity settings);
 
-    Task<ImageEntity> CaptureImage(double exposureSeconds, int? binning, CancellationToken cancellationToken, bool isDark = false, AcquisitionOverrideSettingsEntity overrideSettings = null);
+    Task<ImageEntity> CaptureImage(double exposureSeconds, int? gain, CancellationToken cancellationToken, bool isDark = false, AcquisitionOverrideSettingsEntity overrideSettings = null);
 
     Task SetCooler(bool enabled, int targetTemperature);
 

@@ -24,7 +24,7 @@ class QhyCameraSource
         this._eventAggregator = eventAggregator;
     }
 
-    public async Task<Dictionary<string, CameraSelectionInfo>> GetCamerasAsync(bool suppressNoCameraMsg)
+    public async Task<Dictionary<string, CameraSelectionInfo>> BuildSelectionListAsync(bool suppressNoCameraMsg)
     {
         try
         {
@@ -34,8 +34,8 @@ class QhyCameraSource
         {
             mExceptionHandlingService.HandleException(
                 ex,
-                ExceptionHandlingPolicy.NotifyUser,
-                MessageOrigin.Main);
+                ExceptionHandlingPolicy.NotifyRecover,
+                MessageOrigin.Acquisition);
         }
 
 
@@ -69,7 +69,7 @@ class QhyCameraSource
 
                 var items = sb.ToString().Split('-');
                 string camName = items[0];
-                string ser = items[1];
+                string ser = items.Length > 1 ? items[1] : string.Empty;
                 mCameras.Add(sb.ToString(), new CameraSelectionInfo(sb.ToString(), camName, ser));
 
             }

@@ -1,6 +1,5 @@
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Interfaces;
-using SyvoMex.Modules.Processing.Interfaces;
 using SyvoMex.Modules.Processing.Services;
 using SyvoMex.Modules.Processing.Views;
 using Microsoft.Practices.Unity;

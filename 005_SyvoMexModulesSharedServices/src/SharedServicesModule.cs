@@ -44,7 +44,7 @@ namespace SyvoMex.Modules.SharedServices
             SettingsService settingsService = new SettingsService(exceptionService, _eventAggregator);            
             ExternalProcessService externalProcessService = new ExternalProcessService(exceptionService);                        
             ObservingConditionsService observingCondService = new ObservingConditionsService(_eventAggregator,exceptionService, settingsService.CurrentSettings, astroService);            
-            WebServerService webServer = new WebServerService(_eventAggregator, exceptionService, settingsService.CurrentSettings);            
+            WebServerService webServer = new WebServerService(_eventAggregator, exceptionService, settingsService.CurrentSettings, () => settingsService.HasValidLicense);            
 
             _container.RegisterInstance<IFitsService>(fitsService);
             _container.RegisterInstance<IFtpService>(ftpService);

@@ -94,7 +94,8 @@ namespace ZenraRio
             t_sxccd_params camInfo = new t_sxccd_params();
             sxInfoPack info = new sxInfoPack();
 
-            int size = Marshal.SizeOf(camInfo);
+            // the SDK may write up to 48 bytes, more than the managed struct's size
+            int size = Math.Max(Marshal.SizeOf(camInfo), 48);
             IntPtr pnt = Marshal.AllocHGlobal(size);
             try
             {
@@ -244,7 +245,7 @@ namespace ZenraRio
             int fwVersion = (int)SxSDKAccess.sxGetFirmwareVersion(camHandle);
             info.upperFirmwareVersion = fwVersion >> 16;
             info.lowerFirmwareVersion = (int)((fwVersion) & 0xFFFF);
-            if (info.upperFirmwareVersion >= 1 && info.lowerFirmwareVersion >= 16)
+            if (info.upperFirmwareVersion > 1 || (info.upperFirmwareVersion == 1 && info.lowerFirmwareVersion >= 16))
                 info.buildNumber = SxSDKAccess.sxGetBuildNumber(camHandle);
             return info;
         }

@@ -18,7 +18,8 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
     public Dictionary<Tuple<int, bool>, int[]> Histograms = new Dictionary<Tuple<int, bool>, int[]>();
 
-    public Dictionary<Tuple<int, bool>, ImageStatistics> ImageStatistics = new Dictionary<Tuple<int, bool>, ImageStatistics>();
+    // keyed by bit resolution, mask use and saturation cut-off percent (the saturated percentage depends on the cut-off)
+    public Dictionary<Tuple<int, bool, int>, ImageStatistics> ImageStatistics = new Dictionary<Tuple<int, bool, int>, ImageStatistics>();
 
     public ImageEntity(int[] imageData, int bitsPerPixel, int imageWidth, int imageHeight, float pixelWidth, float pixelHeight, string cameraName, CameraSensorType cameraSensorType, double exposureTime,
       bool? hasHasReachedMaxExposureTime, string observedObject, string creator, string telescope, string filter, string observer, string utcObservationDateTime, string observationDateTime, double observationLatitude,
@@ -128,6 +129,8 @@ namespace SyvoMex.Common.Infrastructure.Entities
     {
       get
       {
+        // no RA known (default NaN): no value, shown as N/A on text overlays
+        if (double.IsNaN(this.ImageCentreRa)) return null;
         var siderealHours = 1f / 15 * this.ImageCentreRa;
         var siderealTime = DateTime.MinValue;
         siderealTime = siderealTime.AddHours(siderealHours);
@@ -176,8 +179,9 @@ namespace SyvoMex.Common.Infrastructure.Entities
       var resultTask = Task.Run(async () =>
       {
         var dictionaryKey = new Tuple<int, bool>(bitResolution, useImageMask && this.HasImageMask);
+        var statisticsKey = new Tuple<int, bool, int>(bitResolution, useImageMask && this.HasImageMask, pixelSaturationCutoffPercent);
 
-        if (this.Histograms.ContainsKey(dictionaryKey))
+        if (this.Histograms.ContainsKey(dictionaryKey) && this.ImageStatistics.ContainsKey(statisticsKey))
           return this.Histograms[dictionaryKey];
 
         var histogramResolution = (int)Math.Pow(2, bitResolution);
@@ -239,9 +243,9 @@ namespace SyvoMex.Common.Infrastructure.Entities
         {
           lockManager.EnterWriteLock();
           if (!this.Histograms.ContainsKey(dictionaryKey)) this.Histograms.Add(dictionaryKey, histogramBuilder);
-          if (!this.ImageStatistics.ContainsKey(dictionaryKey))
+          if (!this.ImageStatistics.ContainsKey(statisticsKey))
           {
-            this.ImageStatistics.Add(dictionaryKey, new ImageStatistics(bitResolution, normalisedMedian, mean, normalisedMin, normalisedMax, this.ExposureTime,
+            this.ImageStatistics.Add(statisticsKey, new ImageStatistics(bitResolution, normalisedMedian, mean, normalisedMin, normalisedMax, this.ExposureTime,
               this.Gain, saturatedPercentage));
           }
 
@@ -253,7 +257,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
     public async Task<ImageStatistics> GetImageStatistics(int bitResolution, bool useImageMask, int pixelSaturationCutoffPercent = 100)
     {
-      var dictionaryKey = new Tuple<int, bool>(bitResolution, useImageMask && this.HasImageMask);
+      var dictionaryKey = new Tuple<int, bool, int>(bitResolution, useImageMask && this.HasImageMask, pixelSaturationCutoffPercent);
 
       if (this.ImageStatistics.ContainsKey(dictionaryKey))
         return this.ImageStatistics[dictionaryKey];

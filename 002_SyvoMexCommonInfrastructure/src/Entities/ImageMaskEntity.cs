@@ -80,20 +80,23 @@ namespace SyvoMex.Common.Infrastructure.Entities
         using (var magickImage = new MagickImage(imageFileFullPath))
         {
           this.validArea = new HashSet<int>();
-          this.maskWidth = magickImage.Width;
+          this.maskWidth = (int)magickImage.Width;
           this.internalMaskReductionFactor = this.maskWidth > internalMaskImageWidth ? this.maskWidth / (double)internalMaskImageWidth : 1;
 
+          // step by the image's channel count (grey, grey+alpha, RGB, RGBA); grey images use the one colour channel three times
+          var channels = (int)magickImage.ChannelCount;
+          var colourOffset = channels > 2 ? 1 : 0;
           using (var pixels = magickImage.GetPixels())
           {
             for (var y = 0; y < magickImage.Height; y++)
             {
               var rowPixels = pixels.GetArea(0, y, magickImage.Width, 1); // extracting pixels this way seems fastest.
-              for (var i = 0; i < rowPixels.Length; i += 3)
+              for (var i = 0; i < rowPixels.Length; i += channels)
               {
-                if ((rowPixels[i] + rowPixels[i + 1] + rowPixels[i + 2]) == 0)
+                if ((rowPixels[i] + rowPixels[i + colourOffset] + rowPixels[i + colourOffset * 2]) == 0)
                   continue;
 
-                this.validArea.Add((int)(((y * this.maskWidth) + (i / 3)) / this.internalMaskReductionFactor));
+                this.validArea.Add((int)(((y * this.maskWidth) + (i / channels)) / this.internalMaskReductionFactor));
               }
             }
           }

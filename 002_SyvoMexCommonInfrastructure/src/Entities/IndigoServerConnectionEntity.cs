@@ -4,7 +4,7 @@ using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
 namespace SyvoMex.Common.Infrastructure.Entities
 {
-  [DisplayName("Text Overlay Setting")]
+  [DisplayName("Indigo Server Connection")]
   [Serializable]
   public class IndigoServerConnectionEntity : BindableEntityBase
   {
@@ -33,7 +33,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
     [Browsable(true)]
     [Description("Please note that normally this does NOT need to be set because any Indigo server on the network should be discovered automatically." +
                  " Only set if your server is not discovered automatically.")]
-    [PropertyOrderAttribute(1)]
+    [PropertyOrderAttribute(2)]
     public int Port
     {
       get => this.port;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
-using SyvoMex.Common.Infrastructure.AbstractBaseClasses.Configuration;
-using SyvoMex.Common.Infrastructure.Interfaces.Configuration;
 using SyvoMex.Common.Infrastructure.OutputImage;
 using SyvoMex.Common.Infrastructure.PropertyGridCustomEditors;
 using SyvoMex.Common.Infrastructure.ValueConverters;
@@ -299,9 +297,9 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
         [Browsable(true)]
         [DisplayName("Date/Time Format String")]
-        [Description("A 'Format String' determining the way the date and time information will be shown in text on the latest image e.g. dd-MM-yyyy hh:mm:ss")]
+        [Description("A 'Format String' determining the way the date and time information will be shown in text on the latest image e.g. dd-MM-yyyy HH:mm:ss")]
         [PropertyOrder(34)]
-        public string LatestImageDateTimeFormatString { get { return string.IsNullOrWhiteSpace( this.latestImageDateTimeFormatString ) ? "dd-MM-yyyy hh:mm:ss" : this.latestImageDateTimeFormatString; } set { SetProperty( ref this.latestImageDateTimeFormatString , value ); } }
+        public string LatestImageDateTimeFormatString { get { return string.IsNullOrWhiteSpace( this.latestImageDateTimeFormatString ) ? "dd-MM-yyyy HH:mm:ss" : this.latestImageDateTimeFormatString; } set { SetProperty( ref this.latestImageDateTimeFormatString , value ); } }
 
         [Browsable(true)]
         [DisplayName("Header height in Pixel")]

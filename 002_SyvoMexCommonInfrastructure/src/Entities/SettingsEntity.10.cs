@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
-using SyvoMex.Common.Contracts;
 using SyvoMex.Common.Infrastructure.PropertyGridCustomEditors;
 using SyvoMex.Common.Infrastructure.ValueConverters;
 
@@ -250,7 +249,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             }
             set
             {
-                this.outgoingSmtpCredentialsAccess = StringConverter.Convert(value);
+                this.outgoingSmtpCredentialsAccess = ValueConverters.StringConverter.Convert(value);
 
                 this.SetProperty(ref this.outgoingSmtpCredentialsAccessPlain, value);
             }
@@ -271,7 +270,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             set
             {
                 this.outgoingSmtpCredentialsAccess = value;
-                this.OutgoingSmtpCredentialsAccessPlain = StringConverter.ConvertBack(value);
+                this.OutgoingSmtpCredentialsAccessPlain = ValueConverters.StringConverter.ConvertBack(value);
             }
         }
 

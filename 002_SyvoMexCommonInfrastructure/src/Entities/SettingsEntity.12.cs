@@ -1,6 +1,5 @@
 using System;
 using SyvoMex.Common.Infrastructure;
-using SyvoMex.Common.Infrastructure.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 using SyvoMex.Common.External;
@@ -330,6 +329,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
       {
         initalPropertyValues.Add(info.Name, info.GetValue(this));
       }
+    }
+
+    public SettingsEntity GetShallowClone()
+    {
+      return (SettingsEntity)this.MemberwiseClone();
     }
 
     public object GetInitialValue(string propertyName)

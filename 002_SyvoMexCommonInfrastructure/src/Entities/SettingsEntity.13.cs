@@ -164,6 +164,352 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
         #endregion
 
+        #region Camera Type and Sensor
+        private CameraType cameraTypeInUse;
+        private SyvoMex.Common.External.CameraSensorType cameraSensorType = SyvoMex.Common.External.CameraSensorType.Monochrome;
+        private int whiteBalanceRed;
+        private int whiteBalanceGreen;
+        private int whiteBalanceBlue;
+        private int removePedestalValue;
+        private bool applyCosmeticCorrection;
+        private bool applyColorSmoothing;
+        private bool applyColorCosmeticCorrection;
+        #endregion
+
+        #region Camera Driver Settings
+        private bool zwoCameraUseRaw8InstedOfRaw16;
+        private bool zwoDebayerHighQuality;
+        private double? exposureTimeExclusionLowerBoundaryMilliseconds;
+        private double? exposureTimeExclusionUpperBoundaryMilliseconds;
+        private bool qhyDebayerHighQuality;
+        private bool svBonyDebayerHighQuality;
+        private bool altairDebayerHighQuality;
+        private AltairCameraOperationMode altairCameraOperationMode;
+        private bool altairCameraForce8Bit;
+        private int altairCameraOffset;
+        private int qhyCameraOffset;
+        private int qhyCameraUsbTraffic;
+        private int svBonyCameraGain;
+        private int svBonyCameraOffset;
+        private int svBonyCameraFrameSpeed;
+        private int rawFileReaderCameraRawBlackpoint;
+        private string rawFileReaderCameraRawfileExtension;
+        private RawFileReaderCameraCreationDateTimeSource rawFileReaderCameraCreationDateTimeSource;
+        private bool rawFileReaderCameraArchiveOriginal;
+        #endregion
+
+        #region Folders
+        private string acquisitionFileDirectory;
+        private string processingOutputFolderPath;
+        private string detectionOutputFolder;
+        private string originalFilesKeepFolder;
+        private string loggingDirectory;
+        private string temporaryDirectory;
+        #endregion
+
+        #region Session State
+        private int lastUsedCameraId;
+        private bool autoExposureBeforeExperimentIsSelected;
+        private int closeMenuAfterStartInSeconds;
+        private bool externalSoftwareUseBacklash;
+        private Dictionary<string, object> initalPropertyValues = new Dictionary<string, object>();
+        #endregion
+
+        #region Backing fields of the properties in the other pieces
+
+        // SettingsEntity.cs
+        private bool svBonyCameraForce8Bit;
+        private bool useBitsPerPixelOverride;
+        private int bitsPerPixelOverride = 16;
+        private ContinuousAcquisitionMode continuousAcquisitionMode = ContinuousAcquisitionMode.Continuous;
+        private int nightTimeAquisitionStartMinutes = 30;
+        private int nightTimeAquisitionEndMinutes = -30;
+        private int fixedTimeAquisitionStartMinutes = 1080;
+        private int fixedTimeAquisitionEndMinutes = 360;
+        private int pauseBetweenAquisitionsMilliseconds = 10000;
+        private bool fixedIntervalMode = true;
+        private double observationLongitude;
+        private double observationLattitude;
+        private string fileNamePrefix;
+        private bool useExposureStartDateTimeAsImageCreationDateTime;
+        private short? cameraGainDaytime;
+        private short? cameraGainNighttime;
+        private bool doNotSaveImages;
+        private int binningFactor = 1;
+        private bool reduceAcquiredImageSize;
+        private int acquisitionPauseStartMinutes;
+        private int acquisitionPauseEndMinutes;
+        private bool allowImageAcquisitionyOverwrites = true;
+        private int checkAquisitionRequiredMinutes = 1;
+        private ExposureMode exposureMode = ExposureMode.MedianTracker;
+        private double exposureTimeMilliseconds = 1000d;
+        private double autoExposureMedianTarget = 0.3;
+        private double autoExposureTimeMinValueMilliseconds = 1d;
+        private double autoExposureTimeMaxValueMilliseconds = 45000d;
+
+        // SettingsEntity.2.cs
+        private double autoExposureRegulationMinStepMilliseconds = 1d;
+        private double autoExposureRegulationMaxStepMilliseconds = 5000d;
+        private double autoExposureRegulationThreshold = 0.05;
+        private double autoExposureRegulationStartStepMilliseconds = 500d;
+        private int autoExposureSampleSize = 1;
+        private bool autoExposurePixelSaturationControlEnable;
+        private bool suppressMinExposureTimeCheck;
+        private bool webServerEnable;
+        private int coolingTemperatureTarget;
+        private bool coolingSuspendIfOutsideTemperatureBelowTarget;
+        private int coolingSuspendTemperatureTarget;
+        private bool latestImageRunContinuous;
+        private int latestImageProcessingFrequencySeconds = 60;
+        private bool latestImageEnableHorizontProjection;
+        private bool latestImageEnableImageStacking;
+        private bool latestImageEnableKeograms;
+        private KeogramOrientation latestImageKeogramOrientation;
+        private int? latestImageKeogramHeight;
+        private int? latestImageKeogramStartPointX;
+
+        // SettingsEntity.3.cs
+        private int? latestImageKeogramStartPointY;
+        private int latestImageJpgQuality;
+        private bool saveLatestImage;
+        private string latestImageFileSaveName;
+        private bool latestImageFileSaveNameAddTimeStamp;
+        private string latestImageSaveDirectory;
+        private bool ftpLatestImage;
+        private string latestImageFtpServer;
+        private bool latestImageUseSftpTransfer;
+        private int? latestImageFtpPort;
+        private string latestImageFtpDirectory;
+        private string latestImageFtpUserName;
+        private string latestImageFtpPassword;
+        private string latestImageFtpFileName;
+        private bool latestImageFtpFileNameAddTimeStamp;
+        private int latestImageFtpTimeOutSeconds;
+        private double latestImageAutoClipSettingBlackPointAdjustment = 0.002;
+        private double latestImageAutoClipSettingMidPointAdjustment = 0.008;
+        private string latestImageTextTemplate;
+        private int latestImageTextFontSize;
+        private System.Windows.Media.Color latestImageTextColor;
+        private string latestImageTextFontFamilyString;
+        private bool latestImageTextFontWeightBold;
+        private System.Windows.TextAlignment latestImageTextAlignment;
+        private int latestImageTextOriginX;
+        private int latestImageTextOriginY;
+        private string latestImageTextTwoTemplate;
+        private int latestImageTextTwoFontSize;
+        private System.Windows.Media.Color latestImageTextTwoColor;
+        private string latestImageTextTwoFontFamilyString;
+        private bool latestImageTextTwoFontWeightBold;
+        private System.Windows.TextAlignment latestImageTextTwoAlignment;
+        private int latestImageTextTwoOriginX;
+        private int latestImageTextTwoOriginY;
+        private string latestImageDateTimeFormatString;
+        private int latestImageHeaderHeightPixel;
+        private int latestImageFooterHeightPixel;
+        private bool latestImageShowCardinalMarkers;
+        private int latestImageOutputImageWidth;
+        private int latestImageOutputImageHeight;
+        private string latestImageOverlayImageFilePath;
+        private bool latestImageOverlayStars;
+        private bool latestImageShowImageCenter;
+        private bool useLightColorScheme;
+        private bool imageOrientationMirrorVertical;
+        private bool imageOrientationMirrorHorizontal;
+        private System.Windows.Media.Color imageOverlayCardinalMarkerColor;
+        private double imageOverlayCardinalMarkerScaleFactor;
+        private bool imageOverlayCardinalMarkerFlipEastWest;
+
+        // SettingsEntity.4.cs
+        private string darkFrameAdjustmentFileName;
+        private string badPixelMapFileName;
+        private bool captureSubframe;
+        private int subframeTopLeftX;
+        private int subframeTopLeftY;
+        private int subframeWidth;
+        private int subframeHeight;
+        private bool activeImageAreaApplyMaskImage;
+        private string activeImageAreaApplyMaskImageFileFullName;
+        private bool activeImageAreaApplyCircularMask;
+        private int activeImageAreaCircularMaskCentreX;
+        private int activeImageAreaCircularMaskCentreY;
+        private int activeImageAreaCircularMaskRadius;
+        private bool usePauseIntervalForExposurTimeOnlyAcquisition;
+        private bool discardImagesUntilExposureTimeIsCorrect;
+        private FitsFileExtension fitsFileExtensionToUse = FitsFileExtension.fits;
+        private bool utcFileName;
+        private double? suspendAutoClipStretchTarget = 0.5;
+        private bool autoClipStretchWithExpTimeLimit;
+        private int previewImageOutputImageWidth;
+        private int previewImageOutputImageHeight;
+        private bool previewImageOverlayStars;
+        private bool previewImageShowImageCenter;
+        private bool previewImageShowZenith;
+        private bool previewImageShowTelescopeMarker;
+        private string fitsTelescope = "All Sky Camera";
+        private string fitsFilter = "None";
+        private string fitsObject = "Sky";
+        private string fitsObserver;
+        private string fitsHeaderCustomDateTimeFormat;
+        private string folderToProcessPath;
+        private ImageProcessingMode imageProcessingMode = ImageProcessingMode.AutoClipStretch;
+        private double imageProcessingAutoClipSettingBlackPointAdjustment = 0d;
+        private double imageProcessingAutoClipSettingMidPointAdjustment = 0d;
+
+        // SettingsEntity.5.cs
+        private bool autoStretchAllowNegativeStretch;
+        private bool autoStretchUseActiveImageAreaMask;
+        private double imageProcessingFixedClipSettingBlackPointAdjustment = 0.02;
+        private double imageProcessingFixedClipSettingMidPointAdjustment = 0.3;
+        private double outputImageSaturationChange;
+        private bool autoLevelOutputImages;
+        private string processedImagesFtpServer;
+        private bool processedImagesUseSftpTransfer;
+        private int? processedImagesFtpPort;
+        private string processedImagesFtpDirectory;
+        private string processedImagesFtpUserName;
+        private string processedImagesFtpPassword;
+        private string processedImagesFtpAccessPlain;
+        private string processedImagesFtpAccess;
+        private int processedImagesFtpTimeOutSeconds = 60;
+        private int processedImagesVideoFtpTimeOutSeconds = 600;
+        private bool processedImagesFtpDoNoteDeleteFileBeforeRename;
+        private bool runProcessing;
+        private bool imageProcessingOutputCreateFolderForDay = true;
+        private string imageProcessingOutputFolderForDayPrefix;
+        private ImageOutputFormat imageProcessingOutputFormat = ImageOutputFormat.Jpg;
+        private int imageProcessingJpgOutputQuality = 70;
+        private string processedImageTextTemplate;
+        private int processedImageTextFontSize;
+        private System.Windows.Media.Color processedImageTextColor;
+        private string processedImageTextFontFamilyString;
+        private string processedImageDateTimeFormatString = "yyyy-MM-dd HH:mm:ss";
+
+        // SettingsEntity.6.cs
+        private bool processedImageTextFontWeightBold;
+        private System.Windows.TextAlignment processedImageTextAlignment;
+        private int processedImageTextOriginX;
+        private int processedImageTextOriginY;
+        private string processedImageTextTwoTemplate;
+        private int processedImageTextTwoFontSize;
+        private System.Windows.Media.Color processedImageTextTwoColor;
+        private string processedImageTextTwoFontFamilyString;
+        private bool processedImageTextTwoFontWeightBold;
+        private System.Windows.TextAlignment processedImageTextTwoAlignment;
+        private int processedImageTextTwoOriginX;
+        private int processedImageTextTwoOriginY;
+        private int processedImageHeaderHeightPixel;
+        private int processedImageFooterHeightPixel;
+        private bool processedImageShowCardinalMarkers;
+        private int processedImageOutputImageWidth;
+        private int processedImageOutputImageHeight;
+        private string processedImageOverlayImageFilePath;
+        private bool processedImageOverlayStars;
+        private bool processedImageShowImageCenter;
+        private bool processedImageShowZenith;
+        private bool processedImageShowTelescopeMarker;
+        private bool allowProcessedFileCreateOverwrites = true;
+        private bool runDetection;
+        private bool detectionOutputCreateFolderForDay = true;
+        private string detectionOutputFolderForDayPrefix;
+        private ImageOutputFormat detectionImageOutputFormat = ImageOutputFormat.Png;
+        private int meteorDetectionSunriseOffsetMinutes = -30;
+        private int meteorDetectionSunsetOffsetMinutes = 30;
+        private bool playSoundWhenLineFeatureIsDetected;
+        private string soundFileToPlay;
+        private bool ftpDetectionImages;
+        private bool copyOriginalToDetectionFolder;
+        private bool drawDetectionCircle = true;
+        private System.Windows.Media.Color detectionCircleColor = System.Windows.Media.Colors.White;
+        private int detectionAgressiveness = 8;
+        private int detectionMinimumLineLength = 40;
+        private int detectionAllowedLineBreakOccurances = 1;
+        private bool detectionApplyCircularMask;
+        private int detectionCircularMaskCentreX = 1;
+        private int detectionCircularMaskCentreY = 1;
+
+        // SettingsEntity.8.cs
+        private string imageProcessingOutputVideoName;
+        private VideoOutputFormat imageProcessingOutputVideoFormat = VideoOutputFormat.Mp4;
+        private int imageProcessingOutputVideoFramesPerSecond = 15;
+        private int imageProcessingOutputVideoQuality = 23;
+        private int? imageProcessingOutputVideoWidth;
+        private bool imageProcessingOutputVideoDeleteAfterFtp;
+        private string imageProcessingOutputVideoCodec;
+        private string imageProcessingOutputVideoPixelFormat;
+        private bool imageProcessingOutputCreateStarTrail;
+        private bool ftpProcessedImagesStarTrail;
+        private string imageProcessingOutputStarTrailName;
+        private bool imageProcessingOutputStarTrailNameAppendDateInfo;
+        private ImageOutputFormat imageProcessingOutputStarTrailImageFormat;
+        private bool imageProcessingOutputStarTrailDeleteAfterFtp;
+        private bool manageOriginalsFolder;
+        private FolderManagementStrategy originalsFolderManagementStrategy = FolderManagementStrategy.FolderSize;
+        private int originalsFolderManagementMaxSizeMegabyte = 1000;
+        private int originalsFolderManagementNumberOfDaysToExpiry = 365;
+        private bool manageDetectionFolder;
+        private FolderManagementStrategy detectionFolderManagementStrategy = FolderManagementStrategy.FolderSize;
+        private int detectionFolderManagementMaxSizeMegabyte = 1000;
+        private int detectionFolderManagementNumberOfDaysToExpiry = 365;
+        private bool manageProcessingFolder;
+        private FolderManagementStrategy processingFolderManagementStrategy = FolderManagementStrategy.FolderSize;
+        private int processingFolderManagementMaxSizeMegabyte = 1000;
+        private int processingFolderManagementNumberOfDaysToExpiry = 365;
+        private int folderManagementCycleSeconds = 1800;
+        private bool useProStarOverlay;
+        private string imageAltAzMappingPoints;
+        private int imageAltAzMappingCenterPointX;
+        private int imageAltAzMappingCenterPointY;
+
+        // SettingsEntity.10.cs
+        private bool logVerbose;
+        private bool logFtpOperation;
+        private bool logRawImageArray;
+        private bool sendEmailNotificationsForCriticalLogEntries;
+        private string notificationSmtpMailServer;
+        private int outgoingSmtpMailServerPort = 25;
+        private string notificationEmailAddress;
+        private bool outgoingSmtpUseDefaultCredentials;
+        private string outgoingSmtpCredentialsUserName;
+        private string outgoingSmtpCredentialsPassword;
+        private string outgoingSmtpCredentialsAccess;
+        private string outgoingSmtpCredentialsAccessPlain;
+        private string outgoingSmtpFromAddress;
+        private bool autoStartOnOsStart;
+        private bool autoStartPreviewOnAutoStart;
+        private int maxContinuousExceptionCount = 3;
+        private bool restartSystemAfterExceptions;
+        private bool restartSystemIfExposureTimeIsExceeded;
+        private bool restartApplicationAfterRestartSystemFails;
+        private string systemOrApplicationRestartAction;
+        private string systemOrApplicationRestartActionArguments;
+        private int systemOrApplicationRestartActionWaitIntervalSeconds;
+        private string failedRecoveryAction;
+        private string failedRecoveryActionArguments;
+        private DateTime latestApplicationAutoRestart;
+        private bool useMultiCoreProcessing;
+        private int maxDegreeOfParallelism = -1;
+        private bool isProVersion;
+        private bool restartApplicationAfterOutOfMemoryException;
+        private int dayCutoffMinutesFromMidnight = 720;
+        private bool hasAcceptedLicense;
+        private string detectionProcessingInstructionsFile;
+        private bool forceImagesInSequence;
+        private bool lastUsedCameraIsAscomCamera;
+        private bool lastUsedCameraIsSxCamera;
+        private bool lastUsedCameraIsZwoCamera;
+        private bool lastUsedCameraIsAltairCamera;
+
+        // SettingsEntity.11.cs
+        private bool lastUsedCameraIsIndiGoCamera;
+        private string lastUsedCameraName;
+        private string lastUsedCameraSerial;
+        private string lastUsedCameraData;
+        private bool showAdvancedSettings;
+        private int zwoPauseBeforeImageDownloadMs;
+        private bool latestImageAndTextOverlayEntitiesUpgradeComplete;
+        private bool securityUpgradeComplete;
+        #endregion
+
         #region Log Info
 
         public string GetInfoString(AcquisitionStopStartTimes currentAcquisitionStopStartTimes)

@@ -117,7 +117,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
 		[DisplayName("    Webserver Port")]
 		[Description("The port to use. To open the webpage on the same computer enter http://localhost:xxxx (where xxx is the port number). On any other computer on the same local network enter the ip address of the computer instead of 'localhost' e.g. 192.168.1.10:5856")]
 		[PropertyOrder(5)]
-		[Range(1024,65353, ErrorMessage = "Must be between {1} and {2}.")]
+		[Range(1024,65535, ErrorMessage = "Must be between {1} and {2}.")]
 		public int WebServerPort { get { return webServerPort; } set { SetProperty(ref webServerPort, value); } }
 
 		[Browsable(true)]

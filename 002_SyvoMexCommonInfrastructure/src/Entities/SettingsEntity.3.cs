@@ -7,11 +7,8 @@ using System.Threading;
 using System.Timers;
 using System.Windows;
 using System.Windows.Media;
-using SyvoMex.Common.Infrastructure.Enums;
-using SyvoMex.Common.Infrastructure.Statistics;
 using BitFactory.Logging;
 using Expressive;
-using FITS_CS;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;
@@ -545,7 +542,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             {
                 if (string.IsNullOrWhiteSpace(latestImageDateTimeFormatString))
                 {
-                    return "dd-MM-yyyy hh:mm:ss";
+                    return "dd-MM-yyyy HH:mm:ss";
                 }
                 else
                 {

@@ -443,7 +443,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         [DisplayName("    Auto Clip Max Clip Percent")]
         [Description("The maximum amount (in percent) the auto clip function can clip the image where 0 is no clip and 100 will clip all image data.")]
         [PropertyOrder(10)]
-        [Range(0, 50, ErrorMessage = "Median Value must be between {1} and {2}.")]
+        [Range(0, 50, ErrorMessage = "Value must be between {1} and {2}.")]
         public int AutoClipMaxPercent
         {
             get { return this.autoClipMaxPercent; }

@@ -193,7 +193,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         [DisplayName("Output Image Creation Histogram Bits per Pixel")]
         [Description("The resolution of the histograms used to generate the output image. Default is 8 but can be increase to 10, 12, 14 or 16.")]
         [Xceed.Wpf.Toolkit.PropertyGrid.Attributes.PropertyOrder(105)]
-        [Range(8, 16, ErrorMessage = "Median Value must be between {1} and {2}.")]
+        [Range(8, 16, ErrorMessage = "Value must be between {1} and {2}.")]
         public int ImagePostProcessingHistogramBitsPerPixel
         {
             get { return this.imagePostProcessingHistogramBitsPerPixel; }
@@ -229,7 +229,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
             get { return this.processedImagesFtpServer; }
             set
             {
-                this.processedImagesFtpServer = value;
                 SetProperty(ref this.processedImagesFtpServer, value);
             }
         }
@@ -565,7 +564,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         [Browsable(true)]
         [Category("Image Conversions")]
         [DisplayName("Date/Time Format String")]
-        [Description("A 'Format String' determining the way the date and time information will be shown in text on the converted image e.g. dd-MM-yyyy hh:mm:ss")]
+        [Description("A 'Format String' determining the way the date and time information will be shown in text on the converted image e.g. dd-MM-yyyy HH:mm:ss")]
         [Xceed.Wpf.Toolkit.PropertyGrid.Attributes.PropertyOrder(8)]
         public string ProcessedImageDateTimeFormatString
         {
@@ -573,7 +572,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             {
                 if (String.IsNullOrWhiteSpace(this.processedImageDateTimeFormatString))
                 {
-                    return "dd-MM-yyyy hh:mm:ss";
+                    return "dd-MM-yyyy HH:mm:ss";
                 }
                 else
                 {

@@ -1,4 +1,3 @@
-using SyvoMex.Common.Infrastructure.Enumerations;
 using Polenter.Serialization;
 using System;
 using System.ComponentModel;

@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Windows;
 using System.Windows.Media;
-using SyvoMex.Common.External.Enums;
-using SyvoMex.Common.Infrastructure.Entities.Enums;
 using SyvoMex.Common.Infrastructure.PropertyGridCustomEditors;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
@@ -22,13 +20,10 @@ namespace SyvoMex.Common.Infrastructure.Entities
         int multiImageTrailRejectionMaxGapPixelNumber = 15;
         int multiMultiTrailRejectionMaxAngleChange = 15;
         int multiImageTrailRejectionMaxImageTimeGapToleranceSeconds = 0;
-        double lineFitRmse = 1.5;
-        int backgroundRemovalScale = 2;
         bool usePreviousImageSubtraction = false;
         bool useAlternativeDetectionProcess = false;
         bool detectionPreviousNextImageHorizontal = true;
         bool doNotShowPreviousAndSubsequentImages = false;
-        System.Collections.Generic.List<TextOverlayEntity> detectionImageTextOverlayEntities = new System.Collections.Generic.List<Entities.TextOverlayEntity>();
         string detectionImageTextTemplate;
         int detectionImageTextFontSize = 18;
         Color detectionImageTextColor = Colors.White;
@@ -37,7 +32,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         TextAlignment detectionImageTextAlignment = System.Windows.TextAlignment.Left;
         int detectionImageTextOriginX = 50;
         int detectionImageTextOriginY = 50;
-        string detectionImageDateTimeFormatString = "dd-MM-yyyy hh:mm:ss";
+        string detectionImageDateTimeFormatString = "dd-MM-yyyy HH:mm:ss";
         int detectionImageHeaderHeightPixel = 0;
         int detectionImageFooterHeightPixel = 0;
         bool checkStarBackground = false;
@@ -345,14 +340,14 @@ namespace SyvoMex.Common.Infrastructure.Entities
         [Browsable(true)]
         [Category("Detection")]
         [DisplayName("Date/Time Format String")]
-        [Description("A 'Format String' determining the way the date and time information will be shown in text on the detection image e.g. dd-MM-yyyy hh:mm:ss")]
+        [Description("A 'Format String' determining the way the date and time information will be shown in text on the detection image e.g. dd-MM-yyyy HH:mm:ss")]
         [PropertyOrder(195)]
         public string DetectionImageDateTimeFormatString
         {
             get {
                 if (string.IsNullOrWhiteSpace(detectionImageDateTimeFormatString))
                 {
-                    return "dd-MM-yyyy hh:mm:ss";
+                    return "dd-MM-yyyy HH:mm:ss";
                 }
                 return detectionImageDateTimeFormatString;
                 }

@@ -1,6 +1,3 @@
-using SyvoMex.Common.Infrastructure.ExternalApi.Capture.Entities.FitsHeader;
-using SyvoMex.Common.Infrastructure.ExternalApi.Capture.Entities.ImageConversion;
-using SyvoMex.Common.Infrastructure.ExternalApi.Capture.Interfaces;
 using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;

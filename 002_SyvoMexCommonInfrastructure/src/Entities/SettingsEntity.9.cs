@@ -173,7 +173,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.imageCenterAltitude, value, "ImageCenterAltitude");
             }
         }
-        private double imageCenterAltitude;
 
 
 
@@ -251,7 +250,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.limitingApparentMagnitude, value, "LimitingApparentMagnitude");
             }
         }
-        private double limitingApparentMagnitude;
 
 
 
@@ -415,7 +413,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.starOverlayShowZenithMarker, value, "StarOverlayShowZenithMarker");
             }
         }
-        private bool starOverlayShowZenithMarker;
 
 
 
@@ -476,7 +473,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.telescopePositionMarkerLabel, value, "TelescopePositionMarkerLabel");
             }
         }
-        private string telescopePositionMarkerLabel;
 
 
 
@@ -496,7 +492,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.telescopePositionMarkerAltitudeRegex, value, "TelescopePositionMarkerAltitudeRegex");
             }
         }
-        private string telescopePositionMarkerAltitudeRegex;
 
 
 
@@ -516,7 +511,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.telescopePositionMarkerAzimuthRegex, value, "TelescopePositionMarkerAzimuthRegex");
             }
         }
-        private string telescopePositionMarkerAzimuthRegex;
 
 
 
@@ -536,7 +530,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.telescopePositionMarkerDataIsDmsFormat, value, "TelescopePositionMarkerDataIsDmsFormat");
             }
         }
-        private bool telescopePositionMarkerDataIsDmsFormat;
 
 
 
@@ -559,7 +552,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.telescopePositionMarkerColor, value, "TelescopePositionMarkerColor");
             }
         }
-        private Color telescopePositionMarkerColor;
 
 
 
@@ -580,7 +572,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.triggerManagementCycleSeconds, value, "TriggerManagementCycleSeconds");
             }
         }
-        private int triggerManagementCycleSeconds;
 
 
 
@@ -600,7 +591,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.triggerEntities, value, "TriggerEntities");
             }
         }
-        private List<TriggerEntity> triggerEntities;
 
 
 
@@ -620,7 +610,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.weatherUpdateFrequencySeconds, value, "WeatherUpdateFrequencySeconds");
             }
         }
-        private int weatherUpdateFrequencySeconds;
 
 
 
@@ -660,7 +649,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 SetProperty(ref this.openWeatherMapApiUrl, value, "OpenWeatherMapApiUrl");
             }
         }
-        private string openWeatherMapApiUrl;
 
 
         [Browsable(true)]

@@ -1,12 +1,9 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
-using SyvoMex.Common.Infrastructure.SystemProviders;
 using SyvoMex.Common.External;
 using SyvoMex.Common.Infrastructure.PropertyGridCustomEditors;
-using SyvoMex.Common.Infrastructure.ValidationRules;
 using SyvoMex.Common.Infrastructure.CustomAttributes;
-using SyvoMex.Common.Infrastructure.ApplicationSettingProviders;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using System.ComponentModel;
 using System.IO;
@@ -21,6 +18,625 @@ namespace SyvoMex.Common.Infrastructure.Entities
         #region Properties
 
         
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Camera Type")]
+        [Description("The type of camera (driver) to use for image acquisition. The camera specific settings below are shown for the selected camera type.")]
+        [PropertyOrder(1)]
+        public CameraType CameraTypeInUse
+        {
+            get { return cameraTypeInUse; }
+            set { SetProperty(ref cameraTypeInUse, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Camera Sensor Type")]
+        [Description("The sensor type of the camera i.e. monochrome or the bayer pattern of a colour sensor. The colour settings below are only used for colour sensors.")]
+        [PropertyOrder(2)]
+        public CameraSensorType CameraSensorType
+        {
+            get { return cameraSensorType; }
+            set { SetProperty(ref cameraSensorType, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    White Balance Red")]
+        [Description("Colour sensors only. The red white balance adjustment in percent applied to the acquired image (0 = no adjustment).")]
+        [PropertyOrder(5)]
+        public int WhiteBalanceRed
+        {
+            get { return whiteBalanceRed; }
+            set { SetProperty(ref whiteBalanceRed, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    White Balance Green")]
+        [Description("Colour sensors only. The green white balance adjustment in percent applied to the acquired image (0 = no adjustment).")]
+        [PropertyOrder(6)]
+        public int WhiteBalanceGreen
+        {
+            get { return whiteBalanceGreen; }
+            set { SetProperty(ref whiteBalanceGreen, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    White Balance Blue")]
+        [Description("Colour sensors only. The blue white balance adjustment in percent applied to the acquired image (0 = no adjustment).")]
+        [PropertyOrder(7)]
+        public int WhiteBalanceBlue
+        {
+            get { return whiteBalanceBlue; }
+            set { SetProperty(ref whiteBalanceBlue, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    Remove Pedestal Value")]
+        [Description("Colour sensors only. The pedestal (offset) value that will be removed from the pixel values during the white balance adjustment.")]
+        [PropertyOrder(8)]
+        public int RemovePedestalValue
+        {
+            get { return removePedestalValue; }
+            set { SetProperty(ref removePedestalValue, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    Auto White Balance")]
+        [Description("Colour sensors only. If ticked the white balance of the output images will be adjusted automatically and the fixed white balance values above will not be used.")]
+        [PropertyOrder(9)]
+        public bool CameraAutoWhiteBalanceEnable
+        {
+            get { return cameraAutoWhiteBalanceEnable; }
+            set { SetProperty(ref cameraAutoWhiteBalanceEnable, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("        Auto White Balance Adjustment Point %")]
+        [Description("The percentage of the histogram used as the reference point for the automatic white balance adjustment.")]
+        [PropertyOrder(10)]
+        [Range(1, 100, ErrorMessage = "Value must be between {1} and {2}.")]
+        public int CameraAutoWhiteBalanceAdjustmentPointPercent
+        {
+            get { return cameraAutoWhiteBalanceAdjustmentPointPercent; }
+            set { SetProperty(ref cameraAutoWhiteBalanceAdjustmentPointPercent, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Apply Cosmetic Correction")]
+        [Description("Monochrome sensors only. If ticked hot pixels will be removed from the images (cosmetic correction).")]
+        [PropertyOrder(15)]
+        public bool ApplyCosmeticCorrection
+        {
+            get { return applyCosmeticCorrection; }
+            set { SetProperty(ref applyCosmeticCorrection, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    Hot Pixel Sigma Threshold")]
+        [Description("A pixel is treated as a hot pixel if its value exceeds the mean of its surrounding pixels by this number of standard deviations.")]
+        [PropertyOrder(16)]
+        public double CosmeticCorrectionHotSigmaThreshold
+        {
+            get { return cosmeticCorrectionHotSigmaThreshold; }
+            set { SetProperty(ref cosmeticCorrectionHotSigmaThreshold, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    Hot Pixel Sigma Radius")]
+        [Description("The radius in pixel of the surrounding area used for the hot pixel detection.")]
+        [PropertyOrder(17)]
+        public int CosmeticCorrectionHotSigmaRadius
+        {
+            get { return cosmeticCorrectionHotSigmaRadius; }
+            set { SetProperty(ref cosmeticCorrectionHotSigmaRadius, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Apply Color Smoothing")]
+        [Description("Colour sensors only. If ticked colour noise will be smoothed in the output images.")]
+        [PropertyOrder(20)]
+        public bool ApplyColorSmoothing
+        {
+            get { return applyColorSmoothing; }
+            set { SetProperty(ref applyColorSmoothing, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    Color Smoothing Factor")]
+        [Description("The strength of the colour smoothing.")]
+        [PropertyOrder(21)]
+        public double ColorSmoothingFactor
+        {
+            get { return colorSmoothingFactor; }
+            set { SetProperty(ref colorSmoothingFactor, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Apply Color Cosmetic Correction")]
+        [Description("Colour sensors only. If ticked hot pixels will be removed from the colour images (cosmetic correction).")]
+        [PropertyOrder(22)]
+        public bool ApplyColorCosmeticCorrection
+        {
+            get { return applyColorCosmeticCorrection; }
+            set { SetProperty(ref applyColorCosmeticCorrection, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("    Color Cosmetic Correction Factor")]
+        [Description("The strength of the colour cosmetic correction.")]
+        [PropertyOrder(23)]
+        public double ColorCosmeticCorrectionFactor
+        {
+            get { return colorCosmeticCorrectionFactor; }
+            set { SetProperty(ref colorCosmeticCorrectionFactor, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("ZWO Gain")]
+        [Description("The gain value used by the ZWO camera driver.")]
+        [PropertyOrder(30)]
+        public int ZwoCameraGain
+        {
+            get { return zwoCameraGain; }
+            set { SetProperty(ref zwoCameraGain, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("ZWO Offset")]
+        [Description("The offset value used by the ZWO camera driver.")]
+        [PropertyOrder(31)]
+        public int ZwoCameraOffset
+        {
+            get { return zwoCameraOffset; }
+            set { SetProperty(ref zwoCameraOffset, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("ZWO USB Limit")]
+        [Description("The USB bandwidth limit used by the ZWO camera driver.")]
+        [PropertyOrder(32)]
+        public int ZwoCameraUsbLimit
+        {
+            get { return zwoCameraUsbLimit; }
+            set { SetProperty(ref zwoCameraUsbLimit, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("ZWO Red Balance")]
+        [Description("The red balance value used by the ZWO camera drivers own white balance mechanism.")]
+        [PropertyOrder(33)]
+        public int ZwoCameraRedBalance
+        {
+            get { return zwoCameraRedBalance; }
+            set { SetProperty(ref zwoCameraRedBalance, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("ZWO Blue Balance")]
+        [Description("The blue balance value used by the ZWO camera drivers own white balance mechanism.")]
+        [PropertyOrder(34)]
+        public int ZwoCameraBlueBalance
+        {
+            get { return zwoCameraBlueBalance; }
+            set { SetProperty(ref zwoCameraBlueBalance, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("ZWO Use 8bit instead of 16bit")]
+        [Description("If ticked the ZWO camera will take 8 bit (RAW8) images. If unticked the camera will take 16 bit (RAW16) images.")]
+        [PropertyOrder(35)]
+        public bool ZwoCameraUseRaw8InstedOfRaw16
+        {
+            get { return zwoCameraUseRaw8InstedOfRaw16; }
+            set { SetProperty(ref zwoCameraUseRaw8InstedOfRaw16, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Exposure Time Exclusion Lower Boundary [ms]")]
+        [Description("Leave empty if not required. Exposure times between this value and the upper boundary below will not be used (e.g. exposure times at which the camera fails to take images).")]
+        [PropertyOrder(37)]
+        [Range(0, 999999, ErrorMessage = "Value must be between {1} and {2}.")]
+        public double? ExposureTimeExclusionLowerBoundaryMilliseconds
+        {
+            get { return exposureTimeExclusionLowerBoundaryMilliseconds; }
+            set { SetProperty(ref exposureTimeExclusionLowerBoundaryMilliseconds, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Exposure Time Exclusion Upper Boundary [ms]")]
+        [Description("Leave empty if not required. Exposure times between the lower boundary above and this value will not be used (e.g. exposure times at which the camera fails to take images).")]
+        [PropertyOrder(38)]
+        [Range(0, 999999, ErrorMessage = "Value must be between {1} and {2}.")]
+        public double? ExposureTimeExclusionUpperBoundaryMilliseconds
+        {
+            get { return exposureTimeExclusionUpperBoundaryMilliseconds; }
+            set { SetProperty(ref exposureTimeExclusionUpperBoundaryMilliseconds, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("QHY Gain")]
+        [Description("The gain value used by the QHY camera driver.")]
+        [PropertyOrder(50)]
+        public int QhyCameraGain
+        {
+            get { return qhyCameraGain; }
+            set { SetProperty(ref qhyCameraGain, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("QHY Red Balance")]
+        [Description("The red balance value used by the QHY camera drivers own white balance mechanism.")]
+        [PropertyOrder(51)]
+        public int QhyCameraRedBalance
+        {
+            get { return qhyCameraRedBalance; }
+            set { SetProperty(ref qhyCameraRedBalance, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("QHY Green Balance")]
+        [Description("The green balance value used by the QHY camera drivers own white balance mechanism.")]
+        [PropertyOrder(52)]
+        public int QhyCameraGreenBalance
+        {
+            get { return qhyCameraGreenBalance; }
+            set { SetProperty(ref qhyCameraGreenBalance, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("QHY Blue Balance")]
+        [Description("The blue balance value used by the QHY camera drivers own white balance mechanism.")]
+        [PropertyOrder(53)]
+        public int QhyCameraBlueBalance
+        {
+            get { return qhyCameraBlueBalance; }
+            set { SetProperty(ref qhyCameraBlueBalance, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("QHY Offset")]
+        [Description("The offset value used by the QHY camera driver.")]
+        [PropertyOrder(54)]
+        public int QhyCameraOffset
+        {
+            get { return qhyCameraOffset; }
+            set { SetProperty(ref qhyCameraOffset, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("QHY USB Traffic")]
+        [Description("The USB traffic value used by the QHY camera driver.")]
+        [PropertyOrder(55)]
+        public int QhyCameraUsbTraffic
+        {
+            get { return qhyCameraUsbTraffic; }
+            set { SetProperty(ref qhyCameraUsbTraffic, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Altair Operation Mode")]
+        [Description("The mode used to get images from the Altair camera driver (Pull or Push).")]
+        [PropertyOrder(60)]
+        public AltairCameraOperationMode AltairCameraOperationMode
+        {
+            get { return altairCameraOperationMode; }
+            set { SetProperty(ref altairCameraOperationMode, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Altair Use 8bit instead of max available")]
+        [Description("If ticked the Altair camera will take 8 bit images. If unticked the camera will take images at maximum bit depth.")]
+        [PropertyOrder(61)]
+        public bool AltairCameraForce8Bit
+        {
+            get { return altairCameraForce8Bit; }
+            set { SetProperty(ref altairCameraForce8Bit, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Altair Offset")]
+        [Description("The offset (black level) value used by the Altair camera driver.")]
+        [PropertyOrder(62)]
+        public int AltairCameraOffset
+        {
+            get { return altairCameraOffset; }
+            set { SetProperty(ref altairCameraOffset, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("INDIGO Server Connection")]
+        [Description("Leave empty to discover the INDIGO server automatically. Otherwise the IP address and port of the INDIGO server to connect to.")]
+        [PropertyOrder(70)]
+        [ExpandableObject]
+        public IndigoServerConnectionEntity IndigoServerConnectionOverrideEntity
+        {
+            get { return indigoServerConnectionOverrideEntity; }
+            set { SetProperty(ref indigoServerConnectionOverrideEntity, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("INDIGO Connection Timeout")]
+        [Description("The time to wait for the INDIGO server to respond.")]
+        [PropertyOrder(71)]
+        public int IndigoServerConnectionTimeoutSeconds
+        {
+            get { return indigoServerConnectionTimeoutSeconds; }
+            set { SetProperty(ref indigoServerConnectionTimeoutSeconds, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Raw File Extension")]
+        [Description("The file name extension of the raw image files read by the raw file reader camera e.g. NEF, FIT or CR2.")]
+        [PropertyOrder(75)]
+        public string RawFileReaderCameraRawfileExtension
+        {
+            get { return rawFileReaderCameraRawfileExtension; }
+            set { SetProperty(ref rawFileReaderCameraRawfileExtension, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Raw File Bit Depth")]
+        [Description("The bit depth of the raw image files read by the raw file reader camera.")]
+        [PropertyOrder(76)]
+        public int RawFileReaderCameraBitDepth
+        {
+            get { return rawFileReaderCameraBitDepth; }
+            set { SetProperty(ref rawFileReaderCameraBitDepth, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Raw File Date/Time Source")]
+        [Description("Where the raw file reader camera takes the image date and time from: the camera time or the creation time of the file on the PC.")]
+        [PropertyOrder(77)]
+        public RawFileReaderCameraCreationDateTimeSource RawFileReaderCameraCreationDateTimeSource
+        {
+            get { return rawFileReaderCameraCreationDateTimeSource; }
+            set { SetProperty(ref rawFileReaderCameraCreationDateTimeSource, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Archive Original Raw Files")]
+        [Description("If ticked the raw files read by the raw file reader camera will be copied to the folder set for archiving original files.")]
+        [PropertyOrder(78)]
+        public bool RawFileReaderCameraArchiveOriginal
+        {
+            get { return rawFileReaderCameraArchiveOriginal; }
+            set { SetProperty(ref rawFileReaderCameraArchiveOriginal, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("Raw File Blackpoint")]
+        [Description("The value that will be subtracted from every pixel of the raw image files read by the raw file reader camera.")]
+        [PropertyOrder(79)]
+        public int RawFileReaderCameraRawBlackpoint
+        {
+            get { return rawFileReaderCameraRawBlackpoint; }
+            set { SetProperty(ref rawFileReaderCameraRawBlackpoint, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("SvBony Gain")]
+        [Description("The gain value used by the SvBony camera driver.")]
+        [PropertyOrder(85)]
+        public int SvBonyCameraGain
+        {
+            get { return svBonyCameraGain; }
+            set { SetProperty(ref svBonyCameraGain, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("SvBony Offset")]
+        [Description("The offset (black level) value used by the SvBony camera driver.")]
+        [PropertyOrder(86)]
+        public int SvBonyCameraOffset
+        {
+            get { return svBonyCameraOffset; }
+            set { SetProperty(ref svBonyCameraOffset, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("SvBony Frame Speed Mode")]
+        [Description("The frame speed mode used by the SvBony camera driver.")]
+        [PropertyOrder(87)]
+        public int SvBonyCameraFrameSpeed
+        {
+            get { return svBonyCameraFrameSpeed; }
+            set { SetProperty(ref svBonyCameraFrameSpeed, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Camera")]
+        [DisplayName("SvBony Red Balance")]
+        [Description("The red balance value used by the SvBony camera drivers own white balance mechanism.")]
+        [PropertyOrder(90)]
+        [Range(0, 511, ErrorMessage = "Value must be between {1} and {2}.")]
+        public int SvBonyCameraRedBalance
+        {
+            get { return svBonyCameraRedBalance; }
+            set { SetProperty(ref svBonyCameraRedBalance, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Acquisition Settings - Main")]
+        [DisplayName("Acquisition Save Folder")]
+        [Description("The folder the acquired images (FITS files) will be saved to.")]
+        [PropertyOrder(1)]
+        [Editor(typeof(PropertyGridFolderChooserEditor), typeof(PropertyGridFolderChooserEditor))]
+        public string AcquisitionFileDirectory
+        {
+            get { return acquisitionFileDirectory; }
+            set { SetProperty(ref acquisitionFileDirectory, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Image Conversions")]
+        [DisplayName("Image Conversions Output Folder")]
+        [Description("The folder the converted images (jpg or png) will be saved to.")]
+        [PropertyOrder(2)]
+        [Editor(typeof(PropertyGridFolderChooserEditor), typeof(PropertyGridFolderChooserEditor))]
+        public string ProcessingOutputFolderPath
+        {
+            get { return processingOutputFolderPath; }
+            set { SetProperty(ref processingOutputFolderPath, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Detection")]
+        [DisplayName("Detection Output Folder")]
+        [Description("The folder the images with detected meteors (line features) will be saved to.")]
+        [PropertyOrder(5)]
+        [Editor(typeof(PropertyGridFolderChooserEditor), typeof(PropertyGridFolderChooserEditor))]
+        public string DetectionOutputFolder
+        {
+            get { return detectionOutputFolder; }
+            set { SetProperty(ref detectionOutputFolder, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Original Image Archiving")]
+        [DisplayName("Original Files Archive Folder")]
+        [Description("The folder the original FITS files will be copied to when archiving of original files is enabled.")]
+        [PropertyOrder(2)]
+        [Editor(typeof(PropertyGridFolderChooserEditor), typeof(PropertyGridFolderChooserEditor))]
+        public string OriginalFilesKeepFolder
+        {
+            get { return originalFilesKeepFolder; }
+            set { SetProperty(ref originalFilesKeepFolder, value); }
+        }
+
+        [Browsable(true)]
+        [Category("Logging")]
+        [DisplayName("Logging Folder")]
+        [Description("The folder the log files will be written to.")]
+        [PropertyOrder(2)]
+        [Editor(typeof(PropertyGridFolderChooserEditor), typeof(PropertyGridFolderChooserEditor))]
+        public string LoggingDirectory
+        {
+            get { return loggingDirectory; }
+            set { SetProperty(ref loggingDirectory, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public string TemporaryDirectory
+        {
+            get { return string.IsNullOrWhiteSpace(temporaryDirectory) ? Path.GetTempPath() : temporaryDirectory; }
+            set { SetProperty(ref temporaryDirectory, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public int LastUsedCameraId
+        {
+            get { return lastUsedCameraId; }
+            set { SetProperty(ref lastUsedCameraId, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public bool ZwoDebayerHighQuality
+        {
+            get { return zwoDebayerHighQuality; }
+            set { SetProperty(ref zwoDebayerHighQuality, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public bool QhyDebayerHighQuality
+        {
+            get { return qhyDebayerHighQuality; }
+            set { SetProperty(ref qhyDebayerHighQuality, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public bool SvBonyDebayerHighQuality
+        {
+            get { return svBonyDebayerHighQuality; }
+            set { SetProperty(ref svBonyDebayerHighQuality, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public bool AltairDebayerHighQuality
+        {
+            get { return altairDebayerHighQuality; }
+            set { SetProperty(ref altairDebayerHighQuality, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public bool AutoExposureBeforeExperimentIsSelected
+        {
+            get { return autoExposureBeforeExperimentIsSelected; }
+            set { SetProperty(ref autoExposureBeforeExperimentIsSelected, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public int CloseMenuAfterStartInSeconds
+        {
+            get { return closeMenuAfterStartInSeconds; }
+            set { SetProperty(ref closeMenuAfterStartInSeconds, value); }
+        }
+
+        [Browsable(false)]
+        [ReadOnly(true)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public bool ExternalSoftwareUseBacklash
+        {
+            get { return externalSoftwareUseBacklash; }
+            set { SetProperty(ref externalSoftwareUseBacklash, value); }
+        }
+
         [Browsable(true)]
         [Category("Camera")]
         [DisplayName("SvBony Green Balance")]

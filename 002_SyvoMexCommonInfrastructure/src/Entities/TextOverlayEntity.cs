@@ -66,7 +66,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 }
                 return fontSize;
             }
-            set { SetProperty(ref fontSize, value); }
+            set
+            {
+                SetProperty(ref fontSize, value);
+                textFont = null;
+            }
         }
 
         [Browsable(true)]
@@ -110,6 +114,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             set
             {
                 SetProperty(ref fontFamilyString, value.ToString());
+                textFont = null;
             }
         }
 
@@ -121,7 +126,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
         public bool FontWeightBold
         {
             get { return fontWeightBold; }
-            set { SetProperty(ref fontWeightBold, value); }
+            set
+            {
+                SetProperty(ref fontWeightBold, value);
+                textFont = null;
+            }
         }
 
         [Browsable(true)]
@@ -178,7 +187,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
         public string FontFamilyString
         {
             get { return fontFamilyString; }
-            set { SetProperty(ref fontFamilyString, value); }
+            set
+            {
+                SetProperty(ref fontFamilyString, value);
+                textFont = null;
+            }
         }
 
         [ExcludeFromSerialization]

@@ -27,6 +27,26 @@ namespace SyvoMex.Common.Infrastructure.Interop
         SVB_TRUE = 1
     }
 
+    /// <summary>
+    /// Image formats of the SVBONY SDK, values as the native library numbers them.
+    /// </summary>
+    public enum SVB_IMG_TYPE
+    {
+        SVB_IMG_RAW8 = 0,
+        SVB_IMG_RAW10,
+        SVB_IMG_RAW12,
+        SVB_IMG_RAW14,
+        SVB_IMG_RAW16,
+        SVB_IMG_Y8,
+        SVB_IMG_Y10,
+        SVB_IMG_Y12,
+        SVB_IMG_Y14,
+        SVB_IMG_Y16,
+        SVB_IMG_RGB24,
+        SVB_IMG_RGB32,
+        SVB_IMG_END = -1
+    }
+
     public enum SVB_CAMERA_MODE
     {
         SVB_MODE_NORMAL = 0,

@@ -1,6 +1,8 @@
 using ImageMagick;
+using ImageMagick.Colors;
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace SyvoMex.Common.Infrastructure.OutputImage
@@ -73,17 +75,17 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             {
                 if (postProcessingSettings.IsFixedStretch)
                 {
-                    totalHistoForStretch = PreBuildTotalHistogramForFixedMidPoint(rHisto, gHisto, bHisto, factorR, factorG, factorB, postProcessingSettings.StretchParameter.Value, blackClipPointPercent, 1);
+                    totalHistoForStretch = PreBuildTotalHistogramForFixedMidPoint(rHisto, gHisto, bHisto, factorR, factorG, factorB, postProcessingSettings.StretchParameter.Value, blackClipPointPercent, postProcessingSettings.WhitePoint);
                 }
                 else
                 {
-                    totalHistoForStretch = PreBuildTotalHistogramForTarget(rHisto, gHisto, bHisto, factorR, factorG, factorB, histogramNumberOfPixel, postProcessingSettings.StretchParameter.Value, postProcessingSettings.MaxStretchChangePercent, blackClipPointPercent, 1, postProcessingSettings.AllowNegativeStretch, postProcessingSettings.AutoStretchTolerancePercent, postProcessingSettings.AutoStretchMaxMidpointChange, out stretchLog);
+                    totalHistoForStretch = PreBuildTotalHistogramForTarget(rHisto, gHisto, bHisto, factorR, factorG, factorB, histogramNumberOfPixel, postProcessingSettings.StretchParameter.Value, postProcessingSettings.MaxStretchChangePercent, blackClipPointPercent, postProcessingSettings.WhitePoint, postProcessingSettings.AllowNegativeStretch, postProcessingSettings.AutoStretchTolerancePercent, postProcessingSettings.AutoStretchMaxMidpointChange, out stretchLog);
                 }
             }
 
             logString = string.Format("Factor Red: {0}; Factor Green: {1}; FactorBlue: {2}; Clip Parameter: {3}; Is Fixed Clip: {4}; Clip Point: {5}; Stretch Parameter: {6}; Is Fixed Stretch: {7}; ", factorR, factorG, factorB, postProcessingSettings.ClipParameter, postProcessingSettings.IsFixedClip, blackClipPointPercent, postProcessingSettings.StretchParameter, postProcessingSettings.IsFixedStretch) + stretchLog;
 
-            return WhiteBalanceImageData(imageData, maxPixelValue, factorR, factorG, factorB, 0, 0, 0, totalHistoForStretch, blackClipPointPercent, 1, bitsPerPixel, bitsPerPixelHisto, rawImageBuffer, rawImageStartIndex, rawImageDataLength, postProcessingSettings.OutputImageSaturationChange, postProcessingSettings.MirrorHorizontal, postProcessingSettings.MirrorVertical, postProcessingSettings.ImageStride, out lrgbHistogram);
+            return WhiteBalanceImageData(imageData, maxPixelValue, factorR, factorG, factorB, 0, 0, 0, totalHistoForStretch, blackClipPointPercent, postProcessingSettings.WhitePoint, bitsPerPixel, bitsPerPixelHisto, rawImageBuffer, rawImageStartIndex, rawImageDataLength, postProcessingSettings.OutputImageSaturationChange, postProcessingSettings.MirrorHorizontal, postProcessingSettings.MirrorVertical, postProcessingSettings.ImageStride, out lrgbHistogram);
         }
 
         private int?[] PreBuildTotalHistogramForTarget(long[] rHisto, long[] gHisto, long[] bHisto, double factorRed, double factorGreen, double factorBlue, int histogramNumberOfPixel, double target, int maxMedianChangePercent, double clipPoint, double whitePoint, bool allowNegativeStretch, int autoStretchTolerancePercent, double? maxMidpointChange, out string logString)
@@ -135,7 +137,6 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 midPointChange = midPointChange / 2;
 
                 logString += "Calc. Mean: " + stretchedTotalMean.ToString() + "; Calc. Midpoint: " + midPoint.ToString() + "; ";
-                lastStretchMidpoint = midPoint;
 
                 if (Math.Abs(remainingDistanceToTarget) < 0.01 || (midPoint < 0.005 && direction == -1))
                 {
@@ -163,7 +164,9 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 }
                 stretched = ComputeHistogramStretch(totalHistogram, restrictedMidpoint);
                 logString += string.Format("Stretch restricted by max midpoint change setting. Midpoint should have been {0} but was restricted to {1}; ", midPoint, restrictedMidpoint);
+                midPoint = restrictedMidpoint;
             }
+            lastStretchMidpoint = midPoint;
 
             return stretched.Item3;
         }
@@ -264,9 +267,9 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             imageBuffer[outputImageBaseIndex + 1] = gNew;
             imageBuffer[outputImageBaseIndex + 2] = bNew;
 
-            rHisto[rNew]++;
-            gHisto[gNew]++;
-            bHisto[bNew]++;
+            Interlocked.Increment(ref rHisto[rNew]);
+            Interlocked.Increment(ref gHisto[gNew]);
+            Interlocked.Increment(ref bHisto[bNew]);
 
             if (rawImageBuffer != null)
             {
@@ -275,7 +278,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 rawImageBuffer[baseImageIndex + 2] = bNew;
             }
 
-            lHisto[(rNew + rNew + bNew + gNew + gNew + gNew) / 6]++;
+            Interlocked.Increment(ref lHisto[(rNew + rNew + bNew + gNew + gNew + gNew) / 6]);
         }
 
         private int GetMirroredIndex(int index, int imageWidth, int imageHeight, bool mirrorHorizontal, bool mirrorVertical)

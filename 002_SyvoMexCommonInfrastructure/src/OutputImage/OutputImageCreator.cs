@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -47,6 +48,12 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
         private object lockObject = new object();
         private readonly IImageAltAzMapper imageAltAzMapper;
         #endregion
+
+        /// <summary>
+        /// White point of the clip (fraction of the full range) used for the images created next; 1 keeps
+        /// the full range. The image preview sets it from its fixed white point.
+        /// </summary>
+        public double WhitePoint { get; set; } = 1;
         
         #region Constructor
         public OutputImageCreator(
@@ -178,7 +185,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 fullFileName = fullFileNameNoExtension + "." + imageOutputFormat.ToString().ToLowerInvariant();
                 if (imageOutputFormat == ImageOutputFormat.Jpg)
                 {
-                    magickImage.Quality = jpgQualityLevel;
+                    magickImage.Quality = (uint)jpgQualityLevel;
                     magickImage.Write(new FileInfo(fullFileName), MagickFormat.Jpg);
                 }
                 else
@@ -228,7 +235,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                                                         bool addStarOverlayOverride,
                                                         bool addImageCenter, List<Tuple<List<System.Windows.Point>, System.Windows.Media.Color>> colorMarkers,
                                                         double? monoCosmeticCorrectionFactor, double? colorCosmeticCorrectionFactor, double? colorSmoothingFactor,
-                                                        bool autoWhiteBalance, List<double> autoWhiteBalanceParameters, 
+                                                        bool autoWhiteBalance, List<double> wbList, 
                                                         bool addTelescopeMarker,
                                                         bool addZenithMarker,
                                                         bool showStarMarker,
@@ -238,15 +245,15 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             var bmpBuffer = CreateImageBufferWithOverlay(image, colorPoints, ref outputImageWidth, outputImageHeight, imageMirroredHorizontal, imageMirroredVertical, 
                                             keogramSliceRectanle, out keogramSlice, outputRawImageData, out rawImageData, out rawImageStride, addStarOverlayOverride,
                                                 addImageCenter, colorMarkers, monoCosmeticCorrectionFactor, colorCosmeticCorrectionFactor,
-                                                colorSmoothingFactor, out var totalImageHeight, out var stride, autoWhiteBalance, autoWhiteBalanceParameters, 
+                                                colorSmoothingFactor, out var totalImageHeight, out var stride, autoWhiteBalance, wbList, 
                                                 addTelescopeMarker, addZenithMarker, showStarMarker, 
                                                 isFixedClip, clipParameter,
                                                 isFixedStretch, stretchParameter, out lrgbHistogram);
             var magickReadSettings = new MagickReadSettings
             {
-                Width = stride / 3,
-                Height = totalImageHeight,
-                Format = MagickFormat.Bgr
+                Width = (uint)(stride / 3),
+                Height = (uint)totalImageHeight,
+                Format = MagickFormat.Rgb
             };
             return new MagickImage(bmpBuffer, magickReadSettings);
             
@@ -298,8 +305,8 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             }
 
 
-            //The pixel width is padded to the nearest multiple of 4 pixels, then multiplied by 3 bytes for RGB (24 bit colour)
-            stride = ((((outputImageWidth * 8) + 31) & ~31) / 8) * 3;
+            //The pixel width multiplied by 3 bytes for RGB (24 bit colour); no padding, the buffer is read as raw RGB
+            stride = outputImageWidth * 3;
             rawImageStride = stride;
 
             var originalImageData = new int[totalImageHeight * stride];
@@ -416,10 +423,10 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             }
 
             var ppSettings = new PostProcessingSettings(autoWhiteBalanceParameters[0], autoWhiteBalanceParameters[1], autoWhiteBalanceParameters[2],
-                    isFixedClip.Value, clipParameter, isFixedStretch.Value, stretchParameter, settings.CameraAutoWhiteBalanceEnable,
+                    isFixedClip.Value, clipParameter, isFixedStretch.Value, stretchParameter, autoWhiteBalance,
                     settings.CameraAutoWhiteBalanceAdjustmentPointPercent, settings.OutputImageSaturationChange, settings.AutoStretchMaxPercent, stride, imageMirroredHorizontal, imageMirroredVertical, 
                     settings.AutoClipMaxPercent, settings.AutoStretchAllowNegativeStretch, settings.AutoStretchTolerancePercent, settings.AutoStretchMaxMidpointChange
-            );
+            ) { WhitePoint = WhitePoint };
             
             var bmpBuffer = imagePostProcessor.PostProcessImage(originalImageData,
                 lumHistogram,
@@ -431,7 +438,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
 
             var fullLogMessage = "Image " + image.ObservationDateTime + ": " + logMessage;
             eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(fullLogMessage, MessageOrigin.PostProcessing,
-                LogSeverity.INFO));
+                LogSeverity.Info));
 
             keogramSlice = keogramSliceRectangle == null ? null : new byte[keogramSliceRectangle.Value.Height * keogramSliceRectangle.Value.Width * 3];
             
@@ -464,11 +471,11 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
 
                         if (imageMirroredHorizontal)
                         {
-                            x = image.ImageWidth - x;
+                            x = image.ImageWidth - 1 - x;
                         }
                         if (imageMirroredVertical)
                         {
-                            y = image.ImageHeight - y;
+                            y = image.ImageHeight - 1 - y;
                         }
                         
                         //create a scaled down pixel location for the output images
@@ -498,11 +505,11 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
 
                         if (imageMirroredHorizontal)
                         {
-                            x = image.ImageWidth - x;
+                            x = image.ImageWidth - 1 - x;
                         }
                         if (imageMirroredVertical)
                         {
-                            y = image.ImageHeight - y;
+                            y = image.ImageHeight - 1 - y;
                         }
 
                         //create a scaled down pixel location for the output images
@@ -1131,20 +1138,20 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             int offsetX, offsetY;
             switch (cameraSensorType)
             {
-                case CameraSensorType.Mono:
-                case CameraSensorType.Rggb:
+                case CameraSensorType.Monochrome:
+                case CameraSensorType.RGGB:
                     offsetX = 0;
                     offsetY = 0;
                     break;
-                case CameraSensorType.Grbg:
+                case CameraSensorType.GRBG:
                     offsetX = 1;
                     offsetY = 0;
                     break;
-                case CameraSensorType.Gbrg:
+                case CameraSensorType.GBRG:
                     offsetX = 0;
                     offsetY = 1;
                     break;
-                case CameraSensorType.Bggr:
+                case CameraSensorType.BGGR:
                     offsetX = 1;
                     offsetY = 1;
                     break;
@@ -1256,7 +1263,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
             nearestOriginalPixelY = nearestOriginalPixelY < 1 ? 1 : nearestOriginalPixelY;
             nearestOriginalPixelY = nearestOriginalPixelY >= (originalImageHeight - 1) ? (originalImageHeight - 2) : nearestOriginalPixelY;
 
-            if (cameraSensorType != CameraSensorType.Mono)
+            if (cameraSensorType != CameraSensorType.Monochrome)
             {
                 var bayerOffsetX = bayerOffsets.Item1;
                 var bayerOffsetY = bayerOffsets.Item2;
@@ -1490,12 +1497,12 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                     {
                         var line = sr.ReadLine();
                         var lineSplit = line.Split(',');
-                        if (Convert.ToDouble(lineSplit[6]) <= magnitude)
+                        if (Convert.ToDouble(lineSplit[6], CultureInfo.InvariantCulture) <= magnitude)
                         {
                             //Star Name, Common Name,  RA2000, Dec2000, pmRA, pmDEC, Mv
-                            starsToAdd.Add(new StarEntity(lineSplit[0], lineSplit[1], Convert.ToDouble(lineSplit[6]), Convert.ToDouble(lineSplit[2]),
-                                Convert.ToDouble(lineSplit[3]), Convert.ToDouble(lineSplit[4]),
-                                Convert.ToDouble(lineSplit[5]),
+                            starsToAdd.Add(new StarEntity(lineSplit[0], lineSplit[1], Convert.ToDouble(lineSplit[6], CultureInfo.InvariantCulture), Convert.ToDouble(lineSplit[2], CultureInfo.InvariantCulture),
+                                Convert.ToDouble(lineSplit[3], CultureInfo.InvariantCulture), Convert.ToDouble(lineSplit[4], CultureInfo.InvariantCulture),
+                                Convert.ToDouble(lineSplit[5], CultureInfo.InvariantCulture),
                                 new DateTime(2000, 1, 1)));
                         }
                     }
@@ -1586,7 +1593,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                     }
                     catch (Exception ex)
                     {
-                        eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("OutputImageCreator: Error loading image mask: " + ex.Message, MessageOrigin.Acquisition, LogSeverity.ERRROR));
+                        eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("OutputImageCreator: Error loading image mask: " + ex.Message, MessageOrigin.Acquisition, LogSeverity.Error));
                         maskFileLoadError = "The active image area mask file could not be loaded: " + ex.Message;
                     }
 

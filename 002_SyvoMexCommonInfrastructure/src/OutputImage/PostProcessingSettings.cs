@@ -23,6 +23,8 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
         public bool AllowNegativeStretch { get; set; }
         public int AutoStretchTolerancePercent { get; set; }
         public double? AutoStretchMaxMidpointChange { get; set; }
+        /// <summary>White point of the clip (fraction of the full range); 1 keeps the full range.</summary>
+        public double WhitePoint { get; set; } = 1;
 
         public PostProcessingSettings(double redValue, double greenValue, double blueValue, bool isFixedClip, double? clipParameter, bool isFixedStretch, double? stretchParameter, bool autoWhiteBalance, int autoWhiteBalanceAdjustmentPointPercent, double outputImageSaturationChange, int maxStretchChangePercent, int imageStride, bool mirrorHorizontal, bool mirrorVertical, int autoClipMaxPercent, bool allowNegativeStretch, int autoStretchTolerancePercent, double? autoStretchMaxMidpointChange)
         {

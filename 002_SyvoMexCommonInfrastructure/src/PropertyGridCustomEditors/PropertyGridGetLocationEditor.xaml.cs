@@ -60,6 +60,7 @@ namespace SyvoMex.Common.Infrastructure.PropertyGridCustomEditors
                 PropertyItem parentGrid = (PropertyItem)((Button)sender).DataContext; // get the parent editor used, so we can get the settings with the updated values.
                 SettingsEntity settings = (SettingsEntity)((PropertyGrid)parentGrid.ParentElement).SelectedObject;
                 Value = "Getting Location, please wait...";
+                coordinate = null;
                 using (var watcher = new GeoCoordinateWatcher())
                 {
                     watcher.PositionChanged += OnPositionChanged;
@@ -112,7 +113,7 @@ namespace SyvoMex.Common.Infrastructure.PropertyGridCustomEditors
             myBinding.Mode = (propertyItem.IsReadOnly) ?
                 System.Windows.Data.BindingMode.OneWay :
                 System.Windows.Data.BindingMode.TwoWay;
-            BindingOperations.SetBinding(this, PropertyGridFileChooserEditor.ValueProperty, myBinding);
+            BindingOperations.SetBinding(this, ValueProperty, myBinding);
 
             return this;
         }

@@ -1,7 +1,7 @@
 /*
  * Replaces every hot and cold pixel listed in a bad pixel map with the truncated mean of up to
  * four neighbours in the same row and column. RunProcess reads the map parameter, clones the
- * original image and passes the clone's flat, row-major pixel array to either the sequential or
+ * original image with a copy of its pixels and passes the clone's flat, row-major pixel array to either the sequential or
  * the parallel repair loop. It then stores the clone as the process result. Both loops write
  * repaired values straight back into that array, finishing all hot pixels before any cold pixel.
  * Each value comes from GetCorrectedPixelValue.
@@ -36,10 +36,10 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 BadPixelMap badPixelMap = (BadPixelMap)imageProcessEntity.GetInputParameterById(
                     SyvoMex.Common.Infrastructure.ImageProcessingParameters.BadPixelMap.Id);
 
-                // The repair loops below write into this entity's ImageData, and this entity
-                // becomes the process result.
+                // The repair loops below write into this entity's ImageData, a copy of the
+                // original's pixels, and this entity becomes the process result.
                 ImageEntity imageEntity = imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(
-                    imageProcessEntity.OriginalImageEntity.ImageData, null, null);
+                    (int[])imageProcessEntity.OriginalImageEntity.ImageData.Clone(), null, null);
 
                 if (useMultiCoreProcessing)
                 {

@@ -162,8 +162,9 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
         /// <param name="threshold">The treshold in %.</param>
         private double? TargetBrightness(int[] histogram, int threshold)
         {
-            // Zeroing the first and last bins writes into the caller's array. It keeps the darkest
-            // and brightest bins from being chosen as the peak.
+            // Zeroing the first and last bins keeps the darkest and brightest bins from being
+            // chosen as the peak; it is done on a copy, so the image's cached histogram stays whole.
+            histogram = (int[])histogram.Clone();
             int histLength = histogram.Length;
 
             histogram[0] = 0;
@@ -243,9 +244,10 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
         /// <param name="fraction">The fraction of the histogram peak.</param>
         private double MidTargetBrightness(int[] histogram, double fraction)
         {
+            // As in TargetBrightness, the bins are zeroed on a copy.
+            histogram = (int[])histogram.Clone();
             int histLength = histogram.Length;
 
-            // As in TargetBrightness, this mutates the passed histogram.
             histogram[0] = 0;
             histogram[histLength - 1] = 0;
 

@@ -2,8 +2,8 @@
  * Removes hot pixels in place. Each pixel is compared with the brightest pixel around it within a
  * radius, and if it is brighter than that maximum times a sigma factor, it is replaced by the mean
  * of its nearest same-colour neighbours. RunProcess reads the two parameters, clones the original
- * image entity, and then runs either a row-by-row loop or a Parallel.For over flat indices. Both
- * paths call CosmeticCorrectSinglePixel, which writes into the same array it reads neighbours
+ * image entity with a copy of its pixels, and then runs either a row-by-row loop or a Parallel.For
+ * over flat indices. Both paths call CosmeticCorrectSinglePixel, which writes into the same array it reads neighbours
  * from.
  */
 using System;
@@ -48,7 +48,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 // boxed double and a boxed int; any other boxed type throws InvalidCastException.
                 double hotPixelSigma = (double)imageProcessEntity.GetInputParameterById(ImageProcessingParameters.CosmeticCorrectHotPixelSigma.Id);
                 int hotPixelSigmaRadius = (int)imageProcessEntity.GetInputParameterById(ImageProcessingParameters.CosmeticCorrectHotPixelSigmaRadius.Id);
-                ImageEntity subtractedImageEntity = imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(imageProcessEntity.OriginalImageEntity.ImageData);
+                ImageEntity subtractedImageEntity = imageProcessEntity.OriginalImageEntity.CloneWithNewImageData((int[])imageProcessEntity.OriginalImageEntity.ImageData.Clone());
                 int maxPossiblePixelValue = (int)Math.Pow(2, subtractedImageEntity.BitsPerPixel);
                 if (useMultiCoreProcessing)
                 {
@@ -61,7 +61,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 return subtractedImageEntity;
             });
             // The result is stored only after the background work has completed.
-            imageProcessEntity.SetResult(result);
+            imageProcessEntity.SetResult(result, null, null);
         }
 
         private void CosmeticCorrectSingleCore(int[] imageData, int imageWidth, int imageHeight, CameraSensorType cameraSensorType, double hotPixelSigma, int hotPixelSigmaRadius, int maxPossiblePixelValue)

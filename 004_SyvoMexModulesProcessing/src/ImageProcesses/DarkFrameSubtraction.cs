@@ -57,7 +57,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 ImageEntity subtractedImageEntity = imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(subtractedImageData);
                 return subtractedImageEntity;
             });
-            imageProcessEntity.SetResult(result);
+            imageProcessEntity.SetResult(result, null, null);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
             // Integer halving drops an odd last row or column, so 1001x751 becomes 500x375; this
             // matches the array length that both downscale methods allocate.
             ImageEntity downScaledImageEntity = imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(downScaledData, imageProcessEntity.OriginalImageEntity.ImageWidth / 2, imageProcessEntity.OriginalImageEntity.ImageHeight / 2);
-            imageProcessEntity.SetResult(downScaledImageEntity);
+            imageProcessEntity.SetResult(downScaledImageEntity, null, null);
         }
 
         internal int[] DownscaleImage(ImageEntity inputImageEntity)

@@ -64,7 +64,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
             await getData;
 
-            imageProcessEntity.SetResult(getData.Result, new Dictionary<int, object>() { { ImageProcessingParameters.FindStarsOutputGrid.Id, _starsMap } });
+            imageProcessEntity.SetResult(getData.Result, new Dictionary<int, object>() { { ImageProcessingParameters.FindStarsOutputGrid.Id, _starsMap } }, null);
         }
 
         private void ProcessData(int[,] originalImageData, int originalImageWidth, int originalImageHeight, int maxRadius, int threshold, double tileStep)

@@ -38,7 +38,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
             await runProcess;
 
-            imageProcessEntity.SetResult(runProcess.Result);
+            imageProcessEntity.SetResult(runProcess.Result, null, null);
         }
 
         internal int[] StretchHistogram(ImageEntity imageEntity, double blackPoint, double whitePoint, double rejectThreshold)

@@ -196,9 +196,9 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
             // Return Result.
             imageProcessEntity.SetResult(
-                imageEntity: result.Item1,
-                outputParameterValues: new Dictionary<int, object>() { { ImageProcessingParameters.LineCrawlerDetectedLinesOutput.Id, result.Item2 } },
-                additionalData: null);
+                processedImageEntity: result.Item1,
+                outputParameters: new Dictionary<int, object>() { { ImageProcessingParameters.LineCrawlerDetectedLinesOutput.Id, result.Item2 } },
+                outputParametersToPreserve: null);
         }
 
         private List<MeteorCandidateEntity> FindMeteorCandidates()

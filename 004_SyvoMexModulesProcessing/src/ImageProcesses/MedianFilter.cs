@@ -47,7 +47,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                     return imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(ImageProcessing.FlattenMatrix(workingimg));
                 }
             });
-            imageProcessEntity.SetResult(imageResult);
+            imageProcessEntity.SetResult(imageResult, null, null);
         }
 
         #endregion

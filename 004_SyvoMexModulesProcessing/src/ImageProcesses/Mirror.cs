@@ -53,7 +53,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                     return imageProcessEntity.OriginalImageEntity.ImageData;
                 }
             });
-            imageProcessEntity.SetResult(imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(mirroredData));
+            imageProcessEntity.SetResult(imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(mirroredData), null, null);
         }
 
         /// <summary>calculates a mirrored image</summary>

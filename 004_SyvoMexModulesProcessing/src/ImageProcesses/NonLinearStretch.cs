@@ -8,7 +8,6 @@
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Interfaces;
-using SyvoMex.Common.Managers;
 using System;
 using System.Threading.Tasks;
 
@@ -48,7 +47,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 }
                 return imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(modifiedImageData);
             });
-            imageProcessEntity.SetResult(resultImageEntity);
+            imageProcessEntity.SetResult(resultImageEntity, null, null);
         }
 
         internal int[] StretchImageData(ImageEntity imageEntity, double histogramStretchMidPoint)

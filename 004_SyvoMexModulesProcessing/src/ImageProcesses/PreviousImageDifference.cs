@@ -9,13 +9,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using SyvoMex.Common.External.Extensions;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Exceptions;
 using SyvoMex.Common.Infrastructure.Interfaces;
-using SyvoMex.Common.Infrastructure.Logging;
-using SyvoMex.Common.Infrastructure.ServiceInterfaces;
 using System;
 
 namespace SyvoMex.Modules.Processing.ImageProcesses
@@ -73,7 +70,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 return imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(resultData);
             });
 
-            imageProcessEntity.SetResult(await differenceImageTask);
+            imageProcessEntity.SetResult(await differenceImageTask, null, null);
         }
 
         /// <summary>

@@ -10,11 +10,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
-using SyvoMex.Common.External.Extensions;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Interfaces;
-using SyvoMex.Common.Infrastructure.ServiceInterfaces;
 
 namespace SyvoMex.Modules.Processing.ImageProcesses
 {
@@ -64,7 +62,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 return imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(ImageProcessing.FlattenMatrix(data));
             });
 
-                    imageProcessEntity.SetResult(await task);
+                    imageProcessEntity.SetResult(await task, null, null);
         }
 
         /// <summary>

@@ -3,7 +3,7 @@
  * pixel, a red/green/blue triple is sampled from the sensor mosaic and reduced to one weighted
  * sum. RunProcess picks the sequential or the parallel loop and runs it on a worker thread. It
  * then wraps the resulting array in a new image entity that copies the original's metadata but
- * marks the sensor type as NONE. Both loops fill the same row-major array, so the choice of loop
+ * marks the sensor type as Monochrome. Both loops fill the same row-major array, so the choice of loop
  * does not change the output.
  */
 using SyvoMex.Common.External;
@@ -95,11 +95,11 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
         public async Task RunProcess(ImageProcessEntity imageProcessEntity, bool useMultiCoreProcessing, int maxDegreeOfParallelism)
         {
-            // A NONE sensor type has no mosaic to sample, so the input entity itself is passed on
+            // A Monochrome sensor type has no mosaic to sample, so the input entity itself is passed on
             // as the result without any copy.
-            if (imageProcessEntity.OriginalImageEntity.CameraSensorType == CameraSensorType.NONE)
+            if (imageProcessEntity.OriginalImageEntity.CameraSensorType == CameraSensorType.Monochrome)
             {
-                imageProcessEntity.SetResult(imageProcessEntity.OriginalImageEntity); //use raw input data
+                imageProcessEntity.SetResult(imageProcessEntity.OriginalImageEntity, null, null); //use raw input data
                 return;
             }
 
@@ -107,13 +107,13 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
             // only matters on the parallel path.
             var convertedImageData = await Task.Run(() => { return useMultiCoreProcessing ? ConvertToMonochromeParallel(imageProcessEntity.OriginalImageEntity, maxDegreeOfParallelism) : ConvertToMonochrome(imageProcessEntity.OriginalImageEntity); });
 
-            // The sensor type is set to NONE here, so running this step again on its own output
+            // The sensor type is set to Monochrome here, so running this step again on its own output
             // takes the pass-through branch above.
             var convertedImageEntity = new ImageEntity( //to mono entity
             convertedImageData, imageProcessEntity.OriginalImageEntity.BitsPerPixel,
             imageProcessEntity.OriginalImageEntity.ImageWidth, imageProcessEntity.OriginalImageEntity.ImageHeight,
             imageProcessEntity.OriginalImageEntity.PixelWidth, imageProcessEntity.OriginalImageEntity.PixelHeight,
-            imageProcessEntity.OriginalImageEntity.CameraName, SyvoMex.Common.External.CameraSensorType.NONE,
+            imageProcessEntity.OriginalImageEntity.CameraName, SyvoMex.Common.External.CameraSensorType.Monochrome,
             imageProcessEntity.OriginalImageEntity.ExposureTime, imageProcessEntity.OriginalImageEntity.HasReachedMaxExposureTime, imageProcessEntity.OriginalImageEntity.ObservedObject,
             imageProcessEntity.OriginalImageEntity.Creator, imageProcessEntity.OriginalImageEntity.Telescope,
             imageProcessEntity.OriginalImageEntity.Filter, imageProcessEntity.OriginalImageEntity.Observer, imageProcessEntity.OriginalImageEntity.UtcObservationDateTime,
@@ -126,7 +126,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
             // SetResult is reached only after the conversion finishes; an exception thrown inside
             // the loop surfaces at the await and leaves no result set.
-            imageProcessEntity.SetResult(convertedImageEntity);
+            imageProcessEntity.SetResult(convertedImageEntity, null, null);
         }
 
     }

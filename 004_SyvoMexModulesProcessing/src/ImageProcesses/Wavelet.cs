@@ -55,7 +55,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 return imageProcessEntity.OriginalImageEntity.CloneWithNewImageData(convertedImageData);
             });
 
-            imageProcessEntity.SetResult(resultImageEntity);
+            imageProcessEntity.SetResult(resultImageEntity, null, null);
         }
 
         #region WAVELET METHODS

@@ -43,7 +43,7 @@ namespace SyvoMex.Modules.Processing.Models
             return await Task.Run(async () =>
             {
                 _eventAggregator.GetEvent<LogMessageEvent>()
-                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("VideoCreator.CreateVideoForDateRangeAndFolder()", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Status));
+                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("VideoCreator.CreateVideoForDateRangeAndFolder()", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Status));
 
                 var sourceDirectory = new DirectoryInfo(inputImagesDirectoryFullName);
                 var utilitiesDirectory = new DirectoryInfo(outputDirectoryFullName);
@@ -51,28 +51,29 @@ namespace SyvoMex.Modules.Processing.Models
                 if (!sourceDirectory.Exists)
                 {
                     _eventAggregator.GetEvent<LogMessageEvent>()
-                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"{nameof(CreateVideoForDateRangeAndFolder)}() has detected\r\nthat source directory [{inputImagesDirectoryFullName}] doesn't exist!\r\nAborting file copy process.", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Error));
+                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"{nameof(CreateVideoForDateRangeAndFolder)}() has detected\r\nthat source directory [{inputImagesDirectoryFullName}] doesn't exist!\r\nAborting file copy process.", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Error));
                     return new Tuple<string, string>(null, $"{nameof(CreateVideoForDateRangeAndFolder)}() has detected that \r\nthe source directory [{inputImagesDirectoryFullName}] doesn't exist!\r\nAborting file copy process.");
                 }
 
                 if (!utilitiesDirectory.Exists)
                 {
                     _eventAggregator.GetEvent<LogMessageEvent>()
-                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"{nameof(CreateVideoForDateRangeAndFolder)}() has detected\r\nthat utility directory [{outputDirectoryFullName}] doesn't exist!\r\nAborting file copy process.", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Error));
+                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"{nameof(CreateVideoForDateRangeAndFolder)}() has detected\r\nthat utility directory [{outputDirectoryFullName}] doesn't exist!\r\nAborting file copy process.", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Error));
                     return new Tuple<string, string>(null, $"{nameof(CreateVideoForDateRangeAndFolder)}() has detected that \r\nthe utility directory [{outputDirectoryFullName}] doesn't exist!\r\nAborting file copy process.");
                 }
 
                 if (!filesToProcess.Any())
                 {
                     _eventAggregator.GetEvent<LogMessageEvent>()
-                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("No files requested to process. Aborting...", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Status));
+                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("No files requested to process. Aborting...", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Status));
                     return new Tuple<string, string>(null, "ImageProcessor.GetVideoFileFromSubDirs(): No files requested to process. Aborting...");
                 }
 
                 _eventAggregator.GetEvent<LogMessageEvent>()
-                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"ImageProcessor.GetVideoFileFromSubDirs(): Copying and renaming [{filesToProcess.Count}] files to images directory.", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Status));
+                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"ImageProcessor.GetVideoFileFromSubDirs(): Copying and renaming [{filesToProcess.Count}] files to images directory.", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Status));
 
-                const string imagesSubDirectoryName = "images";
+                // A name of its own for each run, so no folder of the user's is deleted or mixed in.
+                var imagesSubDirectoryName = "images_" + Guid.NewGuid().ToString("N");
 
                 await CopyAndRenameFiles(filesToProcess, sourceDirectory, imagesSubDirectoryName);
 
@@ -94,13 +95,13 @@ namespace SyvoMex.Modules.Processing.Models
                 if (compilationTimeExceededExpectations)
                 {
                     _eventAggregator.GetEvent<LogMessageEvent>()
-                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"ImageProcessor.GetVideoFileFromSubDirs(): Successfully created video file in: {compilationTimeSpan.TotalSeconds} seconds", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Status));
+                        .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"ImageProcessor.GetVideoFileFromSubDirs(): Successfully created video file in: {compilationTimeSpan.TotalSeconds} seconds", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Status));
                     return new Tuple<string, string>(Path.Combine(utilitiesDirectory.FullName, videoOutputFileName),
                         $"Successfully created {videoOutputFileName}\r\nin local folder {utilitiesDirectory} in {compilationTimeSpan.Seconds} seconds.");
                 }
 
                 _eventAggregator.GetEvent<LogMessageEvent>()
-                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"ImageProcessor.GetVideoFileFromSubDirs(): Created Video Law, but took longer than expected ({compilationTimeSpan.Seconds} seconds).", MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Warning));
+                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>($"ImageProcessor.GetVideoFileFromSubDirs(): Created Video Law, but took longer than expected ({compilationTimeSpan.Seconds} seconds).", MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Warning));
                 return new Tuple<string, string>(Path.Combine(utilitiesDirectory.FullName, videoOutputFileName), $"ImageProcessor.GetVideoFileFromSubDirs(): Created Video Law, but took longer than expected ({compilationTimeSpan.Seconds} seconds).");
             });
         }
@@ -188,8 +189,10 @@ namespace SyvoMex.Modules.Processing.Models
                 if (string.IsNullOrWhiteSpace(codec))
                     codec = "mpeg4";
 
+                // ffmpeg keeps only the last -vf option, so the scale and the pixel format go into one filter chain.
+                var videoFilters = outputWidth != null ? $"scale={outputWidth}:-1" : null;
                 if (string.IsNullOrWhiteSpace(customOutputArgs))
-                    customOutputArgs = "-vf format=yuv420p"; // For HD quality video frames.
+                    videoFilters = (videoFilters != null ? videoFilters + "," : string.Empty) + "format=yuv420p"; // For HD quality video frames.
 
                 var ffmpeg = new FFMpegConverter
                 {
@@ -198,7 +201,7 @@ namespace SyvoMex.Modules.Processing.Models
 
                 var outputSettings = new ConvertSettings();
                 outputSettings.CustomInputArgs = $"-start_number 1 -r {frameRate}";
-                outputSettings.CustomOutputArgs = $"-y -vcodec {codec} -q:v {videoQuality} {customOutputArgs} -vf scale={outputWidth}:-1";
+                outputSettings.CustomOutputArgs = $"-y -vcodec {codec} -q:v {videoQuality} {customOutputArgs} {(videoFilters != null ? "-vf " + videoFilters : string.Empty)}";
 
                 ffmpeg.ConvertMedia(inputFilePattern, null, outputFile, null, outputSettings);
             }
@@ -236,18 +239,18 @@ namespace SyvoMex.Modules.Processing.Models
                     process.Start();
                     using (var sr = process.StandardError)
                     {
-                        process.WaitForExit();
                         fileInfo = sr.ReadToEnd();
+                        process.WaitForExit();
                     }
                 }
 
                 // Example: Duration: 00:00:04.29, start
-                durationStr = fileInfo.Substring(fileInfo.IndexOf("Duration:", StringComparison.Ordinal) + "Duration:".Length, "00:00:12.34".Length) + ".00";
+                durationStr = fileInfo.Substring(fileInfo.IndexOf("Duration: ", StringComparison.Ordinal) + "Duration: ".Length, "00:00:12.34".Length);
             }
             catch (Exception ex)
             {
                 _eventAggregator.GetEvent<LogMessageEvent>()
-                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("ImageProcessor.GetVideoFileFromSubDirs(): Error deleting file: " + ex.Message, MessageOrigin.ImageProcessing, BitFactory.Logging.LogSeverity.Error));
+                    .Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("ImageProcessor.GetVideoFileFromSubDirs(): Error deleting file: " + ex.Message, MessageOrigin.Processing, BitFactory.Logging.LogSeverity.Error));
             }
 
             TimeSpan.TryParse(durationStr, CultureInfo.InvariantCulture, out timeSpan);

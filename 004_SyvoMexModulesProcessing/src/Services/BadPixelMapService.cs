@@ -1,5 +1,6 @@
 using Polenter.Serialization;
 using Polenter.Serialization.Core;
+using ImageMagick;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using SyvoMex.Common.Infrastructure;
-using SyvoMex.Common.Infrastructure.BasicMath;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using SyvoMex.Common.Infrastructure.OutputImage;
@@ -22,11 +22,12 @@ namespace SyvoMex.Modules.Processing.Services
         readonly IExceptionHandlingService _exceptionHandlingService;
         readonly IImageProcessingService _imageProcessingService;
         readonly IFitsService _fitsService;
+        readonly IEventAggregator _eventAggregator;
+        readonly ISettingsService _settingsService;
 
         List<KeyValuePairSerializable<int, int>> _coldPixel;
         List<KeyValuePairSerializable<int, int>> _hotPixel;
         BadPixelMap _badPixelMap;
-        private readonly OutputImageCreator _outputImageCreator;
         ImageEntity _imageDarkReference;
         private int[,] _twoDimensionalImageDataDarkReference;
         private int[,] _starFilteredImage;
@@ -42,7 +43,8 @@ namespace SyvoMex.Modules.Processing.Services
             _exceptionHandlingService = exceptionHandlingService;
             _imageProcessingService = imageProcessingService;
             _fitsService = fitsService;
-            _outputImageCreator = new OutputImageCreator(eventAggregator, null, settingsService, new List<TextOverlayEntity>(), string.Empty, 0, 0, ImageOutputFormat.Png,90, settingsService.CurrentSettings, null);
+            _eventAggregator = eventAggregator;
+            _settingsService = settingsService;
         }
 
         public BadPixelMap BadPixelMapInUse
@@ -120,7 +122,7 @@ namespace SyvoMex.Modules.Processing.Services
             catch (Exception e)
             {
                 _imageDarkReference = null;
-                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.ForwardToLogFileOnly, MessageOrigin.ImageProcessing);
+                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogRecover, MessageOrigin.Processing);
                 return new Tuple<bool, string>(false, Loc.Esc(LocalizationKeys.Strings.ExceptionCreateDarkReferenceImage));
             }
         }
@@ -218,7 +220,7 @@ namespace SyvoMex.Modules.Processing.Services
             }
             catch (Exception e)
             {
-                _exceptionHandlingService.HandleException(new ApplicationException(Loc.Esc(LocalizationKeys.Strings.CouldNotSaveBadPixelMap), e), ExceptionHandlingPolicy.ForwardToLogFileOnly, MessageOrigin.ImageProcessing);
+                _exceptionHandlingService.HandleException(new ApplicationException(Loc.Esc(LocalizationKeys.Strings.CouldNotSaveBadPixelMap), e), ExceptionHandlingPolicy.LogRecover, MessageOrigin.Processing);
                 return new Tuple<bool, string>(false, Loc.Esc(LocalizationKeys.Strings.ExceptionSaveBadPixelMap) + e.Message);
             }
         }
@@ -230,8 +232,8 @@ namespace SyvoMex.Modules.Processing.Services
             {
                 new ImageProcessingParameterEntry(1, ImageProcessingParameters.BadPixelMap.Id, _badPixelMap)
             };
-            ImageProcessChainEntity imageProcessChainEntity = new ImageProcessChainEntity(new ImageProcessChainInstructionsEntity(processingSequence, imageParameters, LocalizationKeys.Strings.BadPixelMapApplied, false), imageToProcess);
-            await _imageProcessingService.RunImageProcessChain(imageProcessChainEntity, false, null, null, useMultiCoreProcessing, maxDegreeOfParallelism);
+            ImageProcessChainEntity imageProcessChainEntity = new ImageProcessChainEntity(new ImageProcessChainInstructionsEntity(processingSequence, imageParameters, LocalizationKeys.Strings.BadPixelMapApplied, false), imageToProcess, null);
+            await _imageProcessingService.RunImageProcessChain(imageProcessChainEntity, false, null, null, useMultiCoreProcessing, maxDegreeOfParallelism, _fitsService);
             return imageProcessChainEntity.ProcessedImageEntity;
         }
 
@@ -254,7 +256,7 @@ namespace SyvoMex.Modules.Processing.Services
             }
             catch (Exception e)
             {
-                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.ForwardToFileAndToUiIfPossible, MessageOrigin.ImageProcessing);
+                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.Processing);
                 return new Tuple<bool, string>(false, Loc.Esc(LocalizationKeys.Strings.ExceptionWhenLoadingBadPixelMap) + e.Message);
             }
         }
@@ -308,7 +310,9 @@ namespace SyvoMex.Modules.Processing.Services
             var magickImage = await Task.Run(() =>
             {
                 Tuple<int[], int[], int[], int[]> channelData;
-                return _outputImageCreator.CreateMagickImageWithOverlay(imageToShow, null, 0, 0, false, false, null, null, null, false,
+                // Built for each preview, so the settings in force now are used.
+                var outputImageCreator = new OutputImageCreator(_eventAggregator, null, _settingsService, new List<TextOverlayEntity>(), string.Empty, 0, 0, ImageOutputFormat.Png, 90, _settingsService.CurrentSettings, null);
+                return outputImageCreator.CreateMagickImageWithOverlay(imageToShow, null, 0, 0, false, false, null, null, null, false,
                     new List<double> { 0d, 0d, 0d, 0d, 0d }, false, false, false, false, false, markedAreas, true, clipBlackPoint, true, stretchMidPoint, out channelData);
             });
 
@@ -321,13 +325,13 @@ namespace SyvoMex.Modules.Processing.Services
 
         public async Task<Tuple<bool, string>> SaveDarkReferenceImage(string fullFileName)
         {
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 if (_imageDarkReference != null)
                 {
                     try
                     {
-                        _fitsService.CreateAndSaveFitsFile(_imageDarkReference, fullFileName, true);
+                        await _fitsService.CreateAndSaveFitsFile(_imageDarkReference, fullFileName, true, false, -1);
                         return new Tuple<bool, string>(true, string.Empty);
                     }
                     catch (Exception e)
@@ -360,7 +364,7 @@ namespace SyvoMex.Modules.Processing.Services
             {
                 try
                 {
-                    _imageDarkReference = await _fitsService.LoadFitsFile(fullFileName, false);
+                    _imageDarkReference = await _fitsService.LoadFitsFile(fullFileName, false, -1);
                 }
                 catch (Exception e)
                 {

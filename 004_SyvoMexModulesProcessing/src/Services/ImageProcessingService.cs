@@ -130,7 +130,7 @@ namespace SyvoMex.Modules.Processing.Services
             bool useMultiCoreProcessing,
             int maxDegreeOfParallelism,
             IFitsService fitsService,
-            FitsFileExtension intermediateImageFitsExtension = FitsFileExtension.Fit)
+            FitsFileExtension intermediateImageFitsExtension = FitsFileExtension.fit)
         {
             // Each step's output parameters are appended to this list, so a later step can read
             // values produced by an earlier one, and the final list is what SetResult receives.

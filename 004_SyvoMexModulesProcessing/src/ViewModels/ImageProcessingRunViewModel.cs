@@ -32,7 +32,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
         private readonly IImageProcessingService _imageProcessingService;
         private readonly IAstroCalcService _astroCalcMethods;
 
-        private double _fileToProcessFullName;
+        private string _fileToProcessFullName;
         private bool _processingInProgress;
         private bool _processingIsStopping;
         private SettingsEntity _settingsEntity;
@@ -60,7 +60,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
 
             StartFolderProcessingCommand = new DelegateCommand(StartFolderProcessing, CanStart);
             StopFolderProcessingCommand = new DelegateCommand(StopFolderProcessing, CanStop);
-            AutoStartCommand = new DelegateCommand(AutoStart, CanAutoStart);
+            AutoStartCommand = new DelegateCommand(() => AutoStart(true), CanAutoStart);
 
             eventAggregator.GetEvent<ImageProcessingStatusChangedEvent>().Subscribe(UpdateImageProcessingStatus,
                 ThreadOption.UIThread);
@@ -82,7 +82,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
         /// <summary>
         /// Property for holding name of file currently being processed.
         /// </summary>
-        public double FileToProcessFullName
+        public string FileToProcessFullName
         {
             get { return _fileToProcessFullName; }
             set { SetProperty(ref _fileToProcessFullName, value, "FileToProcessFullName"); }
@@ -137,7 +137,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
             get { return _settingsEntity; }
             private set
             {
-                SetProperty(ref _settingsEntity, value, "Settings");
+                SetProperty(ref _settingsEntity, value, "SettingsEntity");
             }
         }
 
@@ -164,7 +164,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
                 var error = $"Error(s) attempting to start image processing: {errors.Aggregate((i, j) => i + "; " + j)}";
                 _eventAggregator.GetEvent<LogMessageEvent>()
                         .Publish(new Tuple<string, MessageOrigin, LogSeverity>(error,
-                        MessageOrigin.SoftwareOperations, LogSeverity.Warning));
+                        MessageOrigin.Processing, LogSeverity.Warning));
                 if (autoStart)
                     Xceed.Wpf.Toolkit.MessageBox.Show(error, "Image processing start error(s).", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -172,7 +172,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
             {
                 _tokenSource = new CancellationTokenSource();
                 await _runner.RunImageProcessingForFolder(_settingsEntity, _tokenSource.Token);
-                _logger.LogEvent("Image processing complete.", MessageOrigin.ImageProcessing, LogSeverity.Warning);                
+                _logger.LogEvent("Image processing complete.", MessageOrigin.Processing, LogSeverity.Warning);                
             }
         }
 
@@ -194,10 +194,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
         {
             ProcessingInProgress = status.Item1 != ImageProcessingStatus.Stopped;
             ProcessingIsStopping = status.Item1 == ImageProcessingStatus.Stopping;
-        }
-
-        private void AutoStart()
-        {
+            FileToProcessFullName = status.Item2;
         }
 
         private void OperationStatusChanged(OperationStatus status)
@@ -212,6 +209,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
                         AutoStart(false);
                     }
                     break;
+                case OperationStatus.Terminating:
                 case OperationStatus.Stopped:
                     if ((ProcessingInProgress) && (ProcessingIsStopping == false))
                         StopFolderProcessing();
@@ -294,7 +292,7 @@ namespace SyvoMex.Modules.Processing.ViewModels
             //if the module is executing, stop it
             if (ProcessingInProgress)
             {
-                _logger.LogEvent("System shutdown request received from " + initiator, MessageOrigin.SoftwareOperations, LogSeverity.Warning);
+                _logger.LogEvent("System shutdown request received from " + initiator, MessageOrigin.Processing, LogSeverity.Warning);
             
                 _runner.StopProcessingFolder();
                 _tokenSource.Cancel();

@@ -39,7 +39,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         {
             _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("ExceptionHandlingPolicy=" + exceptionHandlingPolicy.ToString() + ". " + exception.Message + ". " + exception.StackTrace, messageOrigin, LogSeverity.Critical));
 
-            if (exceptionHandlingPolicy == ExceptionHandlingPolicy.RepeatPreviousApplicationState)
+            if (exceptionHandlingPolicy == ExceptionHandlingPolicy.RecoverOnly)
                 return;
 
             ///For a AggregateException we unpack the exception to extract the information inside.
@@ -54,31 +54,38 @@ namespace SyvoMex.Modules.SharedServices.Services
         private void HandleExceptionUsingPolicy(Exception exception, ExceptionHandlingPolicy exceptionHandlingPolicy, Window callingWindow)
         {
             var shutdownApplicationAfterHandlingException = false;
-            var repeatPreviousAppState = false;
+            var displayErrorMessage = false;
             var logExceptionToFile = false;
 
             switch (exceptionHandlingPolicy)
             {
-                case ExceptionHandlingPolicy.RepeatPreviousApplicationState:
+                case ExceptionHandlingPolicy.RecoverOnly:
                     return;
-                case ExceptionHandlingPolicy.LogToFileSilently:
+                case ExceptionHandlingPolicy.LogRecover:
                     logExceptionToFile = true;
                     break;
-                case ExceptionHandlingPolicy.RepeatPreviousApplicationStateAndDisplayErrorMessage:
-                    repeatPreviousAppState = true;
+                case ExceptionHandlingPolicy.NotifyRecover:
+                    displayErrorMessage = true;
                     break;
-                case ExceptionHandlingPolicy.DisplayErrorMessageAndShutdown:
+                case ExceptionHandlingPolicy.LogNotifyShutdown:
+                    logExceptionToFile = true;
+                    displayErrorMessage = true;
                     shutdownApplicationAfterHandlingException = true;
+                    break;
+                case ExceptionHandlingPolicy.LogNotifyRecover:
+                default:
+                    logExceptionToFile = true;
+                    displayErrorMessage = true;
                     break;
             }
 
             ///Display the error message if the policy indicates so.
-            if (!logExceptionToFile)
-                DisplayErrorMessage(exception, callingWindow);
+            if (displayErrorMessage)
+                DisplayErrorMessage(exception, callingWindow, shutdownApplicationAfterHandlingException);
 
-            ///Log the exception to file unless the policy indicates otherwise.
-            if (!repeatPreviousAppState)
-                LogExceptionToFile(exception, logExceptionToFile, shutdownApplicationAfterHandlingException);
+            ///Log the exception to file if the policy indicates so; synchronously before a shutdown.
+            if (logExceptionToFile)
+                LogExceptionToFile(exception, shutdownApplicationAfterHandlingException, shutdownApplicationAfterHandlingException);
 
             ///Shutdown the application if the policy indicates so.
             if (shutdownApplicationAfterHandlingException)
@@ -95,7 +102,8 @@ namespace SyvoMex.Modules.SharedServices.Services
         /// </summary>
         /// <param name="exception"></param>
         /// <param name="callingWindow"></param>
-        private void DisplayErrorMessage(Exception exception, Window callingWindow)
+        /// <param name="applicationWillShutdown">true when the application shuts down after the message</param>
+        private void DisplayErrorMessage(Exception exception, Window callingWindow, bool applicationWillShutdown)
         {
             ///In the event no calling window is passed, attempt to locate the main application window.
             if (callingWindow == null)
@@ -124,7 +132,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 messageToDisplay = exception.Message;
             }
 
-            var finalMesssageToDisplay = $"SyvoMex encountered an unexpected error and must shutown.{Environment.NewLine}If this problem persists, contact the developer with the following information:{Environment.NewLine}{Environment.NewLine}{messageToDisplay}";
+            var finalMesssageToDisplay = $"SyvoMex encountered an unexpected error{(applicationWillShutdown ? " and must shut down" : "")}.{Environment.NewLine}If this problem persists, contact the developer with the following information:{Environment.NewLine}{Environment.NewLine}{messageToDisplay}";
             var messageBoxTitle = "SyvoMex Error";
 
             if (callingWindow != null)

@@ -22,6 +22,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         public Guid RegisterExternalProcess(ProcessStartInfo startInfo)
         {
             Guid externalProcessGuid = Guid.NewGuid();
+            startInfo.UseShellExecute = true; // documents and web addresses open through the shell, as on .NET Framework
 
             _externalProcessesAndMetadataLookup.Add(externalProcessGuid, startInfo);
 
@@ -30,6 +31,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
         public void LaunchProcess(ProcessStartInfo startInfo)
         {
+            startInfo.UseShellExecute = true; // documents and web addresses open through the shell, as on .NET Framework
             try
             {
                 using (var proc = new Process { StartInfo = startInfo })

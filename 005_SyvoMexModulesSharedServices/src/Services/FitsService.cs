@@ -66,7 +66,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 else
                 {
                     // Add header information
-                    h.AddValue("SIMPLE", "T", "");
+                    h.AddValue("SIMPLE", true, "Conforms to the FITS standard");
                     h.AddValue("BITPIX", imageEntity.BitsPerPixel, "Bits per pixel");
                     h.AddValue("NAXIS", 2, "Number of pixel axes");
                     h.AddValue("NAXIS1", imageEntity.ImageWidth, "Width of image (in pixels)");
@@ -110,7 +110,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     }
                     if (!double.IsNaN(imageEntity.ImageCentreRa) && !double.IsNaN(imageEntity.ImageCentreDec))
                     {
-                        h.AddValue("RA", imageEntity.ImageCentreRa, "Centre of image RA (decimal hours)");
+                        h.AddValue("RA", imageEntity.ImageCentreRa, "Centre of image RA (decimal degrees)");
                         h.AddValue("DEC", imageEntity.ImageCentreDec, "Centre of image DEC (decimal degrees)");
                     }
                     if (imageEntity.Gain != null)
@@ -123,7 +123,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     }
                     if (!string.IsNullOrWhiteSpace(imageEntity.ImageMarkerString))
                     {
-                        h.AddValue("XTENSION", imageEntity.ImageMarkerString, "Image type marker");
+                        h.AddValue("IMAGEMRK", imageEntity.ImageMarkerString, "Image type marker");
                     }
 
                     // Add the observing conditions data items
@@ -266,7 +266,8 @@ namespace SyvoMex.Modules.SharedServices.Services
                                 if (x.Header != null)
                                 {
                                     var bzeroLoadValue = x.Header.GetIntValue("BZERO");
-                                    var bscaleLoadValue = x.Header.GetDoubleValue("BSCALE");
+                                    var bscaleLoadValue = x.Header.GetDoubleValue("BSCALE", 1);
+                                    var bitsPerPixel = x.Header.GetIntValue("BITPIX");
                                     var imageWidthLoadValue = x.Header.GetIntValue("NAXIS1");
                                     var imageHeightLoadValue = x.Header.GetIntValue("NAXIS2");
                                     var data = !useMultiCoreProcessing
@@ -285,33 +286,32 @@ namespace SyvoMex.Modules.SharedServices.Services
                                             maxDegreeOfParallelism);
                                     var ra = x.Header.GetDoubleValue("RA", double.NaN);
                                     var dec = x.Header.GetDoubleValue("DEC", double.NaN);
-                                    var expTime = x.Header.GetIntValue("EXPTIME");
-                                    var gain = x.Header.GetFloatValue("GAIN");
-                                    var camTemp = x.Header.GetFloatValue("DET-TEMP");
+                                    var expTime = x.Header.GetDoubleValue("EXPTIME");
+                                    var gain = x.Header.GetDoubleValue("GAIN", double.NaN);
+                                    var camTemp = x.Header.GetDoubleValue("DET-TEMP", double.NaN);
                                     var camera = x.Header.GetStringValue("CAMERA");
                                     var cameraSensorType = ConvertToCameraSensorType(x.Header.GetStringValue("SENSTYPE"));
-                                    var scopeFocalLength = x.Header.GetDoubleValue("FOCALLEN");
                                     var hasReachedMaxExpTimeValue = ConvertToNullBool(x.Header.GetIntValue("MAXEXP"));
                                     var creator = x.Header.GetStringValue("CREATOR");
                                     var objName = x.Header.GetStringValue("OBJECT");
                                     var telescope = x.Header.GetStringValue("TELESCOP");
                                     var filter = x.Header.GetStringValue("FILTER");
                                     var observer = x.Header.GetStringValue("OBSERVER");
-                                    var siteLat = x.Header.GetStringValue("SITELAT");
-                                    var siteLong = x.Header.GetStringValue("SITELONG");
-                                    var utcObsDateTime = x.Header.GetDoubleValue("DATE-OBS");
-                                    var localObsDateTime = x.Header.GetDoubleValue("DATE-LOC");
+                                    var siteLat = x.Header.GetDoubleValue("SITELAT");
+                                    var siteLong = x.Header.GetDoubleValue("SITELONG");
+                                    var utcObsDateTime = x.Header.GetStringValue("DATE-OBS");
+                                    var localObsDateTime = x.Header.GetStringValue("DATE-LOC");
                                     var imageMarker = x.Header.GetStringValue("IMAGEMRK");
                                     var pixWidth = x.Header.GetDoubleValue("XPIXSZ");
                                     var pixHeight = x.Header.GetDoubleValue("YPIXSZ");
 
                                     // Populate image entity object
-                                    var imageEntity = new ImageEntity(data, expTime, imageWidthLoadValue,
-                                        imageHeightLoadValue, gain, camTemp, camera, cameraSensorType, scopeFocalLength,
-                                        hasReachedMaxExpTimeValue, creator, objName, telescope, filter, observer, siteLat, siteLong,
-                                        utcObsDateTime, localObsDateTime, null, null,
-                                        !double.IsNaN(ra) ? ra : (double?)null, !double.IsNaN(dec) ? dec : (double?)null,
-                                        x.Header, pixWidth, pixHeight, ConvertHeaderToObservingConditions(x),
+                                    var imageEntity = new ImageEntity(data, bitsPerPixel, imageWidthLoadValue,
+                                        imageHeightLoadValue, (float)pixWidth, (float)pixHeight, camera, cameraSensorType, expTime,
+                                        hasReachedMaxExpTimeValue, objName, creator, telescope, filter, observer,
+                                        utcObsDateTime, localObsDateTime, siteLat, siteLong, null, null,
+                                        !double.IsNaN(gain) ? gain : (double?)null, !double.IsNaN(camTemp) ? camTemp : (double?)null,
+                                        x.Header, ra, dec, ConvertHeaderToObservingConditions(x),
                                         imageMarker);
 
                                     // Add all additional FITS record header values to additional user data dictionary
@@ -359,9 +359,9 @@ namespace SyvoMex.Modules.SharedServices.Services
                 catch (Exception ex)
                 {
                     _exceptionHandlingService.HandleException(ex,
-                        ExceptionHandlingPolicy.LogAndSuppressWithUiPopupOnDebug,
-                        MessageOrigin.ServiceMessage);
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ex.ToString(), MessageOrigin.ServiceMessage, LogSeverity.Critical));
+                        ExceptionHandlingPolicy.LogRecover,
+                        MessageOrigin.General);
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ex.ToString(), MessageOrigin.General, LogSeverity.Critical));
                     throw;
                 }
             });
@@ -392,16 +392,18 @@ namespace SyvoMex.Modules.SharedServices.Services
 
             foreach (var dictionaryItem in dictionary.Where(item => item.Value != creationDateTimeKeyword))
             {
-                try
-                {
-                    typeof(ObservingConditionsEntity).GetProperty(dictionaryItem.Key)
-                        .SetValue(observingConditions, hdu.Header.GetDoubleValue(dictionaryItem.Value));
-                }
-                catch (Exception)
+                var property = typeof(ObservingConditionsEntity).GetProperty(dictionaryItem.Key);
+
+                if (property.PropertyType == typeof(string))
                 {
                     // Some items are not doubles (like cloud cover as a string ie. "Partly cloudy")
-                    typeof(ObservingConditionsEntity).GetProperty(dictionaryItem.Key)
-                        .SetValue(observingConditions, hdu.Header.GetStringValue(dictionaryItem.Value));
+                    property.SetValue(observingConditions, hdu.Header.GetStringValue(dictionaryItem.Value));
+                }
+                else
+                {
+                    // A keyword that is absent (the writer skips null values) stays null instead of 0
+                    var value = hdu.Header.GetDoubleValue(dictionaryItem.Value, double.NaN);
+                    property.SetValue(observingConditions, double.IsNaN(value) ? (double?)null : value);
                 }
             }
 

@@ -130,7 +130,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
             #endregion
 
-            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"FolderManagementService: settings have been updated", MessageOrigin.FileOperation, LogSeverity.Debug));
+            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"FolderManagementService: settings have been updated", MessageOrigin.General, LogSeverity.Debug));
             _updateFolderManagementSettings = false;
         }
 
@@ -155,12 +155,12 @@ namespace SyvoMex.Modules.SharedServices.Services
                 }
 
                 // Create message to show
-                message = $"{"Performed folder management check"}{DateTime.Now.ToString("u", CultureInfo.CurrentCulture)}, {deletedFilesInCycle} item(s) deleted during this check.  Since startup a total of {_deletedFilesSinceStartup}";
+                message = $"{"Performed folder management check: "}{DateTime.Now.ToString("u", CultureInfo.CurrentCulture)}, {deletedFilesInCycle} item(s) deleted during this check.  Since startup a total of {_deletedFilesSinceStartup}";
             }
             catch (Exception ex)
             {
-                _exceptionHandlingService.HandleException(new ApplicationException($"{@"FolderManagementService exception: "}{ex.Message}", ex), ExceptionHandlingPolicy.LogAndShowMessageBoxAndContinue, MessageOrigin.General);
-                message = $"{"Performed folder management check failed"}{DateTime.Now.ToString("u", CultureInfo.CurrentCulture)}{@". See messages log for details."}";
+                _exceptionHandlingService.HandleException(new ApplicationException($"{@"FolderManagementService exception: "}{ex.Message}", ex), ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
+                message = $"{"Performed folder management check failed: "}{DateTime.Now.ToString("u", CultureInfo.CurrentCulture)}{@". See messages log for details."}";
             }
 
             _eventAggregator.GetEvent<NotificationEvent>().Publish(new Tuple<string, string>(message, ""));
@@ -177,10 +177,10 @@ namespace SyvoMex.Modules.SharedServices.Services
             // Execute the desired folder management strategy
             switch (folderManagementSettings.FolderManagementStrategy)
             {
-                case FolderManagementStrategy.DeleteFoldersOlderThanMaximumDays:
+                case FolderManagementStrategy.ExpiryDate:
                     return DeleteExpiredFiles(folderFiles, folderManagementSettings.MaxDays, folderManagementSettings.DeleteEmptySubFolders, folderManagementSettings.FullFolderName);
 
-                case FolderManagementStrategy.DeleteFilesBeyondMaximumFolderSize:
+                case FolderManagementStrategy.FolderSize:
                     return DeleteSpaceHoggingFiles(folderFiles, folderManagementSettings.MaxFolderSizeMegabyte, folderManagementSettings.DeleteEmptySubFolders, folderManagementSettings.FullFolderName);
 
                 default:
@@ -219,7 +219,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 deletedDirectoriesInFolder = DeleteEmptySubFolders(directoriesWithFilesDeleted, folderName);
             }
 
-            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>($"Folder size management @ {folderName}: {deletedFilesInFolder} file(s) deleted and {deletedDirectoriesInFolder} subdirectories(s) deleted", MessageOrigin.FileOperation, LogSeverity.Debug));
+            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>($"Folder size management @ {folderName}: {deletedFilesInFolder} file(s) deleted and {deletedDirectoriesInFolder} subdirectories(s) deleted", MessageOrigin.General, LogSeverity.Debug));
 
             return deletedFilesInFolder + deletedDirectoriesInFolder;
         }
@@ -253,7 +253,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 deletedDirectoriesInFolder = DeleteEmptySubFolders(directoriesWithFilesDeleted, folderName);
             }
 
-            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>($"Time retention management @ {folderName}: {deletedFilesInFolder} file(s) deleted, {deletedDirectoriesInFolder} subdirectories(s) deleted", MessageOrigin.FileOperation, LogSeverity.Debug));
+            _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>($"Time retention management @ {folderName}: {deletedFilesInFolder} file(s) deleted, {deletedDirectoriesInFolder} subdirectories(s) deleted", MessageOrigin.General, LogSeverity.Debug));
 
             return deletedFilesInFolder + deletedDirectoriesInFolder;
         }

@@ -22,8 +22,6 @@ namespace SyvoMex.Modules.SharedServices.Services
 
         private bool _ftpLogFileTraceListenerIsActive;
 
-        private TraceListener _ftpLogWriter;
-
         public FtpService(IEventAggregator eventAggregator)
         {
             _eventAggregator = eventAggregator;
@@ -84,7 +82,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     GiveUpSecurityAndAcceptAnySshHostKey = true
                 };
 
-                var newFileToUploadName = $"/{fileToUpload}";
+                var newFileToUploadName = "_" + fileToUpload;
                 var newFileToUploadPath = newFileToUploadName;
                 var newFileToUploadCompletePath = fileToUpload;
 
@@ -95,7 +93,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     newFileToUploadCompletePath = $"{newFtpDirectory}/{fileToUpload}";
                 }
 
-                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Start transfer sftp from:" + sessionOptions.HostName, MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Start transfer sftp from:" + sessionOptions.HostName, MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
 
                 using (var session = new Session())
                 {
@@ -114,35 +112,35 @@ namespace SyvoMex.Modules.SharedServices.Services
                             await Task.Delay(100);
                             session.RemoveFile(newFileToUploadPath);
                             _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                                new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("SFTP deleted existing file: " + newFileToUploadName + ".", MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                                new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("SFTP deleted existing file: " + newFileToUploadName + ".", MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                             await Task.Delay(100);
                         }
                     }
 
                     session.PutFile(stream, newFileToUploadPath, transferOptions);
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                        new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("SFTP uploaded file: " + newFileToUploadName + ".", MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                        new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("SFTP uploaded file: " + newFileToUploadName + ".", MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
 
                     if (!doNotDeleteExistingtFileBeforeUpload && session.FileExists(newFileToUploadCompletePath))
                     {
                         await Task.Delay(100);
                         session.RemoveFile(newFileToUploadCompletePath);
                         _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                            new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Deleted existing file: " + fileToUpload + ".", MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                            new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Deleted existing file: " + fileToUpload + ".", MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     }
 
                     await Task.Delay(100);
                     session.MoveFile(newFileToUploadPath, newFileToUploadCompletePath);
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(
                         new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Renamed during sftp transfer:" + newFileToUploadName +
-                            " to: " + fileToUpload + ".", MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                            " to: " + fileToUpload + ".", MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                 }
 
                 return true;
             }
             catch (Exception exception)
             {
-                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Sftp exception:" + exception.Message, MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Sftp exception:" + exception.Message, MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                 throw;
             }
         }
@@ -161,9 +159,8 @@ namespace SyvoMex.Modules.SharedServices.Services
                     {
                         if (!_ftpLogFileTraceListenerIsActive)
                         {
-                            var logFile = Path.Combine(GlobalConstants.SettingsFileDirectoryFullPath, "FpLog.txt");
-                            _ftpLogWriter = new TextWriterTraceListener(logFile);
-                            FtpTrace.AddListener(_ftpLogWriter);
+                            // FluentFTP (.NET Standard build) traces to a file given by name
+                            FtpTrace.LogToFile = _ftpLogFileFullName;
                             FtpTrace.LogUserName = false;
                             FtpTrace.LogPassword = false;
                             FtpTrace.LogIP = false;
@@ -172,10 +169,9 @@ namespace SyvoMex.Modules.SharedServices.Services
                     }
                     else
                     {
-                        if (_ftpLogWriter != null)
+                        if (_ftpLogFileTraceListenerIsActive)
                         {
-                            FtpTrace.RemoveListener(_ftpLogWriter);
-                            _ftpLogWriter.Dispose();
+                            FtpTrace.LogToFile = null;
                             _ftpLogFileTraceListenerIsActive = false;
                         }
                     }
@@ -184,15 +180,15 @@ namespace SyvoMex.Modules.SharedServices.Services
 
                     var tempFileName = "_" + fileToUpload;
 
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Start transfer ftp to:" + ftp.Host, MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Start transfer ftp to:" + ftp.Host, MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     ftp.Connect();
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Connected to:" + ftp.Host + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Connected to:" + ftp.Host + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
 
                     await Task.Delay(100);
                     if (!string.IsNullOrWhiteSpace(destinationDirName))
                     {
                         ftp.SetWorkingDirectory(destinationDirName.Trim());
-                        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Changed ftp directory to:" + destinationDirName.Trim() + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Changed ftp directory to:" + destinationDirName.Trim() + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     }
 
                     await Task.Delay(100);
@@ -203,19 +199,19 @@ namespace SyvoMex.Modules.SharedServices.Services
                         {
                             ftp.DeleteFile(tempFileName);
                             _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                                new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Deleted temp ftp file:" + tempFileName + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                                new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Deleted temp ftp file:" + tempFileName + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                             await Task.Delay(100);
                         }
                     }
                     catch (Exception deleteException)
                     {
                         _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                            new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Could not delete ftp file:" + tempFileName + ", " + ReplyToString(ftp.LastReply) + ", error: " + deleteException.Message, MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                            new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Could not delete ftp file:" + tempFileName + ", " + ReplyToString(ftp.LastReply) + ", error: " + deleteException.Message, MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     }
 
-                    ftp.Upload(stream, tempFileName, FtpExists.Overwrite, false);
+                    ftp.Upload(stream, tempFileName, FtpRemoteExists.Overwrite, false);
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                        new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Uploaded temp ftp file: " + tempFileName + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                        new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Uploaded temp ftp file: " + tempFileName + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
 
                     await Task.Delay(100);
 
@@ -225,31 +221,31 @@ namespace SyvoMex.Modules.SharedServices.Services
                         {
                             ftp.DeleteFile(fileToUpload);
                             _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                                new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Deleted ftp file: " + fileToUpload + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                                new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Deleted ftp file: " + fileToUpload + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                             await Task.Delay(100);
                         }
                     }
                     catch (Exception deleteException)
                     {
                         _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                            new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Could not delete ftp file:" + fileToUpload + ", " + ReplyToString(ftp.LastReply) + ", error: " + deleteException.Message, MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                            new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Could not delete ftp file:" + fileToUpload + ", " + ReplyToString(ftp.LastReply) + ", error: " + deleteException.Message, MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     }
 
                     ftp.Rename(tempFileName, fileToUpload);
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(
                         new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Renamed during ftp transfer:" + tempFileName +
-                            " to: " + fileToUpload + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                            " to: " + fileToUpload + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
 
                     await Task.Delay(100);
                     ftp.Disconnect();
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(
-                        new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Disconnected from:" + ftp.Host + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                        new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Disconnected from:" + ftp.Host + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     return true;
                 }
                 catch (Exception exception)
                 {
                     ftp.Disconnect();
-                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Ftp exception:" + exception.Message + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Equipment, BitFactory.Logging.LogSeverity.Status));
+                    _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Ftp exception:" + exception.Message + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
                     throw;
                 }
             }

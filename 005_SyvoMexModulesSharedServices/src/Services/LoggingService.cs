@@ -79,7 +79,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     {
                         partialDir = GlobalConstants.SettingsFileDirectoryFullPath;
                     }
-                    var loggingFilePath = Path.Combine(partialDir, "SyvoMex_Logging_" + messageOrigin.ToString() + ".txt");
+                    var loggingFilePath = Path.Combine(partialDir, "Log" + messageOrigin.ToString() + ".txt");
 
                     CheckFileSize(loggingFilePath, settings.LogFileMaxBytes);
 
@@ -114,7 +114,7 @@ namespace SyvoMex.Modules.SharedServices.Services
             }
             catch (Exception e)
             {
-                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.MessageOnly);
+                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
             }
 
             if (_emailNotificationsEnabled && (logSeverity == LogSeverity.Critical || logSeverity == LogSeverity.Fatal))
@@ -125,7 +125,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 }
                 catch (Exception e)
                 {
-                    _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.MessageOnly);
+                    _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
                 }
 
             }
@@ -191,7 +191,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     _emailingAsyncLogger = null;
                     _emailLogger = null;
 
-                    _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.MessageOnly);
+                    _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
                 }
             }
         }

@@ -100,15 +100,15 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
 
         /// <summary>
-        /// A non-Idle status starts polling once: the first update runs immediately on the thread
-        /// pool and the timer is armed for the next one. An Idle status stops the timer and
+        /// A non-Stopped status starts polling once: the first update runs immediately on the thread
+        /// pool and the timer is armed for the next one. A Stopped status stops the timer and
         /// disconnects. None and Ftp sources never start polling.
         /// </summary>
         private async void OnOperationStatusChanged(OperationStatus operationStatus)
         {
             if (mSettings.WeatherInfoSource != WeatherInfoSource.None &&
                 mSettings.WeatherInfoSource != WeatherInfoSource.Ftp &&
-                (operationStatus != OperationStatus.Idle) && (!mObservingConditionsUpdateRunning))
+                (operationStatus != OperationStatus.Stopped) && (!mObservingConditionsUpdateRunning))
             {
                 mObservingConditionsUpdateRunning = true;
                 Task.Run(new Action(DoBackgroundWork));
@@ -117,9 +117,9 @@ namespace SyvoMex.Modules.SharedServices.Services
                 mUpdateTimer.Change(mObservingConditionsUpdateFrequencyMillis, -1);
             }
 
-            if ((operationStatus == OperationStatus.Idle) && mObservingConditionsUpdateRunning)
+            if ((operationStatus == OperationStatus.Stopped) && mObservingConditionsUpdateRunning)
             {
-                // Due time -1 disarms the timer, so no further ticks occur until a non-Idle status
+                // Due time -1 disarms the timer, so no further ticks occur until a non-Stopped status
                 // arrives.
                 mUpdateTimer.Change(-1, -1);
                 mObservingConditionsUpdateRunning = false;
@@ -153,7 +153,8 @@ namespace SyvoMex.Modules.SharedServices.Services
                 {
                     mExceptionHandlingService.HandleException(
                         new ApplicationException("Error during AllSkyCamera.Disconnect: " + ex.Message, ex),
-                        doLogCycling ? ExceptionHandlingPolicy.LogToFileAndOutputMessage : ExceptionHandlingPolicy.LogOnlyToFile);
+                        doLogCycling ? ExceptionHandlingPolicy.LogNotifyRecover : ExceptionHandlingPolicy.LogRecover,
+                        MessageOrigin.General);
                 }
                 finally
                 {
@@ -222,7 +223,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
                 // The ASCOM and OpenWeatherMap branches exclude each other, since each compares
                 // the same setting against a different value.
-                if (mSettings.WeatherInfoSource == WeatherInfoSource.AscomObservingConditions)
+                if (mSettings.WeatherInfoSource == WeatherInfoSource.Ascom)
                 {
                     if (this.primaryAscomObservingConditionsSource == null)
                     this.primaryAscomObservingConditionsSource = GetObservingConditionsSourceFromAscomDeviceId(mSettings.AscomObservationConditionsSource);
@@ -283,7 +284,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 mObservingConditionsUpdateOverdueNotificationIssued = false;
                 mCurrentObservingConditions = observingConditionsInfoEntity;
                 mEventAggregator.GetEvent<ObservingConditionsUpdatedEvent>().Publish(new Tuple<ObservingConditionsEntity, string>(mCurrentObservingConditions, DateTime.Now.ToString(LogConstants.LogDateTimeFormat) + " :: " + "Observing Conditions succesfully updated"));
-                mEventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Observing Conditions updated", MessageOrigin.ImagingInfoMessage, LogSeverity.Info));
+                mEventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Observing Conditions updated", MessageOrigin.General, LogSeverity.Info));
                 observingConditionsInfoEntity = null;
 
             }
@@ -293,14 +294,14 @@ namespace SyvoMex.Modules.SharedServices.Services
                 // the timestamp and error message.
                 mEventAggregator.GetEvent<ObservingConditionsUpdatedEvent>().Publish(new Tuple<ObservingConditionsEntity, string>(null, DateTime.Now.ToString(LogConstants.LogDateTimeFormat) + " :: " + "Observing Conditions update error:" + ex.Message));
                 mNumOfContinousTaskFailures += 1;
-                mExceptionHandlingService.HandleException(new ApplicationException("Error during ObservingConditionsUpdate - See inner exception for details: " + ex.Message, ex), ExceptionHandlingPolicy.LogOnlyToFile);
+                mExceptionHandlingService.HandleException(new ApplicationException("Error during ObservingConditionsUpdate - See inner exception for details: " + ex.Message, ex), ExceptionHandlingPolicy.LogRecover, MessageOrigin.General);
                 // With a maximum of 3, the fourth consecutive failure escalates. A critical
                 // exception escalates on its first occurrence.
                 if ((mNumOfContinousTaskFailures > mSettings.MaxContinuousTaskFailuresCount) || (ex is CriticalImagingLoopException))
                 {
                     if (!mObservingConditionsUpdateOverdueNotificationIssued)
                     {
-                        mEventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Observing Conditions update error:" + ex.Message, MessageOrigin.ImagingErrorMessage, LogSeverity.Critical));
+                        mEventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Observing Conditions update error:" + ex.Message, MessageOrigin.General, LogSeverity.Critical));
                         mObservingConditionsUpdateOverdueNotificationIssued = true;
                     }
                 }

@@ -309,7 +309,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
       foreach (var directory in applicationDirectories)
       {
-        var files = directory.GetFiles("user.config");
+        var files = directory.GetFiles(GlobalConstants.InUseSettingsFileName);
 
         if (files.Length > 0 && !sortedAvailableSettings.ContainsKey(directory.Name))
           sortedAvailableSettings.Add(directory.Name, files[0]);
@@ -402,7 +402,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
         catch (Exception ex)
         {
-          _exceptionHandlingService.HandleException(new ApplicationException("Could not copy settings file from user selection:", ex), ExceptionHandlingPolicy.Ignore);
+          _exceptionHandlingService.HandleException(new ApplicationException("Could not copy settings file from user selection:", ex), ExceptionHandlingPolicy.RecoverOnly, MessageOrigin.General);
         }
       }
 
@@ -435,7 +435,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       }
       catch (Exception ex)
       {
-        _exceptionHandlingService.HandleException(new ApplicationException("Could not restore backup file as destination file due to:", ex), ExceptionHandlingPolicy.Ignore);
+        _exceptionHandlingService.HandleException(new ApplicationException("Could not restore backup file as destination file due to:", ex), ExceptionHandlingPolicy.RecoverOnly, MessageOrigin.General);
       }
     }
     #endregion
@@ -496,7 +496,8 @@ namespace SyvoMex.Modules.SharedServices.Services
     /// <param name="updateCurrentSettings">If true, CurrentSettings will be replaced by the saved settings entity.</param>
     /// <param name="targetDirectory">Specifies the directory, where the settings file should be saved.
     /// If null or empty the global settings file directory will be used.</param>
-    /// <param name="raiseSettingsChanged">If true, the SettingsUpdatedEvent will be published.</param>
+    /// <param name="raiseSettingsChanged">If true, the SettingsUpdatedEvent will be published. It is also published
+    /// whenever the saved entity becomes the current settings, so that the running services see the change.</param>
     public async Task SaveSettingsAsync(SettingsEntity settingsEntity, bool updateCurrentSettings, bool updateAppResources = false, string targetDirectory = null, bool createBackupFile = false, bool raiseSettingsChanged = false)
     {
       await Task.Run(() =>
@@ -515,7 +516,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         ApplySettingsToResources();
 
 
-      if (raiseSettingsChanged)
+      if (raiseSettingsChanged || updateCurrentSettings)
         _eventAggregator.GetEvent<SettingsUpdatedEvent>().Publish(settingsEntity);
     }
 
@@ -545,18 +546,18 @@ namespace SyvoMex.Modules.SharedServices.Services
 
       var settings = settingsEntity; //do not try to serialize an Entity in a try/catch block
 
-      serializer.Serialize(settings, settingsFile);
-
-
+      // The backup keeps the previous settings file, so it is copied before the file is overwritten
       if (createBackupFile)
       {
         var existingSettingsFile = new FileInfo(settingsFile);
 
         if (existingSettingsFile.Exists && existingSettingsFile.Length > 0)
         {
-          GetSharpSerializer().Serialize(settingsEntity, Path.Combine(targetDirInfo.FullName, GlobalConstants.InUseSettingsFileName + GlobalConstants.BackUpFileSuffix));
+          existingSettingsFile.CopyTo(Path.Combine(targetDirInfo.FullName, GlobalConstants.InUseSettingsFileName + GlobalConstants.BackUpFileSuffix), true);
         }
       }
+
+      serializer.Serialize(settings, settingsFile);
 
       if (updateCurrentSettings)
         CurrentSettings = settingsEntity;
@@ -616,7 +617,7 @@ namespace SyvoMex.Modules.SharedServices.Services
     public SettingsEntity CreateDefaultSettings(bool isProVersion = false)
     {
       var settings = new SettingsEntity();
-      settings.CameraSensorType = CameraSensorType.Mono;
+      settings.CameraSensorType = CameraSensorType.Monochrome;
       settings.ZwoCameraGain = 90;
       settings.ZwoCameraOffset = 20;
       settings.ZwoCameraUsbLimit = 40;
@@ -631,7 +632,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       settings.FixedIntervalMode = true;
       settings.BinningFactor = 1;
       settings.ExposureTimeMilliseconds = 1000d;
-      settings.ExposureMode = ExposureMode.Auto;
+      settings.ExposureMode = ExposureMode.MedianTracker;
       settings.AutoExposureMedianTarget = 0.3;
       settings.AutoExposureTimeMinValueMilliseconds = 1d;
       settings.AutoExposureTimeMaxValueMilliseconds = 45000d;
@@ -641,12 +642,12 @@ namespace SyvoMex.Modules.SharedServices.Services
       settings.AutoExposureRegulationMaxStepMilliseconds = 5000d;
       settings.AutoExposureRegulationStartStepMaxExpTimePercent = 10;
       settings.AutoExposureSampleSize = 1;
-      settings.CoolingActivationMode = CoolingActivationMode.Manual;
-      settings.CoolingControlMode = CoolingControlMode.Basic;
+      settings.CoolingActivationMode = CoolingActivationMode.NoCooling;
+      settings.CoolingControlMode = CoolingControlMode.TargetTemperature;
       settings.CoolingTurnOffAtSystemStop = true;
       settings.MainWindowFontSize = 12d;
       settings.SuspendAutoClipStretchTarget = 0.5;
-      settings.FitsFileExtensionToUse = FitsFileExtension.Fits;
+      settings.FitsFileExtensionToUse = FitsFileExtension.fits;
       settings.LatestImageAutoClipSettingBlackPointAdjustment = 0.002;
       settings.LatestImageAutoClipSettingMidPointAdjustment = 0.008;
       settings.LatestImageProcessingFrequencySeconds = 60;
@@ -655,7 +656,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       settings.FitsTelescope = "All Sky Camera";
       settings.FitsFilter = "None";
       settings.FitsObject = "Sky";
-      settings.ImageProcessingMode = ImageProcessingMode.AutoClip;
+      settings.ImageProcessingMode = ImageProcessingMode.AutoClipStretch;
       settings.ImageProcessingAutoClipSettingBlackPointAdjustment = 0d;
       settings.ImageProcessingAutoClipSettingMidPointAdjustment = 0d;
       settings.ImageProcessingFixedClipSettingBlackPointAdjustment = 0.02;
@@ -697,13 +698,13 @@ namespace SyvoMex.Modules.SharedServices.Services
       settings.ImageProcessingOutputVideoFormat = VideoOutputFormat.Mp4;
       settings.ImageProcessingOutputVideoFramesPerSecond = 15;
       settings.ImageProcessingOutputVideoQuality = 23;
-      settings.OriginalsFolderManagementStrategy = FolderManagementStrategy.MaxSize;
+      settings.OriginalsFolderManagementStrategy = FolderManagementStrategy.FolderSize;
       settings.OriginalsFolderManagementMaxSizeMegabyte = 1000;
       settings.OriginalsFolderManagementNumberOfDaysToExpiry = 365;
-      settings.DetectionFolderManagementStrategy = FolderManagementStrategy.MaxSize;
+      settings.DetectionFolderManagementStrategy = FolderManagementStrategy.FolderSize;
       settings.DetectionFolderManagementMaxSizeMegabyte = 1000;
       settings.DetectionFolderManagementNumberOfDaysToExpiry = 365;
-      settings.ProcessingFolderManagementStrategy = FolderManagementStrategy.MaxSize;
+      settings.ProcessingFolderManagementStrategy = FolderManagementStrategy.FolderSize;
       settings.ProcessingFolderManagementMaxSizeMegabyte = 1000;
       settings.ProcessingFolderManagementNumberOfDaysToExpiry = 365;
       settings.LimitingApparentMagnitude = 4d;
@@ -712,9 +713,10 @@ namespace SyvoMex.Modules.SharedServices.Services
       settings.StarLabelTextFontFamilyString = "Arial";
       settings.TriggerManagementCycleSeconds = 30;
       settings.TriggerEntities = new List<TriggerEntity>();
+      settings.WeatherInfoSource = WeatherInfoSource.None;
       settings.WeatherUpdateFrequencySeconds = 300;
       settings.OpenWeatherMapApiUrl = "https://api.openweathermap.org/data/2.5/weather";
-      settings.OutgoingSmtpMailServerPort = 21;
+      settings.OutgoingSmtpMailServerPort = 25;
       settings.EnableLogging = true;
       settings.LogFileMaxBytes = 100000000;
       settings.MaxContinuousExceptionCount = 3;
@@ -928,18 +930,18 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
       }
 
-      if (settingsEntity.CameraTypeInUse == CameraType.NONE_SELECTED)
+      if (settingsEntity.CameraTypeInUse == CameraType.None)
       {
         if (settingsEntity.LastUsedCameraIsAltairCamera)
-          settingsEntity.CameraTypeInUse = CameraType.ALTAIR;
+          settingsEntity.CameraTypeInUse = CameraType.AltairAstro;
         else if (settingsEntity.LastUsedCameraIsAscomCamera)
-          settingsEntity.CameraTypeInUse = CameraType.ASCOM_ALPACA;
+          settingsEntity.CameraTypeInUse = CameraType.Ascom;
         else if (settingsEntity.LastUsedCameraIsIndiGoCamera)
-          settingsEntity.CameraTypeInUse = CameraType.INDI_GO;
+          settingsEntity.CameraTypeInUse = CameraType.Indigo;
         else if (settingsEntity.LastUsedCameraIsSxCamera)
-          settingsEntity.CameraTypeInUse = CameraType.SX;
+          settingsEntity.CameraTypeInUse = CameraType.StarlightXpress;
         else if (settingsEntity.LastUsedCameraIsZwoCamera)
-          settingsEntity.CameraTypeInUse = CameraType.ZWO;
+          settingsEntity.CameraTypeInUse = CameraType.AsiZwo;
       }
 
 
@@ -965,7 +967,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
         catch (Exception ex)
         {
-          _exceptionHandlingService.HandleException(new ApplicationException("Could not write out updated settings with multiple latest image settigns due to:", ex), ExceptionHandlingPolicy.Ignore);
+          _exceptionHandlingService.HandleException(new ApplicationException("Could not write out updated settings with multiple latest image settigns due to:", ex), ExceptionHandlingPolicy.RecoverOnly, MessageOrigin.General);
         }
       }
     }
@@ -976,13 +978,13 @@ namespace SyvoMex.Modules.SharedServices.Services
     /// </summary>
     private void HandleBasicVersionUpgrades(SettingsEntity settingsEntity)
     {
-      settingsEntity.CoolingActivationMode = CoolingActivationMode.Manual;
+      settingsEntity.CoolingActivationMode = CoolingActivationMode.NoCooling;
       settingsEntity.ImageProcessingOutputCreateStarTrail = false;
 
 
       //Reset camera type if raw file was used
-      if (settingsEntity.CameraTypeInUse == CameraType.RAW_FILE_READER)
-          settingsEntity.CameraTypeInUse = CameraType.NONE_SELECTED;
+      if (settingsEntity.CameraTypeInUse == CameraType.RawFileReader)
+          settingsEntity.CameraTypeInUse = CameraType.None;
 
       //Switch off pro settings
       settingsEntity.AutoStartPreviewOnAutoStart = false;
@@ -1110,10 +1112,16 @@ namespace SyvoMex.Modules.SharedServices.Services
 
             if (settings != null)
             {
-              if (!settings.HasAcceptedLicense && !ShowFirstStartDialogs())
+              if (!settings.HasAcceptedLicense)
               {
-                Environment.Exit(0);
-                return null;
+                if (!ShowFirstStartDialogs())
+                {
+                  Environment.Exit(0);
+                  return null;
+                }
+
+                // Stored with the upgrade save below, so the agreement is not asked again
+                settings.HasAcceptedLicense = true;
               }
 
               HandleSettingsUpgrades(settings, true);
@@ -1128,7 +1136,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 MessageBox.Show("The settings file could not be read due to: " + ex.Message + ". Do you want to continue and create new settings?",
                                 "Settings Problem", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.Yes) == MessageBoxResult.No)
             {
-              _exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.UserWarning);
+              _exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
               Environment.Exit(0);
             }
           }
@@ -1155,7 +1163,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       }
       catch (Exception ex)
       {
-        _exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.UserError);
+        _exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
       }
 
       return null;
@@ -1333,7 +1341,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
       validationViolations = new List<string>();
 
-      if (settings.CameraTypeInUse == CameraType.NONE_SELECTED)
+      if (settings.CameraTypeInUse == CameraType.None)
       {
         if (showWarningMessages)
         {
@@ -1346,7 +1354,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
       }
 
-      if (settings.CameraTypeInUse == CameraType.RAW_FILE_READER && !HasValidLicense)
+      if (settings.CameraTypeInUse == CameraType.RawFileReader && !HasValidLicense)
       {
         validationViolations.Add("The camera type raw file reader is only available in the pro version");
       }
@@ -1380,7 +1388,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       }
 
 
-      if (settings.CameraTypeInUse == CameraType.RAW_FILE_READER)
+      if (settings.CameraTypeInUse == CameraType.RawFileReader)
       {
         if (String.IsNullOrWhiteSpace(settings.RawFileReaderCameraRawfileExtension))
         {
@@ -1506,7 +1514,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
       if (settings.ProcessedImageShowTelescopeMarker && !settings.TelescopePositionMarkerEnable)
       {
-        validationViolations.Add("You selected to mark the position of the telescope in the processed image but the preview functions is switched off. Please correct this in the settings under Settings | Image Aquisition | Telescope Position Tracking.");
+        validationViolations.Add("You selected to mark the position of the telescope in the processed image but the telescope position tracking is switched off. Please correct this in the settings under Settings | Image Aquisition | Telescope Position Tracking.");
       }
 
 
@@ -1663,9 +1671,10 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
 
 
-        bool initialHorizontProjectionValue = (bool)settings.GetInitialValue(nameof(settings.LatestImageEnableHorizontProjection));
+        // Null for a session started without pre-existing settings (see above)
+        var initialHorizontProjectionValue = settings.GetInitialValue(nameof(settings.LatestImageEnableHorizontProjection)) as bool?;
 
-        if (settings.LatestImageEnableKeograms && !initialHorizontProjectionValue)
+        if (settings.LatestImageEnableKeograms && initialHorizontProjectionValue == false)
         {
           //this condition will warn for every single save, but only when pressing apply and having this feature seleceted
           bool keogramDefinedInLatestSettings = false;
@@ -1739,7 +1748,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       }
 
       if ((settings.KeepOriginalFiles) ||
-          ((settings.CameraTypeInUse == CameraType.RAW_FILE_READER) && ((bool)settings.RawFileReaderCameraArchiveOriginal)))
+          ((settings.CameraTypeInUse == CameraType.RawFileReader) && ((bool)settings.RawFileReaderCameraArchiveOriginal)))
       {
         try
         {
@@ -1754,7 +1763,8 @@ namespace SyvoMex.Modules.SharedServices.Services
         }
       }
 
-      if (settings.EnableLogging)
+      // An empty logging directory means the settings folder (see LoggingService)
+      if (settings.EnableLogging && !string.IsNullOrWhiteSpace(settings.LoggingDirectory))
       {
         try
         {
@@ -1775,7 +1785,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         {
           if (!new DirectoryInfo(settings.ImageProcessingOutputVideoSaveFolder).Exists)
           {
-            validationViolations.Add("The directory where videos will be saved does not exist. Please select an existing directory to keep the logs.");
+            validationViolations.Add("The directory where videos will be saved does not exist. Please select an existing directory to keep the videos.");
           }
         }
         catch (Exception)
@@ -1806,7 +1816,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         validationViolations.Add("You have not selected to execute image processing but created videos. This is not a possible combination, since videos are created by image processing. Please select to run image processing or turn of the creation of videos.");
       }
 
-      if (settings.ContinuousAcquisitionMode == ContinuousAcquisitionMode.RepeatManyTimes)
+      if (settings.ContinuousAcquisitionMode == ContinuousAcquisitionMode.Continuous)
       {
         if (settings.ImageProcessingOutputCreateVideo)
           validationViolations.Add("Creation of videos is not allowed when video aquisition is set to many clips. Creation of videos requires one continues aquisition of unlimited length and there needs to be a stopping time in the settings. Please either switch off creation of videos or change the settings for continous aquisition to allow the creation of videos.");

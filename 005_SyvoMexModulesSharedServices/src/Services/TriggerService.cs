@@ -3,6 +3,7 @@ using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Events;
 using SyvoMex.Common.Infrastructure.Exceptions;
 using SyvoMex.Common.Infrastructure.Interfaces;
+using SyvoMex.Modules.SharedServices.Properties;
 using BitFactory.Logging;
 using Expressive;
 using Prism.Events;
@@ -192,7 +193,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 foreach (TriggerEntity newTriggerEntity in currentSettings.TriggerEntities.OrderBy(x => x.TriggerSequenceNumber))
                     lTriggers.Add(newTriggerEntity.GetClone());
 
-            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceParameterUpdate, MessageOrigin.AsynchronousService, LogSeverity.Info));
+            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceParameterUpdate, MessageOrigin.Triggers, LogSeverity.Info));
 
             bUpdateCachedParameters = false;
         }
@@ -212,7 +213,7 @@ namespace SyvoMex.Modules.SharedServices.Services
             currentTriggerActionExtractedValues.Clear();
 
             // First evaluate all triggers that extract values from files
-            foreach (var lCurrentTime in lTriggers.Where(x => x.TriggerActionFileName.ToLower().StartsWith(@"regex:") || x.TriggerActionFileName.ToLower().StartsWith(@"readfile:")))
+            foreach (var lCurrentTime in lTriggers.Where(x => (x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"regex:") || (x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"readfile:")))
                 try
                 {
                     EvaluateTriggerCondition(lCurrentTime);
@@ -225,7 +226,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 }
 
             // Then evaluate all other triggers
-            foreach (var lCurrentTime in lTriggers.Where(x => !x.TriggerActionFileName.ToLower().StartsWith(@"regex:") && !x.TriggerActionFileName.ToLower().StartsWith(@"readfile:")))
+            foreach (var lCurrentTime in lTriggers.Where(x => !(x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"regex:") && !(x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"readfile:")))
                 try
                 {
                     EvaluateTriggerCondition(lCurrentTime);
@@ -236,6 +237,9 @@ namespace SyvoMex.Modules.SharedServices.Services
                     bCycleFailure = true;
                     HandleTriggerCycleException(e);
                 }
+
+            // The forced first evaluation after service start applies to every trigger of the first cycle
+            bFirstTriggerEvaluationAfterServiceStartDone = false;
 
             // Publish Script input variables to UI for information / trouble shooting
             eventAggregator.GetEvent<TriggerServiceExtractedValuesUpdatedEvent>().Publish(currentTriggerActionExtractedValues);
@@ -260,14 +264,14 @@ namespace SyvoMex.Modules.SharedServices.Services
             // Increase the cycle failure counter
             nContinuousTriggerServiceCycleFailures++;
 
-            exceptionHandlingService.HandleException(new ApplicationException(Resources.ExceptionMessageTriggerThreadException + e.Message, e), ExceptionHandlingPolicy.NotifyOnceViaUserInterface, MessageOrigin.AsynchronousService, null);
+            exceptionHandlingService.HandleException(new ApplicationException(Resources.ExceptionMessageTriggerThreadException + e.Message, e), ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.Triggers, null);
 
             // If exceptions appear continiously for more than the allowed count or a critical exception appears, log the issue once
             if (nContinuousTriggerServiceCycleFailures > currentSettings.MaxContinuousTaskFailuresCount || e is CriticalImagingLoopException)
             {
                 if (!bLoggedTriggerServiceIssue)
                 {
-                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerThreadException + e.Message, MessageOrigin.AsynchronousService, LogSeverity.Critical));
+                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerThreadException + e.Message, MessageOrigin.Triggers, LogSeverity.Critical));
 
                     bLoggedTriggerServiceIssue = true;
                 }
@@ -289,7 +293,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 var lSecondsSinceLastTrigger = lTriggerDeltaTime.TotalSeconds;
                 if (lSecondsSinceLastTrigger < currentTriggerEntity.TriggerPauseInterval)
                 {
-                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageSecondsToNextCheckText + lSecondsSinceLastTrigger.ToString(), MessageOrigin.AsynchronousService, LogSeverity.Info));
+                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageSecondsToNextCheckText + lSecondsSinceLastTrigger.ToString(), MessageOrigin.Triggers, LogSeverity.Info));
                     return;
                 }
             }
@@ -304,26 +308,23 @@ namespace SyvoMex.Modules.SharedServices.Services
                 lTriggerVariables.Add(variableString, GetTriggerVariableContent(variableString, currentTriggerEntity));
             }
 
-            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerServiceEvalVariablesText + string.Join(Resources.GeneralStringDelimeter, currentTriggerEntity.EntityPropertiesToStringDictionary().Select(x => x.Key + " = " + x.Value).ToList()) + Resources.LogMessageTriggerServiceScriptVariablesText + string.Join(Resources.GeneralStringDelimeter, lTriggerVariables.Select(x => x.Key + " = " + x.Value).ToList()), MessageOrigin.AsynchronousService, LogSeverity.Info));
+            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerServiceEvalVariablesText + string.Join(Resources.GeneralStringDelimeter, currentTriggerEntity.EntityPropertiesToStringDictionary().Select(x => x.Key + " = " + x.Value).ToList()) + Resources.LogMessageTriggerServiceScriptVariablesText + string.Join(Resources.GeneralStringDelimeter, lTriggerVariables.Select(x => x.Key + " = " + x.Value).ToList()), MessageOrigin.Triggers, LogSeverity.Info));
 
             // Evaluate the expression and store the result in a control variable
             var bInternalTriggerEvalResult = (bool)lTriggerTestExpression.Evaluate(lTriggerVariables);
 
-            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerChangeEvaluation + bInternalTriggerEvalResult.ToString(), MessageOrigin.AsynchronousService, LogSeverity.Info));
+            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerChangeEvaluation + bInternalTriggerEvalResult.ToString(), MessageOrigin.Triggers, LogSeverity.Info));
 
             // Check if the trigger should be processed repeatedly and if the evlaluation expression was repeated; otherwise discard the event. If already evaluated as true after service start, do not discard the event (regardless of TriggerRepeatType)
-            if (currentTriggerEntity.TriggerRepeatType == TriggerRepeatType.OnceEvaluationIsMatched && currentTriggerEntity.LastTriggerStatus == bInternalTriggerEvalResult && (!currentTriggerEntity.AlwaysTreatFirstEvaluationAsChange || !bFirstTriggerEvaluationAfterServiceStartDone))
+            if (currentTriggerEntity.TriggerRepeatType == TriggerRepeatType.Change && currentTriggerEntity.LastTriggerStatus == bInternalTriggerEvalResult && (!currentTriggerEntity.AlwaysTreatFirstEvaluationAsChange || !bFirstTriggerEvaluationAfterServiceStartDone))
             {
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerServiceNoTriggerChange, MessageOrigin.AsynchronousService, LogSeverity.Info));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerServiceNewEvaluation + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerServiceNoTriggerChange, MessageOrigin.Triggers, LogSeverity.Info));
             }
             else
             {
                 // Evaluate the action
                 EvaluateAction(currentTriggerEntity, bInternalTriggerEvalResult);
             }
-
-            // Make sure to clear the bFirstTriggerEvaluationDone control variable after first evaluation
-            bFirstTriggerEvaluationAfterServiceStartDone = false;
 
             // Store the evaluation result in the trigger.
             currentTriggerEntity.LastTriggerStatus = bInternalTriggerEvalResult;
@@ -445,11 +446,11 @@ namespace SyvoMex.Modules.SharedServices.Services
         private void UpdateOperationStatus(OperationStatus newOperationStatus)
         {
             // Disable the trigger check process once the operation is stopped.
-            if (bOperationRunning && newOperationStatus == OperationStatus.NotStarted)
+            if (bOperationRunning && newOperationStatus == OperationStatus.Stopped)
                 tTriggerMonitor.Change(-1, -1);
 
             // Start the trigger check process once the operation is started.
-            if (!bOperationRunning && newOperationStatus != OperationStatus.NotStarted)
+            if (!bOperationRunning && newOperationStatus != OperationStatus.Stopped)
             {
                 //RESET the variable controlling trigger check process timing.
                 bFirstTriggerEvaluationAfterServiceStartDone = true;
@@ -458,7 +459,7 @@ namespace SyvoMex.Modules.SharedServices.Services
             }
             
             // Store thte operation status indicator in a local variable reference
-            bOperationRunning = newOperationStatus != OperationStatus.NotStarted;
+            bOperationRunning = newOperationStatus != OperationStatus.Stopped;
         }
 
         /// <summary>
@@ -482,7 +483,7 @@ namespace SyvoMex.Modules.SharedServices.Services
             // Skip execution if no script is given
             if (String.IsNullOrWhiteSpace(sActionFileName))
             {
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerActionMessage + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerActionExecutionSkipped + bActionType.ToString(), MessageOrigin.AsynchronousService, LogSeverity.Status));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerActionMessage + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerActionExecutionSkipped + bActionType.ToString(), MessageOrigin.Triggers, LogSeverity.Status));
                 return;
             }
 
@@ -498,7 +499,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 else
                     externalProcessService.LaunchProcess(new ProcessStartInfo(sActionFileName, sActionArguments));
 
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerActionMessage + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerActionExecutionSuccessful + bActionType.ToString(), MessageOrigin.AsynchronousService, LogSeverity.Status));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageTriggerActionMessage + currentTriggerEntity.TriggerName + Resources.LogMessageTriggerActionExecutionSuccessful + bActionType.ToString(), MessageOrigin.Triggers, LogSeverity.Status));
                 // Set the new trigger activation time stamp
                 currentTriggerEntity.LastTriggerActivationUtcDateTime = DateTime.UtcNow;
             }
@@ -517,7 +518,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         /// <exception cref="System.ApplicationException"></exception>
         private void HandleRegexParametersFromFile(string TriggerActionFileName, string TriggerActionArguments, TriggerEntity currentTriggerEntity)
         {
-            var lArgumentParameter = TriggerActionFileName.Replace(RegexExtractionHandlerIndicatorString, "").Split(',');
+            var lArgumentParameter = TriggerActionFileName.Substring(RegexExtractionHandlerIndicatorString.Length).Split(',');
             var sRegexString = TriggerActionArguments;
 
             // The action file string has to hold exactly the file path and the variable name
@@ -546,11 +547,11 @@ namespace SyvoMex.Modules.SharedServices.Services
                     return;
                 }
 
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileExpressionErrorPartOne + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionErrorPartFour, MessageOrigin.AsynchronousService, LogSeverity.Status));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileExpressionErrorPartOne + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionErrorPartFour, MessageOrigin.Triggers, LogSeverity.Status));
             }
             else
             {
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileExpressionErrorPartOne + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionErrorPartThree, MessageOrigin.AsynchronousService, LogSeverity.Status));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileExpressionErrorPartOne + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionErrorPartThree, MessageOrigin.Triggers, LogSeverity.Status));
             }
 
             // After error logging clear the variable to prevent stale use
@@ -566,9 +567,9 @@ namespace SyvoMex.Modules.SharedServices.Services
         private void HandleKeyValueParametersFromFile(string FileActionFileString, string StringEncodingCustomEncodingActionArguments, TriggerEntity currentTriggerEntity )
         {
             // Get the text file real file path string
-            var sFileActionInputFileString = FileActionFileString.Replace(FileReadExtractionHandlerIdicatorString, "");
+            var sFileActionInputFileString = FileActionFileString.Substring(FileReadExtractionHandlerIdicatorString.Length);
 
-            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileOpenAttempt + FileActionFileString, MessageOrigin.AsynchronousService, LogSeverity.Status));
+            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileOpenAttempt + FileActionFileString, MessageOrigin.Triggers, LogSeverity.Status));
 
             // Use UTF8 encoding as default.
             var lFileEncoding = Encoding.UTF8;
@@ -579,11 +580,11 @@ namespace SyvoMex.Modules.SharedServices.Services
                 try
                 {
                     lFileEncoding = Encoding.GetEncoding(StringEncodingCustomEncodingActionArguments);
-                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileEncodingDetermined + lFileEncoding.EncodingName, MessageOrigin.AsynchronousService, LogSeverity.Status));
+                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileEncodingDetermined + lFileEncoding.EncodingName, MessageOrigin.Triggers, LogSeverity.Status));
                 }
                 catch (Exception e)
                 {
-                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileEncodingUndeterminable + StringEncodingCustomEncodingActionArguments + Resources.LogMessageLogFileOpenErrorWithInfo + e.Message, MessageOrigin.AsynchronousService, LogSeverity.Status));
+                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileEncodingUndeterminable + StringEncodingCustomEncodingActionArguments + Resources.LogMessageLogFileOpenErrorWithInfo + e.Message, MessageOrigin.Triggers, LogSeverity.Status));
                 }
             }
 
@@ -605,7 +606,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
                 }
 
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + String.Format(Resources.LogMessageLogFileOpenSuccess, lFileTextParts.Length), MessageOrigin.AsynchronousService, LogSeverity.Info));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + String.Format(Resources.LogMessageLogFileOpenSuccess, lFileTextParts.Length), MessageOrigin.Triggers, LogSeverity.Info));
 
                 foreach (var sCurrentFileLine in lFileTextParts)
                 {
@@ -618,19 +619,19 @@ namespace SyvoMex.Modules.SharedServices.Services
                         if (currentTriggerActionExtractedValues.ContainsKey(sVariableName))
                         {
                             currentTriggerActionExtractedValues[sVariableName] = sVariableValue;
-                            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionUpdateKey + sVariableName + Resources.LogMessageLogFileExpressionUpdateValue + sVariableValue, MessageOrigin.AsynchronousService, LogSeverity.Info));
+                            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionUpdateKey + sVariableName + Resources.LogMessageLogFileExpressionUpdateValue + sVariableValue, MessageOrigin.Triggers, LogSeverity.Info));
                         }
                         else
                         {
                             currentTriggerActionExtractedValues.Add(sVariableName, sVariableValue);
-                            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionNewKey + sVariableName + Resources.LogMessageLogFileExpressionUpdateValue + sVariableValue, MessageOrigin.AsynchronousService, LogSeverity.Info));
+                            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileExpressionNewKey + sVariableName + Resources.LogMessageLogFileExpressionUpdateValue + sVariableValue, MessageOrigin.Triggers, LogSeverity.Info));
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileOpenError + e.Message, MessageOrigin.AsynchronousService, LogSeverity.Status));
+                eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(Resources.LogMessageLogFileParameterAction + currentTriggerEntity.TriggerName + Resources.LogMessageLogFileOpenError + e.Message, MessageOrigin.Triggers, LogSeverity.Status));
             }
         }
 

@@ -15,7 +15,7 @@ using Xceed.Wpf.Toolkit;
 
 namespace SyvoMex.Modules.Main.ViewModels
 {
-    class BadPixelMapViewModel : BindableBase
+    public class BadPixelMapViewModel : BindableBase
     {
         private readonly IEventAggregator eventAggregator;
         private readonly IBadPixelMapService badPixelMapService;
@@ -45,7 +45,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             this.eventAggregator = eventAggregator;
             this.badPixelMapService = badPixelMapService;
 
-            eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Subscribe((x) => { AcquisitionInProgress = !(x.Item1 == AcquisitionStatus.Stopped); }, ThreadOption.UIThread);
+            eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Subscribe((x) => { AcquisitionInProgress = !(x.Item1 == AcquisitionStatus.Idle); }, ThreadOption.UIThread);
             eventAggregator.GetEvent<AcquireAdHocImagesCompletedEvent>().Subscribe(OnAcquireBadPixelMapImagesCompleted, ThreadOption.UIThread);
             eventAggregator.GetEvent<SettingsUpdatedEvent>().Subscribe((x) => { settings = x; }, ThreadOption.UIThread);
 

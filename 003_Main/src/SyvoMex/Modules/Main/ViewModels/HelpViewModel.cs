@@ -127,7 +127,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             }
             catch (Exception e)
             {
-                exceptionHandlingService.HandleException(new ApplicationException("Cannot open the license file location", e));
+                exceptionHandlingService.HandleException(new ApplicationException("Cannot open the license file location", e), ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
             }
         }
 
@@ -224,7 +224,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             // if the support group file url guid has not been initialized, then initialize the value
             if (supportGroupBrowserExternalProcessGuid == Guid.Empty)
             {
-                supportGroupBrowserExternalProcessGuid = externalProcessService.RegisterExternalProcess(new ProcessStartInfo("https://community.example/support-group/"));
+                supportGroupBrowserExternalProcessGuid = externalProcessService.RegisterExternalProcess(new ProcessStartInfo(GlobalConstants.SupportGroupLink));
             }
 
             // launch or show the support group guid
@@ -239,7 +239,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             // if the license key file url guid has not been initialized, then initialize the value
             if (proLicenseBrowserExternalProcessGuid == Guid.Empty)
             {
-                proLicenseBrowserExternalProcessGuid = externalProcessService.RegisterExternalProcess(new ProcessStartInfo("http://www.vendor.example/LicenseKeyPurchase"));
+                proLicenseBrowserExternalProcessGuid = externalProcessService.RegisterExternalProcess(new ProcessStartInfo(GlobalConstants.ProLicenseLink));
             }
 
             // launch or show the license key guid
@@ -283,7 +283,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             catch (Exception ex)
             {
                 // handle any errors
-                exceptionHandlingService.HandleException(ex);
+                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
             }
         }
         
@@ -326,9 +326,11 @@ namespace SyvoMex.Modules.Main.ViewModels
                         files.Add(to.Name);
                     }
 
+                    // LoggingService writes to the settings folder when no logging directory is set.
+                    var loggingDirectory = string.IsNullOrWhiteSpace(settingsService.CurrentSettings.LoggingDirectory) ? GlobalConstants.SettingsFileDirectoryFullPath : settingsService.CurrentSettings.LoggingDirectory;
                     foreach (var mo in Enum.GetValues(typeof(MessageOrigin)))
                     {
-                        var @do = new FileInfo(Path.Combine(settingsService.CurrentSettings.LoggingDirectory, "Log" + mo.ToString() + ".txt"));
+                        var @do = new FileInfo(Path.Combine(loggingDirectory, "Log" + mo.ToString() + ".txt"));
                         if (@do.Exists)
                         {
                             @do.CopyTo(Path.Combine(destination.FullName, @do.Name), true);
@@ -359,13 +361,13 @@ namespace SyvoMex.Modules.Main.ViewModels
                 settingsService.CurrentSettings.IsProVersion = true;
                 try
                 {
-                    await settingsService.SaveSettingsAsync(settingsService.CurrentSettings);
+                    await settingsService.SaveSettingsAsync(settingsService.CurrentSettings, true);
                     Process.Start(Application.ResourceAssembly.Location);
                     Environment.Exit(0);
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show("Unable to automatically save settings: " + e.Message, "Unable To Save Automatically", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    MessageBox.Show("Unable to automatically save settings: " + e.Message, "Unable To Save Automatically", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -393,13 +395,13 @@ namespace SyvoMex.Modules.Main.ViewModels
                 settingsService.CurrentSettings.IsProVersion = false;
                 try
                 {
-                    await settingsService.SaveSettingsAsync(settingsService.CurrentSettings);
+                    await settingsService.SaveSettingsAsync(settingsService.CurrentSettings, true);
                     Process.Start(Application.ResourceAssembly.Location);
                     Environment.Exit(0);
                 }
                 catch (Exception e)
                 {
-                    MessageBox.Show("Unable to automatically save settings: " + e.Message, "Unable To Save Automatically", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    MessageBox.Show("Unable to automatically save settings: " + e.Message, "Unable To Save Automatically", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }

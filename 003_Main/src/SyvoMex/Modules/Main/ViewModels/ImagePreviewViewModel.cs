@@ -1,6 +1,5 @@
 using SyvoMex.Common.External;
 using SyvoMex.Common.Infrastructure;
-using SyvoMex.Common.Infrastructure.Constants;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Events;
 using SyvoMex.Common.Infrastructure.Interfaces;
@@ -109,7 +108,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             eventAggregator.GetEvent<ImageProcessingStatusChangedEvent>().Subscribe(x => ProcessingInProgress = (x.Item1 != ImageProcessingStatus.Idle), ThreadOption.UIThread);
 
             // Subscribe to the operation status (if true then the system is running)
-            eventAggregator.GetEvent<OperationStatusChangedEvent>().Subscribe(x => SystemIsRunning = (x.Item1 != OperationStatus.Idle), ThreadOption.UIThread);
+            eventAggregator.GetEvent<OperationStatusChangedEvent>().Subscribe(x => SystemIsRunning = (x.Item1 != OperationStatus.Stopped), ThreadOption.UIThread);
 
             // close the preview window
             eventAggregator.GetEvent<SystemShutdownEvent>().Subscribe(x => OnCloseExternalPreview(), ThreadOption.UIThread);
@@ -605,7 +604,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries1 = new LineSeries
                 {
                     Color = OxyColors.Black,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -615,7 +613,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries2 = new LineSeries
                 {
                     Color = OxyColors.Red,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor
@@ -635,7 +632,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries1 = new LineSeries
                 {
                     Color = OxyColors.Red,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -643,7 +639,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries2 = new LineSeries
                 {
                     Color = OxyColors.Green,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -651,7 +646,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries3 = new LineSeries
                 {
                     Color = OxyColors.Blue,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -663,7 +657,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries4 = new LineSeries
                 {
                     Color = OxyColors.Red,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -671,7 +664,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries5 = new LineSeries
                 {
                     Color = OxyColors.Green,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -679,7 +671,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                 var lineSeries6 = new LineSeries
                 {
                     Color = OxyColors.Blue,
-                    Smooth = false,
                     StrokeThickness = 1,
                     TextColor = oxyAxisColor,
                     BrokenLineColor = oxyAxisColor,
@@ -747,7 +738,7 @@ namespace SyvoMex.Modules.Main.ViewModels
         private async void OnLoadFitsImage()
         {
             var extension = settingsService.CurrentSettings.FitsFileExtensionToUse.ToString();
-            var fileName = GetOpenFilePath(Environment.GetFolderPath(Environment.SpecialFolder.Personal), extension, StringConstants.FitsFiles + "|" + extension + "|" + StringConstants.AllFiles + "|*." + extension);
+            var fileName = GetOpenFilePath(Environment.GetFolderPath(Environment.SpecialFolder.Personal), extension, StringConstants.FitsFiles + "|*." + extension + "|" + StringConstants.AllFiles + "|*.*");
             if(!string.IsNullOrWhiteSpace(fileName))
             {
                 try
@@ -810,6 +801,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                     clipParameter = IsAutoClipStretch ? AutoBlackPointAdjustment : FixedBlackPoint;
                     stretchParameter = IsAutoClipStretch ? AutoStretchTarget : FixedMidPoint;
                 }
+                outputImageCreator.WhitePoint = (stretchPreviewImage && !IsAutoClipStretch) ? FixedWhitePoint : 1;
                 var imageTuple = await Task.Run(() =>
                 {
                     var magickImage = outputImageCreator.CreateMagickImageWithOverlay(originalImage,
@@ -846,7 +838,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 PreviewHasException = true;
                 PreviewExceptionMessage = GetExceptionMessage(ex);
                 PreviewUpdateInProgress = false;
-                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.DisplayAndLog, MessageOrigin.UserInterface);
+                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
             }
         }
 
@@ -916,7 +908,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             FixedBlackPoint = settingsService.CurrentSettings.ImageProcessingFixedClipSettingBlackPointAdjustment;
             FixedMidPoint = settingsService.CurrentSettings.ImageProcessingFixedClipSettingMidPointAdjustment;
             FixedWhitePoint = 1;
-            IsAutoClipStretch = (settingsService.CurrentSettings.ImageProcessingMode != ImageProcessingMode.ClipAndFixedStretch);
+            IsAutoClipStretch = (settingsService.CurrentSettings.ImageProcessingMode != ImageProcessingMode.FixedClipStretch);
         }
 
         private void OnCloseExternalPreview()

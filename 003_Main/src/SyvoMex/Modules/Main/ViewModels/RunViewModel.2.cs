@@ -13,15 +13,12 @@ using Polenter.Serialization;
 using Xceed.Wpf.Toolkit;
 using System.Windows.Threading;
 using System.Threading;
-using SyvoMex.Common.External.Interfaces;
 using Prism.Events;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
-using SyvoMex.Modules.Main.Services;
-using SyvoMex.Common.Infrastructure.Utilities;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using SyvoMex.Common.External.ZenraRio;
+using ZenraRio;
 using SyvoMex.Common.Infrastructure.Events;
 using OxyPlot.Axes;
 using OxyPlot.Annotations;
@@ -230,12 +227,12 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 		private void OnAquisitionStatusChanged(AcquisitionStatus acquisitionStatus)
 		{
-			this.AquisitionInProgress = acquisitionStatus == AcquisitionStatus.InProgress;
+			this.AquisitionInProgress = acquisitionStatus != AcquisitionStatus.Idle && acquisitionStatus != AcquisitionStatus.Stopped;
 		}
 
 		private void OnImageProcessingStatusChanged(ImageProcessingStatus imageProcessingStatus)
 		{
-			this.ProcessingInProgress = imageProcessingStatus == ImageProcessingStatus.InProgress;
+			this.ProcessingInProgress = imageProcessingStatus == ImageProcessingStatus.Processing;
 			switch (imageProcessingStatus)
 			{
 				case ImageProcessingStatus.OperationFailed:
@@ -248,6 +245,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 			}
 		}
 
+		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): RunViewModel.3-.7 hold the built copies.
+#if RUNVIEWMODEL_ALTERNATIVE_API
 		private async Task DisposeCamera(ICameraDevice camera)
 		{
 			await Task.Run(() =>
@@ -436,6 +435,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 				});
 		}
+#endif
 
 		private void OnRequestStopSingleAcquisition(bool stop)
 		{
@@ -461,7 +461,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 			{
 				if (this.LoopSingleAcquisitionsCommand.CanExecute(null))
 				{
-					this.OnLoopSingleAcquisitions(args.SaveImages, args.AcquisitionOverrideSettingsEntity);
+					this.RunContinuous(args.AcquisitionOverrideSettingsEntity, args.SaveImages);
 				}
 				else
 				{
@@ -472,7 +472,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 			{
 				if (this.RunOneAquisitionCommand.CanExecute(null))
 				{
-					OnRunOneAquisition(args.SaveImages, args.AcquisitionOverrideSettingsEntity);
+					RunSingle(args.SaveImages, args.AcquisitionOverrideSettingsEntity);
 				}
 				else
 				{
@@ -486,6 +486,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 			}
 		}
 
+		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): RunViewModel.3-.7 hold the built copies.
+#if RUNVIEWMODEL_ALTERNATIVE_API
 		private async void OnRunOneAquisition(bool saveImages, AcquisitionOverrideSettingsEntity acquisitionOverrideSettingsEntity = null)
 		{
 			await TaskUtilities.ExecuteLongRunningTask(async () =>
@@ -935,7 +937,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, false));
 						}
 
 						return;
@@ -949,14 +951,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, false));
 						}
 						return;
 					}
@@ -965,7 +967,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, false));
 					}
 				}
 			});
@@ -983,7 +985,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, false));
 						}
 
 						return;
@@ -997,14 +999,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, false));
 						}
 						return;
 					}
@@ -1013,7 +1015,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, false));
 					}
 				}
 			});
@@ -1031,7 +1033,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, false));
 						}
 
 						return;
@@ -1048,14 +1050,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, false));
 						}
 						return;
 					}
@@ -1064,7 +1066,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, false));
 					}
 				}
 			});
@@ -1130,7 +1132,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, false));
 						}
 
 						return;
@@ -1144,14 +1146,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, false));
 						}
 						return;
 					}
@@ -1160,11 +1162,12 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, false));
 					}
 				}
 			});
 		}
+#endif
 
 		private void OnSelectAscomCameraCommand()
 		{
@@ -1191,6 +1194,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 			IsBusy = false;
 		}
 
+		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): RunViewModel.3-.7 hold the built copies.
+#if RUNVIEWMODEL_ALTERNATIVE_API
 		private async Task<ICameraDevice> CreateCamera(bool isAutoStart)
 		{
 			var camera = default(ICameraDevice);
@@ -1264,7 +1269,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 				switch (CameraTypeInUse)
 				{
-					case CameraType.Sx:
+					case CameraType.StarlightXpress:
 						if (startSystem)
 						{
 							SelectedSxCameraHandle = new IntPtr(settings.LastUsedCameraId);
@@ -1289,7 +1294,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							return new AscomCamera.AscomCamera(settings);
 						}
 						return default;
-					case CameraType.Zwo:
+					case CameraType.AsiZwo:
 						if (startSystem)
 						{
 							SelectedZwoCameraId = settings.LastUsedCameraId;
@@ -1317,7 +1322,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							return new SvBonyCamera.SvBonyCamera(SelectedSvBonyCameraId, settings);
 						}
 						return default;
-					case CameraType.QHY:
+					case CameraType.Qhy:
 						if (startSystem)
 						{
 							SelectedQhyCameraId = settings.LastUsedCameraName;
@@ -1331,7 +1336,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							return new QhyCamera.QhyCamera(SelectedQhyCameraId, settings);
 						}
 						return default;
-					case CameraType.Altair:
+					case CameraType.AltairAstro:
 						if (startSystem)
 						{
 							SelectedAltairCameraId = settings.LastUsedCameraName;
@@ -1350,6 +1355,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				}
 			});
 		}
+#endif
 
 		private void OnSettingsUpdated()
 		{

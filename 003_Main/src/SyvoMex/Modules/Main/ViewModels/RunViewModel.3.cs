@@ -21,26 +21,20 @@ namespace SyvoMex.Modules.Main.ViewModels
         private void SetSystemOperationMessage()
         {
             var stringBuilder = new System.Text.StringBuilder();
-            var fontSize = 8 + Application.Current.MainWindow.FontSize + GlobalConstants.FontSizeDecrease;
 
-            foreach (var i in new double[] {fontSize})
-            {
-                stringBuilder.Append("GUI Font Size: " + i);
-            }
-
-            stringBuilder.Append($"\nSummary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
+            stringBuilder.Append($"Summary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
 
             switch (settings.ContinuousAcquisitionMode)
             {
-                case ContinuousAcquisitionMode.UseAquisitionPauseStartEndTimes:
-                    stringBuilder.Append($"No instructions available as this CPU-saving Run Mode has been selected.");
+                case ContinuousAcquisitionMode.NoAcquisitions:
+                    stringBuilder.Append($"\n\tNo instructions available as this CPU-saving Run Mode has been selected.");
                     break;
 
-                case ContinuousAcquisitionMode.UseFixedAquisitionStartEndTimes:
+                case ContinuousAcquisitionMode.FixedTimes:
                     stringBuilder.Append($"\n\tRun Type: Fixed time between {DateTime.Now.Date.AddMinutes(settings.FixedTimeAquisitionStartMinutes).ToString("t")} and {DateTime.Now.Date.AddMinutes(settings.FixedTimeAquisitionEndMinutes).ToString("t")}");
                     break;
 
-                case ContinuousAcquisitionMode.DuskDawn:
+                case ContinuousAcquisitionMode.NightTime:
                     if (currentAcquisitionStopStartTimes != null)
                     {
                         stringBuilder.Append($"\n\tRun Type: Sun Times (" +
@@ -55,7 +49,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                     }
 
                     break;
-                case ContinuousAcquisitionMode.AlwaysOn:
+                case ContinuousAcquisitionMode.Continuous:
                     stringBuilder.Append($"\n\tRun Type: Always On");
                     break;
 
@@ -63,7 +57,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                     break;
             }
 
-            if (settings.ContinuousAcquisitionMode != ContinuousAcquisitionMode.UseAquisitionPauseStartEndTimes)
+            if (settings.ContinuousAcquisitionMode != ContinuousAcquisitionMode.NoAcquisitions)
             {
                 if (settings.AcquisitionPauseStartMinutes != settings.AcquisitionPauseEndMinutes)
                 {
@@ -77,11 +71,11 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                 switch (settings.ExposureMode)
                 {
-                    case ExposureMode.Fixed:
+                    case ExposureMode.FixedTime:
                         stringBuilder.Append($"\n\tFixed Exposure ({settings.ExposureTimeMilliseconds} ms)");
                         break;
 
-                    case ExposureMode.Auto:
+                    case ExposureMode.MedianTracker:
                         stringBuilder.Append($"\n\tAuto Exposure With Target Median Value of {settings.AutoExposureMedianTarget} (Between {settings.AutoExposureTimeMinValueMilliseconds}ms and {settings.AutoExposureTimeMaxValueMilliseconds} ms)");
                         break;
 
@@ -130,7 +124,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             {
                 if (settings.PreventMeteorDetectionForDaytimeImages)
                 {
-                    stringBuilder.Append($"\n\tWill Run Detection Between {(settings.MeteorDetectionSunsetOffsetMinutes > 0 ? "+" : "")}{settings.MeteorDetectionSunsetOffsetMinutes} / {settings.MeteorDetectionSunriseOffsetMinutes} minutes)");
+                    stringBuilder.Append($"\n\tWill Run Detection (Between {(settings.MeteorDetectionSunsetOffsetMinutes > 0 ? "+" : "")}{settings.MeteorDetectionSunsetOffsetMinutes} / {settings.MeteorDetectionSunriseOffsetMinutes} minutes)");
                 }
                 else
                 {
@@ -167,7 +161,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
             if (settings.WebServerEnable)
             {
-                stringBuilder.Append($"\n\tWill Run Built-In Web Server (http://+:{settings.WebServerPort}/{settings.WebServerPort})");
+                stringBuilder.Append($"\n\tWill Run Built-In Web Server (http://+:{settings.WebServerPort}/)");
             }
             else
             {
@@ -225,7 +219,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         private void OnOperationStopDueException(Exception exception)
         {
-            lastException = $"An Exption of type {exception.GetType()} occurred with the following message:{Environment.NewLine}{exception}";
+            lastException = $"An Exception of type {exception.GetType()} occurred with the following message:{Environment.NewLine}{exception}";
 
             if (exception is CriticalImagingLoopException == false)
             {
@@ -274,7 +268,7 @@ namespace SyvoMex.Modules.Main.ViewModels
         {
             if (this.AquisitionInProgress)
             {
-                loggingService.LogEvent("Performing application shutdown activity due to:" + shutdownReason, MessageOrigin.UI, LogSeverity.Status);
+                loggingService.LogEvent("Performing application shutdown activity due to:" + shutdownReason, MessageOrigin.General, LogSeverity.Status);
                 this.OnAbortAquisition();
             }
         }
@@ -282,9 +276,9 @@ namespace SyvoMex.Modules.Main.ViewModels
         private async void OnStartAquisition(bool isAutoStart)
         {
             this.SystemIsRunning = true;
-            eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Working, 0));
+            eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
 
-            using (var camera = await CreateCamera(isAutoStart))
+            using (var camera = await CreateCameraControlInstance(isAutoStart))
             {
                 if (camera != null)
                 {
@@ -297,13 +291,13 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                     await DisposeCamera(camera);
 
-                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Camera released; processing operation queue completed", MessageOrigin.UI, LogSeverity.Status));
-                    loggingService.LogEvent("Camera released; processing operation queue completed", MessageOrigin.UI, LogSeverity.Status);
+                    eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Camera released; processing operation queue completed", MessageOrigin.General, LogSeverity.Status));
+                    loggingService.LogEvent("Camera released; processing operation queue completed", MessageOrigin.General, LogSeverity.Status);
                 }
             }
 
             eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Idle, 0));
-            eventAggregator.GetEvent<OperationStatusChangedEvent>().Publish(new Tuple<OperationStatus, string>(OperationStatus.Idle, string.Empty));
+            eventAggregator.GetEvent<OperationStatusChangedEvent>().Publish(new Tuple<OperationStatus, string>(OperationStatus.Stopped, string.Empty));
 
             this.SystemIsRunning = false;
 
@@ -317,14 +311,14 @@ namespace SyvoMex.Modules.Main.ViewModels
                 else if (systemHasBeenRestartedDueToExceptions)
                 {
                     // A restart has already been attempted and no application restart is configured. Execute any failed action provided.
-                    loggingService.LogEvent("There has already been an attempt to recover operation following exceptions and the camera. Please address: " + lastException, MessageOrigin.System, LogSeverity.Critical);
+                    loggingService.LogEvent("There has already been an attempt to recover operation following exceptions and the camera. Please address: " + lastException, MessageOrigin.General, LogSeverity.Critical);
                     ExecuteFailedRecoveryAction();
                 }
                 else if (settings.RestartSystemAfterExceptions)
                 {
                     // There has not been an attempted restart, try to recover operations.
                     operationStoppedDueToUnknownExceptions = false;
-                    await AttemptSystemRestart();
+                    await AttemptRecoveryFromSystemFailure();
 
                     this.eventAggregator.GetEvent<ApplicationRestartingEvent>().Publish(string.Empty);
                 }
@@ -340,7 +334,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             }
             catch (Exception e)
             {
-                exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.ConfirmContinuation, MessageOrigin.UI, null);
+                exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General, null);
             }
             finally
             {

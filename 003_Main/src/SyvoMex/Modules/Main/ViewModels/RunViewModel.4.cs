@@ -5,8 +5,6 @@ using Prism.Mvvm;
 using Prism.Regions;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Events;
-using SyvoMex.Modules.Main.Infrastructure;
-using SyvoMex.Modules.Main.Infrastructure.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -25,17 +23,17 @@ namespace SyvoMex.Modules.Main.ViewModels
    {
       public async void RunSingle(bool saveImages, AcquisitionOverrideSettingsEntity acquisitionOverrideSettingsEntity)
       {
-         eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.RunningContinuousAcquisitionOfLongExposureImages, 0));
-         using (var cameraToUse = await CreateCamera(false))
+         eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
+         using (var cameraToUse = await CreateCameraControlInstance(false))
          {
             if (cameraToUse != null)
             {
                lastUsedCameraInfo = cameraToUse.CameraInfo.ToString();
 
                cancellationTokenSource = new CancellationTokenSource();
-               await aquisitionRunner.Run(settings, cameraToUse, cancellationTokenSource.Token, saveImages, acquisitionOverrideSettingsEntity);
+               await aquisitionRunner.ExposeImageAsync(settings, cameraToUse, cancellationTokenSource.Token, saveImages, acquisitionOverrideSettingsEntity);
                await DisposeCamera(cameraToUse);
-               eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(44561), MessageOrigin.UI, LogSeverity.Status));
+               eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(44561), MessageOrigin.General, LogSeverity.Status));
             }
          }
 
@@ -44,11 +42,11 @@ namespace SyvoMex.Modules.Main.ViewModels
 
       public async void RunContinuous(AcquisitionOverrideSettingsEntity acquisitionOverrideSettingsEntity, bool saveImages)
       {
-         eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.RunningContinuousAcquisitionOfLongExposureImages, 0));
+         eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
          if (acquisitionOverrideSettingsEntity != null)
             // Just in case we leave this enabled by accident!!
             acquisitionOverrideSettingsEntity.addImageMask = false;
-         using (var cameraToUse = await CreateCamera(false))
+         using (var cameraToUse = await CreateCameraControlInstance(false))
          {
             if (cameraToUse != null)
             {
@@ -56,14 +54,14 @@ namespace SyvoMex.Modules.Main.ViewModels
                stopLoopAquisition = false;
                while (!stopLoopAquisition)
                {
-                  if (!await aquisitionRunner.Run(settings, cameraToUse, cancellationTokenSource.Token, saveImages, acquisitionOverrideSettingsEntity))
+                  if (!await aquisitionRunner.ExposeImageAsync(settings, cameraToUse, cancellationTokenSource.Token, saveImages, acquisitionOverrideSettingsEntity))
                   {
                      break;
                   }
                   await Task.Delay(1000);
                }
                await DisposeCamera(cameraToUse);
-               eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Run Completed", MessageOrigin.UI, LogSeverity.Status));
+               eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Run Completed", MessageOrigin.General, LogSeverity.Status));
             }
          }
 
@@ -73,16 +71,19 @@ namespace SyvoMex.Modules.Main.ViewModels
 
       public async void AquireAdHocImages(Tuple<Guid, int, int, int> parameters)
       {
-         eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.RunningContinuousAcquisitionOfLongExposureImages, 0));
+         eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
+         // Created before the camera so that a cancellation sent while the camera starts reaches this capture.
+         cancellationTokenSourceAdHocImages = new CancellationTokenSource();
 
-         using (var cameraToUse = await CreateCamera(false))
+         using (var cameraToUse = await CreateCameraControlInstance(false))
          {
             if (cameraToUse != null)
             {
-               await CaptureAdHocImages(cameraToUse, parameters.Item2, parameters.Item3, parameters.Item4, settings, parameters.Item1);
+               // The request is (id, number of images, exposure seconds, gain).
+               await CaptureAdHocImages(cameraToUse, parameters.Item3, parameters.Item4, parameters.Item2, settings, parameters.Item1);
                
                await DisposeCamera(cameraToUse);
-               eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Adhoc Capture Completed", MessageOrigin.UI, LogSeverity.Status));
+               eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Adhoc Capture Completed", MessageOrigin.General, LogSeverity.Status));
             }
             else
             {
@@ -98,7 +99,7 @@ namespace SyvoMex.Modules.Main.ViewModels
          try
          {
             string message = ResourceStore.LookupString(43437) + exposureTimeSeconds.ToString() + ResourceStore.LookupString(43408) + cameraToUse.CameraInfo.CameraName;
-            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(message, MessageOrigin.UI, LogSeverity.Status));
+            eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(message, MessageOrigin.General, LogSeverity.Status));
 
             await cameraToUse.ApplySettings(settingsToUse);
 
@@ -110,8 +111,6 @@ namespace SyvoMex.Modules.Main.ViewModels
                var adHocImages = new List<ImageEntity>();
                await Task.Run(async () =>
                {
-                  cancellationTokenSourceAdHocImages = new CancellationTokenSource();
-
                   for (int i = 0; i < numberOfImages; i++)
                   {
                      ImageEntity image = null;
@@ -121,7 +120,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                      }
                      catch (Exception e)
                      {
-                        if (e is TaskCanceledException)
+                        if (e is OperationCanceledException)
                            throw;
 
                         // Attempt a retry
@@ -136,14 +135,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                eventAggregator.GetEvent<AcquireAdHocImagesCompletedEvent>().Publish(new Tuple<Guid, bool, List<ImageEntity>, string>(adHocAcquisitionGuid, true, adHocImages, string.Empty));
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                eventAggregator.GetEvent<AcquireAdHocImagesCompletedEvent>().Publish(new Tuple<Guid, bool, List<ImageEntity>, string>(adHocAcquisitionGuid, false, null, "cancelled"));
             }
          }
          catch (Exception exception)
          {
-            exceptionHandlingService.HandleException(exception);
+            exceptionHandlingService.HandleException(exception, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
             eventAggregator.GetEvent<AcquireAdHocImagesCompletedEvent>().Publish(new Tuple<Guid, bool, List<ImageEntity>, string>(adHocAcquisitionGuid, false, null, exception.Message));
          }
       }

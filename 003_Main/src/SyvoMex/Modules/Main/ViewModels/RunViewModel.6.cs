@@ -3,15 +3,10 @@ using Prism.Events;
 using Prism.Regions;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Events;
-using SyvoMex.Common.Infrastructure.Extensions;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using SyvoMex.Common.Infrastructure.Interop.ASICameraDll2;
-using SyvoMex.Common.Infrastructure.Model;
 using SyvoMex.Modules.Main.CameraDrivers;
-using SyvoMex.Modules.Main.DriverWrappers;
-using SyvoMex.Modules.Main.Helper;
 using SyvoMex.Modules.Main.Model;
-using SyvoMex.Modules.Main.Model.AstroCalculations;
 using SyvoMex.Modules.Main.Model.CameraSelectors;
 using System;
 using System.IO;
@@ -22,19 +17,11 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SyvoMex.Common.Infrastructure.Settings;
 using System.Diagnostics;
 using BitFactory.Logging;
 using System.Net.NetworkInformation;
-using SyvoMex.Modules.Main.Views.OverlayView;
-using SyvoMex.Common.Infrastructure.Interop.SxCameraDll;
-using SyvoMex.Common.Infrastructure.Interop.OmniSimDriver;
 using System.Runtime;
 using SyvoMex.Modules.Main.Views;
-using SyvoMex.Common.Infrastructure.Interop.IndiGoSimDriver;
-using SyvoMex.Modules.Main.Views.TimelapseView;
-using SyvoMex.Modules.Main.Views.SettingsView;
-using SyvoMex.Modules.Main.Model.ImageAnalyses;
 using SyvoMex.Common.Infrastructure.Exceptions;
 using System.Diagnostics.CodeAnalysis;
 using SyvoMex.Common.Infrastructure.Interop.QhyCcdSdk;
@@ -51,13 +38,13 @@ namespace SyvoMex.Modules.Main.ViewModels {
                 await Task.Run(() => {
 
                     if (IsAscomCamera) {
-                        this.loggingService.LogEvent($"Attempting to start acquisition from ASCOM Camera: {selectedAscomCameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                        this.loggingService.LogEvent($"Attempting to start acquisition from ASCOM Camera: {selectedAscomCameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                         camera = new AscomCamera(this.selectedAscomCameraName, this.eventAggregator, this.astroCalcService, this.observingConditionsService, this.settings.UseMultiCoreProcessing);
                     } else if (IsRawFileReaderCamera) {
-                        this.loggingService.LogEvent($"Attempting to start Raw File Reader Camera (name '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                        this.loggingService.LogEvent($"Attempting to start Raw File Reader Camera (name '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                         camera = new RawFileReaderCamera(this.eventAggregator, this.astroCalcService, this.observingConditionsService, this.settings.UseMultiCoreProcessing, this.settings);
                     } else if (isIndiGoCamera) {
-                        this.loggingService.LogEvent($"Attempting to start acquisition from an IndiGo Simulation Camera: {SelectedIndiGoCameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                        this.loggingService.LogEvent($"Attempting to start acquisition from an IndiGo Simulation Camera: {SelectedIndiGoCameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
 
                         if (string.IsNullOrWhiteSpace(selectedIndiGoCameraCaptureMode)) {
                             throw new CriticalImagingLoopException($"An IndiGo Simulator file has not been selected!");
@@ -79,7 +66,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                                 throw new ApplicationException($"Last used camera not recognized! Camera with Id {SelectedSvBonyCameraId} is found ({this.AvailableSvBonyCameras[this.SelectedSvBonyCameraId]?.ToString()}), but last recorded camera name is '{this.settings.LastUsedCameraName}");
                             }
 
-                            this.loggingService.LogEvent($"Attempting to start acquisition from SvBony camera: Name {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                            this.loggingService.LogEvent($"Attempting to start acquisition from SvBony camera: Name {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                             camera = new SvBonyCamera(this.SelectedSvBonyCameraId, this.AvailableSvBonyCameras[this.selectedSvBonyCameraId], this.eventAggregator, this.astroCalcService, this.observingConditionsService);
 
                         } else {
@@ -102,7 +89,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                                     $"Last used camera not recognized! Camera with Id {selectedZwoCameraId.ToString()} is found ({this.AvailableZwoCameras[this.selectedZwoCameraId]?.ToString()}), but last recorded camera name is '{this.settings.LastUsedCameraName}");
                             }
 
-                            this.loggingService.LogEvent($"Attempting to start acquisition from ZWO camera: {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                            this.loggingService.LogEvent($"Attempting to start acquisition from ZWO camera: {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                             camera = new ZwoCamera(this.SelectedZwoCameraId, this.eventAggregator, this.astroCalcService, this.observingConditionsService, this.settings.ZwoCameraUseRaw8InstedOfRaw16 ? ASI_IMG_TYPE.ASI_IMG_RAW8 : ASI_IMG_TYPE.ASI_IMG_RAW16);
                         } else {
                             throw new ApplicationException($"Illegal camera Id  or camera data is null! Please (re)select a camera and try again");
@@ -123,7 +110,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                                     $"Last used camera not recognized! Camera with name {SelectedQhyCameraId} is found ({this.AvailableQhyCameras[this.SelectedQhyCameraId]?.ToString()}), but last recorded camera name is '{this.settings.LastUsedCameraName}");
                             }
 
-                            this.loggingService.LogEvent($"Attempting to start acquisition from QHY camera: {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                            this.loggingService.LogEvent($"Attempting to start acquisition from QHY camera: {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                             camera = new QhyCamera(this.SelectedQhyCameraId, this.eventAggregator, this.astroCalcService, this.observingConditionsService);
                         } else {
                             throw new ApplicationException($"Illegal camera Id  or camera data is null! Please (re)select a camera and try again");
@@ -139,7 +126,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                             }
                         }
 
-                        this.loggingService.LogEvent($"Attempting to start acquisition from Altair camera: {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                        this.loggingService.LogEvent($"Attempting to start acquisition from Altair camera: {cameraName} (last used camera '{this.settings.LastUsedCameraName}')", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
 
                         if (!string.IsNullOrWhiteSpace(selectedAltairCameraId)) {
                             camera = new AltairCamera(this.selectedAltairCameraId, this.eventAggregator, this.astroCalcService, this.observingConditionsService, settings.AltairCameraOperationMode);
@@ -153,7 +140,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                         throw new ApplicationException($"Illegal camera or camera data is null! Please (re)select a camera and try again");
                     }
 
-                    this.loggingService.LogEvent($"Camera Control1    : { camera.CameraInfo.ToString() }", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                    this.loggingService.LogEvent($"Camera Control1    : { camera.CameraInfo.ToString() }", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                 });
 
 
@@ -174,7 +161,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
             } catch (Exception exc) {
                 if (isAutoStart) {
 
-                    this.eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>($"System failure - unable to capture from last used camera '{this.settings.LastUsedCameraName}'! Message: { exc.Message }", MessageOrigin.ViewModel, LogSeverity.Critical));
+                    this.eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>($"System failure - unable to capture from last used camera '{this.settings.LastUsedCameraName}'! Message: { exc.Message }", MessageOrigin.General, LogSeverity.Critical));
 
                     if (this.settings.RestartApplicationAfterRestartSystemFails == true) {
                         // 1) start the timer to take us back to the start
@@ -182,7 +169,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                     }
                 }
 
-                exceptionHandlingService.HandleException(exc, ExceptionHandlingPolicy.HandlerShouldRethrowException, MessageOrigin.ViewModel);
+                exceptionHandlingService.HandleException(exc, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
 
                 // disable the timer
                 this.restartApplicationAfterSystemFailureTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -197,44 +184,44 @@ namespace SyvoMex.Modules.Main.ViewModels {
             if (IsAscomCamera) {
                 SelectedAscomCameraName = settings.LastUsedCameraName;
             } else if (IsZwoCamera) {
-                loggingService.LogEvent($"Searching for ZWO cameras ...", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                loggingService.LogEvent($"Searching for ZWO cameras ...", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                 this.SelectedZwoCameraId = -1;
                 await this.SearchForZwoCameras(true);
                 this.SelectedZwoCameraId = -1;
                 foreach (var availableCamera in availableZwoCameras) {
-                    loggingService.LogEvent($"Camera {availableCamera.Key.ToString()} '{availableCamera.Value?.ToString()}", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                    loggingService.LogEvent($"Camera {availableCamera.Key.ToString()} '{availableCamera.Value?.ToString()}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                     if (!string.IsNullOrWhiteSpace(settings.LastUsedCameraName) && availableCamera.Value.CameraName.Contains(this.settings.LastUsedCameraName)) {
                         if (string.IsNullOrWhiteSpace(this.settings.LastUsedCameraSerial) || availableCamera.Value.Serial == this.settings.LastUsedCameraSerial) {
                             this.SelectedZwoCameraId = availableCamera.Key;
-                            loggingService.LogEvent($"Selecting camera matching last used camera, ID {availableCamera.Key.ToString()}", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                            loggingService.LogEvent($"Selecting camera matching last used camera, ID {availableCamera.Key.ToString()}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                         }
                     }
                 }
             } else if (IsSvBonyCamera) {
-                loggingService.LogEvent($"Searching for SvBony cameras ...", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                loggingService.LogEvent($"Searching for SvBony cameras ...", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                 this.SelectedSvBonyCameraId = -1;
                 await this.SearchForSvBonyCameras(true);
                 this.SelectedSvBonyCameraId = -1;
                 foreach (var availableCamera in availableSvBonyCameras) {
-                    loggingService.LogEvent($"Camera {availableCamera.Key.ToString()} '{availableCamera.Value?.ToString()}", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                    loggingService.LogEvent($"Camera {availableCamera.Key.ToString()} '{availableCamera.Value?.ToString()}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                     if (!string.IsNullOrWhiteSpace(settings.LastUsedCameraName) && availableCamera.Value.CameraName.Contains(this.settings.LastUsedCameraName)) {
                         if (string.IsNullOrWhiteSpace(this.settings.LastUsedCameraSerial) || availableCamera.Value.Serial == this.settings.LastUsedCameraSerial) {
                             this.SelectedSvBonyCameraId = availableCamera.Key;
-                            loggingService.LogEvent($"Selecting camera matching last used camera, ID {availableCamera.Key.ToString()}", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                            loggingService.LogEvent($"Selecting camera matching last used camera, ID {availableCamera.Key.ToString()}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                         }
                     }
                 }
             } else if (IsQhyCamera) {
-                loggingService.LogEvent($"Searching for QHY cameras ...", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                loggingService.LogEvent($"Searching for QHY cameras ...", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                 this.SelectedQhyCameraId = string.Empty;
                 await this.SearchForQhyCameras(true);
                 this.SelectedQhyCameraId = string.Empty;
                 foreach (var availableCamera in availableQhyCameras) {
-                    loggingService.LogEvent($"Camera {availableCamera.Key} '{availableCamera.Value?.ToString()}", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                    loggingService.LogEvent($"Camera {availableCamera.Key} '{availableCamera.Value?.ToString()}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                     if (!string.IsNullOrWhiteSpace(settings.LastUsedCameraName) && availableCamera.Value.CameraName.Contains(this.settings.LastUsedCameraName)) {
                         if (string.IsNullOrWhiteSpace(this.settings.LastUsedCameraSerial) || availableCamera.Value.Serial == this.settings.LastUsedCameraSerial) {
                             this.SelectedQhyCameraId = availableCamera.Key;
-                            loggingService.LogEvent($"Selecting camera matching last used camera, ID {availableCamera.Key}", MessageOrigin.ViewModel, BitFactory.Logging.LogSeverity.Info);
+                            loggingService.LogEvent($"Selecting camera matching last used camera, ID {availableCamera.Key}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Info);
                         }
                     }
                 }
@@ -270,7 +257,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
             }
 
             if (startSystem) {
-                OnRunAquisition(true);
+                OnStartAquisition(true);
             }
         }
 

@@ -17,16 +17,10 @@ using Prism.Mvvm;
 using Prism.Regions;
 using ZenraRio;
 using Xceed.Wpf.Toolkit;
-using SyvoMex.Common.Exceptions;
-using SyvoMex.Common.External.Extensions.IO;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
-using SyvoMex.Common.Infrastructure.Enums;
 using SyvoMex.Common.Infrastructure.Events;
-using SyvoMex.Common.Infrastructure.Extensions;
-using SyvoMex.Common.Infrastructure.Infrastructure;
 using SyvoMex.Common.Infrastructure.Interfaces;
-using SyvoMex.Common.Infrastructure.Interfaces.Services;
 using static System.String;
 using WinForms = System.Windows.Forms;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -42,7 +36,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             {
                 restartApplicationCancellationTokenSource = new CancellationTokenSource();
 
-                await ExecuteSystemOrApplicationRestartAction(restartApplicationCancellationTokenSource.Token);
+                await ExecuteRestartAction(restartApplicationCancellationTokenSource.Token);
 
                 Stopwatch restartApplicationAfterSystemFailsStopwatch = Stopwatch.StartNew();
 
@@ -62,7 +56,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                 systemHasBeenRestartedDueToExceptions = true;
 
-                await ConnectLastCamera(true);
+                await StartApplicationAutostart(true);
             }
             catch (OperationCanceledException)
             {
@@ -82,7 +76,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             
             if (settings.LatestApplicationAutoRestart.AddSeconds(settings.PreventMultipleRestartsRangeSeconds) > DateTime.UtcNow)
             {
-                loggingService.LogEvent($"Multiple restarts have been requested in short period of time. Automatic re-start is not possible. Please handle this situation manually. Latest exception: {lastException}", MessageOrigin.ViewModel, LogSeverity.Critical);
+                loggingService.LogEvent($"Multiple restarts have been requested in short period of time. Automatic re-start is not possible. Please handle this situation manually. Latest exception: {lastException}", MessageOrigin.General, LogSeverity.Critical);
 
                 ExecuteFailedRecoveryAction();
 
@@ -100,7 +94,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                 try
                 {
-                    await ExecuteSystemOrApplicationRestartAction(restartApplicationCancellationTokenSource.Token);
+                    await ExecuteRestartAction(restartApplicationCancellationTokenSource.Token);
 
                     // Wait 15 seconds (unless cancelled) before restarting.
                     await Task.Delay(15000, restartApplicationCancellationTokenSource.Token);
@@ -116,16 +110,16 @@ namespace SyvoMex.Modules.Main.ViewModels
                     return;
                 }
 
-                loggingService.LogEvent($"Due to a suffered exception the application will restart. Exception data: {lastException}", MessageOrigin.ViewModel, LogSeverity.Critical);
+                loggingService.LogEvent($"Due to a suffered exception the application will restart. Exception data: {lastException}", MessageOrigin.General, LogSeverity.Critical);
 
                 settingsService.CurrentSettings.LatestApplicationAutoRestart = DateTime.UtcNow;
 
-                await settingsService.SaveSettingsAsync(settingsService.CurrentSettings);
+                await settingsService.SaveSettingsAsync(settingsService.CurrentSettings, true);
             }
             catch (Exception ex)
             {
-                loggingService.LogEvent($"Error while preparing the application restart: {ex}", MessageOrigin.ViewModel, LogSeverity.Critical);
-                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyUser, MessageOrigin.ViewModel);
+                loggingService.LogEvent($"Error while preparing the application restart: {ex}", MessageOrigin.General, LogSeverity.Critical);
+                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
             }
 
             string args = "/restartedAfterAutoRestart";
@@ -186,17 +180,17 @@ namespace SyvoMex.Modules.Main.ViewModels
             
             catch (COMException ex)
             {
-                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyUser, MessageOrigin.View);
+                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
 
                 if (!directConnect)
                 {
-                    MessageBox.Show("Device info could not be obtained because of AllSky Eye COMExceptions:" + ex.GetType().Name + "\r\n"+ ex.Message, "Error connecting indigo camera", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("Device info could not be obtained because of SyvoMex COMExceptions:" + ex.GetType().Name + "\r\n"+ ex.Message, "Error connecting indigo camera", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 
             }
             catch (Exception ex)
             {
-                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyUser, MessageOrigin.View);
+                exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General);
 
                 if (!directConnect)
                 {
@@ -211,7 +205,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         public async void RunAquisitionThread()
         {
-            await ConnectLastCamera(Environment.GetCommandLineArgs().Any(x => x.ToLower().Contains("/asecamerasimulator")));
+            await StartApplicationAutostart(Environment.GetCommandLineArgs().Any(x => x.ToLower().Contains("/asecamerasimulator")));
         }
 
         private async void ExecuteRestartApplication()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Windows.Input;
@@ -118,25 +119,26 @@ namespace SyvoMex.Modules.Main.ViewModels
             altairCameraSelector = new AltairCameraSource(exceptionHandlingService);
             svBonyCameraSelector = new SvBonyCameraSelector(eventAggregator, exceptionHandlingService);
             
-            RunAquisitionCommand = new DelegateCommand(() => OnRunAquisition(false), CanStartAcquisition);
-            RunOneAquisitionCommand = new DelegateCommand(() => OnRunOneAquisition(SaveImages, null), CanStartAcquisition);
-            SearchForConnectedSxCamerasCommand = new DelegateCommand(OnSearchForConnectedSxCameras, () => !aquisitionInProgress);
-            SearchForConnectedZwoCamerasCommand = new DelegateCommand(OnSearchForConnectedZwoCameras, () => !aquisitionInProgress);
-            SearchForConnectedSvBonyCamerasCommand = new DelegateCommand(OnSearchForConnectedSvBonyCameras, () => !aquisitionInProgress);
-            SearchForConnectedQhyCamerasCommand = new DelegateCommand(OnSearchForConnectedQhyCameras, () => !aquisitionInProgress);
-            SearchForConnectedAltairCamerasCommand = new DelegateCommand(OnSearchForConnectedAltairCameras, () => !aquisitionInProgress);
+            RunAquisitionCommand = new DelegateCommand(() => OnStartAquisition(false), CanStartAcquisition);
+            RunOneAquisitionCommand = new DelegateCommand(() => RunSingle(SaveImages, null), CanStartAcquisition);
+            SearchForConnectedSxCamerasCommand = new DelegateCommand(SearchForSxCamerasOnLoad, () => !aquisitionInProgress);
+            SearchForConnectedZwoCamerasCommand = new DelegateCommand(SearchForZwoCamerasOnLoad, () => !aquisitionInProgress);
+            SearchForConnectedSvBonyCamerasCommand = new DelegateCommand(SearchForSvBonyCamerasOnLoad, () => !aquisitionInProgress);
+            SearchForConnectedQhyCamerasCommand = new DelegateCommand(SearchForQhyCamerasOnLoad, () => !aquisitionInProgress);
+            SearchForConnectedAltairCamerasCommand = new DelegateCommand(SearchForAltairCamerasOnLoad, () => !aquisitionInProgress);
             SelectAscomCameraCommand = new DelegateCommand(OnSelectAscomCameraCommand, () => !aquisitionInProgress);
-            SelectIndiGoCameraCommand = new DelegateCommand(OnSelectIndiGoCameraCommand, () => !aquisitionInProgress);
+            SelectIndiGoCameraCommand = new DelegateCommand(RunSubSystemsConnect, () => !aquisitionInProgress);
             AbortAquisitionCommand = new DelegateCommand(OnAbortAquisition, () => aquisitionInProgress);
-            AutoStartCommand = new DelegateCommand(async () => await OnAutoStartAsync(), () => !aquisitionInProgress);
-            LoopSingleAcquisitionsCommand = new DelegateCommand(() => OnLoopSingleAcquisitions(SaveImages, null), CanStartAcquisition);
+            // Starts acquisition when run by an auto-start shortcut or by RestartApplication; otherwise only selects the last used camera.
+            AutoStartCommand = new DelegateCommand(async () => await StartApplicationAutostart(Environment.GetCommandLineArgs().Any(x => x.ToLower().Contains(GlobalConstants.CommandLineStartAquisitionSplitParamater) || x.Equals("/restartedAfterAutoRestart", StringComparison.OrdinalIgnoreCase))), () => !aquisitionInProgress);
+            LoopSingleAcquisitionsCommand = new DelegateCommand(() => RunContinuous(null, SaveImages), CanStartAcquisition);
             StopSingleAcquisitionsCommand = new DelegateCommand(OnStopSingleAcquisitions, () => aquisitionInProgress && !SystemIsRunning);
             ShowFoldersInUseCommand = new DelegateCommand(OnShowFoldersInUse, () => true);
             ShowCameraInfoCommand = new DelegateCommand(OnShowCameraInfo, () => true);
             OpenStatusWebPageCommand = new DelegateCommand(LaunchStatusWebpage, () => this.settingsService.HasValidLicense && settings.WebServerEnable);
             PauseIntervalLabel = settings.FixedIntervalMode ? "Task interval" : "Task pause";
             OnSettingsUpdated();
-            restartApplicationAfterSystemFailureTimer = new Timer(async x => await RestartApplicationAsync());
+            restartApplicationAfterSystemFailureTimer = new Timer(async x => await RestartApplication());
             mainWindow = new NativeWindow();
             mainWindow.AssignHandle(new WindowInteropHelper(Application.Current.MainWindow).Handle);
 
@@ -166,7 +168,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
             eventAggregator.GetEvent<NewImageCreatedEvent>().Subscribe(OnNewImageCreated, ThreadOption.UIThread);
 
-            eventAggregator.GetEvent<AcquireAdHocImagesEvent>().Subscribe(OnCreateAdHocImages, ThreadOption.UIThread);
+            eventAggregator.GetEvent<AcquireAdHocImagesEvent>().Subscribe(AquireAdHocImages, ThreadOption.UIThread);
             eventAggregator.GetEvent<AcquireAdHocImagesCancellationEvent>().Subscribe(_ => cancellationTokenSourceAdHocImages?.Cancel(), ThreadOption.UIThread);
 
             eventAggregator.GetEvent<ApplicationRestartingCancelledEvent>().Subscribe(_ => OnCancelRestart(), ThreadOption.UIThread);
@@ -181,83 +183,83 @@ namespace SyvoMex.Modules.Main.ViewModels
         #endregion
 
         #region Commands
-        public ICommand OpenStatusWebPageCommand
+        public DelegateCommand OpenStatusWebPageCommand
         {
             get;
             private set;
         }
 
-        public ICommand AbortAquisitionCommand
+        public DelegateCommand AbortAquisitionCommand
         {
             get;
             private set;
         }
-        public ICommand RunAquisitionCommand
+        public DelegateCommand RunAquisitionCommand
         {
             get;
             private set;
         }
-        public ICommand RunOneAquisitionCommand
+        public DelegateCommand RunOneAquisitionCommand
         {
             get;
             private set;
         }
-        public ICommand LoopSingleAcquisitionsCommand
+        public DelegateCommand LoopSingleAcquisitionsCommand
         {
             get;
             private set;
         }
-        public ICommand StopSingleAcquisitionsCommand
+        public DelegateCommand StopSingleAcquisitionsCommand
         {
             get;
             private set;
         }
-        public ICommand ShowFoldersInUseCommand
+        public DelegateCommand ShowFoldersInUseCommand
         {
             get;
             private set;
         }
-        public ICommand ShowCameraInfoCommand
+        public DelegateCommand ShowCameraInfoCommand
         {
             get;
             private set;
         }
-        public ICommand SearchForConnectedSxCamerasCommand
+        public DelegateCommand SearchForConnectedSxCamerasCommand
         {
             get;
             private set;
         }
-        public ICommand SearchForConnectedZwoCamerasCommand
+        public DelegateCommand SearchForConnectedZwoCamerasCommand
         {
             get;
             private set;
         }
-        public ICommand SearchForConnectedSvBonyCamerasCommand
+        public DelegateCommand SearchForConnectedSvBonyCamerasCommand
         {
             get;
             private set;
         }
-        public ICommand SearchForConnectedQhyCamerasCommand
+        public DelegateCommand SearchForConnectedQhyCamerasCommand
         {
             get;
             private set;
         }
-        public ICommand SearchForConnectedAltairCamerasCommand
+        public DelegateCommand SearchForConnectedAltairCamerasCommand
         {
             get;
             private set;
         }
-        public ICommand SelectAscomCameraCommand
+        public DelegateCommand SelectAscomCameraCommand
         {
             get;
             private set;
         }
-        public ICommand SelectIndiGoCameraCommand
+        public DelegateCommand SelectIndiGoCameraCommand
         {
             get;
             private set;
         }
-        public ICommand AutoStartCommand
+        public DelegateCommand AutoStartCommand
         {
             get;
             private set;
@@ -365,28 +367,28 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                 switch (value)
                 {
-                    case CameraType.ALTAIR:
+                    case CameraType.AltairAstro:
                         IsAltairCamera = true;
                         break;
-                    case CameraType.SX:
+                    case CameraType.StarlightXpress:
                         IsSxCamera = true;
                         break;
-                    case CameraType.ZWO:
+                    case CameraType.AsiZwo:
                         IsZwoCamera = true;
                         break;
-                    case CameraType.ASCOM:
+                    case CameraType.Ascom:
                         IsAscomCamera = true;
                         break;
-                    case CameraType.INDIGO:
+                    case CameraType.Indigo:
                         IsIndiGoCamera = true;
                         break;
-                    case CameraType.FILEREADER:
+                    case CameraType.RawFileReader:
                         IsRawFileReaderCamera = true;
                         break;
-                    case CameraType.QHY:
+                    case CameraType.Qhy:
                         IsQhyCamera = true;
                         break;
-                    case CameraType.SVBONY:
+                    case CameraType.SvBony:
                         IsSvBonyCamera = true;
                         break;
                 }

@@ -1,4 +1,3 @@
-using SyvoMex.Common.External.Astrometry;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Events;
@@ -23,7 +22,7 @@ using Color = System.Windows.Media.Color;
 
 namespace SyvoMex.Modules.Main.ViewModels
 {
-    internal class StarOverlayWizardViewModel : BindableBase
+    public class StarOverlayWizardViewModel : BindableBase
     {
         private readonly IEventAggregator eventAggregator;
         private readonly IAstroCalcService astroCalcService;
@@ -189,7 +188,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
             this.eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Subscribe(n =>
             {
-                AcquisitionInProgress = (n.Item1 != AcquisitionStatus.Waiting);
+                AcquisitionInProgress = (n.Item1 != AcquisitionStatus.Idle);
             }, ThreadOption.UIThread);
 
             this.eventAggregator.GetEvent<AcquireAdHocImagesCompletedEvent>().Subscribe(OnAcquireImageCompleted, ThreadOption.UIThread);
@@ -301,7 +300,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                             this.tempSettingsEntity.ImageOpticalCircleRadius = this.OpticalCircleRadius;
                             this.tempSettingsEntity.LimitingApparentMagnitude = this.StarListMagnitudeLimit!.Value;
                             this.tempSettingsEntity.UseProStarOverlay = true;
-                            this.outputImageCreator = new OutputImageCreator(this.eventAggregator, this.astroCalcService, this.settingsService, null, null, 0, 0, ImageOutputFormat.Tiff, 90, this.tempSettingsEntity);
+                            this.outputImageCreator = new OutputImageCreator(this.eventAggregator, this.astroCalcService, this.settingsService, null, null, 0, 0, ImageOutputFormat.Png, 90, this.tempSettingsEntity);
                             await this.UpdateImage(addStarOverlay: true, this.tempSettingsEntity);
                         }
                         else
@@ -348,7 +347,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 saveSettings.ImageOpticalCircleRadius = this.tempSettingsEntity.ImageOpticalCircleRadius;
                 saveSettings.LimitingApparentMagnitude = this.tempSettingsEntity.LimitingApparentMagnitude;
                 saveSettings.UseProStarOverlay = this.tempSettingsEntity.UseProStarOverlay;
-                await this.settingsService.SaveSettingsAsync(saveSettings);
+                await this.settingsService.SaveSettingsAsync(saveSettings, true);
             }
         }
 
@@ -395,7 +394,7 @@ namespace SyvoMex.Modules.Main.ViewModels
         private void OnSettingsUpdated(SettingsEntity settings)
         {
             this.settings = settings;
-            this.outputImageCreator = new OutputImageCreator(this.eventAggregator, this.astroCalcService, this.settingsService, null, null, 0, 0, ImageOutputFormat.Tiff, 90, this.settings);
+            this.outputImageCreator = new OutputImageCreator(this.eventAggregator, this.astroCalcService, this.settingsService, null, null, 0, 0, ImageOutputFormat.Png, 90, this.settings);
         }
 
         private void OnDeleteSelectedMatchedStars()
@@ -479,11 +478,11 @@ namespace SyvoMex.Modules.Main.ViewModels
                     null,
                     settingsToUse.ApplyCosmeticCorrection ? settingsToUse.CosmeticCorrectionHotSigmaThreshold : null,
                     settingsToUse.ApplyColorCosmeticCorrection ? settingsToUse.ColorCosmeticCorrectionFactor : null,
-                    settingsToUse.ApplyColorCosmeticCorrection ? settingsToUse.ColorCosmeticCorrectionFactor : null,
+                    settingsToUse.ApplyColorSmoothing ? settingsToUse.ColorSmoothingFactor : null,
                     settingsToUse.CameraAutoWhiteBalanceEnable,
                     wbList: [settingsToUse.WhiteBalanceRed, settingsToUse.WhiteBalanceGreen, settingsToUse.WhiteBalanceBlue],
-                    normalizeAfterColorWbAdjustment: false,
-                    applyCfp: true,
+                    addTelescopeMarker: false,
+                    addZenithMarker: true,
                     true,
                     null,
                     null,
@@ -503,7 +502,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             {
                 string settingsFile = this.settings.StarCatalogFileName;
                 string fileToUse = !String.IsNullOrWhiteSpace(settingsFile) ? settingsFile :
-                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BrightStars.csv"); //Fallback
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GlobalConstants.DefaultStarCatalogFileName); //Fallback
 
                 using (var sr = new StreamReader(fileToUse))
                 {
@@ -567,7 +566,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 string? file = GetOpenFilePath(initialDirectory, fitsFileExtension, filter);
                 if (!String.IsNullOrWhiteSpace(file))
                 {
-                    ImageEntity imageEntity = await this.fitsService.LoadFitsFile(file);
+                    ImageEntity imageEntity = await this.fitsService.LoadFitsFile(file, false, -1);
                     this.starOverlayImageEntity = imageEntity;
                     this.imageAcquired = true;
                     await this.UpdateImage(false, this.settings);

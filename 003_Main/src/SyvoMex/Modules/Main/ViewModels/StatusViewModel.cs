@@ -186,7 +186,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             ElapsedTimeString = string.Empty;
             elapsedTime = 0;
 
-            if (status == AcquisitionStatus.Exposing || status == AcquisitionStatus.WaitingForNextFile)
+            if (status == AcquisitionStatus.Exposing || status == AcquisitionStatus.Pausing)
                 dispatcherTimer.Start();
 
             if (status == AcquisitionStatus.Idle)
@@ -205,10 +205,10 @@ namespace SyvoMex.Modules.Main.ViewModels
                 AcquisitionCurrentTaskMessage = newAcquisitionCurrentTaskMessage;
             }
 
-            if (operationStatus == OperationStatus.Paused)
+            if (operationStatus == OperationStatus.RunningAcquisitionIdle)
                 AcquisitionStatusMessage = @"Catcher is paused" + operationStatusAppendix;
             else if (operationStatus == OperationStatus.Terminating)
-                AcquisitionStatusMessage = @"Catcher is terminitig" + operationStatusAppendix;
+                AcquisitionStatusMessage = @"Catcher is terminating" + operationStatusAppendix;
             else //Running etc.
                 AcquisitionStatusMessage = @"Catcher is active" + operationStatusAppendix;
         }
@@ -267,7 +267,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         private void OnOperationStatusChanged(Tuple<OperationStatus, string> newOperationStatus)
         {
-            if (operationStatus == OperationStatus.Idle && newOperationStatus.Item1 != OperationStatus.Idle)
+            if (operationStatus == OperationStatus.Stopped && newOperationStatus.Item1 != OperationStatus.Stopped)
             {
                 LatestImageMessage = string.Empty;
                 LatestImageMessageForegroundBrush = new SolidColorBrush(Colors.LimeGreen);
@@ -275,7 +275,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             }
             operationStatus = newOperationStatus.Item1;
             operationStatusAppendix = newOperationStatus.Item2;
-            if (newOperationStatus.Item1 != OperationStatus.Idle)
+            if (newOperationStatus.Item1 != OperationStatus.Stopped)
             {
                 IsRunningOk = true;
                 HasException = false;

@@ -11,7 +11,7 @@ using Prism.Mvvm;
 
 namespace SyvoMex.Modules.Main.ViewModels
 {
-  internal class UtilitiesViewModel : BindableBase
+  public class UtilitiesViewModel : BindableBase
   {
     private readonly ISettingsService settingsService;
 
@@ -388,7 +388,7 @@ namespace SyvoMex.Modules.Main.ViewModels
       }
       catch (Exception ex)
       {
-        this.exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.Default, MessageOrigin.Application, null);
+        this.exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General, null);
       }
       this.IsBusy = false;
     }

@@ -63,7 +63,7 @@ namespace SyvoMex.Modules.Main.Views
                     }
                     else
                     {
-                        item.Visibility = Visibility.Hidden;
+                        item.Visibility = Visibility.Collapsed;
                     }
                 }
 

@@ -240,6 +240,7 @@ namespace SyvoMex.Modules.Main.Views
             moveStartPoint = e.GetPosition( ImageCanvas );
             Cursor = Cursors.Hand;
             Image.CaptureMouse();
+            e.Handled = true; // the zoom border does not pan while the centre moves
         }
 
         private void ImageCanvas_OnMouseLeftButtonUp( object sender, MouseButtonEventArgs e )
@@ -278,6 +279,7 @@ namespace SyvoMex.Modules.Main.Views
 
             int delta = e.Delta;
             IntegerUpDownOpticalRadius.Value = IntegerUpDownOpticalRadius.Value + delta / 10;
+            e.Handled = true; // the zoom border does not zoom while the radius changes
         }
 
         private void Image_OnSizeChanged( object sender, SizeChangedEventArgs e )

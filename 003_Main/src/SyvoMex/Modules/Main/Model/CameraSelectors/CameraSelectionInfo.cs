@@ -27,5 +27,10 @@ namespace SyvoMex.Modules.Main.Model.CameraSelectors
         {
             get { return _serial; }
         }
+
+        public override string ToString()
+        {
+            return string.IsNullOrWhiteSpace(_serial) ? _cameraName : _cameraName + " (S/N " + _serial + ")";
+        }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Models a switch property whose items are on/off values governed by a rule read from the
  * serialized rule text. SetSingleValue sets a named item and calls Change, clearing every item
- * first unless the rule text is exactly AnyOfMany. BuildChangeMessage later collects the items'
+ * first unless the rule is AnyOfMany. BuildChangeMessage later collects the items'
  * changes into one message under newSwitchVector, addressed by device and property name.
  */
 using System.Collections.Generic;
@@ -102,10 +102,10 @@ namespace SyvoMex.Modules.Main.Model.Indigo
         /// </summary>
         public void SetSingleValue(string name, bool value)
         {
-            // Compares the raw text, so every rule other than exactly AnyOfMany clears all items
-            // first; e.g. under OneOfMany with A on, SetSingleValue("B", true) leaves A off and B
-            // on, while under AnyOfMany A stays on.
-            if (rule != "AnyOfMany")
+            // Every rule other than AnyOfMany (as Rule reads it) clears all items first; e.g. under
+            // OneOfMany with A on, SetSingleValue("B", true) leaves A off and B on, while under
+            // AnyOfMany A stays on.
+            if (Rule != Rules.AnyOfMany)
             {
                 foreach (SwitchItem item in items)
                 {

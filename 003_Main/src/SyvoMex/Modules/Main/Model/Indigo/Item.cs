@@ -1,0 +1,231 @@
+/*
+ * One item of an INDIGO property, as read from the items of a def/set...Vector message. An item
+ * whose value the client sets keeps that value as pending until the server answers with the
+ * property's new values; CreateChange returns the pending value for the CHANGE message, or null
+ * when the item is unchanged.
+ */
+using System.Runtime.Serialization;
+namespace SyvoMex.Modules.Main.Model.Indigo
+{
+    /// <summary>
+    /// Item data model base class.
+    /// </summary>
+    [DataContract]
+    public abstract class Item
+    {
+        /// <summary>
+        /// One item of a CHANGE message.
+        /// </summary>
+        public class ChangeItem
+        {
+            public string name;
+            public object value;
+        }
+
+        /// <summary>The name.</summary>
+        [DataMember(Name = "name")]
+        private string name = null;
+        /// <summary>The label.</summary>
+        [DataMember(Name = "label")]
+        private string label = null;
+
+        public string Name => name;
+        public string Label => label;
+
+        /// <summary>
+        /// The change to send, or null when the client has not set the item.
+        /// </summary>
+        internal abstract ChangeItem CreateChange();
+
+        /// <summary>
+        /// Takes the values of the same item from a server message; a pending change is dropped.
+        /// </summary>
+        internal virtual void Update(Item item)
+        {
+            label = item.label ?? label;
+        }
+
+        protected ChangeItem Change(object value)
+        {
+            return new ChangeItem { name = name, value = value };
+        }
+
+        public override string ToString()
+        {
+            return name;
+        }
+    }
+
+    /// <summary>
+    /// Number item: the value, the target the server regulates towards and the limits.
+    /// </summary>
+    [DataContract]
+    public class NumberItem : Item
+    {
+        [DataMember(Name = "value")]
+        private double value = 0;
+        [DataMember(Name = "target")]
+        private double? target = null;
+        [DataMember(Name = "min")]
+        private double min = 0;
+        [DataMember(Name = "max")]
+        private double max = 0;
+        [DataMember(Name = "step")]
+        private double step = 0;
+        [DataMember(Name = "format")]
+        private string format = null;
+        /// <summary>Value set by the client and not yet sent back by the server.</summary>
+        private double? newValue = null;
+
+        public double Value
+        {
+            get { return newValue ?? value; }
+            set { newValue = value; }
+        }
+
+        /// <summary>The value as the server last reported it (e.g. the sensor temperature), without a pending change.</summary>
+        public double ReportedValue => value;
+        /// <summary>The target value (e.g. the cooler set point): a pending change, else the server's target, else its value.</summary>
+        public double Target => newValue ?? target ?? value;
+        public double Min => min;
+        public double Max => max;
+        public double Step => step;
+        public string Format => format;
+
+        internal override ChangeItem CreateChange()
+        {
+            return newValue.HasValue ? Change(newValue.Value) : null;
+        }
+
+        internal override void Update(Item item)
+        {
+            base.Update(item);
+            NumberItem other = (NumberItem)item;
+            value = other.value;
+            target = other.target ?? target;
+            if (other.max > other.min)
+            {
+                min = other.min;
+                max = other.max;
+                step = other.step;
+            }
+            newValue = null;
+        }
+    }
+
+    /// <summary>
+    /// Switch item: on or off.
+    /// </summary>
+    [DataContract]
+    public class SwitchItem : Item
+    {
+        [DataMember(Name = "value")]
+        private bool value = false;
+        /// <summary>Value set by the client and not yet sent back by the server.</summary>
+        private bool? newValue = null;
+
+        public bool Value
+        {
+            get { return newValue ?? value; }
+            set { newValue = value; }
+        }
+
+        internal override ChangeItem CreateChange()
+        {
+            return newValue.HasValue ? Change(newValue.Value) : null;
+        }
+
+        internal override void Update(Item item)
+        {
+            base.Update(item);
+            value = ((SwitchItem)item).value;
+            newValue = null;
+        }
+    }
+
+    /// <summary>
+    /// Text item.
+    /// </summary>
+    [DataContract]
+    public class TextItem : Item
+    {
+        [DataMember(Name = "value")]
+        private string value = null;
+        /// <summary>Value set by the client and not yet sent back by the server.</summary>
+        private string newValue = null;
+
+        public string Value
+        {
+            get { return newValue ?? value; }
+            set { newValue = value; }
+        }
+
+        internal override ChangeItem CreateChange()
+        {
+            return newValue != null ? Change(newValue) : null;
+        }
+
+        internal override void Update(Item item)
+        {
+            base.Update(item);
+            value = ((TextItem)item).value;
+            newValue = null;
+        }
+    }
+
+    /// <summary>
+    /// Light item: a state (Idle, Ok, Busy, Alert) the client only reads.
+    /// </summary>
+    [DataContract]
+    public class LightItem : Item
+    {
+        [DataMember(Name = "value")]
+        private string value = null;
+
+        public string Value => value;
+
+        internal override ChangeItem CreateChange()
+        {
+            return null;
+        }
+
+        internal override void Update(Item item)
+        {
+            base.Update(item);
+            value = ((LightItem)item).value;
+        }
+    }
+
+    /// <summary>
+    /// BLOB item: in the JSON protocol the value is the URL (path on the server) the BLOB is
+    /// fetched from, with its format (file extension) and size.
+    /// </summary>
+    [DataContract]
+    public class BLOBItem : Item
+    {
+        [DataMember(Name = "value")]
+        private string value = null;
+        [DataMember(Name = "format")]
+        private string format = null;
+        [DataMember(Name = "size")]
+        private long size = 0;
+
+        public string Value => value;
+        public string Format => format;
+        public long Size => size;
+
+        internal override ChangeItem CreateChange()
+        {
+            return null;
+        }
+
+        internal override void Update(Item item)
+        {
+            base.Update(item);
+            BLOBItem other = (BLOBItem)item;
+            value = other.value;
+            format = other.format;
+            size = other.size;
+        }
+    }
+}

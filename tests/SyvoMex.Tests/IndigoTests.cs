@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using IndigoServer;
+using Prism.Events;
+using SyvoMex.Common.Infrastructure.Entities;
+using SyvoMex.Common.Infrastructure.Interfaces;
+using SyvoMex.Modules.Main;
+using SyvoMex.Modules.Main.CameraDrivers;
+using SyvoMex.Modules.Main.Model.Indigo;
+using Xunit;
+
+namespace SyvoMex.Tests
+{
+    /// <summary>
+    /// The INDIGO camera against the INDIGO server stand-in (stubs/IndigoServer), which the tests
+    /// host on a free port of 127.0.0.1 set through the server connection setting.
+    /// </summary>
+    public class IndigoTests : IDisposable
+    {
+        private readonly IndigoServerStandIn server = new IndigoServerStandIn();
+        private readonly IndigoServerConnectionEntity connection;
+
+        public IndigoTests()
+        {
+            connection = new IndigoServerConnectionEntity { IpAddress = "127.0.0.1", Port = server.Start(0) };
+        }
+
+        public void Dispose() => server.Dispose();
+
+        [Fact]
+        public async Task FindsTheServersCameraAndCapturesAnImageOfItsSize()
+        {
+            var (client, name, captureModes, captureMode) = await IndigoCameraConnector.Connect(null, false, null, 10, null, null, connection, false);
+
+            Assert.Equal(IndigoServerStandIn.DeviceName, name);
+            Assert.Contains(captureMode, captureModes.Keys);
+            using (var camera = new IndiGoCamera(client, new EventAggregator(), new FixedSunAstroCalcService(), new NoObservingConditionsService(), false, 10000, captureMode))
+            {
+                ImageEntity image = await camera.CaptureImage(0.2, null, CancellationToken.None);
+
+                Assert.Equal(IndigoServerStandIn.SensorWidth, image.ImageWidth);
+                Assert.Equal(IndigoServerStandIn.SensorHeight, image.ImageHeight);
+
+                await camera.SetCooler(true, -10);
+                Assert.Equal(-10, (await camera.GetCoolerState()).TargetTemperature);
+            }
+            ((Device)client).ParentServer.Disconnect();
+        }
+
+        /// <summary>Starting with the last used camera takes no other camera in its place.</summary>
+        [Fact]
+        public async Task DirectConnectToAnUnknownCameraFails()
+        {
+            await Assert.ThrowsAsync<TimeoutException>(() => IndigoCameraConnector.Connect(null, true, "No such camera", 1, null, null, connection, false));
+        }
+
+        private class NoObservingConditionsService : IObservingConditionsService
+        {
+            public ObservingConditionsEntity GetCurrentObservingConditions() => null;
+        }
+
+        /// <summary>Sunrise at 06:00 and sunset at 18:00 local time; nothing else is asked by the camera.</summary>
+        private class FixedSunAstroCalcService : IAstroCalcService
+        {
+            public Tuple<DateTime?, DateTime?> GetTimeZoneSunriseAndSunsetDateTimes(double latitude, double longitude, DateTime utcDateTime, DateTime localDateTime) =>
+                new Tuple<DateTime?, DateTime?>(localDateTime.Date.AddHours(6), localDateTime.Date.AddHours(18));
+
+            public int GetGeographicTimeFromUtcTimeTimeOfDayMinutes(double longitude, DateTime utcDateTime) => throw new NotSupportedException();
+            public bool? GeographicTimeIsInNightTimeDefinition(double longitude, double lattitude, DateTime utcDateTimeToCheck, int sunriseOffsetMinutes, int sunsetOffsetMinutes) => throw new NotSupportedException();
+            public bool? GeographicTimeIsInNightTimeDefinition(double longitude, double lattitude, DateTime utcDateTimeToCheck, int sunriseOffsetMinutes, int sunsetOffsetMinutes,
+                out double localTimeSunriseCutOff, out double localTimeSunsetCutOff, out string errorMessage) => throw new NotSupportedException();
+            public Tuple<double, double> GetLocationSunriseAndSunsetMinutesPastMidnight(double latitude, double longitude, DateTime dateTime) => throw new NotSupportedException();
+            public Tuple<double, double> GetTimeZoneSunriseAndSunsetMinutesPastMidnight(double latitude, double longitude, DateTime utcDateTime, out string errorMessage) => throw new NotSupportedException();
+            public Tuple<double, double> CalculateAltAzFromRaDec(double ra, double dec, double latitude, double longitude, DateTime utcDateTime, bool adjustAtmosphericRefraction = false) => throw new NotSupportedException();
+            public Tuple<double, double> CalculateRaDecFromAltAz(double alt, double az, double latitude, double longitude, DateTime utcDateTime) => throw new NotSupportedException();
+            public List<SolarSystemObjectEntity> GetSolarSystemObjectsForUtcDateTime(DateTime utcDateTime, bool sunAndMoonOnly) => throw new NotSupportedException();
+            public double? ConvertHumidityToDewpoint(double humidity, double temperature) => throw new NotSupportedException();
+        }
+    }
+}
