@@ -144,7 +144,23 @@ namespace SyvoMex.Modules.Processing.Models
             return new DirectoryInfo(folder).GetFiles()
                 .Where(f => FitsExtensions.Contains(f.Extension.ToLowerInvariant()) && !_processedFiles.Contains(f.FullName))
                 .OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
-                .FirstOrDefault();
+                .FirstOrDefault(f => !IsBeingWritten(f));
+        }
+
+        /// <summary>
+        /// A file the acquisition is still writing cannot be opened alone; it is taken at a later look.
+        /// </summary>
+        private static bool IsBeingWritten(FileInfo file)
+        {
+            try
+            {
+                using (file.Open(FileMode.Open, FileAccess.Read, FileShare.None))
+                    return false;
+            }
+            catch (IOException)
+            {
+                return true;
+            }
         }
 
         private async Task ProcessFile(FileInfo file, SettingsEntity settings, OutputImageCreator processedImageCreator,

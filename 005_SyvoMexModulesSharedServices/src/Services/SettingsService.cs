@@ -1509,7 +1509,7 @@ namespace SyvoMex.Modules.SharedServices.Services
 
       if (settings.PreviewImageShowTelescopeMarker && !settings.TelescopePositionMarkerEnable)
       {
-        validationViolations.Add("You selected to mark the position of the telescope in the preview image but the preview functions is switched off. Please correct this in the settings under Settings | Image Aquisition | Telescope Position Tracking.");
+        validationViolations.Add("You selected to mark the position of the telescope in the preview image but the telescope position tracking is switched off. Please correct this in the settings under Settings | Image Aquisition | Telescope Position Tracking.");
       }
 
       if (settings.ProcessedImageShowTelescopeMarker && !settings.TelescopePositionMarkerEnable)

@@ -211,6 +211,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         private async void OnAcquireBadPixelMapImagesCompleted(Tuple<Guid, bool, List<ImageEntity>, string> imageAcquisitionResult)
         {
+            if (imageAcquisitionResult.Item1 != this.imageAcquisitionGuid)
+                return; //the answer to another view's ad-hoc capture
             if (imageAcquisitionResult.Item1 == this.imageAcquisitionGuid && imageAcquisitionResult.Item2)
             {
                 var acquisitionResult = await this.badPixelMapService.CreateStackedImageFromBadPixelMapImages(imageAcquisitionResult.Item3, this.settings.UseMultiCoreProcessing, this.settings.MaxDegreeOfParallelism);

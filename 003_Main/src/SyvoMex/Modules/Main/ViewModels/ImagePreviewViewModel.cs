@@ -105,7 +105,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Subscribe(x => OnAquisitionStatusChanged(x.Item1), ThreadOption.UIThread);
 
             // Subscribe to the processing status (if true then the processing service is processing the image)
-            eventAggregator.GetEvent<ImageProcessingStatusChangedEvent>().Subscribe(x => ProcessingInProgress = (x.Item1 != ImageProcessingStatus.Idle), ThreadOption.UIThread);
+            eventAggregator.GetEvent<ImageProcessingStatusChangedEvent>().Subscribe(x => ProcessingInProgress = (x.Item1 != ImageProcessingStatus.Idle && x.Item1 != ImageProcessingStatus.Stopped), ThreadOption.UIThread);
 
             // Subscribe to the operation status (if true then the system is running)
             eventAggregator.GetEvent<OperationStatusChangedEvent>().Subscribe(x => SystemIsRunning = (x.Item1 != OperationStatus.Stopped), ThreadOption.UIThread);

@@ -1360,6 +1360,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 		private void OnSettingsUpdated()
 		{
 			CameraTypeInUse = this.Settings.CameraTypeInUse;
+			SettingsFileName = GlobalConstants.InUseSettingsFileName;
 			SetSystemOperationMessage();
 
 			OpenStatusWebPageCommand.RaiseCanExecuteChanged();

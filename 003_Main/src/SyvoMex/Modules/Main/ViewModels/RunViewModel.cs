@@ -278,6 +278,10 @@ namespace SyvoMex.Modules.Main.ViewModels
                 ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)AbortAquisitionCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)SearchForConnectedSxCamerasCommand).RaiseCanExecuteChanged();
+                SearchForConnectedZwoCamerasCommand.RaiseCanExecuteChanged();
+                SearchForConnectedSvBonyCamerasCommand.RaiseCanExecuteChanged();
+                SearchForConnectedQhyCamerasCommand.RaiseCanExecuteChanged();
+                SearchForConnectedAltairCamerasCommand.RaiseCanExecuteChanged();
                 ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)StopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)SelectAscomCameraCommand).RaiseCanExecuteChanged();

@@ -438,6 +438,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         private async void OnAcquireImageCompleted(Tuple<Guid, bool, List<ImageEntity>, string> imageAcquisitionResult)
         {
+            if (imageAcquisitionResult.Item1 != imageAcquisitionGuid)
+                return; //the answer to another view's ad-hoc capture
             this.isBusy = true;
 
             try
