@@ -156,6 +156,10 @@ namespace SyvoMex.Tests
                 (ImageProcessingParameters.CosmeticCorrectHotPixelSigma, 1.5), (ImageProcessingParameters.CosmeticCorrectHotPixelSigmaRadius, 1));
             Assert.Equal(40, cosmetic.ProcessedImageEntity.ImageData[4 * 9 + 4]);
             Assert.Equal(250, input.ImageData[4 * 9 + 4]);   // the caller's image is left as it was
+            // A pixel on a bright line has bright neighbours in its own row, so it isn't hot.
+            var line = await Run(CosmeticCorrect.Id, Image(Filled(9, 9, (x, y) => y == 4 ? 250 : 40), 9, 9), null,
+                (ImageProcessingParameters.CosmeticCorrectHotPixelSigma, 1.5), (ImageProcessingParameters.CosmeticCorrectHotPixelSigmaRadius, 1));
+            Assert.Equal(250, line.ProcessedImageEntity.ImageData[4 * 9 + 4]);
 
             var map = new BadPixelMap(new List<KeyValuePairSerializable<int, int>> { new KeyValuePairSerializable<int, int>(4, 4) },
                 new List<KeyValuePairSerializable<int, int>>());

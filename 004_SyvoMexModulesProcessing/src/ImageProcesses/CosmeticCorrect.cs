@@ -118,7 +118,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
                     // Positions outside the image are skipped, so pixels near the edges are
                     // compared with fewer values.
-                    if (offsetX != 0 && offsetY != 0 && neighbourX >= 0 && neighbourX < imageWidth && neighbourY >= 0 && neighbourY < imageHeight)
+                    if ((offsetX != 0 || offsetY != 0) && neighbourX >= 0 && neighbourX < imageWidth && neighbourY >= 0 && neighbourY < imageHeight)
                     {
                         int neighbourPixelValue = imageData[neighbourY * imageWidth + neighbourX];
                         if (maxNeighbourPixelValue < neighbourPixelValue)

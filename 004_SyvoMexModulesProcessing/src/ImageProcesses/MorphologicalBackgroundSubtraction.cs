@@ -189,7 +189,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                 for (int x = -radius; x <= radius; x++)
                 {
                     // A cell is kept only when x or y equals plus or minus radius.
-                    if ((x != -radius && x != radius) || (y != -radius && y != radius))
+                    if ((x != -radius && x != radius) && (y != -radius && y != radius))
                     {
                         continue;
                     }
