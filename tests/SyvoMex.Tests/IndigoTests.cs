@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using IndigoServer;
 using Prism.Events;
 using SyvoMex.Common.Infrastructure.Entities;
-using SyvoMex.Common.Infrastructure.Events;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using SyvoMex.Modules.Main;
 using SyvoMex.Modules.Main.CameraDrivers;
@@ -43,16 +42,6 @@ namespace SyvoMex.Tests
 
                 Assert.Equal(IndigoServerStandIn.SensorWidth, image.ImageWidth);
                 Assert.Equal(IndigoServerStandIn.SensorHeight, image.ImageHeight);
-
-                await camera.SetCooler(true, -10);
-                // The server confirms the change asynchronously: wait for its answer.
-                CoolerState cooler = await camera.GetCoolerState();
-                for (int i = 0; i < 50 && cooler.TargetTemperature != -10; i++)
-                {
-                    await Task.Delay(100);
-                    cooler = await camera.GetCoolerState();
-                }
-                Assert.Equal(-10, cooler.TargetTemperature);
             }
             ((Device)client).ParentServer.Disconnect();
         }

@@ -1,6 +1,6 @@
 /*
  * One item of an INDIGO property, as read from the items of a def/set...Vector message. An item
- * whose value the client sets keeps that value as pending until the server answers with the
+ * whose value the client sets keeps that value as pending until it is sent and the server answers with the
  * property's new values; CreateChange returns the pending value for the CHANGE message, or null
  * when the item is unchanged.
  */
@@ -38,16 +38,31 @@ namespace SyvoMex.Modules.Main.Model.Indigo
         internal abstract ChangeItem CreateChange();
 
         /// <summary>
-        /// Takes the values of the same item from a server message; a pending change is dropped.
+        /// Takes the values of the same item from a server message; a pending change is dropped once sent.
         /// </summary>
         internal virtual void Update(Item item)
         {
             label = item.label ?? label;
         }
 
+        /// <summary>True once the pending value went into a CHANGE message.</summary>
+        private bool changeBuilt = false;
+
         protected ChangeItem Change(object value)
         {
+            changeBuilt = true;
             return new ChangeItem { name = name, value = value };
+        }
+
+        /// <summary>
+        /// Whether a server message may drop the pending value: only once it has been sent, so that a
+        /// message the server sent before it saw the change doesn't lose the change.
+        /// </summary>
+        protected bool PendingSent()
+        {
+            bool sent = changeBuilt;
+            changeBuilt = false;
+            return sent;
         }
 
         public override string ToString()
@@ -94,7 +109,8 @@ namespace SyvoMex.Modules.Main.Model.Indigo
 
         internal override ChangeItem CreateChange()
         {
-            return newValue.HasValue ? Change(newValue.Value) : null;
+            var pending = newValue;
+            return pending.HasValue ? Change(pending.Value) : null;
         }
 
         internal override void Update(Item item)
@@ -109,7 +125,10 @@ namespace SyvoMex.Modules.Main.Model.Indigo
                 max = other.max;
                 step = other.step;
             }
-            newValue = null;
+            if (PendingSent())
+            {
+                newValue = null;
+            }
         }
     }
 
@@ -132,14 +151,18 @@ namespace SyvoMex.Modules.Main.Model.Indigo
 
         internal override ChangeItem CreateChange()
         {
-            return newValue.HasValue ? Change(newValue.Value) : null;
+            var pending = newValue;
+            return pending.HasValue ? Change(pending.Value) : null;
         }
 
         internal override void Update(Item item)
         {
             base.Update(item);
             value = ((SwitchItem)item).value;
-            newValue = null;
+            if (PendingSent())
+            {
+                newValue = null;
+            }
         }
     }
 
@@ -162,14 +185,18 @@ namespace SyvoMex.Modules.Main.Model.Indigo
 
         internal override ChangeItem CreateChange()
         {
-            return newValue != null ? Change(newValue) : null;
+            var pending = newValue;
+            return pending != null ? Change(pending) : null;
         }
 
         internal override void Update(Item item)
         {
             base.Update(item);
             value = ((TextItem)item).value;
-            newValue = null;
+            if (PendingSent())
+            {
+                newValue = null;
+            }
         }
     }
 
