@@ -82,6 +82,36 @@ namespace SyvoMex.Tests
             }
         }
 
+        [Fact]
+        public async Task TwelveBitImageSavedAgainWithItsLoadedHeaderKeepsItsPixels()
+        {
+            var fitsService = new FitsService(new EventAggregator(), new AstroCalcService(), null);
+            var pixels = new[] { 0, 4095, 1954, 100, 2048, 3000 };
+            var capturedFile = Path.Combine(_folder, "captured.fits");
+            await fitsService.CreateAndSaveFitsFile(new ImageEntity(pixels, 12, 3, 2, 3.75f, 3.75f, "TestCam", CameraSensorType.Monochrome,
+                1, null, null, null, null, null, null, "2024-03-20T03:06:00", "2024-03-20T04:06:00", 48.5, 11.25, null, null, null, null),
+                capturedFile, false, false, 1);
+            nom.tam.fits.Header capturedHeader;
+            using (var stream = File.OpenRead(capturedFile))
+            {
+                capturedHeader = new nom.tam.fits.Fits(stream).ReadHDU().Header;
+            }
+
+            // LoadFitsFile takes the bit depth from BITPIX (16) and keeps the file's header (BZERO 2048)
+            var loaded = new ImageEntity(pixels, capturedHeader.GetIntValue("BITPIX"), 3, 2, 3.75f, 3.75f, "TestCam", CameraSensorType.Monochrome,
+                1, null, null, null, null, null, null, "2024-03-20T03:06:00", "2024-03-20T04:06:00", 48.5, 11.25, null, null, null, null, capturedHeader);
+            var savedAgainFile = Path.Combine(_folder, "saved-again.fits");
+            await fitsService.CreateAndSaveFitsFile(loaded, savedAgainFile, false, true, 2);
+
+            using (var stream = File.OpenRead(savedAgainFile))
+            {
+                var hdu = new nom.tam.fits.Fits(stream).ReadHDU();
+                var bzero = hdu.Header.GetIntValue("BZERO");
+                var rows = (Array)hdu.Data.DataArray;
+                Assert.Equal(pixels, rows.Cast<Array>().SelectMany(row => row.Cast<object>()).Select(v => Convert.ToInt32(v) + bzero).ToArray());
+            }
+        }
+
         /// <summary>
         /// FitsService.LoadFitsFile reports errors through IExceptionHandlingService.HandleException, whose
         /// signature names System.Windows.Window; the runtime cannot compile it where WPF is missing (NOTES.md),

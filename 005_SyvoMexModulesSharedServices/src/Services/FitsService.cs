@@ -62,6 +62,10 @@ namespace SyvoMex.Modules.SharedServices.Services
                 {
                     // Use the original FITS header from the original FITS file captured by Oculus
                     h = imageEntity.FitsHeader;
+
+                    // The pixels are written with the header's own offset and scaling, as the file was loaded with them
+                    bzeroFor16BitImages = h.GetIntValue("BZERO");
+                    bscale = h.GetDoubleValue("BSCALE", 1);
                 }
                 else
                 {
