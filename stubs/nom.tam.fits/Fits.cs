@@ -1,5 +1,6 @@
 // Stands in for the nom.tam.fits FITS library (C# port, not served by any registry): FITS headers and their cards,
 // primary image HDUs with 8/16/32/64-bit integer and 32/64-bit float pixels, reading them from and writing them to streams.
+// Keywords longer than 8 characters are written and read as HIERARCH cards.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ namespace nom.tam.fits
 
         public override string ToString()
         {
-            var text = new StringBuilder(Key.PadRight(8).Substring(0, 8));
+            var text = new StringBuilder(Key.Length > 8 ? "HIERARCH " + Key + " " : Key.PadRight(8));
             if (Value != null)
             {
                 text.Append("= ");
@@ -57,12 +58,13 @@ namespace nom.tam.fits
 
         internal static HeaderCard Parse(string card)
         {
-            var key = card.Substring(0, 8).Trim();
-            if (card.Length < 10 || card.Substring(8, 2) != "= ")
+            var equals = card.StartsWith("HIERARCH ") ? card.IndexOf('=') : -1;
+            var key = equals > 0 ? card.Substring(9, equals - 9).Trim() : card.Substring(0, 8).Trim();
+            if (equals < 0 && (card.Length < 10 || card.Substring(8, 2) != "= "))
             {
                 return new HeaderCard(key, null, card.Substring(8).Trim(), false);
             }
-            var rest = card.Substring(10);
+            var rest = card.Substring(equals > 0 ? equals + 1 : 10);
             var trimmed = rest.TrimStart();
             if (trimmed.StartsWith("'"))
             {
@@ -97,8 +99,6 @@ namespace nom.tam.fits
     {
         private readonly List<HeaderCard> _cards = new List<HeaderCard>();
 
-        public int NumberOfCards => _cards.Count;
-
         public void AddValue(string key, string value, string comment) => AddCard(new HeaderCard(key, value, comment, true));
 
         public void AddValue(string key, int value, string comment) => AddValue(key, (long)value, comment);
@@ -132,8 +132,6 @@ namespace nom.tam.fits
             }
         }
 
-        public bool ContainsKey(string key) => FindCard(key) != null;
-
         public HeaderCard FindCard(string key) => _cards.FirstOrDefault(c => c.Key == key);
 
         public void RemoveCard(string key) => _cards.RemoveAll(c => c.Key == key);
@@ -162,12 +160,6 @@ namespace nom.tam.fits
 
         public float GetFloatValue(string key, float dft) => (float)GetDoubleValue(key, dft);
 
-        public bool GetBooleanValue(string key, bool dft)
-        {
-            var value = FindCard(key)?.Value;
-            return value == "T" ? true : value == "F" ? false : dft;
-        }
-
         public IEnumerator GetEnumerator() => _cards.Select(c => new DictionaryEntry(c.Key, c)).GetEnumerator();
 
         private static bool TryParseDouble(string value, out double result)
@@ -180,7 +172,7 @@ namespace nom.tam.fits
         internal void SetImageKeywords(bool primary, int bitpix, int[] axes)
         {
             foreach (var key in new[] { "SIMPLE", "XTENSION", "BITPIX", "NAXIS", "PCOUNT", "GCOUNT", "EXTEND" }
-                         .Concat(Enumerable.Range(1, 999).Select(i => "NAXIS" + i).TakeWhile(k => ContainsKey(k) || k == "NAXIS1")))
+                         .Concat(Enumerable.Range(1, 999).Select(i => "NAXIS" + i).TakeWhile(k => FindCard(k) != null || k == "NAXIS1")))
             {
                 RemoveCard(key);
             }
@@ -465,10 +457,6 @@ namespace nom.tam.fits
         {
             _stream = stream;
         }
-
-        public int NumberOfHDUs => _hdus.Count;
-
-        public BasicHDU GetHDU(int index) => _hdus[index];
 
         public void AddHDU(BasicHDU hdu) => _hdus.Add(hdu);
 

@@ -48,7 +48,7 @@ namespace SyvoMex.Tests
             return new ImageEntity(pixels, 16, width, height, 3.75f, 2.9f, "TestCam", CameraSensorType.Monochrome, 12.5, true,
                 "Sky", "SyvoMex", "All Sky Camera", "None", "Observer", "2024-03-20T03:06:00", "2024-03-20T04:06:00", 48.5, 11.25,
                 null, null, 120, -10.5, null, 123.4, 45.6, observingConditions, "MARKER", null,
-                new Dictionary<string, string> { { "SITENAME", "Home" } });
+                new Dictionary<string, string> { { "SITENAME", "Home" }, { "CloudBase", "1200" }, { "CloudBaseAlt", "2400" } });
         }
 
         [Fact]
@@ -64,8 +64,8 @@ namespace SyvoMex.Tests
             {
                 var hdu = new nom.tam.fits.Fits(stream).ReadHDU();
                 var header = hdu.Header;
-                Assert.True(header.GetBooleanValue("SIMPLE", false));
-                Assert.False(header.ContainsKey("XTENSION"));
+                Assert.Equal("T", header.GetStringValue("SIMPLE"));
+                Assert.Null(header.GetStringValue("XTENSION"));
                 Assert.Equal("MARKER", header.GetStringValue("IMAGEMRK"));
                 Assert.Equal(16, header.GetIntValue("BITPIX"));
                 Assert.Equal(32768, header.GetIntValue("BZERO"));
@@ -73,8 +73,11 @@ namespace SyvoMex.Tests
                 Assert.Equal("2024-03-20T03:06:00", header.GetStringValue("DATE-OBS"));
                 Assert.Equal(48.5, header.GetDoubleValue("SITELAT"));
                 Assert.Equal(1.5, header.GetDoubleValue("AMBTEMP"));
-                Assert.False(header.ContainsKey("SKYQUAL"));
+                Assert.Null(header.GetStringValue("SKYQUAL"));
                 Assert.Equal("Home", header.GetStringValue("SITENAME"));
+                // Extracted values whose names share their first 8 letters keep their own cards
+                Assert.Equal("1200", header.GetStringValue("CloudBase"));
+                Assert.Equal("2400", header.GetStringValue("CloudBaseAlt"));
 
                 var rows = (Array)hdu.Data.DataArray;
                 var pixels = rows.Cast<Array>().SelectMany(row => row.Cast<object>()).Select(v => Convert.ToInt32(v) + 32768).ToArray();
@@ -164,6 +167,7 @@ namespace SyvoMex.Tests
             Assert.True(loaded.HasReachedMaxExposureTime);
             Assert.Equal("MARKER", loaded.ImageMarkerString);
             Assert.Equal("Home", loaded.AdditionalData["SITENAME"]);
+            Assert.Equal("2400", loaded.AdditionalData["CloudBaseAlt"]);
             Assert.Equal(1.5, loaded.ImageObservingConditions.Temperature);
             Assert.Equal(81, loaded.ImageObservingConditions.Humidity);
             Assert.Equal("clear sky", loaded.ImageObservingConditions.Weather);
