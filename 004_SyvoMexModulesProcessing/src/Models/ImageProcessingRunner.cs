@@ -2,12 +2,16 @@
  * Works through the FITS files (fit, fits, fts) of the folder to process, oldest name first, until
  * it is stopped or cancelled; when the folder holds no new file it waits and looks again. For each
  * file, as the processing settings say: a converted image (clip/stretch, overlays) is written as
- * jpg or png to the processing output folder; the detection chain from the instructions file runs
- * (with the detection settings put into its line-detection steps), and when lines are found a
- * detection image is written, the original is copied to the detection folder and the detection
- * image is sent by FTP; last, the original is moved to the originals folder or deleted. An image
- * that cannot be loaded is deleted when the settings allow it, otherwise processing stops. With
- * neither processing nor detection switched on it ends at once and leaves the files alone.
+ * jpg or png to the processing output folder; the detection chain (from the instructions file when
+ * that override is set, else a default chain of previous-image difference and line crawler) runs
+ * with the detection settings put into its line-detection steps, unless the image was taken in
+ * daytime and that is to be skipped; when lines are found a detection image is written, the
+ * original is copied to the detection folder and the detection image is sent by FTP; last, the
+ * original is moved to the originals folder or deleted. An image that cannot be loaded is deleted
+ * when the settings allow it, otherwise processing stops. With neither processing nor detection
+ * switched on it ends at once and leaves the files alone. When the session ends (the acquisition
+ * window of the Night Time and Fixed Time modes closes, or processing stops), the video and the
+ * star trail are made from the converted images of the session, sent and deleted as set.
  * Progress is published as ImageProcessingStatusChangedEvent with the file being processed.
  */
 namespace SyvoMex.Modules.Processing.Models
@@ -53,8 +57,13 @@ namespace SyvoMex.Modules.Processing.Models
         /// without an originals folder), so they are not processed twice.
         /// </summary>
         private readonly HashSet<string> _processedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Converted images written in this session, by local observation time.
+        /// </summary>
+        private readonly SortedList<DateTime, FileInfo> _sessionImages = new SortedList<DateTime, FileInfo>();
         private ImageEntity _previousImage;
         private volatile bool _stopRequested;
+        private volatile bool _acquisitionWindowClosed;
 
         public ImageProcessingRunner(IAstroCalcService astroCalcService, ISettingsService settingsService, IImageProcessingService imageProcessingService,
             IEventAggregator eventAggregator, IFitsService fitsService, IExceptionHandlingService exceptionHandlingService, IFtpService ftpService)
@@ -66,6 +75,15 @@ namespace SyvoMex.Modules.Processing.Models
             _fitsService = fitsService;
             _exceptionHandlingService = exceptionHandlingService;
             _ftpService = ftpService;
+            _eventAggregator.GetEvent<OperationStatusChangedEvent>().Subscribe(OperationStatusChanged);
+        }
+
+        /// <summary>
+        /// The acquisition leaves its window (Night Time, Fixed Time) for idle or latest images only.
+        /// </summary>
+        private void OperationStatusChanged(Tuple<OperationStatus, string> status)
+        {
+            _acquisitionWindowClosed = status.Item1 == OperationStatus.RunningAcquisitionIdle || status.Item1 == OperationStatus.RunningLatestImageAcquisitionOnly;
         }
 
         /// <summary>
@@ -85,6 +103,7 @@ namespace SyvoMex.Modules.Processing.Models
             _stopRequested = false;
             _previousImage = null;
             _processedFiles.Clear();
+            _sessionImages.Clear();
             PublishStatus(ImageProcessingStatus.Started, null);
             try
             {
@@ -112,6 +131,8 @@ namespace SyvoMex.Modules.Processing.Models
                     var file = GetNextFileToProcess(settings.FolderToProcessPath);
                     if (file == null)
                     {
+                        if (_acquisitionWindowClosed)
+                            await EndSession(settings);
                         PublishStatus(ImageProcessingStatus.Idle, null);
                         try
                         {
@@ -127,6 +148,7 @@ namespace SyvoMex.Modules.Processing.Models
                     PublishStatus(ImageProcessingStatus.Processing, file.FullName);
                     await ProcessFile(file, settings, processedImageCreator, detectionImageCreator, detectionInstructions);
                 }
+                await EndSession(settings);
             }
             catch (Exception e)
             {
@@ -181,7 +203,11 @@ namespace SyvoMex.Modules.Processing.Models
             }
 
             var fileNameNoExtension = Path.GetFileNameWithoutExtension(file.Name);
-            var clipStretchIsFixed = settings.ImageProcessingMode == ImageProcessingMode.FixedClipStretch;
+            var autoWhiteBalance = settings.CameraAutoWhiteBalanceEnable;
+            //without auto white balance the colour balance is already in the image (AcquisitionController)
+            var whiteBalance = autoWhiteBalance
+                ? new List<double> { settings.WhiteBalanceRed, settings.WhiteBalanceGreen, settings.WhiteBalanceBlue }
+                : new List<double> { 0d, 0d, 0d };
 
             if (settings.RunProcessing)
             {
@@ -189,15 +215,15 @@ namespace SyvoMex.Modules.Processing.Models
                     settings.ImageProcessingOutputFolderForDayPrefix, image);
                 processedImageCreator.CreateImageWithOverlayAndSave(image, Path.Combine(outputFolder, fileNameNoExtension), out var processedFileName, null,
                     settings.ProcessedImageOutputImageWidth, settings.ProcessedImageOutputImageHeight,
-                    settings.ImageOrientationMirrorHorizontal, settings.ImageOrientationMirrorVertical, null, null, null, false, null,
+                    settings.ImageOrientationMirrorHorizontal, settings.ImageOrientationMirrorVertical, null, null, null, autoWhiteBalance, whiteBalance,
                     settings.ProcessedImageOverlayStars, settings.ProcessedImageShowImageCenter, settings.ProcessedImageShowTelescopeMarker,
-                    settings.ProcessedImageShowZenith, false, null,
-                    clipStretchIsFixed, clipStretchIsFixed ? settings.ImageProcessingFixedClipSettingBlackPointAdjustment : settings.ImageProcessingAutoClipSettingBlackPointAdjustment,
-                    clipStretchIsFixed, clipStretchIsFixed ? settings.ImageProcessingFixedClipSettingMidPointAdjustment : settings.ImageProcessingAutoClipSettingMidPointAdjustment);
+                    settings.ProcessedImageShowZenith, false, null, null, null, null, null);
+                _sessionImages[image.TryGetObservationLocalDateTime()] = new FileInfo(processedFileName);
                 Log("Processed image saved: " + processedFileName, LogSeverity.Status);
             }
 
-            if (settings.RunDetection)
+            if (settings.RunDetection && !(settings.PreventMeteorDetectionForDaytimeImages && _astroCalcService.GeographicTimeIsInNightTimeDefinition(settings.ObservationLongitude,
+                    settings.ObservationLattitude, image.TryGetObservationUtcDateTime(), settings.MeteorDetectionSunriseOffsetMinutes, settings.MeteorDetectionSunsetOffsetMinutes) == false))
             {
                 var chain = new ImageProcessChainEntity(detectionInstructions, image, _previousImage);
                 ApplyDetectionSettings(chain, settings);
@@ -208,7 +234,7 @@ namespace SyvoMex.Modules.Processing.Models
                     .FirstOrDefault(p => p.ImageProcessParameterId == ImageProcessingParameters.LineCrawlerDetectedLinesOutput.Id)?
                     .ImageProcessParameterValue as List<MeteorCandidateEntity>;
                 if (candidates != null && candidates.Count > 0)
-                    await SaveDetection(file, image, candidates, settings, detectionImageCreator, fileNameNoExtension);
+                    await SaveDetection(file, image, candidates, settings, detectionImageCreator, fileNameNoExtension, autoWhiteBalance, whiteBalance);
             }
 
             _previousImage = image;
@@ -242,7 +268,7 @@ namespace SyvoMex.Modules.Processing.Models
         }
 
         private async Task SaveDetection(FileInfo file, ImageEntity image, List<MeteorCandidateEntity> candidates, SettingsEntity settings,
-            OutputImageCreator detectionImageCreator, string fileNameNoExtension)
+            OutputImageCreator detectionImageCreator, string fileNameNoExtension, bool autoWhiteBalance, List<double> whiteBalance)
         {
             var detectionFolder = GetOutputFolder(settings.DetectionOutputFolder, settings.DetectionOutputCreateFolderForDay,
                 settings.DetectionOutputFolderForDayPrefix, image);
@@ -250,25 +276,79 @@ namespace SyvoMex.Modules.Processing.Models
             if (settings.DrawDetectionCircle)
                 circles = candidates.Select(c => new Tuple<List<Point>, Color>(GetCircleAround(c), settings.DetectionCircleColor)).ToList();
 
-            var clipStretchIsFixed = settings.ImageProcessingMode == ImageProcessingMode.FixedClipStretch;
             detectionImageCreator.CreateImageWithOverlayAndSave(image, Path.Combine(detectionFolder, fileNameNoExtension), out var detectionFileName, circles,
-                settings.DetectionImageOutputImageWidth, settings.DetectionImageOutputImageHeight, false, false, null, null, null, false, null,
-                false, false, false, false, false, null,
-                clipStretchIsFixed, clipStretchIsFixed ? settings.ImageProcessingFixedClipSettingBlackPointAdjustment : settings.ImageProcessingAutoClipSettingBlackPointAdjustment,
-                clipStretchIsFixed, clipStretchIsFixed ? settings.ImageProcessingFixedClipSettingMidPointAdjustment : settings.ImageProcessingAutoClipSettingMidPointAdjustment);
+                settings.DetectionImageOutputImageWidth, settings.DetectionImageOutputImageHeight, false, false, null, null, null, autoWhiteBalance, whiteBalance,
+                false, false, false, false, false, null, null, null, null, null);
             Log($"{candidates.Count} line feature(s) detected in {file.Name}; detection image saved: {detectionFileName}", LogSeverity.Status);
 
             if (settings.CopyOriginalToDetectionFolder)
                 file.CopyTo(Path.Combine(detectionFolder, file.Name), true);
 
             if (settings.FtpDetectionImages)
+                await SendByFtp(detectionFileName, settings.ProcessedImagesFtpTimeOutSeconds, false, settings);
+        }
+
+        /// <summary>
+        /// Sends a file with the processed-images FTP settings; deletes it after sending when asked.
+        /// </summary>
+        private async Task SendByFtp(string fileName, int timeOutSeconds, bool deleteAfterFtp, SettingsEntity settings)
+        {
+            var sent = await _ftpService.TransferFileFtp(fileName, Path.GetFileName(fileName), settings.ProcessedImagesFtpServer,
+                settings.ProcessedImagesUseSftpTransfer, settings.ProcessedImagesFtpPort, settings.ProcessedImagesFtpDirectory,
+                settings.ProcessedImagesFtpUserName, settings.ProcessedImagesFtpAccessPlain, timeOutSeconds,
+                settings.LogFtpOperation, settings.ProcessedImagesFtpDoNoteDeleteFileBeforeRename);
+            if (!sent)
+                Log("Could not be sent by FTP: " + fileName, LogSeverity.Warning);
+            else if (deleteAfterFtp)
+                File.Delete(fileName);
+        }
+
+        /// <summary>
+        /// In the Night Time and Fixed Time modes, makes the video and the star trail (from the start
+        /// offset to the end offset) from the converted images of the session in the folder of its
+        /// first image, and sends them as set. A failure is reported without stopping the processing.
+        /// </summary>
+        private async Task EndSession(SettingsEntity settings)
+        {
+            var images = new SortedList<DateTime, FileInfo>(_sessionImages);
+            _sessionImages.Clear();
+            if (images.Count == 0 || (settings.ContinuousAcquisitionMode != ContinuousAcquisitionMode.NightTime &&
+                                      settings.ContinuousAcquisitionMode != ContinuousAcquisitionMode.FixedTimes))
+                return;
+            var folder = images.Values[0].DirectoryName;
+            var start = images.Keys[0];
+            var end = images.Keys[images.Count - 1];
+            try
             {
-                var sent = await _ftpService.TransferFileFtp(detectionFileName, Path.GetFileName(detectionFileName), settings.ProcessedImagesFtpServer,
-                    settings.ProcessedImagesUseSftpTransfer, settings.ProcessedImagesFtpPort, settings.ProcessedImagesFtpDirectory,
-                    settings.ProcessedImagesFtpUserName, settings.ProcessedImagesFtpAccess, settings.ProcessedImagesFtpTimeOutSeconds,
-                    settings.LogFtpOperation, settings.ProcessedImagesFtpDoNoteDeleteFileBeforeRename);
-                if (!sent)
-                    Log("Detection image could not be sent by FTP: " + detectionFileName, LogSeverity.Warning);
+                if (settings.ImageProcessingOutputCreateVideo)
+                {
+                    var video = await _imageProcessingService.CreateVideoForDateRangeAndFolder(folder, folder, settings.ImageProcessingOutputFormat, start, end,
+                        settings.ImageProcessingOutputVideoFormat, settings.ImageProcessingOutputVideoFramesPerSecond, settings.ImageProcessingOutputVideoName,
+                        settings.ImageProcessingOutputVideoNameAppendDateInfo, settings.ImageProcessingOutputVideoQuality, settings.ImageProcessingOutputVideoWidth, images,
+                        settings.ImageProcessingOutputVideoCodec,
+                        string.IsNullOrWhiteSpace(settings.ImageProcessingOutputVideoPixelFormat) ? null : "-pix_fmt " + settings.ImageProcessingOutputVideoPixelFormat);
+                    Log(video.Item2, LogSeverity.Status);
+                    if (video.Item1 != null && settings.FtpProcessedImagesVideo)
+                        await SendByFtp(video.Item1, settings.ProcessedImagesVideoFtpTimeOutSeconds, settings.ImageProcessingOutputVideoDeleteAfterFtp, settings);
+                }
+
+                if (settings.ImageProcessingOutputCreateStarTrail)
+                {
+                    var trailImages = new SortedList<DateTime, FileInfo>();
+                    foreach (var image in images.Where(i => i.Key >= start.AddMinutes(settings.ImageProcessingOutputStarTrailStartOffsetMinutes) &&
+                                                            i.Key <= end.AddMinutes(-settings.ImageProcessingOutputStarTrailEndOffsetMinutes)))
+                        trailImages.Add(image.Key, image.Value);
+                    var trail = await _imageProcessingService.CreateStartrailForDateRangeAndFolder(folder, folder, settings.ImageProcessingOutputFormat,
+                        settings.ImageProcessingOutputStarTrailImageFormat, start, end, settings.ImageProcessingOutputStarTrailName,
+                        settings.ImageProcessingOutputStarTrailNameAppendDateInfo, settings.ImageProcessingOutputStarTrailJpgQuality, trailImages);
+                    Log(trail.Item2, LogSeverity.Status);
+                    if (trail.Item1 != null && settings.FtpProcessedImagesStarTrail)
+                        await SendByFtp(trail.Item1, settings.ProcessedImagesFtpTimeOutSeconds, settings.ImageProcessingOutputStarTrailDeleteAfterFtp, settings);
+                }
+            }
+            catch (Exception e)
+            {
+                _exceptionHandlingService.HandleException(e, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.Processing);
             }
         }
 
@@ -335,13 +415,39 @@ namespace SyvoMex.Modules.Processing.Models
 
         private static ImageProcessChainInstructionsEntity LoadInstructions(string filePath)
         {
-            if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
+            if (string.IsNullOrWhiteSpace(filePath))
+                return DefaultDetectionInstructions();
+            if (!File.Exists(filePath))
                 throw new CriticalImagingLoopException("The detection processing instructions file does not exist: " + filePath);
             using (var fs = File.OpenRead(filePath))
             {
                 return new SharpSerializer().Deserialize(fs) as ImageProcessChainInstructionsEntity
                        ?? throw new CriticalImagingLoopException("The detection processing instructions file holds no instructions: " + filePath);
             }
+        }
+
+        /// <summary>
+        /// The detection chain used when no instructions file is set: the previous image is
+        /// subtracted (what did not move goes), then the line crawler traces the lines left.
+        /// </summary>
+        private static ImageProcessChainInstructionsEntity DefaultDetectionInstructions()
+        {
+            var parameters = new List<ImageProcessingParameterEntry>
+            {
+                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceExposurePause.Id, 0),
+                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceMaxTimeGap.Id, 0),
+                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceDilationRadius.Id, 1),
+                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceForceImagesInSequence.Id, true),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerSeedThresholdPercent.Id, 0.1),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerMaxNumberOfCandidates.Id, 10),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerSurroundingBrightnessRejectFactor.Id, 2.0),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerLineGradientRejectFactor.Id, 0.1),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerLineOffsetRejectFactor.Id, 2.0),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerLineFitRejectFactor.Id, 1.5),
+                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerCheckStarBackground.Id, false)
+            };
+            return new ImageProcessChainInstructionsEntity(new SortedList<int, int> { { 1, PreviousImageDifference.Id }, { 2, LineCrawler.Id } },
+                parameters, "Default detection", false);
         }
 
         private void PublishStatus(ImageProcessingStatus status, string fileName)
