@@ -307,6 +307,7 @@ namespace SyvoMex.Tests
 
                 Assert.Equal(Path.Combine(output, "timelapse.mp4"), result.Item1);
                 Assert.True(new FileInfo(result.Item1).Length > 0);
+                Assert.StartsWith("Successfully created", result.Item2);   // the video's duration was read with the ffmpeg the stand-in placed
                 Assert.True(File.Exists(Path.Combine(usersImages.FullName, "keep.txt")));
                 Assert.Equal(new[] { usersImages.FullName }, Directory.GetDirectories(folder));   // the working copy is gone
             }
