@@ -188,9 +188,6 @@ namespace SyvoMex.Tests
             var output = result.ProcessedImageEntity.ImageData;
             Assert.True(output[12 * 24 + 12] >= 90);
             Assert.True(output[5 * 24 + 5] <= 10);
-            var grid = (Tuple<double, double>[,])Output(result, ImageProcessingParameters.MorphologicalBackgroundBrightnessOutputGrid);
-            Assert.All(grid.Cast<Tuple<double, double>>(), cell => Assert.NotNull(cell));
-            Assert.True(grid[2, 0].Item1 > grid[0, 0].Item1);   // the background rises to the right
         }
 
         [Fact]

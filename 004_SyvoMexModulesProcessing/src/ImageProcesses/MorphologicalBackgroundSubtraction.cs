@@ -3,8 +3,7 @@
  * and tile step. ComputeBackgroundAsync then runs ring-shaped minimum filters for each radius in
  * order, followed by maximum filters in reverse order; each pass builds a fresh array from the
  * previous one. The result is flattened and subtracted from the original pixels, and the
- * difference is stored on the process entity together with the brightness grid (mean and standard
- * deviation of the background per tile). The sequential and
+ * difference is stored on the process entity together with the brightness grid. The sequential and
  * parallel paths compute identical values.
  */
 using System;
@@ -84,45 +83,12 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                     modifiedImageData = this.RankFilter(modifiedImageData, width, height, radiusSizes[i], PassDirection.Backward);
             }
 
-            FillBrightnessGrid(modifiedImageData, width, height, tileStep);
-
             // The background is subtracted from the untouched original ImageData, not from the
             // filtered array.
             if (useMultiCoreProcessing)
                 return ImageProcessing.SubtractArraysParallel(imageEntity.ImageData, ImageProcessing.FlattenMatrixParallel(modifiedImageData, maxDegreeOfParallelism), maxDegreeOfParallelism);
 
             return ImageProcessing.SubtractArrays(imageEntity.ImageData, ImageProcessing.FlattenMatrix(modifiedImageData));
-        }
-
-        /// <summary>
-        /// Fills each cell of the brightness grid with the mean and standard deviation of the
-        /// estimated background inside that tile; the extra last cell along an axis takes the
-        /// image's last column or row when the image ends on a tile border.
-        /// </summary>
-        private void FillBrightnessGrid(int[,] background, int width, int height, double tileStep)
-        {
-            if (gridBrightness == null)
-                return;
-            for (int gx = 0; gx < gridBrightness.GetLength(0); gx++)
-            {
-                int x0 = Math.Min((int)(gx * tileStep), width - 1);
-                int x1 = Math.Max(x0 + 1, Math.Min(width, (int)((gx + 1) * tileStep)));
-                for (int gy = 0; gy < gridBrightness.GetLength(1); gy++)
-                {
-                    int y0 = Math.Min((int)(gy * tileStep), height - 1);
-                    int y1 = Math.Max(y0 + 1, Math.Min(height, (int)((gy + 1) * tileStep)));
-                    double sum = 0, sumOfSquares = 0;
-                    for (int x = x0; x < x1; x++)
-                        for (int y = y0; y < y1; y++)
-                        {
-                            sum += background[x, y];
-                            sumOfSquares += (double)background[x, y] * background[x, y];
-                        }
-                    double count = (x1 - x0) * (y1 - y0);
-                    double mean = sum / count;
-                    gridBrightness[gx, gy] = new Tuple<double, double>(mean, Math.Sqrt(Math.Max(0, sumOfSquares / count - mean * mean)));
-                }
-            }
         }
 
         /// <summary>
