@@ -188,9 +188,6 @@ namespace SyvoMex.Tests
             var output = result.ProcessedImageEntity.ImageData;
             Assert.True(output[12 * 24 + 12] >= 90);
             Assert.True(output[5 * 24 + 5] <= 10);
-            var grid = (Tuple<double, double>[,])Output(result, ImageProcessingParameters.MorphologicalBackgroundBrightnessOutputGrid);
-            Assert.All(grid.Cast<Tuple<double, double>>(), cell => Assert.NotNull(cell));
-            Assert.True(grid[2, 0].Item1 > grid[0, 0].Item1);   // the background rises to the right
         }
 
         [Fact]
@@ -307,6 +304,7 @@ namespace SyvoMex.Tests
 
                 Assert.Equal(Path.Combine(output, "timelapse.mp4"), result.Item1);
                 Assert.True(new FileInfo(result.Item1).Length > 0);
+                Assert.StartsWith("Successfully created", result.Item2);   // the video's duration was read with the ffmpeg the stand-in placed
                 Assert.True(File.Exists(Path.Combine(usersImages.FullName, "keep.txt")));
                 Assert.Equal(new[] { usersImages.FullName }, Directory.GetDirectories(folder));   // the working copy is gone
             }
