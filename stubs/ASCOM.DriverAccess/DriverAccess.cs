@@ -32,16 +32,6 @@ namespace ASCOM
 
 namespace ASCOM.DeviceInterface
 {
-    public enum CameraStates
-    {
-        cameraIdle,
-        cameraWaiting,
-        cameraExposing,
-        cameraReading,
-        cameraDownload,
-        cameraError
-    }
-
     public enum SensorType
     {
         Monochrome,
@@ -79,8 +69,6 @@ namespace ASCOM.DriverAccess
 
         public abstract string Description { get; }
         public string Name => Description;
-        public string DriverInfo => "Simulated device (stand-in for the ASCOM driver)";
-        public string DriverVersion => "1.0";
 
         public void Dispose()
         {
@@ -124,7 +112,6 @@ namespace ASCOM.DriverAccess
         public static string Choose(string cameraId) => SimulatorProgId;
 
         public override string Description => "Simulated ASCOM camera";
-        public string SensorName => "Simulated sensor";
         public int CameraXSize => 1280;
         public int CameraYSize => 960;
         public double PixelSizeX => 3.75;
@@ -135,16 +122,12 @@ namespace ASCOM.DriverAccess
         public short BayerOffsetY => 0;
         public double ExposureMin => 0.001;
         public double ExposureMax => 3600;
-        public double ExposureResolution => 0.001;
         public bool CanAbortExposure => true;
-        public bool CanStopExposure => true;
         public bool CanSetCCDTemperature => true;
         public bool CanGetCoolerPower => true;
         public short MaxBinX => 2;
         public short MaxBinY => 2;
         public short Gain { get; set; } = 100;
-        public short GainMin => 0;
-        public short GainMax => 500;
         public int StartX { get; set; }
         public int StartY { get; set; }
         public int NumX { get; set; }
@@ -161,9 +144,6 @@ namespace ASCOM.DriverAccess
             get => _binY;
             set => _binY = value >= 1 && value <= MaxBinY ? value : throw new InvalidValueException("BinY " + value);
         }
-
-        public double LastExposureDuration { get; private set; }
-        public string LastExposureStartTime { get; private set; }
 
         public void StartExposure(double duration, bool light)
         {
@@ -197,20 +177,6 @@ namespace ASCOM.DriverAccess
             }
         }
 
-        /// <summary>Ends the exposure now; the image holds the signal collected so far.</summary>
-        public void StopExposure()
-        {
-            CheckConnected();
-            lock (_sync)
-            {
-                if (_exposing)
-                {
-                    _exposureDuration = (DateTime.UtcNow - _exposureStart).TotalSeconds;
-                    Complete();
-                }
-            }
-        }
-
         public bool ImageReady
         {
             get
@@ -224,28 +190,6 @@ namespace ASCOM.DriverAccess
                     }
                     return _imageReady;
                 }
-            }
-        }
-
-        public CameraStates CameraState
-        {
-            get
-            {
-                CheckConnected();
-                return ImageReady || !_exposing ? CameraStates.cameraIdle : CameraStates.cameraExposing;
-            }
-        }
-
-        public short PercentCompleted
-        {
-            get
-            {
-                CheckConnected();
-                if (!_exposing)
-                {
-                    return 100;
-                }
-                return (short)Math.Min(100, 100 * (DateTime.UtcNow - _exposureStart).TotalSeconds / Math.Max(_exposureDuration, 1e-9));
             }
         }
 
@@ -280,8 +224,6 @@ namespace ASCOM.DriverAccess
             get { CheckConnected(); return Math.Round(UpdateTemperature(), 1); }
         }
 
-        public double HeatSinkTemperature => Ambient;
-
         /// <summary>Percent of cooling power needed to hold the current difference to ambient (at most 40 °C).</summary>
         public double CoolerPower
         {
@@ -303,8 +245,6 @@ namespace ASCOM.DriverAccess
         private void Complete()
         {
             _exposing = false;
-            LastExposureDuration = _exposureDuration;
-            LastExposureStartTime = _exposureStart.ToString("yyyy-MM-ddTHH:mm:ss.fff");
             _image = SyntheticFrame(_exposureDuration);
             _imageReady = true;
         }
@@ -386,19 +326,6 @@ namespace ASCOM.DriverAccess
         public double WindDirection => Read(() => (200 + 40 * Math.Sin(DayAngle)) % 360);
         public double WindSpeed => Read(() => 3 + 2 * Math.Sin(4 * DayAngle));
         public double WindGust => Read(() => WindSpeed * 1.5);
-
-        /// <summary>The readings are computed when asked, so they are always current.</summary>
-        public double TimeSinceLastUpdate(string propertyName)
-        {
-            CheckConnected();
-            return 0;
-        }
-
-        public string SensorDescription(string propertyName)
-        {
-            CheckConnected();
-            return "Simulated " + propertyName;
-        }
 
         public void Refresh()
         {

@@ -1,6 +1,7 @@
 // Stand-in for the Altair camera SDK's C# wrapper class (over the vendor's native library, not available here):
-// one simulated colour camera (RGGB raw, 12-bit ADC, cooler) delivering synthetic frames in pull or push mode, either
-// continuously (video mode) or one per software trigger, after the set exposure time.
+// one simulated colour camera (RGGB raw, 12-bit ADC, cooler) delivering synthetic frames of the set window (ROI, in sensor
+// pixels) at the set binning in pull or push mode, either continuously (video mode) or one per software trigger, after the
+// set exposure time.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -41,7 +42,9 @@ public class Altaircam : IDisposable
         /// <summary>Cooler set point in 0.1 °C.</summary>
         OPTION_TECTARGET,
         /// <summary>Black level (offset) added to every pixel.</summary>
-        OPTION_BLACKLEVEL
+        OPTION_BLACKLEVEL,
+        /// <summary>Binning: each frame pixel sums n x n sensor pixels.</summary>
+        OPTION_BINNING
     }
 
     public struct Resolution
@@ -95,9 +98,10 @@ public class Altaircam : IDisposable
 
     private static int _openCount;
     private readonly object _sync = new object();
-    private readonly int[] _options = new int[6];
+    private readonly int[] _options = new int[7];
     private uint _exposureMicroseconds = 100000;
     private ushort _gain = 100;
+    private uint _roiX, _roiY, _roiWidth = Width, _roiHeight = Height;
     private DelegateEventCallback _callback;
     private DelegateDataCallbackV3 _dataCallback;
     private Thread _worker;
@@ -105,6 +109,7 @@ public class Altaircam : IDisposable
     private bool _closed;
     private int _pendingTriggers;
     private ushort[] _lastFrame;
+    private FrameInfoV2 _lastInfo;
     private uint _sequence;
     private double _temperature = Ambient;
     private DateTime _temperatureTime = DateTime.UtcNow;
@@ -116,6 +121,7 @@ public class Altaircam : IDisposable
         _options[(int)eOPTION.OPTION_BITDEPTH] = 0;
         _options[(int)eOPTION.OPTION_TECTARGET] = -100;
         _options[(int)eOPTION.OPTION_BLACKLEVEL] = 64;
+        _options[(int)eOPTION.OPTION_BINNING] = 1;
     }
 
     public static DeviceV2[] EnumV2()
@@ -133,7 +139,6 @@ public class Altaircam : IDisposable
         return Interlocked.CompareExchange(ref _openCount, 1, 0) == 0 ? new Altaircam() : null;
     }
 
-    public int MaxBitDepth => AdcBits;
     public bool MonoMode => false;
 
     public bool get_Size(out int nWidth, out int nHeight)
@@ -141,13 +146,6 @@ public class Altaircam : IDisposable
         nWidth = Width;
         nHeight = Height;
         return true;
-    }
-
-    public bool get_PixelSize(uint nResolutionIndex, out float x, out float y)
-    {
-        x = SimulatedModel.xpixsz;
-        y = SimulatedModel.ypixsz;
-        return nResolutionIndex == 0;
     }
 
     /// <summary>FourCC of the Bayer pattern and the bits per pixel of the raw frames.</summary>
@@ -174,20 +172,6 @@ public class Altaircam : IDisposable
             return false;
         }
         _exposureMicroseconds = Time;
-        return true;
-    }
-
-    public bool get_ExpoTime(out uint Time)
-    {
-        Time = _exposureMicroseconds;
-        return true;
-    }
-
-    public bool get_ExpoAGainRange(out ushort nMin, out ushort nMax, out ushort nDef)
-    {
-        nMin = 100;
-        nMax = 5000;
-        nDef = 100;
         return true;
     }
 
@@ -229,11 +213,21 @@ public class Altaircam : IDisposable
         return true;
     }
 
-    public bool get_Option(eOPTION iOption, out int iValue)
+    /// <summary>The window to read, in sensor pixels (even numbers).</summary>
+    public bool put_Roi(uint xOffset, uint yOffset, uint xWidth, uint yHeight)
     {
-        var index = (int)iOption;
-        iValue = index >= 0 && index < _options.Length ? _options[index] : 0;
-        return index >= 0 && index < _options.Length;
+        if (xWidth == 0 || yHeight == 0 || xOffset + xWidth > Width || yOffset + yHeight > Height || ((xOffset | yOffset | xWidth | yHeight) & 1) != 0)
+        {
+            return false;
+        }
+        lock (_sync)
+        {
+            _roiX = xOffset;
+            _roiY = yOffset;
+            _roiWidth = xWidth;
+            _roiHeight = yHeight;
+        }
+        return true;
     }
 
     /// <summary>Sensor temperature in 0.1 °C.</summary>
@@ -280,24 +274,6 @@ public class Altaircam : IDisposable
         return true;
     }
 
-    public bool PullImageV2(IntPtr pImageData, int bits, out FrameInfoV2 pInfo)
-    {
-        var frame = TakeFrame(out pInfo);
-        if (frame == null)
-        {
-            return false;
-        }
-        if (_options[(int)eOPTION.OPTION_BITDEPTH] == 1)
-        {
-            Marshal.Copy((short[])(object)frame, 0, pImageData, frame.Length);
-        }
-        else
-        {
-            Marshal.Copy(To8Bit(frame), 0, pImageData, frame.Length);
-        }
-        return true;
-    }
-
     public bool PullImageV2(byte[] pImageData, int bits, out FrameInfoV2 pInfo)
     {
         var frame = TakeFrame(out pInfo);
@@ -313,17 +289,6 @@ public class Altaircam : IDisposable
         {
             Buffer.BlockCopy(To8Bit(frame), 0, pImageData, 0, frame.Length);
         }
-        return true;
-    }
-
-    public bool PullImageV2(ushort[] pImageData, int bits, out FrameInfoV2 pInfo)
-    {
-        var frame = TakeFrame(out pInfo);
-        if (frame == null || _options[(int)eOPTION.OPTION_BITDEPTH] != 1)
-        {
-            return false;
-        }
-        Array.Copy(frame, pImageData, frame.Length);
         return true;
     }
 
@@ -364,7 +329,7 @@ public class Altaircam : IDisposable
         {
             var frame = _lastFrame;
             _lastFrame = null;
-            info = new FrameInfoV2 { width = Width, height = Height, seq = _sequence, timestamp = (ulong)DateTime.UtcNow.Ticks / 10 };
+            info = _lastInfo;
             return frame;
         }
     }
@@ -411,10 +376,9 @@ public class Altaircam : IDisposable
                 return;
             }
 
-            var frame = SyntheticFrame(exposure / 1e6);
+            var frame = SyntheticFrame(exposure / 1e6, out var info);
             if (_dataCallback != null)
             {
-                var info = new FrameInfoV2 { width = Width, height = Height, seq = ++_sequence, timestamp = (ulong)DateTime.UtcNow.Ticks / 10 };
                 Array output = _options[(int)eOPTION.OPTION_BITDEPTH] == 1 ? frame : To8Bit(frame);
                 var handle = GCHandle.Alloc(output, GCHandleType.Pinned);
                 try
@@ -430,23 +394,38 @@ public class Altaircam : IDisposable
             lock (_sync)
             {
                 _lastFrame = frame;
-                _sequence++;
+                _lastInfo = info;
             }
             _callback?.Invoke(eEVENT.EVENT_IMAGE);
         }
     }
 
-    /// <summary>RGGB raw frame: black level plus dark current plus a sky gradient and a few stars, growing with the exposure time, plus noise.</summary>
-    private ushort[] SyntheticFrame(double seconds)
+    /// <summary>
+    /// RGGB raw frame of the window at the binning: black level plus dark current plus a sky gradient and a few stars,
+    /// growing with the exposure time, plus noise; a binned pixel takes the signal of the sensor pixel at its corner times n x n.
+    /// </summary>
+    private ushort[] SyntheticFrame(double seconds, out FrameInfoV2 info)
     {
         var max = (1 << AdcBits) - 1;
         var gain = _gain / 100.0;
         var darkRate = 1.0 * Math.Pow(2, (UpdateTemperature() - Ambient) / 6);
-        var frame = new ushort[Width * Height];
-        for (var y = 0; y < Height; y++)
+        int bin, left, top, width, height;
+        lock (_sync)
         {
-            for (var x = 0; x < Width; x++)
+            bin = Math.Max(1, _options[(int)eOPTION.OPTION_BINNING]);
+            left = (int)_roiX;
+            top = (int)_roiY;
+            width = (int)_roiWidth / bin;
+            height = (int)_roiHeight / bin;
+        }
+        info = new FrameInfoV2 { width = (uint)width, height = (uint)height, seq = ++_sequence, timestamp = (ulong)DateTime.UtcNow.Ticks / 10 };
+        var frame = new ushort[width * height];
+        for (var fy = 0; fy < height; fy++)
+        {
+            for (var fx = 0; fx < width; fx++)
             {
+                var x = left + fx * bin;
+                var y = top + fy * bin;
                 // colour response of the RGGB filter pixels to a bluish night sky
                 var colour = (y & 1) == 0 ? ((x & 1) == 0 ? 0.6 : 1.0) : ((x & 1) == 0 ? 1.0 : 0.8);
                 var rate = darkRate + colour * (40 + 30.0 * y / Height);
@@ -455,8 +434,8 @@ public class Altaircam : IDisposable
                 {
                     rate += colour * 3000.0 / (1 + Math.Abs(x % 32 - 16) + Math.Abs(y % 32 - 16));
                 }
-                var value = _options[(int)eOPTION.OPTION_BLACKLEVEL] + rate * seconds * gain + (_random.NextDouble() - 0.5) * 8;
-                frame[y * Width + x] = (ushort)Math.Max(0, Math.Min(max, value));
+                var value = _options[(int)eOPTION.OPTION_BLACKLEVEL] + rate * seconds * gain * bin * bin + (_random.NextDouble() - 0.5) * 8;
+                frame[fy * width + fx] = (ushort)Math.Max(0, Math.Min(max, value));
             }
         }
         return frame;

@@ -11,7 +11,8 @@
 #define SIM_HEIGHT 960
 
 enum { ASI_SUCCESS = 0, ASI_ERROR_INVALID_INDEX = 1, ASI_ERROR_INVALID_ID = 2, ASI_ERROR_INVALID_CONTROL_TYPE = 3,
-       ASI_ERROR_CAMERA_CLOSED = 4, ASI_ERROR_INVALID_SIZE = 9, ASI_ERROR_INVALID_IMGTYPE = 10, ASI_ERROR_BUFFER_TOO_SMALL = 13 };
+       ASI_ERROR_CAMERA_CLOSED = 4, ASI_ERROR_INVALID_SIZE = 8, ASI_ERROR_INVALID_IMGTYPE = 9, ASI_ERROR_OUTOF_BOUNDARY = 10,
+       ASI_ERROR_BUFFER_TOO_SMALL = 13 };
 enum { ASI_GAIN = 0, ASI_EXPOSURE = 1, ASI_GAMMA = 2, ASI_WB_R = 3, ASI_WB_B = 4, ASI_OFFSET = 5, ASI_BANDWIDTHOVERLOAD = 6,
        ASI_TEMPERATURE = 8, ASI_COOLER_POWER_PERC = 15, ASI_TARGET_TEMP = 16, ASI_COOLER_ON = 17, ASI_CONTROL_COUNT = 18 };
 enum { ASI_EXP_IDLE = 0, ASI_EXP_WORKING = 1, ASI_EXP_SUCCESS = 2, ASI_EXP_FAILED = 3 };
@@ -53,11 +54,12 @@ typedef struct {
 typedef struct { unsigned char id[8]; } ASI_ID;
 
 static int opened;
-static int controls[ASI_CONTROL_COUNT] = { [ASI_GAIN] = 0, [ASI_EXPOSURE] = 10000, [ASI_GAMMA] = 50, [ASI_WB_R] = 52,
-                                           [ASI_WB_B] = 95, [ASI_OFFSET] = 8, [ASI_BANDWIDTHOVERLOAD] = 50, [ASI_TARGET_TEMP] = 0 };
+static synth_controls controls = { ASI_CONTROL_COUNT, ASI_TEMPERATURE, ASI_COOLER_POWER_PERC, ASI_COOLER_ON, ASI_TARGET_TEMP, 10, 1, 40, 0, 0,
+                                   { [ASI_GAIN] = 0, [ASI_EXPOSURE] = 10000, [ASI_GAMMA] = 50, [ASI_WB_R] = 52, [ASI_WB_B] = 95,
+                                     [ASI_OFFSET] = 8, [ASI_BANDWIDTHOVERLOAD] = 50, [ASI_TARGET_TEMP] = 0 } };
 static int roiWidth = SIM_WIDTH, roiHeight = SIM_HEIGHT, roiBin = 1, roiType = ASI_IMG_RAW8;
 static int expStatus = ASI_EXP_IDLE;
-static double expStartMs, expMs, expGain;
+static synth_exposure exposure;
 
 static int check(int id)
 {
@@ -123,32 +125,14 @@ int ASIGetControlCaps(int id, int index, ASI_CONTROL_CAPS *caps)
     return check(id);
 }
 
-static double currentTemperature(void)
-{
-    return controls[ASI_COOLER_ON] ? controls[ASI_TARGET_TEMP] : 20.0;
-}
-
 int ASIGetControlValue(int id, int type, int *value, int *isAuto)
 {
-    if (type < 0 || type >= ASI_CONTROL_COUNT)
-        return ASI_ERROR_INVALID_CONTROL_TYPE;
-    if (type == ASI_TEMPERATURE)
-        *value = (int)(currentTemperature() * 10);
-    else if (type == ASI_COOLER_POWER_PERC)
-        *value = controls[ASI_COOLER_ON] ? 40 : 0;
-    else
-        *value = controls[type];
-    if (isAuto)
-        *isAuto = 0;
-    return check(id);
+    return synth_get_int_control(&controls, type, value, isAuto) ? check(id) : ASI_ERROR_INVALID_CONTROL_TYPE;
 }
 
 int ASISetControlValue(int id, int type, int value, int isAuto)
 {
-    if (type < 0 || type >= ASI_CONTROL_COUNT || type == ASI_TEMPERATURE || type == ASI_COOLER_POWER_PERC)
-        return ASI_ERROR_INVALID_CONTROL_TYPE;
-    controls[type] = value;
-    return check(id);
+    return synth_set_control(&controls, type, value) ? check(id) : ASI_ERROR_INVALID_CONTROL_TYPE;
 }
 
 int ASISetROIFormat(int id, int width, int height, int bin, int type)
@@ -164,12 +148,11 @@ int ASISetROIFormat(int id, int width, int height, int bin, int type)
     return check(id);
 }
 
-int ASIGetROIFormat(int id, int *width, int *height, int *bin, int *type)
+/* the window's top left corner in binned pixels; the frame is the window set by ASISetROIFormat */
+int ASISetStartPos(int id, int x, int y)
 {
-    *width = roiWidth;
-    *height = roiHeight;
-    *bin = roiBin;
-    *type = roiType;
+    if (x < 0 || y < 0 || (x + roiWidth) * roiBin > SIM_WIDTH || (y + roiHeight) * roiBin > SIM_HEIGHT)
+        return ASI_ERROR_OUTOF_BOUNDARY;
     return check(id);
 }
 
@@ -178,9 +161,7 @@ int ASIStartExposure(int id, int isDark)
     int result = check(id);
     if (result != ASI_SUCCESS)
         return result;
-    expStartMs = synth_now_ms();
-    expMs = controls[ASI_EXPOSURE] / 1000.0;
-    expGain = controls[ASI_GAIN];
+    synth_start(&exposure, controls.values[ASI_EXPOSURE], controls.values[ASI_GAIN]);
     expStatus = ASI_EXP_WORKING;
     return ASI_SUCCESS;
 }
@@ -194,7 +175,7 @@ int ASIStopExposure(int id)
 
 int ASIGetExpStatus(int id, int *status)
 {
-    if (expStatus == ASI_EXP_WORKING && synth_now_ms() - expStartMs >= expMs)
+    if (expStatus == ASI_EXP_WORKING && synth_remaining_ms(&exposure) <= 0)
         expStatus = ASI_EXP_SUCCESS;
     *status = expStatus;
     return check(id);
@@ -208,7 +189,7 @@ int ASIGetDataAfterExp(int id, unsigned char *buffer, int size)
     int bytesPerPixel = roiType == ASI_IMG_RAW16 ? 2 : 1;
     if (size < roiWidth * roiHeight * bytesPerPixel)
         return ASI_ERROR_BUFFER_TOO_SMALL;
-    synth_fill(buffer, roiWidth, roiHeight, bytesPerPixel, expMs / 1000.0, synth_gain_factor(expGain));
+    synth_fill(buffer, roiWidth, roiHeight, bytesPerPixel, exposure.ms / 1000.0, synth_gain_factor(exposure.gain));
     expStatus = ASI_EXP_IDLE;
     return ASI_SUCCESS;
 }

@@ -44,10 +44,11 @@ typedef struct {
     int Unused[64];
 } SVB_CAMERA_PROPERTY_EX;
 
-static int opened, capturing, mode, exposing;
-static int controls[SVB_CONTROL_COUNT] = { [SVB_EXPOSURE] = 10000, [SVB_WB_R] = 100, [SVB_WB_G] = 100, [SVB_WB_B] = 100 };
+static int opened, capturing, mode;
+static synth_controls controls = { SVB_CONTROL_COUNT, SVB_CURRENT_TEMPERATURE, SVB_COOLER_POWER, SVB_COOLER_ENABLE, SVB_TARGET_TEMPERATURE, 10, 10, 35, 0, 0,
+                                   { [SVB_EXPOSURE] = 10000, [SVB_WB_R] = 100, [SVB_WB_G] = 100, [SVB_WB_B] = 100 } };
 static int roiWidth = SIM_WIDTH, roiHeight = SIM_HEIGHT, imageType = SVB_IMG_RAW16;
-static double expStartMs, expMs, expGain;
+static synth_exposure exposure;
 
 static int check(int id)
 {
@@ -72,7 +73,7 @@ int SVBGetCameraInfo(SVB_CAMERA_INFO *info, int index)
 }
 
 int SVBOpenCamera(int id) { if (id != 0) return SVB_ERROR_INVALID_ID; opened = 1; return SVB_SUCCESS; }
-int SVBCloseCamera(int id) { if (id != 0) return SVB_ERROR_INVALID_ID; opened = capturing = exposing = 0; return SVB_SUCCESS; }
+int SVBCloseCamera(int id) { if (id != 0) return SVB_ERROR_INVALID_ID; opened = capturing = exposure.running = 0; return SVB_SUCCESS; }
 
 int SVBGetCameraProperty(int id, SVB_CAMERA_PROPERTY *property)
 {
@@ -99,32 +100,14 @@ int SVBGetCameraPropertyEx(int id, SVB_CAMERA_PROPERTY_EX *property)
 
 int SVBGetSensorPixelSize(int id, float *pixelSize) { *pixelSize = 2.9f; return check(id); }
 
-static double currentTemperature(void)
-{
-    return controls[SVB_COOLER_ENABLE] ? controls[SVB_TARGET_TEMPERATURE] / 10.0 : 20.0;
-}
-
 int SVBGetControlValue(int id, int type, int *value, int *isAuto)
 {
-    if (type < 0 || type >= SVB_CONTROL_COUNT)
-        return SVB_ERROR_INVALID_CONTROL_TYPE;
-    if (type == SVB_CURRENT_TEMPERATURE)
-        *value = (int)(currentTemperature() * 10);
-    else if (type == SVB_COOLER_POWER)
-        *value = controls[SVB_COOLER_ENABLE] ? 35 : 0;
-    else
-        *value = controls[type];
-    if (isAuto)
-        *isAuto = 0;
-    return check(id);
+    return synth_get_int_control(&controls, type, value, isAuto) ? check(id) : SVB_ERROR_INVALID_CONTROL_TYPE;
 }
 
 int SVBSetControlValue(int id, int type, int value, int isAuto)
 {
-    if (type < 0 || type >= SVB_CONTROL_COUNT || type == SVB_CURRENT_TEMPERATURE || type == SVB_COOLER_POWER)
-        return SVB_ERROR_INVALID_CONTROL_TYPE;
-    controls[type] = value;
-    return check(id);
+    return synth_set_control(&controls, type, value) ? check(id) : SVB_ERROR_INVALID_CONTROL_TYPE;
 }
 
 int SVBSetOutputImageType(int id, int type)
@@ -146,7 +129,7 @@ int SVBSetROIFormat(int id, int startX, int startY, int width, int height, int b
 
 int SVBSetCameraMode(int id, int cameraMode) { mode = cameraMode; return check(id); }
 int SVBStartVideoCapture(int id) { int r = check(id); if (r == SVB_SUCCESS) capturing = 1; return r; }
-int SVBStopVideoCapture(int id) { capturing = exposing = 0; return check(id); }
+int SVBStopVideoCapture(int id) { capturing = exposure.running = 0; return check(id); }
 
 int SVBSendSoftTrigger(int id)
 {
@@ -155,10 +138,7 @@ int SVBSendSoftTrigger(int id)
         return result;
     if (!capturing || mode != SVB_MODE_TRIG_SOFT)
         return SVB_ERROR_INVALID_SEQUENCE;
-    expStartMs = synth_now_ms();
-    expMs = controls[SVB_EXPOSURE] / 1000.0;
-    expGain = controls[SVB_GAIN];
-    exposing = 1;
+    synth_start(&exposure, controls.values[SVB_EXPOSURE], controls.values[SVB_GAIN]);
     return SVB_SUCCESS;
 }
 
@@ -170,15 +150,15 @@ int SVBGetVideoData(int id, unsigned char *buffer, int size, int waitMs)
     int bytesPerPixel = imageType == SVB_IMG_RAW16 ? 2 : 1;
     if (size < roiWidth * roiHeight * bytesPerPixel)
         return SVB_ERROR_BUFFER_TOO_SMALL;
-    if (!exposing)
+    if (!exposure.running)
         return SVB_ERROR_TIMEOUT;
-    double remainingMs = expMs - (synth_now_ms() - expStartMs);
+    double remainingMs = synth_remaining_ms(&exposure);
     if (waitMs >= 0 && remainingMs > waitMs) {
         synth_sleep_ms(waitMs);
         return SVB_ERROR_TIMEOUT;
     }
     synth_sleep_ms(remainingMs);
-    exposing = 0;
-    synth_fill(buffer, roiWidth, roiHeight, bytesPerPixel, expMs / 1000.0, synth_gain_factor(expGain));
+    exposure.running = 0;
+    synth_fill(buffer, roiWidth, roiHeight, bytesPerPixel, exposure.ms / 1000.0, synth_gain_factor(exposure.gain));
     return SVB_SUCCESS;
 }

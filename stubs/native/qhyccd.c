@@ -1,8 +1,8 @@
 /*
  * Device stand-in for the QHY camera SDK library (qhyccd): one simulated monochrome camera with a
  * cooler, so the program's QHY camera code runs without the hardware. ExpQHYCCDSingleFrame starts
- * the exposure, GetQHYCCDSingleFrame waits for its end and returns the synthetic sky of synthetic.h
- * scaled by exposure and gain.
+ * the exposure, GetQHYCCDSingleFrame waits for its end (or for CancelQHYCCDExposingAndReadout) and
+ * returns the synthetic sky of synthetic.h scaled by exposure and gain.
  */
 #include <string.h>
 #include <stdint.h>
@@ -19,12 +19,12 @@ enum { CONTROL_WBR = 2, CONTROL_WBB = 3, CONTROL_WBG = 4, CONTROL_GAIN = 6, CONT
        CONTROL_MANULPWM = 16, CONTROL_COOLER = 18, CAM_COLOR = 20, CONTROL_COUNT = 21 };
 
 static int handle; /* the camera's handle is the address of this variable */
-static int opened, initialised, coolerOn;
-static double params[CONTROL_COUNT] = { [CONTROL_EXPOSURE] = 10000, [CONTROL_TRANSFERBIT] = 16, [CONTROL_USBTRAFFIC] = 30 };
-static double targetTemperature = 20.0;
+static int opened, initialised;
+/* the cooler is switched by ControlQHYCCDTemp and CONTROL_MANULPWM */
+static synth_controls params = { CONTROL_COUNT, CONTROL_CURTEMP, CONTROL_CURPWM, -1, -1, 1, 1, 100.0, 0, 20.0,
+                                 { [CONTROL_EXPOSURE] = 10000, [CONTROL_TRANSFERBIT] = 16, [CONTROL_USBTRAFFIC] = 30 } };
 static uint32_t bits = 16, binX = 1, binY = 1, roiWidth = SIM_WIDTH, roiHeight = SIM_HEIGHT;
-static int exposing;
-static double expStartMs, expMs, expGain;
+static synth_exposure exposure;
 
 static int valid(void *h) { return h == &handle && opened; }
 
@@ -40,14 +40,6 @@ uint32_t GetQHYCCDId(uint32_t index, char *id)
     return QHYCCD_SUCCESS;
 }
 
-uint32_t GetQHYCCDModel(char *id, char *model)
-{
-    if (strcmp(id, SIM_ID) != 0)
-        return QHYCCD_ERROR;
-    strcpy(model, "QHYSIM");
-    return QHYCCD_SUCCESS;
-}
-
 void *OpenQHYCCD(char *id)
 {
     if (strcmp(id, SIM_ID) != 0)
@@ -60,7 +52,7 @@ uint32_t CloseQHYCCD(void *h)
 {
     if (h != &handle)
         return QHYCCD_ERROR;
-    opened = initialised = exposing = 0;
+    opened = initialised = exposure.running = 0;
     return QHYCCD_SUCCESS;
 }
 
@@ -76,23 +68,17 @@ uint32_t IsQHYCCDControlAvailable(void *h, int control)
 
 uint32_t SetQHYCCDParam(void *h, int control, double value)
 {
-    if (!valid(h) || control < 0 || control >= CONTROL_COUNT || control == CONTROL_CURTEMP || control == CONTROL_CURPWM)
+    if (!valid(h) || !synth_set_control(&params, control, value))
         return QHYCCD_ERROR;
     if (control == CONTROL_MANULPWM)
-        coolerOn = 0; /* manual cooler power replaces temperature regulation; 0 turns the cooler off */
-    params[control] = value;
+        params.coolerOn = 0; /* manual cooler power ends temperature regulation; the program sets 0, the cooler off */
     return QHYCCD_SUCCESS;
 }
 
 double GetQHYCCDParam(void *h, int control)
 {
-    if (!valid(h) || control < 0 || control >= CONTROL_COUNT)
-        return (double)QHYCCD_ERROR;
-    if (control == CONTROL_CURTEMP)
-        return coolerOn ? targetTemperature : 20.0;
-    if (control == CONTROL_CURPWM)
-        return coolerOn ? 100.0 : params[CONTROL_MANULPWM];
-    return params[control];
+    double value;
+    return valid(h) && synth_get_control(&params, control, &value) ? value : (double)QHYCCD_ERROR;
 }
 
 uint32_t GetQHYCCDParamMinMaxStep(void *h, int control, double *min, double *max, double *step)
@@ -109,8 +95,8 @@ uint32_t ControlQHYCCDTemp(void *h, double target)
 {
     if (!valid(h))
         return QHYCCD_ERROR;
-    coolerOn = 1;
-    targetTemperature = target;
+    params.coolerOn = 1;
+    params.target = target;
     return QHYCCD_SUCCESS;
 }
 
@@ -163,24 +149,25 @@ uint32_t ExpQHYCCDSingleFrame(void *h)
 {
     if (!valid(h) || !initialised)
         return QHYCCD_ERROR;
-    expStartMs = synth_now_ms();
-    expMs = params[CONTROL_EXPOSURE] / 1000.0;
-    expGain = params[CONTROL_GAIN];
-    exposing = 1;
+    synth_start(&exposure, params.values[CONTROL_EXPOSURE], params.values[CONTROL_GAIN]);
     return QHYCCD_SUCCESS;
 }
 
 uint32_t GetQHYCCDSingleFrame(void *h, uint32_t *width, uint32_t *height, uint32_t *bitsPerPixel, uint32_t *channels, uint8_t *data)
 {
-    if (!valid(h) || !exposing)
+    if (!valid(h) || !exposure.running)
         return QHYCCD_ERROR;
-    synth_sleep_ms(expMs - (synth_now_ms() - expStartMs));
-    exposing = 0;
+    double remainingMs;
+    while (exposure.running && (remainingMs = synth_remaining_ms(&exposure)) > 0)
+        synth_sleep_ms(remainingMs < 10 ? remainingMs : 10);
+    if (!exposure.running)
+        return QHYCCD_ERROR; /* cancelled */
+    exposure.running = 0;
     *width = roiWidth;
     *height = roiHeight;
     *bitsPerPixel = bits;
     *channels = 1;
-    synth_fill(data, roiWidth, roiHeight, bits == 8 ? 1 : 2, expMs / 1000.0, synth_gain_factor(expGain));
+    synth_fill(data, roiWidth, roiHeight, bits == 8 ? 1 : 2, exposure.ms / 1000.0, synth_gain_factor(exposure.gain));
     return QHYCCD_SUCCESS;
 }
 
@@ -188,6 +175,6 @@ uint32_t CancelQHYCCDExposingAndReadout(void *h)
 {
     if (!valid(h))
         return QHYCCD_ERROR;
-    exposing = 0;
+    exposure.running = 0;
     return QHYCCD_SUCCESS;
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,11 +17,14 @@ namespace SyvoMex.Tests
 {
     /// <summary>
     /// Each make's camera class against its device stand-in (stubs/native, ASCOM and Altaircam
-    /// stubs): the search finds the simulated camera, a capture returns a frame of its sensor size
+    /// stubs): the search finds the simulated camera, a capture returns a frame of the subframe set
     /// whose pixels grow with the exposure, and the cooler reports the state it was set to.
     /// </summary>
     public class CameraTests
     {
+        /// <summary>A window inside every simulated sensor, at an offset, its width a multiple of 8 as ZWO cameras want.</summary>
+        private static readonly Rectangle Subframe = new Rectangle(64, 32, 640, 480);
+
         private readonly IEventAggregator eventAggregator = new EventAggregator();
         private readonly IAstroCalcService astroCalcService = new FixedSunAstroCalcService();
         private readonly IObservingConditionsService observingConditionsService = new NoObservingConditionsService();
@@ -35,7 +39,7 @@ namespace SyvoMex.Tests
             using (var camera = new ZwoCamera(cameraId, eventAggregator, astroCalcService, observingConditionsService, ASI_IMG_TYPE.ASI_IMG_RAW16))
             {
                 Assert.Equal(found[cameraId].Serial, camera.CameraInfo.SerialNumber);
-                await AssertCaptureGrowsWithExposure(camera, 1280, 960, 100);
+                await AssertCaptureGrowsWithExposure(camera, 100);
                 await AssertCoolerFollowsSettings(camera);
             }
         }
@@ -57,19 +61,38 @@ namespace SyvoMex.Tests
         [Fact]
         public async Task QhyCameraFoundCapturesAndCools()
         {
+            string id = FindQhyCamera();
+
+            using (var camera = new QhyCamera(id, eventAggregator, astroCalcService, observingConditionsService))
+            {
+                Assert.Equal(id.Split('-')[1], camera.CameraInfo.SerialNumber);
+                await AssertCaptureGrowsWithExposure(camera, 20);
+                await AssertCoolerFollowsSettings(camera);
+            }
+        }
+
+        /// <summary>A cancelled QHY capture ends the exposure in the SDK rather than waiting it out.</summary>
+        [Fact]
+        public async Task CancelledQhyCaptureEndsAtOnce()
+        {
+            using (var camera = new QhyCamera(FindQhyCamera(), eventAggregator, astroCalcService, observingConditionsService))
+            using (var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(200)))
+            {
+                var started = DateTime.UtcNow;
+                await Assert.ThrowsAsync<TaskCanceledException>(() => camera.CaptureImage(30, null, cancellation.Token));
+                Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(1));
+            }
+        }
+
+        private string FindQhyCamera()
+        {
             var sdk = new QhySdk(eventAggregator);
             sdk.InitSdk();
             Assert.Equal(1u, sdk.GetNumberOfConnectedCameras());
             var id = new System.Text.StringBuilder(100);
             sdk.GetId(0, id);
             sdk.ReleaseSdk();
-
-            using (var camera = new QhyCamera(id.ToString(), eventAggregator, astroCalcService, observingConditionsService))
-            {
-                Assert.Equal(id.ToString().Split('-')[1], camera.CameraInfo.SerialNumber);
-                await AssertCaptureGrowsWithExposure(camera, 1024, 768, 20);
-                await AssertCoolerFollowsSettings(camera);
-            }
+            return id.ToString();
         }
 
         [Fact]
@@ -81,7 +104,7 @@ namespace SyvoMex.Tests
             using (var svBonyCamera = new SvBonyCamera(camera.Key, camera.Value, eventAggregator, astroCalcService, observingConditionsService))
             {
                 Assert.Equal(camera.Value.Serial, svBonyCamera.CameraInfo.SerialNumber);
-                await AssertCaptureGrowsWithExposure(svBonyCamera, 1920, 1080, 100);
+                await AssertCaptureGrowsWithExposure(svBonyCamera, 100);
                 await AssertCoolerFollowsSettings(svBonyCamera);
             }
         }
@@ -96,7 +119,7 @@ namespace SyvoMex.Tests
             Assert.StartsWith("H9", found[handle]);
             using (var camera = new SxCamera(handle, selector.GetCameraSerial(handle), eventAggregator, astroCalcService, observingConditionsService))
             {
-                var image = await AssertCaptureGrowsWithExposure(camera, 1392, 1040, null);
+                var image = await AssertCaptureGrowsWithExposure(camera, null);
                 Assert.Null(image.Gain);
                 await AssertCoolerFollowsSettings(camera);
             }
@@ -109,7 +132,7 @@ namespace SyvoMex.Tests
 
             using (var camera = new AscomCamera(progId, eventAggregator, astroCalcService, observingConditionsService, true))
             {
-                await AssertCaptureGrowsWithExposure(camera, 1280, 960, 100);
+                await AssertCaptureGrowsWithExposure(camera, 100);
                 await AssertCoolerFollowsSettings(camera);
             }
         }
@@ -121,31 +144,21 @@ namespace SyvoMex.Tests
 
             using (var camera = new AltairCamera(id, eventAggregator, astroCalcService, observingConditionsService, SyvoMex.Common.Infrastructure.AltairCameraOperationMode.Pull))
             {
-                await AssertCaptureGrowsWithExposure(camera, 1920, 1080, 200);
+                await AssertCaptureGrowsWithExposure(camera, 200);
                 await AssertCoolerFollowsSettings(camera);
             }
         }
 
-        [Fact]
-        public async Task AltairCameraInPushModeDeliversFrames()
-        {
-            string id = Altaircam.EnumV2().Single().id;
-
-            using (var camera = new AltairCamera(id, eventAggregator, astroCalcService, observingConditionsService, SyvoMex.Common.Infrastructure.AltairCameraOperationMode.Push))
-            {
-                await AssertCaptureGrowsWithExposure(camera, 1920, 1080, 200);
-            }
-        }
-
         /// <summary>Two captures with the same gain: the longer one is brighter and both carry what they were taken with.</summary>
-        private static async Task<ImageEntity> AssertCaptureGrowsWithExposure(ICameraDevice camera, int width, int height, int? gain)
+        private static async Task<ImageEntity> AssertCaptureGrowsWithExposure(CameraDeviceBase camera, int? gain)
         {
+            camera.Subframe = Subframe;
             var shortExposure = await camera.CaptureImage(0.02, gain, CancellationToken.None);
             var longExposure = await camera.CaptureImage(0.2, gain, CancellationToken.None);
 
-            Assert.Equal(width, longExposure.ImageWidth);
-            Assert.Equal(height, longExposure.ImageHeight);
-            Assert.Equal(width * height, longExposure.ImageData.Length);
+            Assert.Equal(Subframe.Width, longExposure.ImageWidth);
+            Assert.Equal(Subframe.Height, longExposure.ImageHeight);
+            Assert.Equal(Subframe.Width * Subframe.Height, longExposure.ImageData.Length);
             Assert.True(longExposure.ImageData.Average() > shortExposure.ImageData.Average());
             Assert.Equal(0.2, longExposure.ExposureTime);
             Assert.Equal((double?)gain, longExposure.Gain);

@@ -138,6 +138,7 @@ namespace SyvoMex.Common.Infrastructure.Interop.ASICameraDll2
         [DllImport(Library)] public static extern ASI_ERROR_CODE ASIGetControlValue(int cameraId, ASI_CONTROL_TYPE controlType, out int value, out ASI_BOOL isAuto);
         [DllImport(Library)] public static extern ASI_ERROR_CODE ASISetControlValue(int cameraId, ASI_CONTROL_TYPE controlType, int value, ASI_BOOL isAuto);
         [DllImport(Library)] public static extern ASI_ERROR_CODE ASISetROIFormat(int cameraId, int width, int height, int bin, ASI_IMG_TYPE imageType);
+        [DllImport(Library)] public static extern ASI_ERROR_CODE ASISetStartPos(int cameraId, int startX, int startY);
         [DllImport(Library)] public static extern ASI_ERROR_CODE ASIStartExposure(int cameraId, ASI_BOOL isDark);
         [DllImport(Library)] public static extern ASI_ERROR_CODE ASIStopExposure(int cameraId);
         [DllImport(Library)] public static extern ASI_ERROR_CODE ASIGetExpStatus(int cameraId, out ASI_EXPOSURE_STATUS status);

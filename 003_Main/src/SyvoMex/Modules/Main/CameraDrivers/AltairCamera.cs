@@ -1,10 +1,11 @@
 /*
  * An Altair camera driven through the vendor's Altaircam wrapper: opens the camera by its id,
- * takes raw frames (8 or 16 bit, black level from the settings) one per software trigger and
- * controls the cooler. In pull mode the frame is pulled when the camera signals it; in push mode
- * the camera hands the frame to a callback.
+ * takes raw frames of the capture window at the current binning (8 or 16 bit, black level from the
+ * settings) one per software trigger and controls the cooler. In pull mode the frame is pulled when
+ * the camera signals it; in push mode the camera hands the frame to a callback.
  */
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -23,8 +24,10 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         private readonly Altaircam camera;
         private readonly Altaircam.ModelV2 model;
         private readonly AltairCameraOperationMode operationMode;
-        private readonly int width;
-        private readonly int height;
+        private readonly int sensorWidth;
+        private readonly int sensorHeight;
+        private int width;
+        private int height;
         private readonly SemaphoreSlim frameArrived = new SemaphoreSlim(0);
         private byte[] frameBuffer;
         private bool sixteenBit = true;
@@ -38,7 +41,7 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             var device = Altaircam.EnumV2().FirstOrDefault(d => d.id == cameraId);
             model = device.model ?? throw new ApplicationException($"Altair camera {cameraId} is not connected");
             camera = Altaircam.Open(cameraId) ?? throw new ApplicationException($"Altair camera {cameraId} could not be opened");
-            camera.get_Size(out width, out height);
+            camera.get_Size(out sensorWidth, out sensorHeight);
             camera.get_ExpTimeRange(out uint minExposureMicroseconds, out _, out _);
             bool hasCooler = (model.flag & (ulong)Altaircam.eFLAG.FLAG_TEC_ONOFF) != 0;
             CameraInfo = new CameraInfoEntity(device.displayname, null, hasCooler, minExposureMicroseconds / 1000d, false);
@@ -84,8 +87,15 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         }
 
         /// <param name="gain">Analogue gain in percent (100 = 1x); null keeps the camera's gain.</param>
+        /// <remarks>The camera takes the window in unbinned sensor pixels and bins what it reads of it.</remarks>
         protected override Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken)
         {
+            Rectangle window = Window(sensorWidth, sensorHeight);
+            if (!camera.put_Option(Altaircam.eOPTION.OPTION_BINNING, binning) ||
+                !camera.put_Roi((uint)(window.X * binning), (uint)(window.Y * binning), (uint)(window.Width * binning), (uint)(window.Height * binning)))
+                throw new ApplicationException($"Altair camera refused the window {window} at binning {binning}");
+            width = window.Width;
+            height = window.Height;
             if (gain.HasValue && !camera.put_ExpoAGain((ushort)gain.Value))
                 throw new ApplicationException($"Altair camera refused gain {gain.Value}");
             if (!camera.put_ExpoTime((uint)(exposureSeconds * 1000000)))
@@ -113,8 +123,8 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 Width = width,
                 Height = height,
                 BitsPerPixel = (int)bitsPerPixel,
-                PixelWidth = model.xpixsz,
-                PixelHeight = model.ypixsz,
+                PixelWidth = model.xpixsz * binning,
+                PixelHeight = model.ypixsz * binning,
                 SensorType = camera.MonoMode ? CameraSensorType.Monochrome : SensorType(fourCC),
                 Gain = gainUsed
             };

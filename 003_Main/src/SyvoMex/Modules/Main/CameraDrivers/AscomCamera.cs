@@ -1,10 +1,11 @@
 /*
  * A camera behind an ASCOM driver (ASCOM.DriverAccess.Camera, chosen by its ProgID): connects,
- * exposes the full sensor at the current binning with the gain, waits for the image, converts the
+ * exposes the capture window at the current binning with the gain, waits for the image, converts the
  * driver's x-first image array (over several cores if set) and controls the cooler. With
  * "Log ASCOM Raw Image Array as File" the array as received is written to the logging folder.
  */
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -45,10 +46,11 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         {
             camera.BinX = (short)binning;
             camera.BinY = (short)binning;
-            camera.StartX = 0;
-            camera.StartY = 0;
-            camera.NumX = camera.CameraXSize / binning;
-            camera.NumY = camera.CameraYSize / binning;
+            Rectangle window = Window(camera.CameraXSize, camera.CameraYSize);
+            camera.StartX = window.X;
+            camera.StartY = window.Y;
+            camera.NumX = window.Width;
+            camera.NumY = window.Height;
             if (gain.HasValue)
                 camera.Gain = (short)gain.Value;
 

@@ -1,11 +1,12 @@
 /*
  * What every camera class shares: the services it is built with, the settings every make honours
- * (binning, site, FITS object/telescope/filter/observer, bits-per-pixel override), and turning a
- * frame read from the camera into the ImageEntity the acquisition works on (exposure, gain,
+ * (binning, subframe, site, FITS object/telescope/filter/observer, bits-per-pixel override), and
+ * turning a frame read from the camera into the ImageEntity the acquisition works on (exposure, gain,
  * sensor temperature and type, site, observation times, sunrise/sunset, observing conditions).
  * A make supplies its CameraInfo, its own settings, the exposure itself and its cooler.
  */
 using System;
+using System.Drawing;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
@@ -49,6 +50,9 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         private string observer;
         private int? bitsPerPixelOverride;
 
+        /// <summary>The subframe to capture in pixels of the binned frame, or null for the whole sensor.</summary>
+        internal Rectangle? Subframe { get; set; }
+
         protected CameraDeviceBase(IEventAggregator eventAggregator, IAstroCalcService astroCalcService, IObservingConditionsService observingConditionsService)
         {
             this.eventAggregator = eventAggregator;
@@ -61,6 +65,7 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         public Task ApplySettings(SettingsEntity settings)
         {
             binning = Math.Max(1, settings.BinningFactor);
+            Subframe = settings.CaptureSubframe ? new Rectangle(settings.SubframeTopLeftX, settings.SubframeTopLeftY, settings.SubframeWidth, settings.SubframeHeight) : null;
             siteLatitude = settings.ObservationLattitude;
             siteLongitude = settings.ObservationLongitude;
             observedObject = settings.FitsObject;
@@ -108,6 +113,24 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         /// exposure and throws OperationCanceledException (CaptureImage turns it into TaskCanceledException).
         /// </summary>
         protected abstract Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken);
+
+        /// <summary>The window a make captures, in pixels of the binned frame: the subframe if one is set, else the whole sensor.</summary>
+        protected Rectangle Window(int sensorWidth, int sensorHeight)
+        {
+            return Subframe ?? new Rectangle(0, 0, sensorWidth / binning, sensorHeight / binning);
+        }
+
+        /// <summary>The sensor type of a colour sensor from its Bayer pattern as the ZWO and SvBony SDKs number it (RG, BG, GR, GB from 0).</summary>
+        protected static CameraSensorType BayerSensorType(int pattern)
+        {
+            switch (pattern)
+            {
+                case 1: return CameraSensorType.BGGR;
+                case 2: return CameraSensorType.GRBG;
+                case 3: return CameraSensorType.GBRG;
+                default: return CameraSensorType.RGGB;
+            }
+        }
 
         public abstract Task SetCooler(bool enabled, int targetTemperature);
 

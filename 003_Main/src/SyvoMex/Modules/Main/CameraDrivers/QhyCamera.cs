@@ -1,9 +1,10 @@
 /*
  * A QHY camera driven through the qhyccd SDK: opens the camera by its id ("model-serial"), applies
- * the QHY settings (gain, offset, USB traffic, white balance, binning), takes single-frame
- * exposures at 16 bits and regulates the cooler.
+ * the QHY settings (gain, offset, USB traffic, white balance), takes single-frame exposures of the
+ * capture window at the current binning at 16 bits and regulates the cooler.
  */
 using System;
+using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using Prism.Events;
@@ -53,19 +54,12 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             string[] idParts = cameraId.Split('-');
             bool hasCooler = QhyCcdDll.IsQHYCCDControlAvailable(handle, CONTROL_ID.CONTROL_COOLER) == QhyCcdDll.QHYCCD_SUCCESS;
             CameraInfo = new CameraInfoEntity(idParts[0], idParts.Length > 1 ? idParts[1] : null, hasCooler, minExposureMicroseconds / 1000d, false);
-            SetFormat();
         }
 
+        /// <summary>The SDK numbers the Bayer patterns GB, GR, BG, RG from 1, the ZWO order reversed; any other answer is a monochrome camera.</summary>
         private static CameraSensorType ToSensorType(uint bayer)
         {
-            switch (bayer)
-            {
-                case QhyCcdDll.BAYER_GB: return CameraSensorType.GBRG;
-                case QhyCcdDll.BAYER_GR: return CameraSensorType.GRBG;
-                case QhyCcdDll.BAYER_BG: return CameraSensorType.BGGR;
-                case QhyCcdDll.BAYER_RG: return CameraSensorType.RGGB;
-                default: return CameraSensorType.Monochrome;
-            }
+            return bayer >= QhyCcdDll.BAYER_GB && bayer <= QhyCcdDll.BAYER_RG ? BayerSensorType((int)(QhyCcdDll.BAYER_RG - bayer)) : CameraSensorType.Monochrome;
         }
 
         private void SetParam(CONTROL_ID control, double value)
@@ -73,10 +67,12 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             sdk.Check(QhyCcdDll.SetQHYCCDParam(handle, control, value), "SetQHYCCDParam " + control);
         }
 
+        /// <summary>The capture window at the current binning.</summary>
         private void SetFormat()
         {
+            Rectangle window = Window((int)sensorWidth, (int)sensorHeight);
             sdk.Check(QhyCcdDll.SetQHYCCDBinMode(handle, (uint)binning, (uint)binning), "SetQHYCCDBinMode");
-            sdk.Check(QhyCcdDll.SetQHYCCDResolution(handle, 0, 0, sensorWidth / (uint)binning, sensorHeight / (uint)binning), "SetQHYCCDResolution");
+            sdk.Check(QhyCcdDll.SetQHYCCDResolution(handle, (uint)window.X, (uint)window.Y, (uint)window.Width, (uint)window.Height), "SetQHYCCDResolution");
             sdk.Check(QhyCcdDll.SetQHYCCDBitsMode(handle, BitsPerPixel), "SetQHYCCDBitsMode");
         }
 
@@ -91,11 +87,11 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 SetParam(CONTROL_ID.CONTROL_WBG, settings.QhyCameraGreenBalance);
                 SetParam(CONTROL_ID.CONTROL_WBB, settings.QhyCameraBlueBalance);
             }
-            SetFormat();
         }
 
         protected override Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken)
         {
+            SetFormat();
             int gainToUse = gain ?? gainSetting;
             SetParam(CONTROL_ID.CONTROL_GAIN, gainToUse);
             SetParam(CONTROL_ID.CONTROL_EXPOSURE, exposureSeconds * 1000000);

@@ -1,9 +1,11 @@
 /*
  * An SVBONY camera driven through the SVBCameraSDK: opens the camera by its id, applies the SvBony
- * settings (gain, offset, white balance, frame speed, 8-bit output, binning), takes single
- * exposures in soft-trigger mode and controls the cooler of cameras that have one.
+ * settings (gain, offset, white balance, frame speed, 8-bit output), takes single exposures of the
+ * capture window at the current binning in soft-trigger mode and controls the cooler of cameras
+ * that have one.
  */
 using System;
+using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using Prism.Events;
@@ -38,7 +40,6 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             Check(SVBCameraSdk.SVBGetCameraPropertyEx(cameraId, out SVB_CAMERA_PROPERTY_EX propertyEx), "SVBGetCameraPropertyEx");
             Check(SVBCameraSdk.SVBGetSensorPixelSize(cameraId, out pixelSize), "SVBGetSensorPixelSize");
             CameraInfo = new CameraInfoEntity(selectionInfo.CameraName, selectionInfo.Serial, propertyEx.bSupportControlTemp == SVB_BOOL.SVB_TRUE, MinExposureMicroseconds / 1000d, false);
-            SetFormat();
             Check(SVBCameraSdk.SVBSetCameraMode(cameraId, SVB_CAMERA_MODE.SVB_MODE_TRIG_SOFT), "SVBSetCameraMode");
             Check(SVBCameraSdk.SVBStartVideoCapture(cameraId), "SVBStartVideoCapture");
         }
@@ -60,12 +61,16 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             return value;
         }
 
+        /// <summary>The output type and the capture window at the current binning; the SDK takes them while the capture is stopped.</summary>
         private void SetFormat()
         {
-            width = property.MaxWidth / binning;
-            height = property.MaxHeight / binning;
+            Rectangle window = Window(property.MaxWidth, property.MaxHeight);
+            width = window.Width;
+            height = window.Height;
+            Check(SVBCameraSdk.SVBStopVideoCapture(cameraId), "SVBStopVideoCapture");
             Check(SVBCameraSdk.SVBSetOutputImageType(cameraId, eightBit ? SVB_IMG_TYPE.SVB_IMG_RAW8 : SVB_IMG_TYPE.SVB_IMG_RAW16), "SVBSetOutputImageType");
-            Check(SVBCameraSdk.SVBSetROIFormat(cameraId, 0, 0, width, height, binning), "SVBSetROIFormat");
+            Check(SVBCameraSdk.SVBSetROIFormat(cameraId, window.X, window.Y, width, height, binning), "SVBSetROIFormat");
+            Check(SVBCameraSdk.SVBStartVideoCapture(cameraId), "SVBStartVideoCapture");
         }
 
         protected override void ApplyCameraSettings(SettingsEntity settings)
@@ -80,13 +85,11 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 SetControl(SVB_CONTROL_TYPE.SVB_WB_G, settings.SvBonyCameraGreenBalance);
                 SetControl(SVB_CONTROL_TYPE.SVB_WB_B, settings.SvBonyCameraBlueBalance);
             }
-            Check(SVBCameraSdk.SVBStopVideoCapture(cameraId), "SVBStopVideoCapture");
-            SetFormat();
-            Check(SVBCameraSdk.SVBStartVideoCapture(cameraId), "SVBStartVideoCapture");
         }
 
         protected override Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken)
         {
+            SetFormat();
             int gainToUse = gain ?? gainSetting;
             SetControl(SVB_CONTROL_TYPE.SVB_GAIN, gainToUse);
             SetControl(SVB_CONTROL_TYPE.SVB_EXPOSURE, Math.Max(MinExposureMicroseconds, (int)(exposureSeconds * 1000000)));
@@ -109,22 +112,9 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 BitsPerPixel = eightBit ? 8 : 16,
                 PixelWidth = pixelSize * binning,
                 PixelHeight = pixelSize * binning,
-                SensorType = SensorType(),
+                SensorType = property.IsColorCam == SVB_BOOL.SVB_TRUE ? BayerSensorType((int)property.BayerPattern) : CameraSensorType.Monochrome,
                 Gain = gainToUse
             };
-        }
-
-        private CameraSensorType SensorType()
-        {
-            if (property.IsColorCam != SVB_BOOL.SVB_TRUE)
-                return CameraSensorType.Monochrome;
-            switch (property.BayerPattern)
-            {
-                case SVB_BAYER_PATTERN.SVB_BAYER_BG: return CameraSensorType.BGGR;
-                case SVB_BAYER_PATTERN.SVB_BAYER_GR: return CameraSensorType.GRBG;
-                case SVB_BAYER_PATTERN.SVB_BAYER_GB: return CameraSensorType.GBRG;
-                default: return CameraSensorType.RGGB;
-            }
         }
 
         public override Task SetCooler(bool enabled, int targetTemperature)

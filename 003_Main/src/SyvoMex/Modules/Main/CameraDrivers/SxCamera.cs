@@ -1,9 +1,10 @@
 /*
  * A Starlight Xpress camera driven through ZenraRio on a handle found by SxCameraSelector: starts
- * the exposure on the camera's timer, waits for it (cancellable), reads the frame at the current
- * binning and controls the cooler. SX cameras have no gain; the handle stays with the selector.
+ * the exposure on the camera's timer, waits for it (cancellable), reads the capture window at the
+ * current binning and controls the cooler. SX cameras have no gain; the handle stays with the selector.
  */
 using System;
+using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using Prism.Events;
@@ -33,13 +34,17 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             CameraInfo = new CameraInfoEntity(info.cameraName, serial, info.hasCooler, MinExposureMilliseconds, false);
         }
 
+        /// <remarks>The SDK takes the window in unbinned sensor pixels.</remarks>
         protected override Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken)
         {
+            Rectangle window = Window(info.imageWidth, info.imageHeight);
             var exposure = new sxExposurePack
             {
                 camHandle = handle,
-                imageWidth = (ushort)info.imageWidth,
-                imageHeight = (ushort)info.imageHeight,
+                xOffset = (ushort)(window.X * binning),
+                yOffset = (ushort)(window.Y * binning),
+                imageWidth = (ushort)(window.Width * binning),
+                imageHeight = (ushort)(window.Height * binning),
                 xBin = (ushort)binning,
                 yBin = (ushort)binning,
                 exposureTime = (uint)Math.Max(MinExposureMilliseconds, Math.Round(exposureSeconds * 1000))
@@ -48,8 +53,8 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             cancellationToken.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(exposure.exposureTime));
             cancellationToken.ThrowIfCancellationRequested();
 
-            int width = info.imageWidth / binning;
-            int height = info.imageHeight / binning;
+            int width = window.Width;
+            int height = window.Height;
             var pixels = new ushort[width * height];
             sxImage.readImage(exposure, ref pixels);
 

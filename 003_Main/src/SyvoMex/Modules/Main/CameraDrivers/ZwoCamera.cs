@@ -1,9 +1,11 @@
 /*
  * A ZWO ASI camera driven through the ASICamera2 SDK: opens the camera by its id, applies the ZWO
- * settings (gain, offset, USB bandwidth, white balance, binning, RAW8/RAW16), takes single
- * exposures (waiting the configured pause before the download) and controls the cooler.
+ * settings (gain, offset, USB bandwidth, white balance, RAW8/RAW16), takes single exposures of the
+ * capture window at the current binning (waiting the configured pause before the download) and
+ * controls the cooler.
  */
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -35,7 +37,6 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             Check(ASICameraSdk.ASIOpenCamera(cameraId), "ASIOpenCamera");
             Check(ASICameraSdk.ASIInitCamera(cameraId), "ASIInitCamera");
             CameraInfo = new CameraInfoEntity(info.Name, ReadSerialNumber(cameraId), info.IsCoolerCam == ASI_BOOL.ASI_TRUE, ReadMinExposureMilliseconds(), false);
-            SetFormat();
         }
 
         private static ASI_CAMERA_INFO FindCamera(int cameraId)
@@ -86,12 +87,14 @@ namespace SyvoMex.Modules.Main.CameraDrivers
             return value;
         }
 
-        /// <summary>The full sensor at the current binning; the SDK wants widths in multiples of 8 and heights in multiples of 2.</summary>
+        /// <summary>The capture window at the current binning; the SDK wants widths in multiples of 8 and heights in multiples of 2.</summary>
         private void SetFormat()
         {
-            width = info.MaxWidth / binning / 8 * 8;
-            height = info.MaxHeight / binning / 2 * 2;
+            Rectangle window = Window(info.MaxWidth, info.MaxHeight);
+            width = window.Width / 8 * 8;
+            height = window.Height / 2 * 2;
             Check(ASICameraSdk.ASISetROIFormat(cameraId, width, height, binning, imageType), "ASISetROIFormat");
+            Check(ASICameraSdk.ASISetStartPos(cameraId, window.X, window.Y), "ASISetStartPos");
         }
 
         protected override void ApplyCameraSettings(SettingsEntity settings)
@@ -105,11 +108,11 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 SetControl(ASI_CONTROL_TYPE.ASI_WB_R, settings.ZwoCameraRedBalance);
                 SetControl(ASI_CONTROL_TYPE.ASI_WB_B, settings.ZwoCameraBlueBalance);
             }
-            SetFormat();
         }
 
         protected override Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken)
         {
+            SetFormat();
             int gainToUse = gain ?? gainSetting;
             SetControl(ASI_CONTROL_TYPE.ASI_GAIN, gainToUse);
             SetControl(ASI_CONTROL_TYPE.ASI_EXPOSURE, (int)(exposureSeconds * 1000000));
@@ -144,22 +147,9 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 BitsPerPixel = sixteenBit ? 16 : 8,
                 PixelWidth = (float)(info.PixelSize * binning),
                 PixelHeight = (float)(info.PixelSize * binning),
-                SensorType = SensorType(),
+                SensorType = info.IsColorCam == ASI_BOOL.ASI_TRUE ? BayerSensorType((int)info.BayerPattern) : CameraSensorType.Monochrome,
                 Gain = gainToUse
             };
-        }
-
-        private CameraSensorType SensorType()
-        {
-            if (info.IsColorCam != ASI_BOOL.ASI_TRUE)
-                return CameraSensorType.Monochrome;
-            switch (info.BayerPattern)
-            {
-                case ASI_BAYER_PATTERN.ASI_BAYER_BG: return CameraSensorType.BGGR;
-                case ASI_BAYER_PATTERN.ASI_BAYER_GR: return CameraSensorType.GRBG;
-                case ASI_BAYER_PATTERN.ASI_BAYER_GB: return CameraSensorType.GBRG;
-                default: return CameraSensorType.RGGB;
-            }
         }
 
         public override Task SetCooler(bool enabled, int targetTemperature)
