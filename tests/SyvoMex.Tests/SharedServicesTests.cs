@@ -220,6 +220,17 @@ namespace SyvoMex.Tests
             }
         }
 
+        /// <summary>A failed upload returns false (its callers report it and go on) rather than throwing.</summary>
+        [Fact]
+        public async Task FtpUploadToAStoppedServerReturnsFalse()
+        {
+            var ftpService = new FtpService(new EventAggregator());
+
+            var result = await ftpService.TransferFileFtp(new MemoryStream(new byte[] { 1 }), "latest.jpg", "127.0.0.1", false, GetFreePort(), "images", "anonymous", "test@example.org", 10, false, false);
+
+            Assert.False(result);
+        }
+
         // ----- OpenWeatherMap -----
 
         [Fact]
