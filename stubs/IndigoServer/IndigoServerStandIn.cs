@@ -1,7 +1,8 @@
 /*
  * Stands in for an INDIGO server: listens on localhost, answers the JSON protocol (getProperties,
  * new...Vector, enableBLOB) for one simulated CCD, and serves the images as BLOB URLs over HTTP on
- * the same port. Each connection gets its own simulated device.
+ * the same port. Each connection gets its own simulated device. Announce makes it known by
+ * multicast DNS as INDIGO servers do (service type _indigo._tcp, its port and 127.0.0.1).
  */
 using System;
 using System.Collections.Concurrent;
@@ -11,6 +12,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Makaretu.Dns;
 
 namespace IndigoServer
 {
@@ -23,6 +25,8 @@ namespace IndigoServer
         private readonly ConcurrentDictionary<string, byte[]> blobs = new ConcurrentDictionary<string, byte[]>();
         private TcpListener listener;
         private int blobCount;
+        private MulticastService mdns;
+        private ServiceDiscovery discovery;
 
         /// <summary>Starts listening on 127.0.0.1; port 0 takes a free port. Returns the port.</summary>
         public int Start(int port)
@@ -33,8 +37,19 @@ namespace IndigoServer
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
+        /// <summary>Answers multicast DNS queries for INDIGO servers with this server (after Start).</summary>
+        public void Announce()
+        {
+            mdns = new MulticastService();
+            discovery = new ServiceDiscovery(mdns);
+            discovery.Advertise(new ServiceProfile("INDIGO server stand-in", "_indigo._tcp", (ushort)((IPEndPoint)listener.LocalEndpoint).Port, new[] { IPAddress.Loopback }));
+            mdns.Start();
+        }
+
         public void Dispose()
         {
+            discovery?.Dispose();
+            mdns?.Dispose();
             listener?.Stop();
         }
 

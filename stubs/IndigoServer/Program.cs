@@ -1,6 +1,7 @@
 /*
  * Stands in for an INDIGO server on this machine: serves one simulated CCD over the INDIGO JSON
- * protocol on localhost. Usage: IndigoServer [port] (default 7624); Enter stops it.
+ * protocol on localhost, announced by multicast DNS. Usage: IndigoServer [port] (default 7624);
+ * Enter stops it.
  */
 using System;
 
@@ -14,6 +15,7 @@ namespace IndigoServer
             using (var server = new IndigoServerStandIn())
             {
                 port = server.Start(port);
+                server.Announce();
                 Console.WriteLine($"INDIGO server stand-in on 127.0.0.1:{port}, device '{IndigoServerStandIn.DeviceName}'");
                 Console.ReadLine();
             }

@@ -1,9 +1,10 @@
 /*
  * Stands in for the CCD driver of an INDIGO server, for one client connection: defines CONNECTION
  * and INFO, and once connected the CCD properties (CCD_INFO, CCD_MODE, CCD_EXPOSURE,
- * CCD_ABORT_EXPOSURE, CCD_FRAME_TYPE, CCD_GAIN, CCD_BIN, CCD_IMAGE_FORMAT, CCD_IMAGE, CCD_COOLER,
- * CCD_TEMPERATURE, CCD_COOLER_POWER). An exposure waits its time and then sends a synthetic
- * 640x480 RAW image (sky gradient plus a few stars, brighter with exposure and gain) as a BLOB URL.
+ * CCD_ABORT_EXPOSURE, CCD_FRAME_TYPE, CCD_GAIN, CCD_BIN, CCD_FRAME, CCD_IMAGE_FORMAT, CCD_IMAGE,
+ * CCD_COOLER, CCD_TEMPERATURE, CCD_COOLER_POWER). An exposure waits its time and then sends a
+ * synthetic RAW image of the frame (sensor pixels, 640x480 at most) divided by the binning (sky
+ * gradient plus a few stars, brighter with exposure and gain) as a BLOB URL.
  * The cooler reaches its set point at once.
  */
 using System;
@@ -38,6 +39,27 @@ namespace IndigoServer
             public JObject Item(string name) => Items.First(i => (string)i["name"] == name);
         }
 
+        /// <summary>
+        /// The UTF-8 text that has arrived: StreamReader, once its own buffer is handed on, waits for more
+        /// bytes, so a message at the end of a burst from the client would wait for the client's next one.
+        /// </summary>
+        private sealed class ArrivedTextReader : TextReader
+        {
+            private readonly Stream stream;
+            private readonly Decoder decoder = Encoding.UTF8.GetDecoder();
+            private readonly byte[] bytes = new byte[4096];
+
+            public ArrivedTextReader(Stream stream) => this.stream = stream;
+
+            public override int Read(char[] buffer, int index, int count)
+            {
+                int chars = 0, read;
+                while (chars == 0 && (read = stream.Read(bytes, 0, Math.Min(bytes.Length, count))) > 0)
+                    chars = decoder.GetChars(bytes, 0, read, buffer, index);
+                return chars;
+            }
+        }
+
         private readonly IndigoServerStandIn server;
         private readonly Stream stream;
         /// <summary>One message or exposure end at a time, and one write at a time.</summary>
@@ -68,6 +90,10 @@ namespace IndigoServer
             Add("Switch", "CCD_FRAME_TYPE", "Camera", rule: "OneOfMany").Items.AddRange(new[] { SwitchItem("LIGHT", "Light", true), SwitchItem("DARK", "Dark", false) });
             Add("Number", "CCD_GAIN", "Camera").Items.Add(NumberItem("GAIN", 50, 0, 100));
             Add("Number", "CCD_BIN", "Camera").Items.AddRange(new[] { NumberItem("HORIZONTAL", 1, 1, 4), NumberItem("VERTICAL", 1, 1, 4) });
+            Add("Number", "CCD_FRAME", "Camera").Items.AddRange(new[]
+            {
+                NumberItem("X", 0, 0, SensorWidth), NumberItem("Y", 0, 0, SensorHeight), NumberItem("WIDTH", SensorWidth, 0, SensorWidth), NumberItem("HEIGHT", SensorHeight, 0, SensorHeight)
+            });
             Add("Switch", "CCD_IMAGE_FORMAT", "Image", rule: "OneOfMany").Items.Add(SwitchItem("RAW", "Raw data", true));
             Add("BLOB", "CCD_IMAGE", "Image", perm: "ro").Items.Add(new JObject { ["name"] = "IMAGE", ["label"] = "Image" });
             Add("Switch", "CCD_COOLER", "Cooler", rule: "OneOfMany").Items.AddRange(new[] { SwitchItem("ON", "On", false), SwitchItem("OFF", "Off", true) });
@@ -96,7 +122,7 @@ namespace IndigoServer
 
         public void Run()
         {
-            using (var reader = new JsonTextReader(new StreamReader(stream, Encoding.UTF8)) { SupportMultipleContent = true, DateParseHandling = DateParseHandling.None })
+            using (var reader = new JsonTextReader(new ArrivedTextReader(stream)) { SupportMultipleContent = true, DateParseHandling = DateParseHandling.None })
             {
                 while (reader.Read())
                 {
@@ -207,8 +233,8 @@ namespace IndigoServer
             bool dark = (bool)Get("CCD_FRAME_TYPE").Item("DARK")["value"];
             bool eightBit = (bool)Get("CCD_MODE").Item("RAW_8")["value"];
             double gain = (double)Get("CCD_GAIN").Item("GAIN")["value"];
-            int width = SensorWidth / (int)(double)Get("CCD_BIN").Item("HORIZONTAL")["value"];
-            int height = SensorHeight / (int)(double)Get("CCD_BIN").Item("VERTICAL")["value"];
+            int width = (int)(double)Get("CCD_FRAME").Item("WIDTH")["value"] / (int)(double)Get("CCD_BIN").Item("HORIZONTAL")["value"];
+            int height = (int)(double)Get("CCD_FRAME").Item("HEIGHT")["value"] / (int)(double)Get("CCD_BIN").Item("VERTICAL")["value"];
             Task.Run(async () =>
             {
                 try

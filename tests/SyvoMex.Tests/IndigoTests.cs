@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using IndigoServer;
+using Makaretu.Dns;
 using Prism.Events;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Interfaces;
@@ -15,7 +18,8 @@ namespace SyvoMex.Tests
 {
     /// <summary>
     /// The INDIGO camera against the INDIGO server stand-in (stubs/IndigoServer), which the tests
-    /// host on a free port of 127.0.0.1 set through the server connection setting.
+    /// host on a free port of 127.0.0.1 set through the server connection setting or found by
+    /// multicast DNS.
     /// </summary>
     public class IndigoTests : IDisposable
     {
@@ -28,6 +32,22 @@ namespace SyvoMex.Tests
         }
 
         public void Dispose() => server.Dispose();
+
+        /// <summary>
+        /// Multicast DNS (Makaretu) uses the loopback interface only when no other interface is up, and
+        /// would otherwise send its queries onto the network: discovery is tested only where loopback is
+        /// the only network, as in the network namespace that .ci/run runs the tests in.
+        /// </summary>
+        public sealed class FactOnLoopbackOnlyAttribute : FactAttribute
+        {
+            public FactOnLoopbackOnlyAttribute()
+            {
+                if (MulticastService.GetNetworkInterfaces().Any(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+                {
+                    Skip = "Needs a machine whose only network is loopback (with a multicast route): multicast DNS would leave this machine through its other interfaces.";
+                }
+            }
+        }
 
         [Fact]
         public async Task FindsTheServersCameraAndCapturesAnImageOfItsSize()
@@ -42,7 +62,26 @@ namespace SyvoMex.Tests
 
                 Assert.Equal(IndigoServerStandIn.SensorWidth, image.ImageWidth);
                 Assert.Equal(IndigoServerStandIn.SensorHeight, image.ImageHeight);
+
+                camera.SetFrame(64, 32, 320, 240);
+                image = await camera.CaptureImage(0.2, null, CancellationToken.None);
+
+                Assert.Equal(320, image.ImageWidth);
+                Assert.Equal(240, image.ImageHeight);
             }
+            ((Device)client).ParentServer.Disconnect();
+        }
+
+        /// <summary>Without an address (the Run screen passes no connection then) the server is found by multicast DNS.</summary>
+        [FactOnLoopbackOnly]
+        public async Task FindsTheServerByMulticastDnsWhenNoAddressIsSet()
+        {
+            server.Announce();
+
+            var (client, name, _, _) = await IndigoCameraConnector.Connect(null, false, null, 10, null, null, null, false);
+
+            Assert.Equal(IndigoServerStandIn.DeviceName, name);
+            Assert.Equal(connection.Port, ((Device)client).ParentServer.Port);
             ((Device)client).ParentServer.Disconnect();
         }
 

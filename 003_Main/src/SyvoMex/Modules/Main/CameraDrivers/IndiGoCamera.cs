@@ -1,6 +1,7 @@
 /*
  * A CCD on an INDIGO server, through the device the connector handed back: sets the capture mode
- * (CCD_MODE), RAW image format, binning (CCD_BIN), frame type (CCD_FRAME_TYPE) and gain
+ * (CCD_MODE), RAW image format, binning (CCD_BIN), the subframe or else the whole sensor
+ * (CCD_FRAME), frame type (CCD_FRAME_TYPE) and gain
  * (CCD_GAIN), starts the exposure (CCD_EXPOSURE), waits for the image BLOB (CCD_IMAGE) and reads
  * the INDIGO RAW image it fetches (12-byte header "RAW1"/"RAW2", width, height, then 8- or 16-bit
  * pixels). The cooler is CCD_COOLER (ON/OFF), CCD_TEMPERATURE (set point and sensor temperature)
@@ -82,6 +83,24 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         {
             SetNumber("CCD_BIN", "HORIZONTAL", binning);
             SetNumber("CCD_BIN", "VERTICAL", binning);
+            if (settings.CaptureSubframe)
+            {
+                // the subframe is given in pixels of the (binned) image, CCD_FRAME in sensor pixels
+                SetFrame(settings.SubframeTopLeftX * binning, settings.SubframeTopLeftY * binning, settings.SubframeWidth * binning, settings.SubframeHeight * binning);
+            }
+            else if (Number("CCD_INFO", "WIDTH") != null && Number("CCD_INFO", "HEIGHT") != null)
+            {
+                SetFrame(0, 0, Number("CCD_INFO", "WIDTH").Value, Number("CCD_INFO", "HEIGHT").Value);
+            }
+        }
+
+        /// <summary>Sets the window of the sensor to read (CCD_FRAME, sensor pixels); the image is the window divided by the binning.</summary>
+        internal void SetFrame(double x, double y, double width, double height)
+        {
+            SetNumber("CCD_FRAME", "X", x);
+            SetNumber("CCD_FRAME", "Y", y);
+            SetNumber("CCD_FRAME", "WIDTH", width);
+            SetNumber("CCD_FRAME", "HEIGHT", height);
         }
 
         protected override Frame Expose(double exposureSeconds, int? gain, bool isDark, CancellationToken cancellationToken)
@@ -92,6 +111,7 @@ namespace SyvoMex.Modules.Main.CameraDrivers
                 SetNumber("CCD_GAIN", "GAIN", gain.Value);
             }
             WaitWhileBusy("CCD_BIN", cancellationToken);
+            WaitWhileBusy("CCD_FRAME", cancellationToken);
             WaitWhileBusy("CCD_MODE", cancellationToken);
 
             var image = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -1,6 +1,7 @@
 /*
  * Connects the Run screen to a camera on an INDIGO server: connects to the server set in the
- * INDIGO server connection (IP address and port, default 7624), waits for its devices, picks the
+ * INDIGO server connection (IP address and port, default 7624) or, when no address is set, to the
+ * first server found by multicast DNS (service type _indigo._tcp), waits for its devices, picks the
  * CCD device by name (or the first one when none is named and the choice is interactive),
  * switches the device on (CONNECTION) and hands back the device (whose server is the open
  * client), its name, its capture modes (CCD_MODE items, name to label) and the capture mode to
@@ -9,9 +10,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BitFactory.Logging;
+using Makaretu.Dns;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Interfaces;
@@ -24,11 +27,13 @@ namespace SyvoMex.Modules.Main
         /// <summary>INDIGO device interface bit of a CCD (INFO.DEVICE_INTERFACE).</summary>
         private const int CcdInterface = 2;
         private const int PollMilliseconds = 50;
+        /// <summary>The service type INDIGO servers announce by multicast DNS.</summary>
+        private const string IndigoServiceType = "_indigo._tcp";
 
         /// <param name="indigoCamera">The device handed back by the last call, or null.</param>
         /// <param name="directConnect">Connect to the named camera without a choice (start with the last used camera).</param>
         /// <param name="ownerWindow">The Run screen's window; the TCP client shows no dialog of its own.</param>
-        /// <param name="serverConnection">The server to connect to; without an IP address there is none to connect to.</param>
+        /// <param name="serverConnection">The server to connect to; without an IP address the server is found by multicast DNS.</param>
         public static Task<(object, string, Dictionary<string, string>, string)> ConnectIndigoCamera(object indigoCamera, bool directConnect, string cameraName, NativeWindow ownerWindow,
             int timeoutSeconds, string captureMode, ILoggingService loggingService, IndigoServerConnectionEntity serverConnection, bool forceReconnect)
         {
@@ -43,12 +48,10 @@ namespace SyvoMex.Modules.Main
             if (camera == null || forceReconnect || !camera.ParentServer.IsConnected || (!string.IsNullOrWhiteSpace(cameraName) && camera.Name != cameraName))
             {
                 camera?.ParentServer.Disconnect();
-                if (serverConnection == null || string.IsNullOrWhiteSpace(serverConnection.IpAddress))
-                {
-                    throw new InvalidOperationException("No INDIGO server is set: enter its IP address (and port) in the Indigo server connection settings");
-                }
-
-                var server = new Server("INDIGO", serverConnection.IpAddress.Trim(), serverConnection.Port, loggingService);
+                var (host, port) = serverConnection == null || string.IsNullOrWhiteSpace(serverConnection.IpAddress)
+                    ? await DiscoverServer(timeoutSeconds)
+                    : (serverConnection.IpAddress.Trim(), serverConnection.Port);
+                var server = new Server("INDIGO", host, port, loggingService);
                 await server.Connect(timeoutSeconds);
                 try
                 {
@@ -79,6 +82,36 @@ namespace SyvoMex.Modules.Main
 
             loggingService?.LogEvent($"INDIGO camera '{camera.Name}' on {camera.ParentServer}, capture mode '{captureMode}'", MessageOrigin.Indigo, LogSeverity.Info);
             return (camera, camera.Name, captureModes, captureMode);
+        }
+
+        /// <summary>
+        /// Asks by multicast DNS for INDIGO servers and takes the first that answers with its port
+        /// (SRV record) and its IPv4 address (A record of the SRV's host, else the address it answered from).
+        /// </summary>
+        private static async Task<(string, int)> DiscoverServer(int timeoutSeconds)
+        {
+            var found = new TaskCompletionSource<(string, int)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using (var mdns = new MulticastService())
+            using (var discovery = new ServiceDiscovery(mdns))
+            {
+                discovery.ServiceInstanceDiscovered += (sender, e) =>
+                {
+                    List<ResourceRecord> records = e.Message.Answers.Concat(e.Message.AdditionalRecords).ToList();
+                    SRVRecord service = records.OfType<SRVRecord>().FirstOrDefault(r => r.Name == e.ServiceInstanceName);
+                    if (service != null)
+                    {
+                        IPAddress address = records.OfType<ARecord>().FirstOrDefault(r => r.Name == service.Target)?.Address ?? e.RemoteEndPoint.Address;
+                        found.TrySetResult((address.ToString(), service.Port));
+                    }
+                };
+                mdns.NetworkInterfaceDiscovered += (sender, e) => discovery.QueryServiceInstances(IndigoServiceType);
+                mdns.Start();
+                if (await Task.WhenAny(found.Task, Task.Delay(TimeSpan.FromSeconds(timeoutSeconds))) != found.Task)
+                {
+                    throw new TimeoutException("No INDIGO server was found on the network within " + timeoutSeconds + " s: enter its IP address (and port) in the Indigo server connection settings");
+                }
+                return found.Task.Result;
+            }
         }
 
         private static bool IsCamera(Device device)
