@@ -1054,7 +1054,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         IShellLink ipl = (IShellLink)new ShellLink();
 
         ipl.SetDescription(shortcutDescription);
-        ipl.SetPath(Assembly.GetEntryAssembly().Location);
+        ipl.SetPath(Environment.ProcessPath);
 
         string arguments = string.Empty;
 

@@ -362,7 +362,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 try
                 {
                     await settingsService.SaveSettingsAsync(settingsService.CurrentSettings, true);
-                    Process.Start(Application.ResourceAssembly.Location);
+                    Process.Start(Environment.ProcessPath);
                     Environment.Exit(0);
                 }
                 catch (Exception e)
@@ -396,7 +396,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 try
                 {
                     await settingsService.SaveSettingsAsync(settingsService.CurrentSettings, true);
-                    Process.Start(Application.ResourceAssembly.Location);
+                    Process.Start(Environment.ProcessPath);
                     Environment.Exit(0);
                 }
                 catch (Exception e)

@@ -130,7 +130,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 args += $" /settings \"{GlobalConstants.InUseSettingsFileName}\"";
             }
 
-            Process.Start(System.Windows.Application.ResourceAssembly.Location, args);
+            Process.Start(Environment.ProcessPath, args);
             Environment.Exit(0);
         }
 
