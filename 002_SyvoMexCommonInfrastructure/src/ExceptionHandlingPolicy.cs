@@ -1,6 +1,6 @@
 /*
- * Combinations of logging, user notification, and recovery or shutdown, passed to HandleException
- * for each handled exception.
+ * Combinations of logging, user notification, and recovery, shutdown or a rethrow to the caller,
+ * passed to HandleException for each handled exception.
  */
 namespace SyvoMex.Common.Infrastructure
 {
@@ -10,7 +10,8 @@ namespace SyvoMex.Common.Infrastructure
         LogRecover = 1,
         NotifyRecover = 2,
         LogNotifyShutdown = 3,
-        RecoverOnly = 4
+        RecoverOnly = 4,
+        HandlerShouldRethrowException = 5
     }
     
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Windows;
 using SyvoMex.Common.Infrastructure;
@@ -54,8 +55,9 @@ namespace SyvoMex.Modules.SharedServices.Services
         private void HandleExceptionUsingPolicy(Exception exception, ExceptionHandlingPolicy exceptionHandlingPolicy, Window callingWindow)
         {
             var shutdownApplicationAfterHandlingException = false;
-            var displayErrorMessage = false;
+            var repeatPreviousAppState = false;
             var logExceptionToFile = false;
+            var rethrowException = false;
 
             switch (exceptionHandlingPolicy)
             {
@@ -65,31 +67,31 @@ namespace SyvoMex.Modules.SharedServices.Services
                     logExceptionToFile = true;
                     break;
                 case ExceptionHandlingPolicy.NotifyRecover:
-                    displayErrorMessage = true;
+                    repeatPreviousAppState = true;
                     break;
                 case ExceptionHandlingPolicy.LogNotifyShutdown:
-                    logExceptionToFile = true;
-                    displayErrorMessage = true;
                     shutdownApplicationAfterHandlingException = true;
                     break;
-                case ExceptionHandlingPolicy.LogNotifyRecover:
-                default:
-                    logExceptionToFile = true;
-                    displayErrorMessage = true;
+                case ExceptionHandlingPolicy.HandlerShouldRethrowException:
+                    rethrowException = true;
                     break;
             }
 
             ///Display the error message if the policy indicates so.
-            if (displayErrorMessage)
-                DisplayErrorMessage(exception, callingWindow, shutdownApplicationAfterHandlingException);
+            if (!logExceptionToFile)
+                DisplayErrorMessage(exception, callingWindow);
 
-            ///Log the exception to file if the policy indicates so; synchronously before a shutdown.
-            if (logExceptionToFile)
-                LogExceptionToFile(exception, shutdownApplicationAfterHandlingException, shutdownApplicationAfterHandlingException);
+            ///Log the exception to file unless the policy indicates otherwise.
+            if (!repeatPreviousAppState)
+                LogExceptionToFile(exception, logExceptionToFile, shutdownApplicationAfterHandlingException);
 
             ///Shutdown the application if the policy indicates so.
             if (shutdownApplicationAfterHandlingException)
                 Environment.Exit(0);
+
+            ///Hand the exception on to the caller if the policy indicates so.
+            if (rethrowException)
+                ExceptionDispatchInfo.Capture(exception).Throw();
         }
 
 
@@ -102,8 +104,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         /// </summary>
         /// <param name="exception"></param>
         /// <param name="callingWindow"></param>
-        /// <param name="applicationWillShutdown">true when the application shuts down after the message</param>
-        private void DisplayErrorMessage(Exception exception, Window callingWindow, bool applicationWillShutdown)
+        private void DisplayErrorMessage(Exception exception, Window callingWindow)
         {
             ///In the event no calling window is passed, attempt to locate the main application window.
             if (callingWindow == null)
@@ -132,7 +133,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 messageToDisplay = exception.Message;
             }
 
-            var finalMesssageToDisplay = $"SyvoMex encountered an unexpected error{(applicationWillShutdown ? " and must shut down" : "")}.{Environment.NewLine}If this problem persists, contact the developer with the following information:{Environment.NewLine}{Environment.NewLine}{messageToDisplay}";
+            var finalMesssageToDisplay = $"SyvoMex encountered an unexpected error and must shutown.{Environment.NewLine}If this problem persists, contact the developer with the following information:{Environment.NewLine}{Environment.NewLine}{messageToDisplay}";
             var messageBoxTitle = "SyvoMex Error";
 
             if (callingWindow != null)

@@ -278,7 +278,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             this.SystemIsRunning = true;
             eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
 
-            using (var camera = await CreateCameraControlInstance(isAutoStart))
+            using (var camera = await CreateCameraControlInstanceOrNull(isAutoStart))
             {
                 if (camera != null)
                 {

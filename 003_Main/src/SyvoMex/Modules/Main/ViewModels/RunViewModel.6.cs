@@ -169,7 +169,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
                     }
                 }
 
-                exceptionHandlingService.HandleException(exc, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General);
+                exceptionHandlingService.HandleException(exc, ExceptionHandlingPolicy.HandlerShouldRethrowException, MessageOrigin.General);
 
                 // disable the timer
                 this.restartApplicationAfterSystemFailureTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -178,6 +178,16 @@ namespace SyvoMex.Modules.Main.ViewModels {
             }
 
             return null;
+        }
+
+        // CreateCameraControlInstance reports a failure and hands it on, so that a restart armed for an
+        // auto-start stands; its callers go on without a camera.
+        private async Task<ICameraDevice> CreateCameraControlInstanceOrNull(bool isAutoStart) {
+            try {
+                return await CreateCameraControlInstance(isAutoStart);
+            } catch (Exception) {
+                return null;
+            }
         }
 
         private async Task StartApplicationAutostart(bool startSystem) {
