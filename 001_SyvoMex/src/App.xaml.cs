@@ -2,12 +2,14 @@
  * Sets up the process before the shell exists and winds it down when Windows ends the session.
  * OnStartup fixes the culture to invariant, may force software rendering, and records the session
  * start time. It then takes an alternative settings file name from the command line first or the
- * configuration file second, and SetSettingsFileNameIfValid checks it. The event aggregator and
- * logging service can only be resolved after base startup and Bootstrapper.Run, so both are kept
- * in fields for ApplicationSessionEnding. Two subscriptions keep flags showing whether acquisition
- * or image processing is active.
+ * configuration file second, and SetSettingsFileNameIfValid checks it; an invalid one ends the start.
+ * The event aggregator and logging service can only be resolved after base startup and
+ * Bootstrapper.Run, so both are kept in fields for ApplicationSessionEnding and MainWindowClosing,
+ * which winds the program down in the same way when the main window is closed. Two subscriptions
+ * keep flags showing whether acquisition or image processing is active.
  */
 using System;
+using System.ComponentModel;
 using System.Globalization;
 using System.Threading;
 using System.Windows;
@@ -82,11 +84,13 @@ namespace SyvoMex
 
             if (!string.IsNullOrWhiteSpace(commandLineSettingsFileName))
             {
-                SetSettingsFileNameIfValid(commandLineSettingsFileName, "a command line parameter");
+                if (!SetSettingsFileNameIfValid(commandLineSettingsFileName, "a command line parameter"))
+                    return;
             }
             else if (!string.IsNullOrWhiteSpace(substitutedSettingsFileName))
             {
-                SetSettingsFileNameIfValid(substitutedSettingsFileName, "the applications configuration file (SyvoMex.exe.config)");
+                if (!SetSettingsFileNameIfValid(substitutedSettingsFileName, "the applications configuration file (SyvoMex.exe.config)"))
+                    return;
             }
 
             // On with the show
@@ -100,6 +104,8 @@ namespace SyvoMex
             // Resolvable only after Bootstrapper.Run has populated the service locator.
             eventAggregator = ServiceLocator.Current.TryResolve<IEventAggregator>();
             loggingService = ServiceLocator.Current.TryResolve<ILoggingService>();
+
+            MainWindow.Closing += MainWindowClosing;
 
             // Subscribe for events to avoid updating/ saving changed user settings during sequences
 
@@ -126,12 +132,12 @@ namespace SyvoMex
         void HandleDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             // Every unhandled UI-thread exception is passed to the resolved service with the
-            // NotifyUser policy and tagged as UserInterface origin.
+            // NotifyRecover policy and tagged as General origin.
             ServiceLocator.Current.TryResolve<IExceptionHandlingService>().HandleException(e.Exception,
             ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General, null);
         }
 
-        private void SetSettingsFileNameIfValid(string fileNameToCheck, string origin)
+        private bool SetSettingsFileNameIfValid(string fileNameToCheck, string origin)
         {
             // Check if settings filename is valid
 
@@ -174,6 +180,8 @@ namespace SyvoMex
                 // the error.
                 App.Current.Shutdown();
             }
+
+            return filenameIsValid;
         }
 
         void ApplicationSessionEnding(object sender, SessionEndingCancelEventArgs e)
@@ -192,6 +200,14 @@ namespace SyvoMex
             }
 
             Shutdown(9);  // 9 == user defined exit code
+        }
+
+        void MainWindowClosing(object sender, CancelEventArgs e)
+        {
+            // As at the end of the session: the acquisition is aborted, processing stops and the
+            // external preview window closes, so that no window keeps the program running.
+            loggingService.LogEvent("Application is shutting down: main window closed", MessageOrigin.General, LogSeverity.Status);
+            eventAggregator.GetEvent<SystemShutdownEvent>().Publish("System Shutdown: main window closed");
         }
     }
 }
