@@ -209,8 +209,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
         #region Session State
         private int lastUsedCameraId;
-        private bool autoExposureBeforeExperimentIsSelected;
-        private int closeMenuAfterStartInSeconds;
         private bool externalSoftwareUseBacklash;
         private Dictionary<string, object> initalPropertyValues = new Dictionary<string, object>();
         #endregion

@@ -613,24 +613,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
         [Browsable(false)]
         [ReadOnly(true)]
         [EditorBrowsable(EditorBrowsableState.Never)]
-        public bool AutoExposureBeforeExperimentIsSelected
-        {
-            get { return autoExposureBeforeExperimentIsSelected; }
-            set { SetProperty(ref autoExposureBeforeExperimentIsSelected, value); }
-        }
-
-        [Browsable(false)]
-        [ReadOnly(true)]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        public int CloseMenuAfterStartInSeconds
-        {
-            get { return closeMenuAfterStartInSeconds; }
-            set { SetProperty(ref closeMenuAfterStartInSeconds, value); }
-        }
-
-        [Browsable(false)]
-        [ReadOnly(true)]
-        [EditorBrowsable(EditorBrowsableState.Never)]
         public bool ExternalSoftwareUseBacklash
         {
             get { return externalSoftwareUseBacklash; }

@@ -937,7 +937,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, false));
 						}
 
 						return;
@@ -951,14 +951,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, false));
 						}
 						return;
 					}
@@ -967,7 +967,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.StarlightXpress, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Sx, false));
 					}
 				}
 			});
@@ -985,7 +985,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, false));
 						}
 
 						return;
@@ -999,14 +999,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, false));
 						}
 						return;
 					}
@@ -1015,7 +1015,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AltairAstro, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Altair, false));
 					}
 				}
 			});
@@ -1033,7 +1033,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, false));
 						}
 
 						return;
@@ -1050,14 +1050,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, false));
 						}
 						return;
 					}
@@ -1066,7 +1066,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.AsiZwo, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Zwo, false));
 					}
 				}
 			});
@@ -1132,7 +1132,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, false));
 						}
 
 						return;
@@ -1146,14 +1146,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, true));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, true));
 						}
 					}
 					catch (Exception)
 					{
 						if (!isAutoStart)
 						{
-							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, false));
+							aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, false));
 						}
 						return;
 					}
@@ -1162,7 +1162,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 				{
 					if (!isAutoStart)
 					{
-						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.Qhy, false));
+						aggregator.GetEvent<CameraConnectedEvent>().Publish(new Tuple<CameraType, bool>(CameraType.QHY, false));
 					}
 				}
 			});
@@ -1269,7 +1269,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
 				switch (CameraTypeInUse)
 				{
-					case CameraType.StarlightXpress:
+					case CameraType.Sx:
 						if (startSystem)
 						{
 							SelectedSxCameraHandle = new IntPtr(settings.LastUsedCameraId);
@@ -1294,7 +1294,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							return new AscomCamera.AscomCamera(settings);
 						}
 						return default;
-					case CameraType.AsiZwo:
+					case CameraType.Zwo:
 						if (startSystem)
 						{
 							SelectedZwoCameraId = settings.LastUsedCameraId;
@@ -1322,7 +1322,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							return new SvBonyCamera.SvBonyCamera(SelectedSvBonyCameraId, settings);
 						}
 						return default;
-					case CameraType.Qhy:
+					case CameraType.QHY:
 						if (startSystem)
 						{
 							SelectedQhyCameraId = settings.LastUsedCameraName;
@@ -1336,7 +1336,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							return new QhyCamera.QhyCamera(SelectedQhyCameraId, settings);
 						}
 						return default;
-					case CameraType.AltairAstro:
+					case CameraType.Altair:
 						if (startSystem)
 						{
 							SelectedAltairCameraId = settings.LastUsedCameraName;
