@@ -63,7 +63,7 @@ namespace SyvoMex.Modules.SharedServices.Models
                 dewpoint = calculatedDewpoint.HasValue ? (double?)Math.Round(calculatedDewpoint.Value,1) : null;
             }
 
-            return new ObservingConditionsEntity(DateTime.Now,0, "OpenWeatherMap 2.5", String.Join(",",values.weather.Select(w => w.description).Aggregate((i, j) => i + ", " + j)), values.clouds.all, dewpoint,
+            return new ObservingConditionsEntity(DateTime.Now,0, "MostlyCloudy25", String.Join(",",values.weather.Select(w => w.description).Aggregate((i, j) => i + ", " + j)), values.clouds.all, dewpoint,
                 values.main.humidity, values.main.pressure,null,null,null,null,null,values.main.temp, values.wind.deg, null,values.wind.speed
                 );
         }
@@ -77,7 +77,7 @@ namespace SyvoMex.Modules.SharedServices.Models
                 dewpoint = calculatedDewpoint.HasValue ? (double?)Math.Round(calculatedDewpoint.Value, 1) : null;
             }
 
-            return new ObservingConditionsEntity(DateTime.Now, 0, "OpenWeatherMap 3.0", String.Join(", ", values.current.weather.Select(w => w.description).Aggregate((i, j) => i + ", " + j)), values.current.clouds, dewpoint,
+            return new ObservingConditionsEntity(DateTime.Now, 0, "MostlyCloudy30", String.Join(", ", values.current.weather.Select(w => w.description).Aggregate((i, j) => i + ", " + j)), values.current.clouds, dewpoint,
                 values.current.humidity, values.current.pressure, null, null, null, null, null, values.current.temp, values.current.wind_deg, values.current.wind_gust,values.current.wind_speed
                 );
         }

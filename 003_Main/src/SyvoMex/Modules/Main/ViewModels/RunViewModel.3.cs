@@ -21,8 +21,14 @@ namespace SyvoMex.Modules.Main.ViewModels
         private void SetSystemOperationMessage()
         {
             var stringBuilder = new System.Text.StringBuilder();
+            var fontSize = 8 + Application.Current.MainWindow.FontSize + GlobalConstants.FontSizeDecrease;
 
-            stringBuilder.Append($"Summary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
+            foreach (var i in new double[] {fontSize})
+            {
+                stringBuilder.Append("GUI Font Size: " + i);
+            }
+
+            stringBuilder.Append($"\nSummary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
 
             switch (settings.ContinuousAcquisitionMode)
             {
