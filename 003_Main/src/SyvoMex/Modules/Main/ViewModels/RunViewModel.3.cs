@@ -21,8 +21,14 @@ namespace SyvoMex.Modules.Main.ViewModels
         private void SetSystemOperationMessage()
         {
             var stringBuilder = new System.Text.StringBuilder();
+            var fontSize = 8 + Application.Current.MainWindow.FontSize + GlobalConstants.FontSizeDecrease;
 
-            stringBuilder.Append($"Summary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
+            foreach (var i in new double[] {fontSize})
+            {
+                stringBuilder.Append("GUI Font Size: " + i);
+            }
+
+            stringBuilder.Append($"\nSummary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
 
             switch (settings.ContinuousAcquisitionMode)
             {
@@ -278,7 +284,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             this.SystemIsRunning = true;
             eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
 
-            using (var camera = await CreateCameraControlInstance(isAutoStart))
+            using (var camera = await CreateCameraControlInstanceOrNull(isAutoStart))
             {
                 if (camera != null)
                 {
