@@ -23,10 +23,6 @@ namespace Expressive
         private readonly ExpressiveOptions _options;
         private readonly StringComparer _nameComparer;
 
-        public Expression(string expression) : this(expression, ExpressiveOptions.None)
-        {
-        }
-
         public Expression(string expression, ExpressiveOptions options)
         {
             _expression = expression;
@@ -36,8 +32,6 @@ namespace Expressive
 
         /// <summary>The names of the [variables] the formula uses, each once.</summary>
         public string[] ReferencedVariables => CreateNCalcExpression().GetParameterNames().Distinct(_nameComparer).ToArray();
-
-        public object Evaluate() => Evaluate(null);
 
         public object Evaluate(IDictionary<string, object> variables)
         {

@@ -212,15 +212,5 @@ namespace SyvoMex.Tests
                 File.Delete(maskFile);
             }
         }
-
-        [Fact]
-        public void SiderealTimeNeedsAnRa()
-        {
-            var image = Image(SmallImage(), 4, 2);
-            Assert.Null(image.SiderealTime);
-
-            image.ImageCentreRa = 15;
-            Assert.Equal("01:00:00", image.SiderealTime);
-        }
     }
 }

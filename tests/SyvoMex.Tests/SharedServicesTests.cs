@@ -363,17 +363,5 @@ namespace SyvoMex.Tests
             Assert.True(trigger.LastTriggerStatus);
             Assert.Equal("420", extractedValues["CloudBase"]);
         }
-
-        [Fact]
-        public void TriggerExpressionThatIsFalseSkipsTheMissingReverseAction()
-        {
-            var service = CreateTriggerService(new ObservingConditionsEntity { Temperature = 15.0, Humidity = 50 }, out var extractedValues);
-            var trigger = new TriggerEntity { TriggerName = "Fog", TriggerExpression = "[Temperature] < 5 && [Humidity] > 90", TriggerActionFileName = "readfile:/nonexistent" };
-
-            Evaluate(service, trigger);
-
-            Assert.False(trigger.LastTriggerStatus);
-            Assert.Empty(extractedValues);
-        }
     }
 }

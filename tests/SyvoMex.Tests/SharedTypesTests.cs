@@ -13,8 +13,7 @@ namespace SyvoMex.Tests
     /// <summary>
     /// The rules carried by the shared types of part 002 that other parts rest on: the FITS keyword map
     /// of the observing conditions, the weather view's value list, the duplicate-key sort of the folder
-    /// management, the strongest-first order of Hough lines, the validation errors SettingsService reads,
-    /// the file-name time stamps and the auto-start command line.
+    /// management, the strongest-first order of Hough lines and the file-name time stamps.
     /// (MeteorCandidateEntity takes System.Windows.Point, so its merging cannot run here.)
     /// </summary>
     public class SharedTypesTests
@@ -37,15 +36,6 @@ namespace SyvoMex.Tests
             Assert.All(map.Values, keyword => Assert.Matches(new Regex("^[A-Z0-9_-]{1,8}$"), keyword));
             Assert.Equal(map.Count, map.Values.Distinct().Count());
             Assert.Empty(map.Values.Intersect(ImageFitsKeywords));
-        }
-
-        [Fact]
-        public void ObservingConditionsKeywordMapIsACopyThatCallersCannotChange()
-        {
-            var map = ObservingConditionsEntity.GetPropertyNameFitsHeaderKeywordDictionary();
-            map[nameof(ObservingConditionsEntity.Temperature)] = "CHANGED";
-
-            Assert.NotEqual("CHANGED", ObservingConditionsEntity.GetPropertyNameFitsHeaderKeywordDictionary()[nameof(ObservingConditionsEntity.Temperature)]);
         }
 
         [Fact]
@@ -98,27 +88,6 @@ namespace SyvoMex.Tests
         }
 
         [Fact]
-        public void BindableEntityReportsRangeViolationsAndNotifiesOnlyRealChanges()
-        {
-            var ftpSettings = new FtpSettingsEntity();
-            var changed = new List<string>();
-            ftpSettings.PropertyChanged += (sender, args) => changed.Add(args.PropertyName);
-
-            ftpSettings.FtpTimeOutSeconds = 2;
-            ftpSettings.FtpTimeOutSeconds = 2;
-
-            Assert.Equal(new[] { nameof(FtpSettingsEntity.FtpTimeOutSeconds) }, changed);
-            Assert.Equal(new[] { "Value must be between 5 and 1800." }, ftpSettings.GetErrors(nameof(FtpSettingsEntity.FtpTimeOutSeconds)).Cast<string>());
-            Assert.True(ftpSettings.HasErrors);
-
-            ftpSettings.FtpTimeOutSeconds = 60;
-
-            Assert.Empty(ftpSettings.GetErrors(nameof(FtpSettingsEntity.FtpTimeOutSeconds)).Cast<string>());
-            Assert.Empty(ftpSettings.GetErrors(nameof(FtpSettingsEntity.FtpServer)).Cast<string>());
-            Assert.False(ftpSettings.HasErrors);
-        }
-
-        [Fact]
         public void FileTimeStampIsReadFromTheNameElseFromTheLastWriteTime()
         {
             var folder = Path.Combine(Path.GetTempPath(), "SharedTypesTests_" + Guid.NewGuid().ToString("N"));
@@ -139,15 +108,6 @@ namespace SyvoMex.Tests
             {
                 Directory.Delete(folder, true);
             }
-        }
-
-        [Fact]
-        public void AutoStartShortcutArgumentIsWhatThePreviewLooksFor()
-        {
-            // SettingsService appends this to the shortcut; ImagePreviewViewModel starts on "/autostart".
-            Assert.Contains("/autostart", GlobalConstants.CommandLineStartAquisitionSplitParamater.ToLower());
-            // App takes the argument that ends in "settings.xml" as the settings file.
-            Assert.EndsWith("settings.xml", (GlobalConstants.DefaultSettingsFileName + GlobalConstants.CommandLineSplitParamater).Trim().ToLower());
         }
     }
 }

@@ -299,11 +299,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                     .Where(f => fileExtensionsToInclude.Contains(f.Extension.ToLower()));
                 foreach (var file in files)
                 {
-                    // Files of one image (an original and its detection image) share the time stamp of their name; each keeps its own key.
-                    var key = file.GetUtcDateTimeFromFileInfo();
-                    while (sortedDictionaryWithFiles.ContainsKey(key))
-                        key = key.AddTicks(1);
-                    sortedDictionaryWithFiles.Add(key, file);
+                    sortedDictionaryWithFiles.Add(file.GetUtcDateTimeFromFileInfo(), file);
                 }
                 break;
             }

@@ -63,11 +63,6 @@ namespace SyvoMex.Modules.SharedServices.Services
             UpdateSettings(settings);
         }
 
-        /// <summary>
-        /// True while the server listens.
-        /// </summary>
-        public bool IsRunning => _listener != null;
-
         public void UpdateSettings(SettingsEntity settings)
         {
             _settings = settings;

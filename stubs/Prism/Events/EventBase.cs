@@ -53,23 +53,5 @@ namespace Prism.Events
                     subscriptions.Remove(found);
             }
         }
-
-        internal bool InternalContains(Func<ISubscription, bool> match)
-        {
-            lock (subscriptions)
-            {
-                return subscriptions.Any(match);
-            }
-        }
-
-        public virtual void Unsubscribe(SubscriptionToken token)
-        {
-            InternalUnsubscribe(s => s.Token.Equals(token));
-        }
-
-        public virtual bool Contains(SubscriptionToken token)
-        {
-            return InternalContains(s => s.Token.Equals(token));
-        }
     }
 }

@@ -108,10 +108,5 @@ namespace Prism.Events
         {
             InternalUnsubscribe(s => Equals(((Subscription)s).Action, subscriber));
         }
-
-        public virtual bool Contains(Action<TPayload> subscriber)
-        {
-            return InternalContains(s => Equals(((Subscription)s).Action, subscriber));
-        }
     }
 }

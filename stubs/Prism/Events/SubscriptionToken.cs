@@ -1,25 +1,7 @@
-// Stands in for Prism (Prism.Events): identifies one subscription so that it can be removed again.
-using System;
-
+// Stands in for Prism (Prism.Events): what Subscribe hands back for one subscription.
 namespace Prism.Events
 {
-    public sealed class SubscriptionToken : IEquatable<SubscriptionToken>
+    public sealed class SubscriptionToken
     {
-        private readonly Guid token = Guid.NewGuid();
-
-        public bool Equals(SubscriptionToken other)
-        {
-            return other != null && token.Equals(other.token);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as SubscriptionToken);
-        }
-
-        public override int GetHashCode()
-        {
-            return token.GetHashCode();
-        }
     }
 }

@@ -14,8 +14,6 @@ namespace Prism.Regions
     {
         string Name { get; }
 
-        IEnumerable<object> Views { get; }
-
         void Add(object view);
     }
 
@@ -35,11 +33,6 @@ namespace Prism.Regions
         internal DependencyObject Host
         {
             get { return host; }
-        }
-
-        public IEnumerable<object> Views
-        {
-            get { return views; }
         }
 
         public void Add(object view)

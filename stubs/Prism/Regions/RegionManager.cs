@@ -11,8 +11,6 @@ namespace Prism.Regions
     public interface IRegionManager
     {
         IRegionManager RegisterViewWithRegion(string regionName, Func<object> getContentDelegate);
-
-        IRegionManager RegisterViewWithRegion(string regionName, Type viewType);
     }
 
     public class RegionManager : IRegionManager
@@ -48,11 +46,6 @@ namespace Prism.Regions
         public static void SetRegionName(DependencyObject regionTarget, string regionName)
         {
             regionTarget.SetValue(RegionNameProperty, regionName);
-        }
-
-        public IRegionManager RegisterViewWithRegion(string regionName, Type viewType)
-        {
-            return RegisterViewWithRegion(regionName, () => Activator.CreateInstance(viewType));
         }
 
         public IRegionManager RegisterViewWithRegion(string regionName, Func<object> getContentDelegate)
