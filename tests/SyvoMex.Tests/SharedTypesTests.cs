@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
@@ -13,7 +14,8 @@ namespace SyvoMex.Tests
     /// <summary>
     /// The rules carried by the shared types of part 002 that other parts rest on: the FITS keyword map
     /// of the observing conditions, the weather view's value list, the duplicate-key sort of the folder
-    /// management, the strongest-first order of Hough lines and the file-name time stamps.
+    /// management, the strongest-first order of Hough lines, the file-name time stamps and the FTP data
+    /// that the settings export removes.
     /// (MeteorCandidateEntity takes System.Windows.Point, so its merging cannot run here.)
     /// </summary>
     public class SharedTypesTests
@@ -108,6 +110,22 @@ namespace SyvoMex.Tests
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void SanitisedLatestImageSettingsKeepNoFtpServerUserOrPassword()
+        {
+            var settings = new LatestImageSettingsEntity();
+            settings.FtpSettingsEntity.FtpServer = "ftp.example.org";
+            settings.FtpSettingsEntity.FtpUserName = "allsky";
+            // The encrypted password as read from a settings file (its setter needs Windows DPAPI).
+            typeof(FtpSettingsEntity).GetField("ftpAccess", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings.FtpSettingsEntity, "AQAAANCMnd8BFdERjHoAwE");
+
+            settings.SanitiseSettings();
+
+            Assert.Equal("Sanitised", settings.FtpSettingsEntity.FtpServer);
+            Assert.Equal("Sanitised", settings.FtpSettingsEntity.FtpUserName);
+            Assert.Equal(string.Empty, settings.FtpSettingsEntity.FtpAccess);
         }
     }
 }

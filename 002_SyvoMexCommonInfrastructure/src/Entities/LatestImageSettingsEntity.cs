@@ -389,6 +389,15 @@ namespace SyvoMex.Common.Infrastructure.Entities
                 this.latestImageFtpUserName = "Sanitised";
             if( !string.IsNullOrWhiteSpace( this.latestImageFtpServer ) )
                 this.latestImageFtpServer = "Sanitised";
+
+            // the settings upgrade moved the FTP server, user name and password into the FTP settings
+            if( !string.IsNullOrWhiteSpace( this.ftpSettingsEntity.FtpDirectory ) )
+                this.ftpSettingsEntity.FtpDirectory = "Sanitised";
+            if( !string.IsNullOrWhiteSpace( this.ftpSettingsEntity.FtpUserName ) )
+                this.ftpSettingsEntity.FtpUserName = "Sanitised";
+            if( !string.IsNullOrWhiteSpace( this.ftpSettingsEntity.FtpServer ) )
+                this.ftpSettingsEntity.FtpServer = "Sanitised";
+            this.ftpSettingsEntity.FtpAccessPlain = string.Empty;
         }
 
         #endregion
