@@ -93,6 +93,10 @@ namespace SyvoMex.Modules.SharedServices.Services
 
       if (_currentSettings.IsProVersion && !HasValidLicense)
         ShowEvaluationDialog();
+
+      //The licence is known only now: without it the settings loaded above lose their pro values, as on every other load
+      if (!HasValidLicense && !IsEvaluation)
+        HandleBasicVersionUpgrades(_currentSettings);
     }
 
     #endregion
