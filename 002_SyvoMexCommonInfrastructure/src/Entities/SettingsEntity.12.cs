@@ -1,7 +1,9 @@
 using System;
 using SyvoMex.Common.Infrastructure;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Polenter.Serialization;
 using SyvoMex.Common.External;
 using Xceed.Wpf.Toolkit.PropertyGrid.Attributes;
 
@@ -334,6 +336,22 @@ namespace SyvoMex.Common.Infrastructure.Entities
     public SettingsEntity GetShallowClone()
     {
       return (SettingsEntity)this.MemberwiseClone();
+    }
+
+    /// <summary>
+    /// A copy that shares no entity or list with these settings, written and read back by the settings file's serializer; it keeps the initial values.
+    /// </summary>
+    public SettingsEntity GetDeepClone()
+    {
+      var serializer = new SharpSerializer();
+      using (var stream = new MemoryStream())
+      {
+        serializer.Serialize(this, stream);
+        stream.Position = 0;
+        var clone = (SettingsEntity)serializer.Deserialize(stream);
+        clone.initalPropertyValues = new Dictionary<string, object>(initalPropertyValues);
+        return clone;
+      }
     }
 
     public object GetInitialValue(string propertyName)

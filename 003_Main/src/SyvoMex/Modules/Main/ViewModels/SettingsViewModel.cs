@@ -1,8 +1,8 @@
 /*
- * View model of the settings tab: the property grid edits a copy of the current settings; Save
- * validates the copy, saves it as the current settings and raises the settings change, so that the
- * other tabs and services take it up. The licence flags decide which PRO settings the grid lets
- * the user edit.
+ * View model of the settings tab: the property grid edits a copy that shares nothing with the current
+ * settings, so that edits take effect on Save only; Save validates the copy, saves it as the current
+ * settings and raises the settings change, so that the other tabs and services take it up. The
+ * licence flags decide which PRO settings the grid lets the user edit.
  */
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Common.Infrastructure.Events;
@@ -33,9 +33,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             SaveSettingsCommand = new DelegateCommand(OnSaveSettings, () => !IsBusy && SettingsEntity != null);
 
             // show settings saved elsewhere (other tabs, services)
-            eventAggregator.GetEvent<SettingsUpdatedEvent>().Subscribe(x => SettingsEntity = x?.GetShallowClone(), ThreadOption.UIThread);
+            eventAggregator.GetEvent<SettingsUpdatedEvent>().Subscribe(x => SettingsEntity = x?.GetDeepClone(), ThreadOption.UIThread);
 
-            SettingsEntity = settingsService.CurrentSettings?.GetShallowClone();
+            SettingsEntity = settingsService.CurrentSettings?.GetDeepClone();
         }
 
         public ICommand SaveSettingsCommand { get; private set; }
