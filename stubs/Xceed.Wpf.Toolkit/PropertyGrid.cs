@@ -1,8 +1,10 @@
 // Stands in for the Xceed WPF Toolkit PropertyGrid: shows the selected object's browsable public
 // properties as rows (PropertyItem) grouped by Category, ordered by PropertyOrder, labelled with
 // DisplayName and described by Description; honours ReadOnly, ExpandableObject and [Editor] with an
-// ITypeEditor; edits write back to the object and raise PropertyValueChanged.
+// ITypeEditor; edits write back to the object and raise PropertyValueChanged. A list is edited in the
+// toolkit's collection editor, in its plainest form.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -285,7 +287,14 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
                 return comboBox;
             }
 
-            // a value that cannot be typed as text (lists, objects) is shown but not edited
+            if (!IsReadOnly && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var button = new Button { Content = "(Collection)", HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 90 };
+                button.Click += (s, e) => new CollectionEditor(this).ShowDialog();
+                return button;
+            }
+
+            // a value that cannot be typed as text (objects, read-only lists) is shown but not edited
             var textBox = new TextBox { IsReadOnly = IsReadOnly || (type != typeof(string) && !PropertyDescriptor.Converter.CanConvertFrom(typeof(string))) };
             textBox.SetBinding(TextBox.TextProperty, binding);
             return textBox;
@@ -367,6 +376,77 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             {
                 item.Detach();
             }
+        }
+    }
+
+    /// <summary>
+    /// The collection editor: the list's items, Add and Remove, and a property grid for the selected item.
+    /// Its edits go to the list of the edited object.
+    /// </summary>
+    internal class CollectionEditor : Window
+    {
+        internal CollectionEditor(PropertyItem item)
+        {
+            Title = item.DisplayName?.Trim();
+            Width = 900;
+            Height = 600;
+            Owner = GetWindow(item);
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+            Type itemType = item.PropertyType.GetGenericArguments()[0];
+            var items = new ListBox { Margin = new Thickness(4), MinWidth = 200 };
+            if (item.Value is IList list)
+            {
+                foreach (object entry in list)
+                {
+                    items.Items.Add(entry);
+                }
+            }
+
+            var grid = new PropertyGrid();
+            items.SelectionChanged += (s, e) => grid.SelectedObject = items.SelectedItem;
+            Closed += (s, e) => grid.SelectedObject = null;
+
+            var add = new Button { Content = "Add", MinWidth = 70, Margin = new Thickness(0, 0, 4, 0) };
+            add.Click += (s, e) =>
+            {
+                if (item.Value == null)
+                {
+                    item.Value = Activator.CreateInstance(item.PropertyType);
+                }
+
+                object entry = Activator.CreateInstance(itemType);
+                ((IList)item.Value).Add(entry);
+                items.Items.Add(entry);
+                items.SelectedItem = entry;
+            };
+            var remove = new Button { Content = "Remove", MinWidth = 70 };
+            remove.Click += (s, e) =>
+            {
+                object entry = items.SelectedItem;
+                if (entry != null)
+                {
+                    ((IList)item.Value).Remove(entry);
+                    items.Items.Remove(entry);
+                }
+            };
+            var close = new Button { Content = "Close", MinWidth = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsCancel = true };
+            close.Click += (s, e) => Close();
+
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 4, 4, 0) };
+            buttons.Children.Add(add);
+            buttons.Children.Add(remove);
+            DockPanel.SetDock(buttons, Dock.Top);
+            var left = new DockPanel();
+            left.Children.Add(buttons);
+            left.Children.Add(items);
+            DockPanel.SetDock(left, Dock.Left);
+            DockPanel.SetDock(close, Dock.Bottom);
+            var dock = new DockPanel();
+            dock.Children.Add(close);
+            dock.Children.Add(left);
+            dock.Children.Add(grid);
+            Content = dock;
         }
     }
 }
