@@ -433,20 +433,12 @@ namespace Xceed.Wpf.Toolkit.PropertyGrid
             var close = new Button { Content = "Close", MinWidth = 90, Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Right, IsCancel = true };
             close.Click += (s, e) => Close();
 
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 4, 4, 0) };
-            buttons.Children.Add(add);
-            buttons.Children.Add(remove);
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 4, 4, 0), Children = { add, remove } };
             DockPanel.SetDock(buttons, Dock.Top);
-            var left = new DockPanel();
-            left.Children.Add(buttons);
-            left.Children.Add(items);
+            var left = new DockPanel { Children = { buttons, items } };
             DockPanel.SetDock(left, Dock.Left);
             DockPanel.SetDock(close, Dock.Bottom);
-            var dock = new DockPanel();
-            dock.Children.Add(close);
-            dock.Children.Add(left);
-            dock.Children.Add(grid);
-            Content = dock;
+            Content = new DockPanel { Children = { close, left, grid } };
         }
     }
 }
