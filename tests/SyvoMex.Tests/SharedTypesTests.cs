@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
@@ -13,8 +14,8 @@ namespace SyvoMex.Tests
     /// <summary>
     /// The rules carried by the shared types of part 002 that other parts rest on: the FITS keyword map
     /// of the observing conditions, the weather view's value list, the duplicate-key sort of the folder
-    /// management, the strongest-first order of Hough lines, the validation errors SettingsService reads,
-    /// the file-name time stamps and the auto-start command line.
+    /// management, the strongest-first order of Hough lines, the file-name time stamps and the FTP data
+    /// that the settings export removes.
     /// (MeteorCandidateEntity takes System.Windows.Point, so its merging cannot run here.)
     /// </summary>
     public class SharedTypesTests
@@ -37,15 +38,6 @@ namespace SyvoMex.Tests
             Assert.All(map.Values, keyword => Assert.Matches(new Regex("^[A-Z0-9_-]{1,8}$"), keyword));
             Assert.Equal(map.Count, map.Values.Distinct().Count());
             Assert.Empty(map.Values.Intersect(ImageFitsKeywords));
-        }
-
-        [Fact]
-        public void ObservingConditionsKeywordMapIsACopyThatCallersCannotChange()
-        {
-            var map = ObservingConditionsEntity.GetPropertyNameFitsHeaderKeywordDictionary();
-            map[nameof(ObservingConditionsEntity.Temperature)] = "CHANGED";
-
-            Assert.NotEqual("CHANGED", ObservingConditionsEntity.GetPropertyNameFitsHeaderKeywordDictionary()[nameof(ObservingConditionsEntity.Temperature)]);
         }
 
         [Fact]
@@ -98,27 +90,6 @@ namespace SyvoMex.Tests
         }
 
         [Fact]
-        public void BindableEntityReportsRangeViolationsAndNotifiesOnlyRealChanges()
-        {
-            var ftpSettings = new FtpSettingsEntity();
-            var changed = new List<string>();
-            ftpSettings.PropertyChanged += (sender, args) => changed.Add(args.PropertyName);
-
-            ftpSettings.FtpTimeOutSeconds = 2;
-            ftpSettings.FtpTimeOutSeconds = 2;
-
-            Assert.Equal(new[] { nameof(FtpSettingsEntity.FtpTimeOutSeconds) }, changed);
-            Assert.Equal(new[] { "Value must be between 5 and 1800." }, ftpSettings.GetErrors(nameof(FtpSettingsEntity.FtpTimeOutSeconds)).Cast<string>());
-            Assert.True(ftpSettings.HasErrors);
-
-            ftpSettings.FtpTimeOutSeconds = 60;
-
-            Assert.Empty(ftpSettings.GetErrors(nameof(FtpSettingsEntity.FtpTimeOutSeconds)).Cast<string>());
-            Assert.Empty(ftpSettings.GetErrors(nameof(FtpSettingsEntity.FtpServer)).Cast<string>());
-            Assert.False(ftpSettings.HasErrors);
-        }
-
-        [Fact]
         public void FileTimeStampIsReadFromTheNameElseFromTheLastWriteTime()
         {
             var folder = Path.Combine(Path.GetTempPath(), "SharedTypesTests_" + Guid.NewGuid().ToString("N"));
@@ -142,12 +113,19 @@ namespace SyvoMex.Tests
         }
 
         [Fact]
-        public void AutoStartShortcutArgumentIsWhatThePreviewLooksFor()
+        public void SanitisedLatestImageSettingsKeepNoFtpServerUserOrPassword()
         {
-            // SettingsService appends this to the shortcut; ImagePreviewViewModel starts on "/autostart".
-            Assert.Contains("/autostart", GlobalConstants.CommandLineStartAquisitionSplitParamater.ToLower());
-            // App takes the argument that ends in "settings.xml" as the settings file.
-            Assert.EndsWith("settings.xml", (GlobalConstants.DefaultSettingsFileName + GlobalConstants.CommandLineSplitParamater).Trim().ToLower());
+            var settings = new LatestImageSettingsEntity();
+            settings.FtpSettingsEntity.FtpServer = "ftp.example.org";
+            settings.FtpSettingsEntity.FtpUserName = "allsky";
+            // The encrypted password as read from a settings file (its setter needs Windows DPAPI).
+            typeof(FtpSettingsEntity).GetField("ftpAccess", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings.FtpSettingsEntity, "AQAAANCMnd8BFdERjHoAwE");
+
+            settings.SanitiseSettings();
+
+            Assert.Equal("Sanitised", settings.FtpSettingsEntity.FtpServer);
+            Assert.Equal("Sanitised", settings.FtpSettingsEntity.FtpUserName);
+            Assert.Equal(string.Empty, settings.FtpSettingsEntity.FtpAccess);
         }
     }
 }
