@@ -339,6 +339,16 @@ namespace SyvoMex.Common.Infrastructure.Entities
     }
 
     /// <summary>
+    /// The white balance that output images apply: the set values with auto white balance, else none, as the colour balance is then already in the image (AcquisitionController).
+    /// </summary>
+    public List<double> GetOutputImageWhiteBalance()
+    {
+      return CameraAutoWhiteBalanceEnable
+        ? new List<double> { WhiteBalanceRed, WhiteBalanceGreen, WhiteBalanceBlue }
+        : new List<double> { 0d, 0d, 0d };
+    }
+
+    /// <summary>
     /// A copy that shares no entity or list with these settings, written and read back by the settings file's serializer; it keeps the initial values.
     /// </summary>
     public SettingsEntity GetDeepClone()

@@ -204,10 +204,7 @@ namespace SyvoMex.Modules.Processing.Models
 
             var fileNameNoExtension = Path.GetFileNameWithoutExtension(file.Name);
             var autoWhiteBalance = settings.CameraAutoWhiteBalanceEnable;
-            //without auto white balance the colour balance is already in the image (AcquisitionController)
-            var whiteBalance = autoWhiteBalance
-                ? new List<double> { settings.WhiteBalanceRed, settings.WhiteBalanceGreen, settings.WhiteBalanceBlue }
-                : new List<double> { 0d, 0d, 0d };
+            var whiteBalance = settings.GetOutputImageWhiteBalance();
 
             if (settings.RunProcessing)
             {

@@ -9,6 +9,7 @@
  * camera leaves it open.
  */
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -83,10 +84,10 @@ namespace SyvoMex.Modules.Main.CameraDrivers
         {
             SetNumber("CCD_BIN", "HORIZONTAL", binning);
             SetNumber("CCD_BIN", "VERTICAL", binning);
-            if (settings.CaptureSubframe)
+            if (Subframe is Rectangle window)
             {
                 // the subframe is given in pixels of the (binned) image, CCD_FRAME in sensor pixels
-                SetFrame(settings.SubframeTopLeftX * binning, settings.SubframeTopLeftY * binning, settings.SubframeWidth * binning, settings.SubframeHeight * binning);
+                SetFrame(window.X * binning, window.Y * binning, window.Width * binning, window.Height * binning);
             }
             else if (Number("CCD_INFO", "WIDTH") != null && Number("CCD_INFO", "HEIGHT") != null)
             {

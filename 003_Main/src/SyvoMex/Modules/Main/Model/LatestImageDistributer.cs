@@ -167,10 +167,7 @@ namespace SyvoMex.Modules.Main.Model
             int outputHeight = latest.LatestImageOutputImageHeight == 0 ? imageEntity.ImageHeight : latest.LatestImageOutputImageHeight;
             Rectangle? keogramSliceRectangle = createKeogram ? GetKeogramSliceRectangle(settings, outputWidth, outputHeight) : (Rectangle?)null;
             bool autoWhiteBalance = settings.CameraAutoWhiteBalanceEnable;
-            //without auto white balance the colour balance is already in the image (AcquisitionController)
-            var whiteBalance = autoWhiteBalance
-                ? new List<double> { settings.WhiteBalanceRed, settings.WhiteBalanceGreen, settings.WhiteBalanceBlue }
-                : new List<double> { 0d, 0d, 0d };
+            var whiteBalance = settings.GetOutputImageWhiteBalance();
 
             byte[] keogramSlice = null;
             byte[] rawImageData = null;
