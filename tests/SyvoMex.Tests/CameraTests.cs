@@ -78,9 +78,10 @@ namespace SyvoMex.Tests
             using (var camera = new QhyCamera(FindQhyCamera(), eventAggregator, astroCalcService, observingConditionsService))
             using (var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(200)))
             {
-                var started = DateTime.UtcNow;
+                var cancelled = DateTime.MaxValue;
+                cancellation.Token.Register(() => cancelled = DateTime.UtcNow);
                 await Assert.ThrowsAsync<TaskCanceledException>(() => camera.CaptureImage(30, null, cancellation.Token));
-                Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(1));
+                Assert.True(DateTime.UtcNow - cancelled < TimeSpan.FromSeconds(1));
             }
         }
 
