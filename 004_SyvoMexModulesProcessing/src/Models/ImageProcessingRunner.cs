@@ -303,7 +303,8 @@ namespace SyvoMex.Modules.Processing.Models
         /// <summary>
         /// In the Night Time and Fixed Time modes, makes the video and the star trail (from the start
         /// offset to the end offset) from the converted images of the session in the folder of its
-        /// first image, and sends them as set. A failure is reported without stopping the processing.
+        /// first image, and sends them as set; once they are made, deletes the converted images when asked.
+        /// A failure is reported without stopping the processing.
         /// </summary>
         private async Task EndSession(SettingsEntity settings)
         {
@@ -315,6 +316,7 @@ namespace SyvoMex.Modules.Processing.Models
             var folder = images.Values[0].DirectoryName;
             var start = images.Keys[0];
             var end = images.Keys[images.Count - 1];
+            bool allMade = true;
             try
             {
                 if (settings.ImageProcessingOutputCreateVideo)
@@ -325,6 +327,7 @@ namespace SyvoMex.Modules.Processing.Models
                         settings.ImageProcessingOutputVideoCodec,
                         string.IsNullOrWhiteSpace(settings.ImageProcessingOutputVideoPixelFormat) ? null : "-pix_fmt " + settings.ImageProcessingOutputVideoPixelFormat);
                     Log(video.Item2, LogSeverity.Status);
+                    allMade &= video.Item1 != null;
                     if (video.Item1 != null && settings.FtpProcessedImagesVideo)
                         await SendByFtp(video.Item1, settings.ProcessedImagesVideoFtpTimeOutSeconds, settings.ImageProcessingOutputVideoDeleteAfterFtp, settings);
                 }
@@ -339,9 +342,15 @@ namespace SyvoMex.Modules.Processing.Models
                         settings.ImageProcessingOutputStarTrailImageFormat, start, end, settings.ImageProcessingOutputStarTrailName,
                         settings.ImageProcessingOutputStarTrailNameAppendDateInfo, settings.ImageProcessingOutputStarTrailJpgQuality, trailImages);
                     Log(trail.Item2, LogSeverity.Status);
+                    allMade &= trail.Item1 != null;
                     if (trail.Item1 != null && settings.FtpProcessedImagesStarTrail)
                         await SendByFtp(trail.Item1, settings.ProcessedImagesFtpTimeOutSeconds, settings.ImageProcessingOutputStarTrailDeleteAfterFtp, settings);
                 }
+
+                if (allMade && settings.ImageProcessingOutputDeleteImagesAfterVideoCreation &&
+                    (settings.ImageProcessingOutputCreateVideo || settings.ImageProcessingOutputCreateStarTrail))
+                    foreach (var image in images.Values)
+                        image.Delete();
             }
             catch (Exception e)
             {
