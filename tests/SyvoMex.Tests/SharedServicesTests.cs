@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Prism.Events;
 using SyvoMex.Common.External;
 using SyvoMex.Common.Infrastructure.Entities;
+using SyvoMex.Common.Infrastructure.Events;
 using SyvoMex.Common.Infrastructure.Interfaces;
 using SyvoMex.Modules.SharedServices.Models;
 using SyvoMex.Modules.SharedServices.Services;
@@ -254,15 +255,18 @@ namespace SyvoMex.Tests
             }
         }
 
-        /// <summary>A failed upload returns false (its callers report it and go on) rather than throwing.</summary>
+        /// <summary>A failed upload is logged and handed on to the caller, which reports it and goes on.</summary>
         [Fact]
-        public async Task FtpUploadToAStoppedServerReturnsFalse()
+        public async Task FtpUploadToAStoppedServerIsLoggedAndHandedOn()
         {
-            var ftpService = new FtpService(new EventAggregator());
+            var events = new EventAggregator();
+            var messages = new List<string>();
+            events.GetEvent<LogMessageEvent>().Subscribe(m => messages.Add(m.Item1));
+            var ftpService = new FtpService(events);
 
-            var result = await ftpService.TransferFileFtp(new MemoryStream(new byte[] { 1 }), "latest.jpg", "127.0.0.1", false, GetFreePort(), "images", "anonymous", "test@example.org", 10, false, false);
-
-            Assert.False(result);
+            await Assert.ThrowsAnyAsync<Exception>(() => ftpService.TransferFileFtp(new MemoryStream(new byte[] { 1 }), "latest.jpg", "127.0.0.1", false, GetFreePort(),
+                "images", "anonymous", "test@example.org", 10, false, false));
+            Assert.Contains(messages, m => m.StartsWith("Ftp exception:"));
         }
 
         // ----- OpenWeatherMap -----

@@ -141,7 +141,7 @@ namespace SyvoMex.Modules.SharedServices.Services
             catch (Exception exception)
             {
                 _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Sftp exception:" + exception.Message, MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
-                return false;
+                throw;
             }
         }
 
@@ -246,7 +246,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 {
                     ftp.Disconnect();
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, BitFactory.Logging.LogSeverity>("Ftp exception:" + exception.Message + ", " + ReplyToString(ftp.LastReply), MessageOrigin.Ftp, BitFactory.Logging.LogSeverity.Status));
-                    return false;
+                    throw;
                 }
             }
         }

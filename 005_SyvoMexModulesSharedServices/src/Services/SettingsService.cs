@@ -95,7 +95,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         ShowEvaluationDialog();
 
       //The licence is known only now: without it the settings loaded above lose their pro values, as on every other load
-      if (!HasValidLicense && !IsEvaluation)
+      if (!HasValidLicense)
         HandleBasicVersionUpgrades(_currentSettings);
     }
 
@@ -549,6 +549,9 @@ namespace SyvoMex.Modules.SharedServices.Services
       SharpSerializer serializer = GetSharpSerializer();
 
       var settings = settingsEntity; //do not try to serialize an Entity in a try/catch block
+
+      //Entries added in the settings tab hold their own FTP settings: the upgrade from the legacy fields at the next load must pass them by
+      settings.LatestImageSettingsEntities?.ForEach(latestImageSettings => latestImageSettings.FtpSettingsUpgradeComplete = true);
 
       // The backup keeps the previous settings file, so it is copied before the file is overwritten
       if (createBackupFile)

@@ -306,8 +306,16 @@ namespace SyvoMex.Modules.Main.Model
                 string fileName = GetOutputFileName(ftpName + (ftp.FtpFileNameAddTimeStamp ? timeStamp : string.Empty), outputImageType);
                 using (var stream = new MemoryStream(image.ToByteArray(MagickFormat.Jpg)))
                 {
-                    bool transferred = await _ftpService.TransferFileFtp(stream, fileName, ftp.FtpServer, ftp.UseSftpTransfer, ftp.FtpPort, ftp.FtpDirectory,
-                        ftp.FtpUserName, ftp.FtpAccessPlain, ftp.FtpTimeOutSeconds, _settings?.LogFtpOperation ?? false, ftp.FtpDoNoteDeleteFileBeforeReplace);
+                    bool transferred;
+                    try
+                    {
+                        transferred = await _ftpService.TransferFileFtp(stream, fileName, ftp.FtpServer, ftp.UseSftpTransfer, ftp.FtpPort, ftp.FtpDirectory,
+                            ftp.FtpUserName, ftp.FtpAccessPlain, ftp.FtpTimeOutSeconds, _settings?.LogFtpOperation ?? false, ftp.FtpDoNoteDeleteFileBeforeReplace);
+                    }
+                    catch (Exception)
+                    {
+                        transferred = false; //the FTP service has logged the cause
+                    }
                     if (!transferred)
                     {
                         _eventAggregator.GetEvent<LatestImageUpdatedEvent>().Publish(new Tuple<DateTime, bool, string>(DateTime.Now, true, @"FTP transfer failed: " + fileName));

@@ -284,7 +284,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             this.SystemIsRunning = true;
             eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
 
-            using (var camera = await CreateCameraControlInstanceOrNull(isAutoStart))
+            using (var camera = await CreateCamera(isAutoStart))
             {
                 if (camera != null)
                 {

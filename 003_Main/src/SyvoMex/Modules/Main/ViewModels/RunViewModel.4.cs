@@ -24,7 +24,7 @@ namespace SyvoMex.Modules.Main.ViewModels
       public async void RunSingle(bool saveImages, AcquisitionOverrideSettingsEntity acquisitionOverrideSettingsEntity)
       {
          eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Preparing, 0));
-         using (var cameraToUse = await CreateCameraControlInstanceOrNull(false))
+         using (var cameraToUse = await CreateCamera(false))
          {
             if (cameraToUse != null)
             {
@@ -46,7 +46,7 @@ namespace SyvoMex.Modules.Main.ViewModels
          if (acquisitionOverrideSettingsEntity != null)
             // Just in case we leave this enabled by accident!!
             acquisitionOverrideSettingsEntity.addImageMask = false;
-         using (var cameraToUse = await CreateCameraControlInstanceOrNull(false))
+         using (var cameraToUse = await CreateCamera(false))
          {
             if (cameraToUse != null)
             {
@@ -75,7 +75,7 @@ namespace SyvoMex.Modules.Main.ViewModels
          // Created before the camera so that a cancellation sent while the camera starts reaches this capture.
          cancellationTokenSourceAdHocImages = new CancellationTokenSource();
 
-         using (var cameraToUse = await CreateCameraControlInstanceOrNull(false))
+         using (var cameraToUse = await CreateCamera(false))
          {
             if (cameraToUse != null)
             {

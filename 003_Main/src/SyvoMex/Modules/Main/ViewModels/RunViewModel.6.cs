@@ -182,7 +182,7 @@ namespace SyvoMex.Modules.Main.ViewModels {
 
         // CreateCameraControlInstance reports a failure and hands it on, so that a restart armed for an
         // auto-start stands; its callers go on without a camera.
-        private async Task<ICameraDevice> CreateCameraControlInstanceOrNull(bool isAutoStart) {
+        private async Task<ICameraDevice> CreateCamera(bool isAutoStart) {
             try {
                 return await CreateCameraControlInstance(isAutoStart);
             } catch (Exception) {

@@ -11,7 +11,6 @@ using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -514,21 +513,21 @@ namespace SyvoMex.Modules.Main.ViewModels
                     while (!sr.EndOfStream)
                     {
                         var line = sr.ReadLine()!.Split(',');
-                        var magnitude = Convert.ToDouble(line[6], CultureInfo.InvariantCulture);
+                        var magnitude = Convert.ToDouble(line[6]);
                         if (this.starListMagnitudeLimit.HasValue && magnitude > this.starListMagnitudeLimit)
                         {
                             continue;
                         }
                         string starName = String.IsNullOrWhiteSpace(line[1]) ? line[0] : line[1];
-                        starName += $" (RA: {Convert.ToDouble(line[2], CultureInfo.InvariantCulture)} / Dec: {Convert.ToDouble(line[3], CultureInfo.InvariantCulture)})";
+                        starName += $" (RA: {Convert.ToDouble(line[2])} / Dec: {Convert.ToDouble(line[3])})";
                         starList.Add(new StarEntity(
                             starName,
                             line[1],
-                            Convert.ToDouble(line[6], CultureInfo.InvariantCulture),
-                            Convert.ToDouble(line[2], CultureInfo.InvariantCulture),
-                            Convert.ToDouble(line[3], CultureInfo.InvariantCulture),
-                            Convert.ToDouble(line[4], CultureInfo.InvariantCulture), //Ra proper motion mas/year
-                            Convert.ToDouble(line[5], CultureInfo.InvariantCulture), //Dec proper motion mas/year
+                            Convert.ToDouble(line[6]),
+                            Convert.ToDouble(line[2]),
+                            Convert.ToDouble(line[3]),
+                            Convert.ToDouble(line[4]), //Ra proper motion mas/year
+                            Convert.ToDouble(line[5]), //Dec proper motion mas/year
                             new DateTime(2000, 1, 1) //Catalog epoch date
                             ));
                     }
