@@ -9,6 +9,7 @@ using SyvoMex.Common.External;
 using SyvoMex.Common.Infrastructure;
 using SyvoMex.Common.Infrastructure.Entities;
 using SyvoMex.Modules.Processing.ImageProcesses;
+using SyvoMex.Modules.Processing.Models;
 using SyvoMex.Modules.Processing.Services;
 using Xunit;
 
@@ -18,7 +19,9 @@ namespace SyvoMex.Tests
     /// Part 004: the image processes on small synthetic images, a chain, bad-pixel maps, star trails
     /// and video (ffmpeg), each through ImageProcessingService.
     /// StarRemove and LineCrawler use System.Windows.Point (WPF), and BadPixelMapService implements
-    /// an interface naming ImageSource (WPF), so those cannot run here.
+    /// an interface naming ImageSource (WPF), so those cannot run here. Of folder processing
+    /// (ImageProcessingRunner, which needs a SettingsEntity) the rules that load without WPF run here:
+    /// the rejection of detected lines, the session's end and the detection image's composition.
     /// </summary>
     public class ProcessingTests
     {
@@ -240,6 +243,90 @@ namespace SyvoMex.Tests
 
             Assert.Equal(new[] { 60, 25 }, chain.ProcessedImageEntity.ImageData);
             Assert.Equal(new[] { 10, 20, 30, 50, 30, 40, 70, 90 }, original.ImageData);
+        }
+
+        private static DetectedLines Lines(string utc, params DetectedLine[] lines)
+        {
+            return new DetectedLines(DateTime.Parse(utc), 30, lines.ToList());
+        }
+
+        [Fact]
+        public void RepeatingLinesAreRejectedWithinTheirTimeWindow()
+        {
+            var filter = new DetectedLineFilter(true, 30, 10, false, 0, 0, 0, 0, false);
+            var line = new DetectedLine(100, 100, 200, 150);
+
+            Assert.Equal(new[] { 0 }, filter.Keep(null, Lines("2026-12-18T01:00:00", line), null));
+            // Ten minutes later within 10 pixels of it: repeating. A line that reaches beyond it stays.
+            Assert.Equal(new[] { 1 }, filter.Keep(null, Lines("2026-12-18T01:10:00", new DetectedLine(104, 97, 195, 152), new DetectedLine(100, 100, 300, 250)), null));
+            // Once the window has passed, the line counts as new.
+            Assert.Equal(new[] { 0 }, filter.Keep(null, Lines("2026-12-18T01:45:00", line), null));
+        }
+
+        [Fact]
+        public void AirplaneTrailsContinuedInTheImageBeforeOrAfterAreRejected()
+        {
+            // 30 s exposures with a pause of 1 s, a tolerance of 2 s: images 31 s apart are in sequence.
+            var filter = new DetectedLineFilter(false, 0, 0, true, 15, 15, 2, 1000, false);
+            var current = Lines("2026-12-18T01:00:31", new DetectedLine(110, 102, 210, 104), // goes on from the trail before
+                new DetectedLine(105, 105, 140, 160));                                       // as close, in another direction
+            var previous = Lines("2026-12-18T01:00:00", new DetectedLine(0, 100, 100, 100));
+
+            Assert.Equal(new[] { 1 }, filter.Keep(previous, current, null));
+            Assert.Equal(new[] { 1 }, filter.Keep(null, current, Lines("2026-12-18T01:01:02", new DetectedLine(215, 104, 320, 107))));
+            // A minute between the images: not in sequence, so nothing continues.
+            Assert.Equal(new[] { 0, 1 }, filter.Keep(Lines("2026-12-18T00:59:00", new DetectedLine(0, 100, 100, 100)), current, null));
+        }
+
+        [Fact]
+        public void SessionEndsWhenTheAcquisitionWindowClosesNotAtItsPause()
+        {
+            var session = new ProcessingSession();
+            var image = new FileInfo("converted.jpg");
+            session.Start(ContinuousAcquisitionMode.NightTime, 60, 120);   // pause from 01:00 to 02:00
+            session.Add(new DateTime(2026, 12, 18, 0, 30, 0), image);
+
+            session.AcquisitionStatusChanged(OperationStatus.RunningAcquisitionIdle, new TimeSpan(1, 0, 5));
+            Assert.False(session.AcquisitionWindowClosed);
+            session.AcquisitionStatusChanged(OperationStatus.Running, new TimeSpan(2, 0, 30));
+            session.AcquisitionStatusChanged(OperationStatus.RunningLatestImageAcquisitionOnly, new TimeSpan(6, 15, 0));
+            Assert.True(session.AcquisitionWindowClosed);
+            Assert.Equal(new[] { image }, session.End().Values);
+
+            // Continuous mode ends no session, so it keeps no images for one.
+            session.Start(ContinuousAcquisitionMode.Continuous, 0, 0);
+            session.Add(new DateTime(2026, 12, 18, 0, 30, 0), image);
+            Assert.Empty(session.End());
+
+            // With the day cut-off at noon, an image taken at 03:00 belongs to the night begun the day before.
+            Assert.Equal(new DateTime(2026, 12, 17), ProcessingSession.NightOf(new DateTime(2026, 12, 18, 3, 0, 0), 720));
+            Assert.Equal(new DateTime(2026, 12, 18), ProcessingSession.NightOf(new DateTime(2026, 12, 18, 13, 0, 0), 720));
+        }
+
+        [Fact]
+        public void DetectionImageShowsThePreviousAndNextImagesBesideItHalvedWhenAsked()
+        {
+            using (var previous = new MagickImage(MagickColors.Red, 40, 30))
+            using (var current = new MagickImage(MagickColors.Lime, 40, 30))
+            using (var next = new MagickImage(MagickColors.Blue, 40, 30))
+            {
+                using (var besides = ImageProcessingRunner.ComposeDetectionImage(previous, current, next, true, false))
+                using (var pixels = besides.GetPixels())
+                {
+                    Assert.Equal((120u, 30u), (besides.Width, besides.Height));
+                    Assert.Equal(255, pixels.GetPixel(10, 10).GetChannel(0));
+                    Assert.Equal(255, pixels.GetPixel(50, 10).GetChannel(1));
+                    Assert.Equal(255, pixels.GetPixel(100, 10).GetChannel(2));
+                }
+
+                using (var below = ImageProcessingRunner.ComposeDetectionImage(null, current, next, false, true))
+                using (var pixels = below.GetPixels())
+                {
+                    Assert.Equal((20u, 30u), (below.Width, below.Height));
+                    Assert.Equal(255, pixels.GetPixel(10, 5).GetChannel(1));
+                    Assert.Equal(255, pixels.GetPixel(10, 25).GetChannel(2));
+                }
+            }
         }
 
         private static string NewFolder()

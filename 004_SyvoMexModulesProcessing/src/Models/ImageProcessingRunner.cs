@@ -1,17 +1,22 @@
 /*
  * Works through the FITS files (fit, fits, fts) of the folder to process, oldest name first, until
  * it is stopped or cancelled; when the folder holds no new file it waits and looks again. For each
- * file, as the processing settings say: a converted image (clip/stretch, overlays) is written as
- * jpg or png to the processing output folder; the detection chain (from the instructions file when
- * that override is set, else a default chain of previous-image difference and line crawler) runs
- * with the detection settings put into its line-detection steps, unless the image was taken in
- * daytime and that is to be skipped; when lines are found a detection image is written, the
- * original is copied to the detection folder and the detection image is sent by FTP; last, the
- * original is moved to the originals folder or deleted. An image that cannot be loaded is deleted
+ * file, as the processing settings say: a converted image (clip/stretch, cosmetic correction,
+ * overlays) is written as jpg or png to the processing output folder; the detection chain (from the
+ * instructions file when that override is set, else a default chain built from the Detection
+ * settings: star finding, previous-image difference, background removal, line crawler) runs with the
+ * detection settings put into its steps, unless the image was taken in daytime and that is to be
+ * skipped. The lines found in an image are judged once the next image is in (or the session ends):
+ * repeating lines and airplane trails are rejected as set (DetectedLineFilter); when lines stay, a
+ * detection image is written (with the previous and next images beside it unless that is switched
+ * off, and halved when set), the original is copied to the detection folder, a sound is played and
+ * the detection image is sent by FTP; last, the original is moved to the originals folder or
+ * deleted. Folders for the night follow the day cut-off. An image that cannot be loaded is deleted
  * when the settings allow it, otherwise processing stops. With neither processing nor detection
  * switched on it ends at once and leaves the files alone. When the session ends (the acquisition
- * window of the Night Time and Fixed Time modes closes, or processing stops), the video and the
- * star trail are made from the converted images of the session, sent and deleted as set.
+ * window of the Night Time and Fixed Time modes closes, not its pause, or processing stops), the
+ * video and the star trail are made from the converted images of the session in the set folder,
+ * sent and deleted as set (ProcessingSession).
  * Progress is published as ImageProcessingStatusChangedEvent with the file being processed.
  */
 namespace SyvoMex.Modules.Processing.Models
@@ -20,6 +25,7 @@ namespace SyvoMex.Modules.Processing.Models
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Media;
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows;
@@ -31,6 +37,7 @@ namespace SyvoMex.Modules.Processing.Models
     using Common.Infrastructure.Exceptions;
     using Common.Infrastructure.Interfaces;
     using Common.Infrastructure.OutputImage;
+    using ImageMagick;
     using ImageProcesses;
     using Polenter.Serialization;
     using Prism.Events;
@@ -41,6 +48,15 @@ namespace SyvoMex.Modules.Processing.Models
         /// Time to wait before looking again at a folder that holds no new file.
         /// </summary>
         private const int FolderPollMilliseconds = 2000;
+
+        /// <summary>
+        /// Steps of the default detection chain that no setting describes.
+        /// </summary>
+        private const double DetectionTileStep = 64.0;
+        private const int FindStarsMaxRadius = 5;
+        private const double FindStarsBrightnessThreshold = 0.05;
+        private const int StarBackgroundCheckRadiusTiles = 1;
+        private const int PreviousImageDilationRadius = 1;
 
         private static readonly string[] FitsExtensions = { ".fit", ".fits", ".fts" };
 
@@ -57,13 +73,15 @@ namespace SyvoMex.Modules.Processing.Models
         /// without an originals folder), so they are not processed twice.
         /// </summary>
         private readonly HashSet<string> _processedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>
-        /// Converted images written in this session, by local observation time.
-        /// </summary>
-        private readonly SortedList<DateTime, FileInfo> _sessionImages = new SortedList<DateTime, FileInfo>();
+        private readonly ProcessingSession _session = new ProcessingSession();
         private ImageEntity _previousImage;
+        /// <summary>
+        /// The detection whose lines are judged once the next image is in, and the one before it.
+        /// </summary>
+        private Detection _pendingDetection;
+        private Detection _previousDetection;
+        private DetectedLineFilter _lineFilter;
         private volatile bool _stopRequested;
-        private volatile bool _acquisitionWindowClosed;
 
         public ImageProcessingRunner(IAstroCalcService astroCalcService, ISettingsService settingsService, IImageProcessingService imageProcessingService,
             IEventAggregator eventAggregator, IFitsService fitsService, IExceptionHandlingService exceptionHandlingService, IFtpService ftpService)
@@ -75,15 +93,7 @@ namespace SyvoMex.Modules.Processing.Models
             _fitsService = fitsService;
             _exceptionHandlingService = exceptionHandlingService;
             _ftpService = ftpService;
-            _eventAggregator.GetEvent<OperationStatusChangedEvent>().Subscribe(OperationStatusChanged);
-        }
-
-        /// <summary>
-        /// The acquisition leaves its window (Night Time, Fixed Time) for idle or latest images only.
-        /// </summary>
-        private void OperationStatusChanged(Tuple<OperationStatus, string> status)
-        {
-            _acquisitionWindowClosed = status.Item1 == OperationStatus.RunningAcquisitionIdle || status.Item1 == OperationStatus.RunningLatestImageAcquisitionOnly;
+            _eventAggregator.GetEvent<OperationStatusChangedEvent>().Subscribe(status => _session.AcquisitionStatusChanged(status.Item1, DateTime.Now.TimeOfDay));
         }
 
         /// <summary>
@@ -102,8 +112,14 @@ namespace SyvoMex.Modules.Processing.Models
         {
             _stopRequested = false;
             _previousImage = null;
+            _pendingDetection = null;
+            _previousDetection = null;
             _processedFiles.Clear();
-            _sessionImages.Clear();
+            _session.Start(settings.ContinuousAcquisitionMode, settings.AcquisitionPauseStartMinutes, settings.AcquisitionPauseEndMinutes);
+            _lineFilter = new DetectedLineFilter(settings.RejectDetectedRepeatingCandidates, settings.RejectDetectedRepeatingCandidateTimeWindowMinutes,
+                settings.RejectDetectedRepeatingCandidateMaxPointOverlapPixels, settings.RejectDetectedMultiImageTrails, settings.MultiImageTrailRejectionMaxGapPixelNumber,
+                settings.MultiMultiTrailRejectionMaxAngleChange, settings.MultiImageTrailRejectionMaxImageTimeGapToleranceSeconds,
+                settings.PauseBetweenAquisitionsMilliseconds, settings.ForceImagesInSequence);
             PublishStatus(ImageProcessingStatus.Started, null);
             try
             {
@@ -124,15 +140,15 @@ namespace SyvoMex.Modules.Processing.Models
                         settings.DetectionImageDateTimeFormatString, settings.DetectionImageHeaderHeightPixel, settings.DetectionImageFooterHeightPixel,
                         settings.DetectionImageOutputFormat, settings.DetectionImageJpgOutputQuality, settings)
                     : null;
-                var detectionInstructions = settings.RunDetection ? LoadInstructions(settings.DetectionProcessingInstructionsFile) : null;
+                var detectionInstructions = settings.RunDetection ? LoadInstructions(settings.DetectionProcessingInstructionsFile, settings) : null;
 
                 while (!cancellationToken.IsCancellationRequested && !_stopRequested)
                 {
                     var file = GetNextFileToProcess(settings.FolderToProcessPath);
                     if (file == null)
                     {
-                        if (_acquisitionWindowClosed)
-                            await EndSession(settings);
+                        if (_session.AcquisitionWindowClosed)
+                            await EndSession(settings, detectionImageCreator);
                         PublishStatus(ImageProcessingStatus.Idle, null);
                         try
                         {
@@ -148,7 +164,7 @@ namespace SyvoMex.Modules.Processing.Models
                     PublishStatus(ImageProcessingStatus.Processing, file.FullName);
                     await ProcessFile(file, settings, processedImageCreator, detectionImageCreator, detectionInstructions);
                 }
-                await EndSession(settings);
+                await EndSession(settings, detectionImageCreator);
             }
             catch (Exception e)
             {
@@ -203,44 +219,77 @@ namespace SyvoMex.Modules.Processing.Models
             }
 
             var fileNameNoExtension = Path.GetFileNameWithoutExtension(file.Name);
-            var autoWhiteBalance = settings.CameraAutoWhiteBalanceEnable;
-            var whiteBalance = settings.GetOutputImageWhiteBalance();
+            var observed = image.TryGetObservationLocalDateTime();
+            var observedUtc = image.TryGetObservationUtcDateTime();
+            if (observed == DateTime.MinValue || observedUtc == DateTime.MinValue)
+            {
+                // An image without an observation time is placed by its file's time.
+                observed = file.LastWriteTime;
+                observedUtc = file.LastWriteTimeUtc;
+            }
 
             if (settings.RunProcessing)
             {
                 var outputFolder = GetOutputFolder(settings.ProcessingOutputFolderPath, settings.ImageProcessingOutputCreateFolderForDay,
-                    settings.ImageProcessingOutputFolderForDayPrefix, image);
-                processedImageCreator.CreateImageWithOverlayAndSave(image, Path.Combine(outputFolder, fileNameNoExtension), out var processedFileName, null,
-                    settings.ProcessedImageOutputImageWidth, settings.ProcessedImageOutputImageHeight,
-                    settings.ImageOrientationMirrorHorizontal, settings.ImageOrientationMirrorVertical, null, null, null, autoWhiteBalance, whiteBalance,
-                    settings.ProcessedImageOverlayStars, settings.ProcessedImageShowImageCenter, settings.ProcessedImageShowTelescopeMarker,
-                    settings.ProcessedImageShowZenith, false, null, null, null, null, null);
-                _sessionImages[image.TryGetObservationLocalDateTime()] = new FileInfo(processedFileName);
-                Log("Processed image saved: " + processedFileName, LogSeverity.Status);
+                    settings.ImageProcessingOutputFolderForDayPrefix, observed, settings.DayCutoffMinutesFromMidnight);
+                var processedFileName = Path.Combine(outputFolder, fileNameNoExtension) + "." + settings.ImageProcessingOutputFormat.ToString().ToLowerInvariant();
+                if (File.Exists(processedFileName) && !settings.AllowProcessedFileCreateOverwrites)
+                {
+                    Log("Converted image exists and is not overwritten: " + processedFileName, LogSeverity.Warning);
+                }
+                else
+                {
+                    processedImageCreator.CreateImageWithOverlayAndSave(image, Path.Combine(outputFolder, fileNameNoExtension), out processedFileName, null,
+                        settings.ProcessedImageOutputImageWidth, settings.ProcessedImageOutputImageHeight,
+                        settings.ImageOrientationMirrorHorizontal, settings.ImageOrientationMirrorVertical,
+                        settings.ApplyCosmeticCorrection ? settings.CosmeticCorrectionHotSigmaThreshold : (double?)null,
+                        settings.ApplyColorCosmeticCorrection ? settings.ColorCosmeticCorrectionFactor : (double?)null,
+                        settings.ApplyColorSmoothing ? settings.ColorSmoothingFactor : (double?)null,
+                        settings.CameraAutoWhiteBalanceEnable, settings.GetOutputImageWhiteBalance(),
+                        settings.ProcessedImageOverlayStars, settings.ProcessedImageShowImageCenter, settings.ProcessedImageShowTelescopeMarker,
+                        settings.ProcessedImageShowZenith, false, null, null, null, null, null);
+                    Log("Processed image saved: " + processedFileName, LogSeverity.Status);
+                }
+                _session.Add(observed, new FileInfo(processedFileName));
             }
 
-            if (settings.RunDetection && !(settings.PreventMeteorDetectionForDaytimeImages && _astroCalcService.GeographicTimeIsInNightTimeDefinition(settings.ObservationLongitude,
-                    settings.ObservationLattitude, image.TryGetObservationUtcDateTime(), settings.MeteorDetectionSunriseOffsetMinutes, settings.MeteorDetectionSunsetOffsetMinutes) == false))
-            {
-                var chain = new ImageProcessChainEntity(detectionInstructions, image, _previousImage);
-                ApplyDetectionSettings(chain, settings);
-                await _imageProcessingService.RunImageProcessChain(chain, detectionInstructions.SaveIntermediateImages, fileNameNoExtension,
-                    settings.DetectionOutputFolder, settings.UseMultiCoreProcessing, settings.MaxDegreeOfParallelism, _fitsService);
-
-                var candidates = chain.OutputParameters?
-                    .FirstOrDefault(p => p.ImageProcessParameterId == ImageProcessingParameters.LineCrawlerDetectedLinesOutput.Id)?
-                    .ImageProcessParameterValue as List<MeteorCandidateEntity>;
-                if (candidates != null && candidates.Count > 0)
-                    await SaveDetection(file, image, candidates, settings, detectionImageCreator, fileNameNoExtension, autoWhiteBalance, whiteBalance);
-            }
-
+            var previousImage = _previousImage;
             _previousImage = image;
-            HandleOriginal(file, settings, image);
+            if (settings.RunDetection)
+            {
+                Detection detection = null;
+                if (!(settings.PreventMeteorDetectionForDaytimeImages && _astroCalcService.GeographicTimeIsInNightTimeDefinition(settings.ObservationLongitude,
+                        settings.ObservationLattitude, observedUtc, settings.MeteorDetectionSunriseOffsetMinutes, settings.MeteorDetectionSunsetOffsetMinutes) == false))
+                {
+                    var chain = new ImageProcessChainEntity(detectionInstructions, image, previousImage);
+                    ApplyDetectionSettings(chain, settings);
+                    await _imageProcessingService.RunImageProcessChain(chain, detectionInstructions.SaveIntermediateImages, fileNameNoExtension,
+                        settings.DetectionOutputFolder, settings.UseMultiCoreProcessing, settings.MaxDegreeOfParallelism, _fitsService);
+
+                    var candidates = chain.OutputParameters?
+                        .FirstOrDefault(p => p.ImageProcessParameterId == ImageProcessingParameters.LineCrawlerDetectedLinesOutput.Id)?
+                        .ImageProcessParameterValue as List<MeteorCandidateEntity>;
+                    detection = new Detection(file, image, fileNameNoExtension, observed, observedUtc, candidates ?? new List<MeteorCandidateEntity>());
+                }
+
+                // The lines of the image before are judged now that this one is in; this image's original waits for its own judgement.
+                await JudgePendingDetection(detection, settings, detectionImageCreator);
+                if (detection != null)
+                {
+                    _processedFiles.Add(file.FullName);
+                    return;
+                }
+            }
+
+            HandleOriginal(file, settings, observed);
         }
 
         /// <summary>
-        /// Puts the detection settings (minimum line length, allowed line breaks, circular mask)
-        /// into every line-detection step of the chain.
+        /// Puts the detection settings into the steps of the chain: into every line-detection step the
+        /// minimum line length, allowed line breaks, circular mask, seed light level (the detection
+        /// aggressiveness in percent of the full range), line fit error and star background check (where
+        /// the chain finds stars); into every previous-image difference the pause between images, the
+        /// time gap tolerance and whether images are forced into sequence.
         /// </summary>
         private static void ApplyDetectionSettings(ImageProcessChainEntity chain, SettingsEntity settings)
         {
@@ -252,6 +301,16 @@ namespace SyvoMex.Modules.Processing.Models
                 SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.LineCrawlerCircularMaskCentreX.Id, settings.DetectionCircularMaskCentreX);
                 SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.LineCrawlerCircularMaskCentreY.Id, settings.DetectionCircularMaskCentreY);
                 SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.LineCrawlerCircularMaskRadius.Id, settings.DetectionCircularMaskRadius);
+                SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.LineCrawlerSeedThresholdPercent.Id, settings.DetectionAgressiveness / 100.0);
+                SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.LineCrawlerLineFitRejectFactor.Id, settings.LineFitRmse);
+                SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.LineCrawlerCheckStarBackground.Id,
+                    settings.CheckStarBackground && chain.ProcessIdSequence.ContainsValue(FindStars.Id));
+            }
+            foreach (var step in chain.ProcessIdSequence.Where(s => s.Value == PreviousImageDifference.Id))
+            {
+                SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.PreviousImageDifferenceExposurePause.Id, settings.PauseBetweenAquisitionsMilliseconds);
+                SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.PreviousImageDifferenceMaxTimeGap.Id, settings.MultiImageTrailRejectionMaxImageTimeGapToleranceSeconds);
+                SetParameter(chain.InputParameters, step.Key, ImageProcessingParameters.PreviousImageDifferenceForceImagesInSequence.Id, settings.ForceImagesInSequence);
             }
         }
 
@@ -264,25 +323,128 @@ namespace SyvoMex.Modules.Processing.Models
                 parameters.Add(new ImageProcessingParameterEntry(sequenceNumber, parameterId, value));
         }
 
-        private async Task SaveDetection(FileInfo file, ImageEntity image, List<MeteorCandidateEntity> candidates, SettingsEntity settings,
-            OutputImageCreator detectionImageCreator, string fileNameNoExtension, bool autoWhiteBalance, List<double> whiteBalance)
+        /// <summary>
+        /// An image searched for lines: the line crawler's candidates and the line each of them forms.
+        /// </summary>
+        private class Detection
         {
-            var detectionFolder = GetOutputFolder(settings.DetectionOutputFolder, settings.DetectionOutputCreateFolderForDay,
-                settings.DetectionOutputFolderForDayPrefix, image);
-            List<Tuple<List<Point>, Color>> circles = null;
-            if (settings.DrawDetectionCircle)
-                circles = candidates.Select(c => new Tuple<List<Point>, Color>(GetCircleAround(c), settings.DetectionCircleColor)).ToList();
+            public Detection(FileInfo file, ImageEntity image, string fileNameNoExtension, DateTime observedLocal, DateTime observedUtc,
+                List<MeteorCandidateEntity> candidates)
+            {
+                File = file;
+                Image = image;
+                FileNameNoExtension = fileNameNoExtension;
+                ObservedLocal = observedLocal;
+                Candidates = candidates;
+                Lines = new DetectedLines(observedUtc, image.ExposureTime,
+                    candidates.Select(c => DetectedLine.Through(c.PointsWithBrightness.Keys.Select(p => new Tuple<double, double>(p.X, p.Y)).ToList())).ToList());
+            }
 
-            detectionImageCreator.CreateImageWithOverlayAndSave(image, Path.Combine(detectionFolder, fileNameNoExtension), out var detectionFileName, circles,
-                settings.DetectionImageOutputImageWidth, settings.DetectionImageOutputImageHeight, false, false, null, null, null, autoWhiteBalance, whiteBalance,
-                false, false, false, false, false, null, null, null, null, null);
-            Log($"{candidates.Count} line feature(s) detected in {file.Name}; detection image saved: {detectionFileName}", LogSeverity.Status);
+            public FileInfo File { get; }
+            public ImageEntity Image { get; }
+            public string FileNameNoExtension { get; }
+            public DateTime ObservedLocal { get; }
+            public List<MeteorCandidateEntity> Candidates { get; }
+            public DetectedLines Lines { get; }
+        }
+
+        /// <summary>
+        /// Judges the lines of the pending detection with the detection before it and the next one
+        /// (null at the session's end or after an image that was not searched), saves the detection
+        /// when lines stay and handles its original; the next one becomes pending.
+        /// </summary>
+        private async Task JudgePendingDetection(Detection next, SettingsEntity settings, OutputImageCreator detectionImageCreator)
+        {
+            var current = _pendingDetection;
+            _pendingDetection = next;
+            if (current != null)
+            {
+                var kept = _lineFilter.Keep(_previousDetection?.Lines, current.Lines, next?.Lines).Select(i => current.Candidates[i]).ToList();
+                if (kept.Count < current.Candidates.Count)
+                    Log($"{current.Candidates.Count - kept.Count} line feature(s) in {current.File.Name} rejected as repeating lines or airplane trails.", LogSeverity.Info);
+                if (kept.Count > 0)
+                    await SaveDetection(current, kept, next, settings, detectionImageCreator);
+                HandleOriginal(current.File, settings, current.ObservedLocal);
+            }
+            _previousDetection = current;
+        }
+
+        private async Task SaveDetection(Detection detection, List<MeteorCandidateEntity> candidates, Detection next, SettingsEntity settings,
+            OutputImageCreator detectionImageCreator)
+        {
+            var image = detection.Image;
+            var detectionFolder = GetOutputFolder(settings.DetectionOutputFolder, settings.DetectionOutputCreateFolderForDay,
+                settings.DetectionOutputFolderForDayPrefix, detection.ObservedLocal, settings.DayCutoffMinutesFromMidnight);
+            var marks = new List<Tuple<List<Point>, Color>>();
+            if (settings.DrawDetectionCircle)
+                marks.AddRange(candidates.Select(c => new Tuple<List<Point>, Color>(GetCircleAround(c, image.ImageWidth, image.ImageHeight), settings.DetectionCircleColor)));
+            if (settings.DetectionApplyCircularMask)
+                marks.Add(new Tuple<List<Point>, Color>(GetCirclePoints(settings.DetectionCircularMaskCentreX, settings.DetectionCircularMaskCentreY,
+                    settings.DetectionCircularMaskRadius, image.ImageWidth, image.ImageHeight), settings.DetectionMaskCircleColor));
+
+            var withPreviousAndNext = !settings.DoNotShowPreviousAndSubsequentImages;
+            var detectionFileName = Path.Combine(detectionFolder, detection.FileNameNoExtension) + "." + settings.DetectionImageOutputFormat.ToString().ToLowerInvariant();
+            using (var current = RenderDetectionImage(detectionImageCreator, image, marks, settings))
+            using (var previous = withPreviousAndNext && _previousDetection != null ? RenderDetectionImage(detectionImageCreator, _previousDetection.Image, null, settings) : null)
+            using (var following = withPreviousAndNext && next != null ? RenderDetectionImage(detectionImageCreator, next.Image, null, settings) : null)
+            using (var composed = ComposeDetectionImage(previous, current, following, settings.DetectionPreviousNextImageHorizontal, settings.ReduceDetectionImageSize))
+            {
+                composed.Quality = (uint)settings.DetectionImageJpgOutputQuality;
+                composed.Write(new FileInfo(detectionFileName), settings.DetectionImageOutputFormat == ImageOutputFormat.Jpg ? MagickFormat.Jpg : MagickFormat.Png);
+            }
+            Log($"{candidates.Count} line feature(s) detected in {detection.File.Name}; detection image saved: {detectionFileName}", LogSeverity.Status);
 
             if (settings.CopyOriginalToDetectionFolder)
-                file.CopyTo(Path.Combine(detectionFolder, file.Name), true);
+                detection.File.CopyTo(Path.Combine(detectionFolder, detection.File.Name), true);
+
+            if (settings.PlaySoundWhenLineFeatureIsDetected)
+                PlayDetectionSound(settings.SoundFileToPlay);
 
             if (settings.FtpDetectionImages)
                 await SendByFtp(detectionFileName, settings.ProcessedImagesFtpTimeOutSeconds, false, settings);
+        }
+
+        private static MagickImage RenderDetectionImage(OutputImageCreator detectionImageCreator, ImageEntity image, List<Tuple<List<Point>, Color>> marks,
+            SettingsEntity settings)
+        {
+            return detectionImageCreator.CreateMagickImageWithOverlay(image, marks, settings.DetectionImageOutputImageWidth, settings.DetectionImageOutputImageHeight,
+                false, false, null, null, null, settings.CameraAutoWhiteBalanceEnable, settings.GetOutputImageWhiteBalance(), false, false, false, false, false,
+                null, null, null, null, null, out _);
+        }
+
+        /// <summary>
+        /// The detection image: the image, with the previous one before it and the next one after it
+        /// where given, side by side or one above the other; halved in width and height when asked.
+        /// </summary>
+        public static IMagickImage<byte> ComposeDetectionImage(IMagickImage<byte> previous, IMagickImage<byte> current, IMagickImage<byte> next, bool horizontal, bool halfSize)
+        {
+            using (var images = new MagickImageCollection())
+            {
+                foreach (var image in new[] { previous, current, next }.Where(i => i != null))
+                    images.Add(image.Clone());
+                var composed = horizontal ? images.AppendHorizontally() : images.AppendVertically();
+                if (halfSize)
+                    composed.Resize(new Percentage(50));
+                return composed;
+            }
+        }
+
+        /// <summary>
+        /// Plays the set sound file, or the system's sound when none is set.
+        /// </summary>
+        private void PlayDetectionSound(string soundFile)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(soundFile))
+                    SystemSounds.Asterisk.Play();
+                else
+                    new SoundPlayer(soundFile).Play();
+            }
+            catch (Exception e)
+            {
+                Log("Could not play the detection sound: " + e.Message, LogSeverity.Warning);
+            }
         }
 
         /// <summary>
@@ -290,10 +452,18 @@ namespace SyvoMex.Modules.Processing.Models
         /// </summary>
         private async Task SendByFtp(string fileName, int timeOutSeconds, bool deleteAfterFtp, SettingsEntity settings)
         {
-            var sent = await _ftpService.TransferFileFtp(fileName, Path.GetFileName(fileName), settings.ProcessedImagesFtpServer,
-                settings.ProcessedImagesUseSftpTransfer, settings.ProcessedImagesFtpPort, settings.ProcessedImagesFtpDirectory,
-                settings.ProcessedImagesFtpUserName, settings.ProcessedImagesFtpAccessPlain, timeOutSeconds,
-                settings.LogFtpOperation, settings.ProcessedImagesFtpDoNoteDeleteFileBeforeRename);
+            bool sent;
+            try
+            {
+                sent = await _ftpService.TransferFileFtp(fileName, Path.GetFileName(fileName), settings.ProcessedImagesFtpServer,
+                    settings.ProcessedImagesUseSftpTransfer, settings.ProcessedImagesFtpPort, settings.ProcessedImagesFtpDirectory,
+                    settings.ProcessedImagesFtpUserName, settings.ProcessedImagesFtpAccessPlain, timeOutSeconds,
+                    settings.LogFtpOperation, settings.ProcessedImagesFtpDoNoteDeleteFileBeforeRename);
+            }
+            catch (Exception)
+            {
+                sent = false; //the FTP service has logged the cause
+            }
             if (!sent)
                 Log("Could not be sent by FTP: " + fileName, LogSeverity.Warning);
             else if (deleteAfterFtp)
@@ -301,19 +471,21 @@ namespace SyvoMex.Modules.Processing.Models
         }
 
         /// <summary>
-        /// In the Night Time and Fixed Time modes, makes the video and the star trail (from the start
-        /// offset to the end offset) from the converted images of the session in the folder of its
-        /// first image, and sends them as set; once they are made, deletes the converted images when asked.
-        /// A failure is reported without stopping the processing.
+        /// Judges the last detection of the session; then makes the video and the star trail (from the
+        /// start offset to the end offset) from the converted images of the session (Night Time and
+        /// Fixed Time modes) in the set folder, else in the folder of its first image, and sends them
+        /// as set; once they are made, deletes the converted images when asked. A failure to make
+        /// them is reported without stopping the processing.
         /// </summary>
-        private async Task EndSession(SettingsEntity settings)
+        private async Task EndSession(SettingsEntity settings, OutputImageCreator detectionImageCreator)
         {
-            var images = new SortedList<DateTime, FileInfo>(_sessionImages);
-            _sessionImages.Clear();
-            if (images.Count == 0 || (settings.ContinuousAcquisitionMode != ContinuousAcquisitionMode.NightTime &&
-                                      settings.ContinuousAcquisitionMode != ContinuousAcquisitionMode.FixedTimes))
+            if (settings.RunDetection)
+                await JudgePendingDetection(null, settings, detectionImageCreator);
+            var images = _session.End();
+            if (images.Count == 0)
                 return;
             var folder = images.Values[0].DirectoryName;
+            var outputFolder = string.IsNullOrWhiteSpace(settings.ImageProcessingOutputVideoSaveFolder) ? folder : settings.ImageProcessingOutputVideoSaveFolder;
             var start = images.Keys[0];
             var end = images.Keys[images.Count - 1];
             bool allMade = true;
@@ -321,7 +493,7 @@ namespace SyvoMex.Modules.Processing.Models
             {
                 if (settings.ImageProcessingOutputCreateVideo)
                 {
-                    var video = await _imageProcessingService.CreateVideoForDateRangeAndFolder(folder, folder, settings.ImageProcessingOutputFormat, start, end,
+                    var video = await _imageProcessingService.CreateVideoForDateRangeAndFolder(folder, outputFolder, settings.ImageProcessingOutputFormat, start, end,
                         settings.ImageProcessingOutputVideoFormat, settings.ImageProcessingOutputVideoFramesPerSecond, settings.ImageProcessingOutputVideoName,
                         settings.ImageProcessingOutputVideoNameAppendDateInfo, settings.ImageProcessingOutputVideoQuality, settings.ImageProcessingOutputVideoWidth, images,
                         settings.ImageProcessingOutputVideoCodec,
@@ -338,7 +510,7 @@ namespace SyvoMex.Modules.Processing.Models
                     foreach (var image in images.Where(i => i.Key >= start.AddMinutes(settings.ImageProcessingOutputStarTrailStartOffsetMinutes) &&
                                                             i.Key <= end.AddMinutes(-settings.ImageProcessingOutputStarTrailEndOffsetMinutes)))
                         trailImages.Add(image.Key, image.Value);
-                    var trail = await _imageProcessingService.CreateStartrailForDateRangeAndFolder(folder, folder, settings.ImageProcessingOutputFormat,
+                    var trail = await _imageProcessingService.CreateStartrailForDateRangeAndFolder(folder, outputFolder, settings.ImageProcessingOutputFormat,
                         settings.ImageProcessingOutputStarTrailImageFormat, start, end, settings.ImageProcessingOutputStarTrailName,
                         settings.ImageProcessingOutputStarTrailNameAppendDateInfo, settings.ImageProcessingOutputStarTrailJpgQuality, trailImages);
                     Log(trail.Item2, LogSeverity.Status);
@@ -361,17 +533,30 @@ namespace SyvoMex.Modules.Processing.Models
         /// <summary>
         /// Points of a circle 10 pixels wider than the candidate's points, around their centre.
         /// </summary>
-        private static List<Point> GetCircleAround(MeteorCandidateEntity candidate)
+        private static List<Point> GetCircleAround(MeteorCandidateEntity candidate, int imageWidth, int imageHeight)
         {
             var points = candidate.PointsWithBrightness.Keys.ToList();
             var centreX = points.Average(p => p.X);
             var centreY = points.Average(p => p.Y);
             var radius = points.Max(p => Math.Sqrt((p.X - centreX) * (p.X - centreX) + (p.Y - centreY) * (p.Y - centreY))) + 10;
+            return GetCirclePoints(centreX, centreY, radius, imageWidth, imageHeight);
+        }
+
+        /// <summary>
+        /// Points of a circle, no more than a pixel apart, that lie inside the image (a point past an
+        /// edge would be drawn in the next or previous row).
+        /// </summary>
+        private static List<Point> GetCirclePoints(double centreX, double centreY, double radius, int imageWidth, int imageHeight)
+        {
             var circle = new List<Point>();
-            for (var degree = 0; degree < 360; degree++)
+            var steps = Math.Max(360, (int)Math.Ceiling(2 * Math.PI * radius));
+            for (var step = 0; step < steps; step++)
             {
-                var angle = degree * Math.PI / 180;
-                circle.Add(new Point(Math.Round(centreX + radius * Math.Cos(angle)), Math.Round(centreY + radius * Math.Sin(angle))));
+                var angle = step * 2 * Math.PI / steps;
+                var x = Math.Round(centreX + radius * Math.Cos(angle));
+                var y = Math.Round(centreY + radius * Math.Sin(angle));
+                if (x >= 0 && x < imageWidth && y >= 0 && y < imageHeight)
+                    circle.Add(new Point(x, y));
             }
             return circle;
         }
@@ -379,9 +564,10 @@ namespace SyvoMex.Modules.Processing.Models
         /// <summary>
         /// Moves the original to the originals folder (with a folder for the night if set) when
         /// originals are kept and that folder is set; leaves it in place when originals are kept
-        /// without one; deletes it otherwise.
+        /// without one, or when the folder holds a file of its name that may not be overwritten;
+        /// deletes it otherwise.
         /// </summary>
-        private void HandleOriginal(FileInfo file, SettingsEntity settings, ImageEntity image)
+        private void HandleOriginal(FileInfo file, SettingsEntity settings, DateTime observedLocal)
         {
             if (!settings.KeepOriginalFiles)
             {
@@ -397,32 +583,37 @@ namespace SyvoMex.Modules.Processing.Models
             }
 
             var keepFolder = GetOutputFolder(settings.OriginalFilesKeepFolder, settings.OriginalFilesKeepFolderCreateSubfoldersForDay,
-                settings.OriginalFilesKeepFolderSubfoldersForDayPrefix, image);
+                settings.OriginalFilesKeepFolderSubfoldersForDayPrefix, observedLocal, settings.DayCutoffMinutesFromMidnight);
             var target = Path.Combine(keepFolder, file.Name);
             if (File.Exists(target))
+            {
+                if (!settings.AllowOriginalFileCopyOverwrites)
+                {
+                    Log("The originals folder already holds " + target + "; the original is not overwritten and stays where it is.", LogSeverity.Warning);
+                    _processedFiles.Add(file.FullName);
+                    return;
+                }
                 File.Delete(target);
+            }
             file.MoveTo(target);
         }
 
         /// <summary>
         /// The given folder, or its folder for the image's night (prefix and the local date on
-        /// which the night began, yyyy-MM-dd), created when missing.
+        /// which the night began at the day cut-off, yyyy-MM-dd), created when missing.
         /// </summary>
-        private static string GetOutputFolder(string folder, bool createFolderForDay, string dayFolderPrefix, ImageEntity image)
+        private static string GetOutputFolder(string folder, bool createFolderForDay, string dayFolderPrefix, DateTime observedLocal, int dayCutoffMinutesFromMidnight)
         {
             if (createFolderForDay)
-            {
-                var nightStart = image.TryGetObservationLocalDateTime().AddHours(-12);
-                folder = Path.Combine(folder, (dayFolderPrefix ?? string.Empty) + nightStart.ToString("yyyy-MM-dd"));
-            }
+                folder = Path.Combine(folder, (dayFolderPrefix ?? string.Empty) + ProcessingSession.NightOf(observedLocal, dayCutoffMinutesFromMidnight).ToString("yyyy-MM-dd"));
             Directory.CreateDirectory(folder);
             return folder;
         }
 
-        private static ImageProcessChainInstructionsEntity LoadInstructions(string filePath)
+        private static ImageProcessChainInstructionsEntity LoadInstructions(string filePath, SettingsEntity settings)
         {
             if (string.IsNullOrWhiteSpace(filePath))
-                return DefaultDetectionInstructions();
+                return DefaultDetectionInstructions(settings);
             if (!File.Exists(filePath))
                 throw new CriticalImagingLoopException("The detection processing instructions file does not exist: " + filePath);
             using (var fs = File.OpenRead(filePath))
@@ -433,27 +624,34 @@ namespace SyvoMex.Modules.Processing.Models
         }
 
         /// <summary>
-        /// The detection chain used when no instructions file is set: the previous image is
-        /// subtracted (what did not move goes), then the line crawler traces the lines left.
+        /// The detection chain used when no instructions file is set, built from the Detection
+        /// settings: stars are found where the star background is checked, the previous image is
+        /// subtracted where that is switched on (what did not move goes), the background is removed
+        /// at its scale, then the line crawler traces the lines left. ApplyDetectionSettings puts in
+        /// the other settings.
         /// </summary>
-        private static ImageProcessChainInstructionsEntity DefaultDetectionInstructions()
+        private static ImageProcessChainInstructionsEntity DefaultDetectionInstructions(SettingsEntity settings)
         {
-            var parameters = new List<ImageProcessingParameterEntry>
+            var steps = new SortedList<int, int>();
+            var parameters = new List<ImageProcessingParameterEntry>();
+            void AddStep(int processId, params (ImageProcessingParameterType Parameter, object Value)[] stepParameters)
             {
-                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceExposurePause.Id, 0),
-                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceMaxTimeGap.Id, 0),
-                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceDilationRadius.Id, 1),
-                new ImageProcessingParameterEntry(1, ImageProcessingParameters.PreviousImageDifferenceForceImagesInSequence.Id, true),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerSeedThresholdPercent.Id, 0.1),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerMaxNumberOfCandidates.Id, 10),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerSurroundingBrightnessRejectFactor.Id, 2.0),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerLineGradientRejectFactor.Id, 0.1),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerLineOffsetRejectFactor.Id, 2.0),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerLineFitRejectFactor.Id, 1.5),
-                new ImageProcessingParameterEntry(2, ImageProcessingParameters.LineCrawlerCheckStarBackground.Id, false)
-            };
-            return new ImageProcessChainInstructionsEntity(new SortedList<int, int> { { 1, PreviousImageDifference.Id }, { 2, LineCrawler.Id } },
-                parameters, "Default detection", false);
+                steps.Add(steps.Count + 1, processId);
+                parameters.AddRange(stepParameters.Select(p => new ImageProcessingParameterEntry(steps.Count, p.Parameter.Id, p.Value)));
+            }
+
+            if (settings.CheckStarBackground)
+                AddStep(FindStars.Id, (ImageProcessingParameters.FindStarsTileStep, DetectionTileStep), (ImageProcessingParameters.FindStarsMaxRadius, FindStarsMaxRadius),
+                    (ImageProcessingParameters.FindStarsBrightnessThreshold, FindStarsBrightnessThreshold));
+            if (settings.UsePreviousImageSubtraction)
+                AddStep(PreviousImageDifference.Id, (ImageProcessingParameters.PreviousImageDifferenceDilationRadius, PreviousImageDilationRadius));
+            if (settings.BackgroundRemovalScale > 0)
+                AddStep(MorphologicalBackgroundSubtraction.Id, (ImageProcessingParameters.MorphologicalBackgroundSubtractionRadii, new[] { settings.BackgroundRemovalScale }),
+                    (ImageProcessingParameters.MorphologicalBackgroundTileStep, DetectionTileStep));
+            AddStep(LineCrawler.Id, (ImageProcessingParameters.LineCrawlerMaxNumberOfCandidates, 10), (ImageProcessingParameters.LineCrawlerSurroundingBrightnessRejectFactor, 2.0),
+                (ImageProcessingParameters.LineCrawlerLineGradientRejectFactor, 0.1), (ImageProcessingParameters.LineCrawlerLineOffsetRejectFactor, 2.0),
+                (ImageProcessingParameters.LineCrawlerCheckStarBackgroundRadius, StarBackgroundCheckRadiusTiles));
+            return new ImageProcessChainInstructionsEntity(steps, parameters, "Default detection", false);
         }
 
         private void PublishStatus(ImageProcessingStatus status, string fileName)
