@@ -306,11 +306,10 @@ namespace SyvoMex.Tests
         [Fact]
         public void DetectionImageShowsThePreviousAndNextImagesBesideItHalvedWhenAsked()
         {
-            using (var previous = new MagickImage(MagickColors.Red, 40, 30))
-            using (var current = new MagickImage(MagickColors.Lime, 40, 30))
-            using (var next = new MagickImage(MagickColors.Blue, 40, 30))
+            using (var all = new MagickImageCollection { new MagickImage(MagickColors.Red, 40, 30), new MagickImage(MagickColors.Lime, 40, 30), new MagickImage(MagickColors.Blue, 40, 30) })
+            using (var currentAndNext = new MagickImageCollection { new MagickImage(MagickColors.Lime, 40, 30), new MagickImage(MagickColors.Blue, 40, 30) })
             {
-                using (var besides = ImageProcessingRunner.ComposeDetectionImage(previous, current, next, true, false))
+                using (var besides = ImageProcessingRunner.ComposeDetectionImage(all, true, false))
                 using (var pixels = besides.GetPixels())
                 {
                     Assert.Equal((120u, 30u), (besides.Width, besides.Height));
@@ -319,7 +318,7 @@ namespace SyvoMex.Tests
                     Assert.Equal(255, pixels.GetPixel(100, 10).GetChannel(2));
                 }
 
-                using (var below = ImageProcessingRunner.ComposeDetectionImage(null, current, next, false, true))
+                using (var below = ImageProcessingRunner.ComposeDetectionImage(currentAndNext, false, true))
                 using (var pixels = below.GetPixels())
                 {
                     Assert.Equal((20u, 30u), (below.Width, below.Height));

@@ -122,8 +122,8 @@ namespace SyvoMex.Modules.Processing.Models
 
         /// <summary>
         /// The indices of the image's lines that stay, given the images before and after it (null
-        /// where there is none). Images are given in the order they were taken; every line of the
-        /// image is remembered for the repeating lines of the images after it.
+        /// where there is none). Images are given in the order they were taken; where repeating lines
+        /// are rejected, every line of the image is remembered for the images after it.
         /// </summary>
         public List<int> Keep(DetectedLines previous, DetectedLines current, DetectedLines next)
         {
@@ -141,7 +141,8 @@ namespace SyvoMex.Modules.Processing.Models
                 kept.Add(i);
             }
 
-            _earlierLines.AddRange(current.Lines.Select(l => new Tuple<DateTime, DetectedLine>(current.StartUtc, l)));
+            if (_rejectRepeating)
+                _earlierLines.AddRange(current.Lines.Select(l => new Tuple<DateTime, DetectedLine>(current.StartUtc, l)));
             return kept;
         }
 

@@ -384,13 +384,18 @@ namespace SyvoMex.Modules.Processing.Models
 
             var withPreviousAndNext = !settings.DoNotShowPreviousAndSubsequentImages;
             var detectionFileName = Path.Combine(detectionFolder, detection.FileNameNoExtension) + "." + settings.DetectionImageOutputFormat.ToString().ToLowerInvariant();
-            using (var current = RenderDetectionImage(detectionImageCreator, image, marks, settings))
-            using (var previous = withPreviousAndNext && _previousDetection != null ? RenderDetectionImage(detectionImageCreator, _previousDetection.Image, null, settings) : null)
-            using (var following = withPreviousAndNext && next != null ? RenderDetectionImage(detectionImageCreator, next.Image, null, settings) : null)
-            using (var composed = ComposeDetectionImage(previous, current, following, settings.DetectionPreviousNextImageHorizontal, settings.ReduceDetectionImageSize))
+            using (var images = new MagickImageCollection())
             {
-                composed.Quality = (uint)settings.DetectionImageJpgOutputQuality;
-                composed.Write(new FileInfo(detectionFileName), settings.DetectionImageOutputFormat == ImageOutputFormat.Jpg ? MagickFormat.Jpg : MagickFormat.Png);
+                if (withPreviousAndNext && _previousDetection != null)
+                    images.Add(RenderDetectionImage(detectionImageCreator, _previousDetection.Image, null, settings));
+                images.Add(RenderDetectionImage(detectionImageCreator, image, marks, settings));
+                if (withPreviousAndNext && next != null)
+                    images.Add(RenderDetectionImage(detectionImageCreator, next.Image, null, settings));
+                using (var composed = ComposeDetectionImage(images, settings.DetectionPreviousNextImageHorizontal, settings.ReduceDetectionImageSize))
+                {
+                    composed.Quality = (uint)settings.DetectionImageJpgOutputQuality;
+                    composed.Write(new FileInfo(detectionFileName), settings.DetectionImageOutputFormat == ImageOutputFormat.Jpg ? MagickFormat.Jpg : MagickFormat.Png);
+                }
             }
             Log($"{candidates.Count} line feature(s) detected in {detection.File.Name}; detection image saved: {detectionFileName}", LogSeverity.Status);
 
@@ -413,20 +418,15 @@ namespace SyvoMex.Modules.Processing.Models
         }
 
         /// <summary>
-        /// The detection image: the image, with the previous one before it and the next one after it
-        /// where given, side by side or one above the other; halved in width and height when asked.
+        /// The detection image: the images in order (the previous one, the image, the next one, where
+        /// given) side by side or one above the other; halved in width and height when asked.
         /// </summary>
-        public static IMagickImage<byte> ComposeDetectionImage(IMagickImage<byte> previous, IMagickImage<byte> current, IMagickImage<byte> next, bool horizontal, bool halfSize)
+        public static IMagickImage<byte> ComposeDetectionImage(MagickImageCollection images, bool horizontal, bool halfSize)
         {
-            using (var images = new MagickImageCollection())
-            {
-                foreach (var image in new[] { previous, current, next }.Where(i => i != null))
-                    images.Add(image.Clone());
-                var composed = horizontal ? images.AppendHorizontally() : images.AppendVertically();
-                if (halfSize)
-                    composed.Resize(new Percentage(50));
-                return composed;
-            }
+            var composed = horizontal ? images.AppendHorizontally() : images.AppendVertically();
+            if (halfSize)
+                composed.Resize(new Percentage(50));
+            return composed;
         }
 
         /// <summary>
