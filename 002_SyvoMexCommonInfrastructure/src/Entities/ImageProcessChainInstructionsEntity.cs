@@ -73,7 +73,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             break;
           }
 
-          if (parameter.ImageProcessParameterValue.GetType() != processParameterBase.Type)
+          if (parameter.ImageProcessParameterValue == null || parameter.ImageProcessParameterValue.GetType() != processParameterBase.Type)
             throw new CriticalImagingLoopException("The following processing parameter has an incorrect type: " + processParameterBase);
 
           typeFound = true;
