@@ -475,7 +475,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         public bool DetectionApplyCircularMask
         {
             get { return this.detectionApplyCircularMask; }
-            set { this.detectionApplyCircularMask = value; }
+            set { this.SetProperty(ref detectionApplyCircularMask, value); }
         }
 
         [Browsable(true)]
@@ -487,7 +487,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         public int DetectionCircularMaskCentreX
         {
             get { return this.detectionCircularMaskCentreX; }
-            set { this.detectionCircularMaskCentreX = value; }
+            set { this.SetProperty(ref detectionCircularMaskCentreX, value); }
         }
 
         [Browsable(true)]
@@ -499,7 +499,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         public int DetectionCircularMaskCentreY
         {
             get { return this.detectionCircularMaskCentreY; }
-            set { this.detectionCircularMaskCentreY = value; }
+            set { this.SetProperty(ref detectionCircularMaskCentreY, value); }
         }
 
     }
