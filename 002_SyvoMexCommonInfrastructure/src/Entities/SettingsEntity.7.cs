@@ -61,7 +61,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
             get { return detectionCircularMaskRadius; }
             set
             {
-                detectionCircularMaskRadius = value;
+                SetProperty(ref detectionCircularMaskRadius, value);
             }
         }
 
