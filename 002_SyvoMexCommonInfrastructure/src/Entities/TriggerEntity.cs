@@ -271,7 +271,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
                         continue;
                     }
 
-                    outputDictionary.Add (attribute.DisplayName, p.GetValue (this).ToString ());
+                    outputDictionary.Add (attribute.DisplayName, Convert.ToString (p.GetValue (this)));
                 }
                 catch (Exception)
                 {
