@@ -36,7 +36,7 @@ namespace SyvoMex.Common.Infrastructure.PropertyGridCustomEditors
 			try
 			{
 				string chooserValue = ObservingConditionsChooser.GetObservingConditionsSourceStringFromAscomChooser(Value);
-				Value = !string.IsNullOrWhiteSpace(chooserValue) ? chooserValue : string.Empty;
+				Value = !string.IsNullOrWhiteSpace(chooserValue) ? chooserValue : Value;
 			}
 			catch (Exception)
 			{
