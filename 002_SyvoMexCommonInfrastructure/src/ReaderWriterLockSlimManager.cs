@@ -50,7 +50,14 @@ namespace SyvoMex.Common.Infrastructure
         {
             if (readerWriterLock != null)
             {
-                ExitLock();
+                try
+                {
+                    ExitLock();
+                }
+                catch (SynchronizationLockException)
+                {
+                    // The finalizer thread does not own the lock, so it cannot exit it.
+                }
             }
         }
         
