@@ -397,8 +397,17 @@ internal sealed class Inflater
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int readCount = stream.Read(buffer, offset, count);
-            position += readCount << 3;
+            while (count > 0)
+            {
+                int readCount = stream.Read(buffer, offset, count);
+                if (readCount <= 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                position += readCount << 3;
+                offset += readCount;
+                count -= readCount;
+            }
         }
     }
 
@@ -434,7 +443,7 @@ internal sealed class Inflater
 
             if (count >= windowSize)
             {
-                Array.Copy(data, offset, buffer, 0, windowSize);
+                Array.Copy(data, offset + count - windowSize, buffer, 0, windowSize);
                 writeIndex = 0;
                 return;
             }
