@@ -176,6 +176,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 ((DelegateCommand)EvaluateThresholdsCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)SaveBadPixelMapCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)SaveDarkFrameImageCommand).RaiseCanExecuteChanged();
+                ((DelegateCommand)LoadDarkFrameImageCommand).RaiseCanExecuteChanged();
             }
         }        
 
@@ -357,17 +358,17 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         private async void OnLoadDarkFrameImage()
         {
-            this.BadPixelMapPreviewImage = null;
-            this.EvaluateImagesStatusText = string.Empty;
-
-            this.imageAcquired = false;
-            this.IsBusy = true;
-
             var fileNameToLoad = GetOpenFilePath(Environment.GetFolderPath(Environment.SpecialFolder.Personal), this.settings.FitsFileExtensionToUse.ToString(), "Dark Frame Image (*" + this.settings.FitsFileExtensionToUse.ToString() + ")|*" + this.settings.FitsFileExtensionToUse.ToString());
 
             //check that the user hasn't cancelled the select file dialog then proceed with the loading file.
             if (!String.IsNullOrWhiteSpace(fileNameToLoad))
             {
+                this.BadPixelMapPreviewImage = null;
+                this.EvaluateImagesStatusText = string.Empty;
+
+                this.imageAcquired = false;
+                this.IsBusy = true;
+
                 var loadResult = await this.badPixelMapService.LoadAndSetDarkReferenceImage(fileNameToLoad);
 
                 //Check if loading is successful
