@@ -320,6 +320,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 						return;
 					}
 
+					var cameraFailed = false;
+
 					// test camera
 					await TaskUtilities.ExecuteLongRunningTask(async () =>
 					{
@@ -339,11 +341,12 @@ namespace SyvoMex.Modules.Main.ViewModels
 							await DisposeCamera(cameraToUse);
 
 							IsBusy = false;
+							cameraFailed = true;
 						}
 					});
 
 					// auto exposure
-					if (settings.AutoExposureBeforeExperimentIsSelected)
+					if (!cameraFailed && settings.AutoExposureBeforeExperimentIsSelected)
 					{
 						await TaskUtilities.ExecuteLongRunningTask(async () =>
 						{
@@ -359,6 +362,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 								await DisposeCamera(cameraToUse);
 
 								IsBusy = false;
+								cameraFailed = true;
 
 								return;
 							}
@@ -368,9 +372,15 @@ namespace SyvoMex.Modules.Main.ViewModels
 								await DisposeCamera(cameraToUse);
 
 								IsBusy = false;
+								cameraFailed = true;
 								return;
 							}
 						});
+					}
+
+					if (cameraFailed)
+					{
+						return;
 					}
 
 					if (saveImages)
@@ -506,6 +516,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 					if (settings.AutoExposureBeforeExperimentIsSelected && acquisitionOverrideSettingsEntity == null)
 					{
 						System.Drawing.Image autoExposureImage = null;
+						var autoExposureFailed = false;
 
 						// auto exposure
 						await TaskUtilities.ExecuteLongRunningTask(async () =>
@@ -522,6 +533,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 								await DisposeCamera(cameraToUse);
 
 								IsBusy = false;
+								autoExposureFailed = true;
 
 								return;
 							}
@@ -532,10 +544,16 @@ namespace SyvoMex.Modules.Main.ViewModels
 								await DisposeCamera(cameraToUse);
 
 								IsBusy = false;
+								autoExposureFailed = true;
 
 								return;
 							}
 						});
+
+						if (autoExposureFailed)
+						{
+							return;
+						}
 
 						if (saveImages)
 						{
@@ -607,6 +625,11 @@ namespace SyvoMex.Modules.Main.ViewModels
 							}
 							catch (OperationCanceledException)
 							{
+								await DisposeCamera(cameraToUse);
+
+								IsBusy = false;
+
+								return;
 							}
 							catch (Exception hwError)
 							{
@@ -657,7 +680,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 						return;
 					}
 
-					await CaptureAdHocImages(cameraToUse, numberOfImages, exposureTimeSeconds, gain, this.Settings, adHocAcquisitionGuid);
+					try
+					{
+						await CaptureAdHocImages(cameraToUse, numberOfImages, exposureTimeSeconds, gain, this.Settings, adHocAcquisitionGuid);
+					}
+					finally
+					{
+						await DisposeCamera(cameraToUse);
+					}
 				}
 				catch (OperationCanceledException)
 				{
@@ -743,6 +773,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 					return;
 				}
 
+				var autoExposureFailed = false;
+
 				if (settings.AutoExposureBeforeExperimentIsSelected && acquisitionOverrideSettingsEntity == null)
 				{
 					System.Drawing.Image autoExposureImage = null;
@@ -762,6 +794,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 							await DisposeCamera(cameraToUse);
 
 							IsBusy = false;
+							autoExposureFailed = true;
 
 							return;
 						}
@@ -771,9 +804,15 @@ namespace SyvoMex.Modules.Main.ViewModels
 							await DisposeCamera(cameraToUse);
 
 							IsBusy = false;
+							autoExposureFailed = true;
 							return;
 						}
 					});
+
+					if (autoExposureFailed)
+					{
+						return;
+					}
 
 					if (saveImages)
 					{
