@@ -286,8 +286,9 @@ namespace SyvoMex.Modules.Main.ViewModels {
             if (!string.IsNullOrEmpty(this.settings.SystemOrApplicationRestartAction)) {
                 try {
                     this.externalProcessService.LaunchProcess(new ProcessStartInfo(this.settings.SystemOrApplicationRestartAction, this.settings.SystemOrApplicationRestartActionArguments));
-                } catch (Exception) {
+                } catch (Exception exc) {
                     this.IsBusy = false;
+                    this.loggingService.LogEvent($"Unable to launch restart action '{this.settings.SystemOrApplicationRestartAction}': {exc.Message}", MessageOrigin.General, BitFactory.Logging.LogSeverity.Error);
                 }
             }
         }
