@@ -274,6 +274,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref aquisitionInProgress, value);
+                ((DelegateCommand)AutoStartCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
                 ((DelegateCommand)AbortAquisitionCommand).RaiseCanExecuteChanged();
