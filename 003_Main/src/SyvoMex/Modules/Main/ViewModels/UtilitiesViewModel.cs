@@ -346,9 +346,16 @@ namespace SyvoMex.Modules.Main.ViewModels
     private async void OnBatchFixOculusImages()
     {
       this.IsBusy = true;
-      int fixedFileCount = await this.fitsService.BatchFixOriginalOculusSoftwareImageFiles(this.batchFixFolderName, this.includeSubFolders, this.deleteOriginalOculusFiles, this.conversionFileNamePrefix);
-      if (fixedFileCount > 0)
-        Xceed.Wpf.Toolkit.MessageBox.Show(fixedFileCount.ToString() + ResourceStore.LookupString(48729), ResourceStore.LookupString(47548), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+      try
+      {
+        int fixedFileCount = await this.fitsService.BatchFixOriginalOculusSoftwareImageFiles(this.batchFixFolderName, this.includeSubFolders, this.deleteOriginalOculusFiles, this.conversionFileNamePrefix);
+        if (fixedFileCount > 0)
+          Xceed.Wpf.Toolkit.MessageBox.Show(fixedFileCount.ToString() + ResourceStore.LookupString(48729), ResourceStore.LookupString(47548), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+      }
+      catch (Exception ex)
+      {
+        this.exceptionHandlingService.HandleException(ex, ExceptionHandlingPolicy.LogNotifyRecover, MessageOrigin.General, null);
+      }
       this.IsBusy = false;
     }
 
