@@ -83,19 +83,31 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
         {
             // Parallel.For returns only when every hot pixel is done, so the cold pass below
             // always starts afterwards.
+            int[] hotValues = new int[badPixelMap.HotPixel.Count];
             Parallel.For(0, badPixelMap.HotPixel.Count, new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism }, i =>
             {
                 KeyValuePairSerializable<int, int> hotPixel = badPixelMap.HotPixel[i];
-                int index = hotPixel.Value * imageWidth + hotPixel.Key;
-                imageData[index] = GetCorrectedPixelValue(hotPixel.Key, hotPixel.Value, imageData, imageWidth, imageHeight, cameraSensorType);
+                hotValues[i] = GetCorrectedPixelValue(hotPixel.Key, hotPixel.Value, imageData, imageWidth, imageHeight, cameraSensorType);
             });
+            for (int i = 0; i < hotValues.Length; i++)
+            {
+                KeyValuePairSerializable<int, int> hotPixel = badPixelMap.HotPixel[i];
+                int index = hotPixel.Value * imageWidth + hotPixel.Key;
+                imageData[index] = hotValues[i];
+            }
 
+            int[] coldValues = new int[badPixelMap.ColdPixel.Count];
             Parallel.For(0, badPixelMap.ColdPixel.Count, new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism }, i =>
             {
                 KeyValuePairSerializable<int, int> coldPixel = badPixelMap.ColdPixel[i];
-                int index = coldPixel.Value * imageWidth + coldPixel.Key;
-                imageData[index] = GetCorrectedPixelValue(coldPixel.Key, coldPixel.Value, imageData, imageWidth, imageHeight, cameraSensorType);
+                coldValues[i] = GetCorrectedPixelValue(coldPixel.Key, coldPixel.Value, imageData, imageWidth, imageHeight, cameraSensorType);
             });
+            for (int i = 0; i < coldValues.Length; i++)
+            {
+                KeyValuePairSerializable<int, int> coldPixel = badPixelMap.ColdPixel[i];
+                int index = coldPixel.Value * imageWidth + coldPixel.Key;
+                imageData[index] = coldValues[i];
+            }
         }
 
         public int GetCorrectedPixelValue(int pixelX, int pixelY, int[] imageData, int imageWidth, int imageHeight, CameraSensorType cameraSensorType)
