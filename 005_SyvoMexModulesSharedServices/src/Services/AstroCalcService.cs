@@ -270,9 +270,9 @@ namespace SyvoMex.Modules.SharedServices.Services
 
             // We need to convert times in GeographicTime to the current locale TimeZone time
             int timeZoneAdjustmentMinutes = (int)((720 * longitude) / 180);
-            // Like the night-time check, this takes the offset from DateTime.Now rather than from
-            // utcDateTime.
-            int currentTimeZoneUtcOffsetMinutes = (int)TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMinutes;
+            // Unlike the night-time check, this takes the offset in effect at utcDateTime rather
+            // than at DateTime.Now.
+            int currentTimeZoneUtcOffsetMinutes = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(utcDateTime, DateTimeKind.Utc)).TotalMinutes;
 
             // Same conversion as in the night-time check: subtract 4·longitude to reach UTC
             // minutes, then add the zone offset; e.g. longitude -75 with offset -300 leaves the
@@ -728,13 +728,13 @@ namespace SyvoMex.Modules.SharedServices.Services
             do
             {
                 // Newton step for Kepler's equation M = E - e·sin E in degrees: (M - (E - e°·sin
-                // E)) / (1 - e·cos E), repeated while the step is above 0.000001.
+                // E)) / (1 - e·cos E), repeated while the step's size is above 0.000001.
                 deltaEccentricAnomaly = (meanAnomaly - (eccentricAnomaly - ((eccentricity * 180 / Math.PI) * Math.Sin((eccentricAnomaly * Math.PI) / 180)))) / (1 - (eccentricity * Math.Cos((eccentricAnomaly * Math.PI) / 180)));
                 eccentricAnomaly += deltaEccentricAnomaly;
 
                 // Precision we want to accept...
             }
-            while (deltaEccentricAnomaly > 0.000001);
+            while (Math.Abs(deltaEccentricAnomaly) > 0.000001);
 
             // Now we have the eccentric anomaly so we calculate the helliocentric coordinates
             var orbitalX = semiMajorAxis * (Math.Cos((eccentricAnomaly * Math.PI) / 180) - eccentricity);
