@@ -70,7 +70,10 @@ namespace SyvoMex.Modules.SharedServices.Services
                 catch (Exception)
                 {
                     if (_externalProcessesAndStatusLookup.ContainsKey(processGuid))
+                    {
+                        proc.Dispose();
                         _externalProcessesAndStatusLookup.Remove(processGuid);
+                    }
 
                     LaunchAndTrackExternalProcess(processGuid);
                 }
