@@ -20,6 +20,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         private readonly IExceptionHandlingService _exceptionHandlingService;
         private Dictionary<MessageOrigin, AsyncLogger> _loggers;
         private Dictionary<MessageOrigin, string> _loggerPaths;
+        private readonly object _loggerLock = new object();
         private bool _loggingEnabled;
         private bool _loggingVerbose;
         private int _maxLoggingFileBytes;
@@ -46,6 +47,8 @@ namespace SyvoMex.Modules.SharedServices.Services
 
         public void UpdateLogger(SettingsEntity settings)
         {
+            lock (_loggerLock)
+            {
             // Unsubscribe
             _eventAggregator.GetEvent<LogMessageEvent>().Unsubscribe(LogMessageEventArgs);
 
@@ -91,6 +94,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 // Now subscribe
                 _eventAggregator.GetEvent<LogMessageEvent>().Subscribe(LogMessageEventArgs, ThreadOption.BackgroundThread);
             }
+            }
         }
 
 
@@ -99,6 +103,7 @@ namespace SyvoMex.Modules.SharedServices.Services
             try
             {
                 //If logging is Disabled, or it is not verbose and the Severity is Info, skip logging
+                lock (_loggerLock)
                 if (_loggingEnabled && (_loggingVerbose || logSeverity != LogSeverity.Info))
                 {
                     var existingLogger = _loggerPaths[messageOrigin];
