@@ -248,9 +248,10 @@ namespace SyvoMex.Modules.Main.ViewModels
                 {
                     externalProcessService.LaunchProcess(new ProcessStartInfo(settings.FailedRecoveryAction, settings.FailedRecoveryActionArguments));
                 }
-                catch (Exception)
+                catch (Exception exc)
                 {
                     this.IsBusy = false;
+                    loggingService.LogEvent($"Unable to launch failed recovery action '{settings.FailedRecoveryAction}': {exc.Message}", MessageOrigin.General, LogSeverity.Error);
                 }
             }
         }
