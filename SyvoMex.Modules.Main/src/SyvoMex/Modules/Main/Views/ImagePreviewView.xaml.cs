@@ -1,37 +1,32 @@
-using System;
 using System.Windows;
+using System.Windows.Controls;
+using Prism.Regions;
+using Xceed.Wpf.Toolkit.Primitives;
+using Xceed.Wpf.Toolkit.Zoombox;
+using SyvoMex.Modules.Main.ViewModels;
 
 namespace SyvoMex.Modules.Main.Views
 {
-    public partial class ExternalPreviewView : Window
+    /// <summary>
+    /// Interaction logic for ImagePreviewView.xaml
+    /// </summary>
+    [ViewSortHint("2")]
+    public partial class ImagePreviewView : UserControl
     {
-        private readonly Action windowClosedAction;
+        private ImagePreviewViewModel imagePreviewViewModel;
 
-        public ExternalPreviewView(SyvoMex.Modules.Main.ViewModels.ImagePreviewViewModel imagePreviewViewModel, Action windowClosedAction)
+        public ImagePreviewView()
         {
-            this.windowClosedAction = windowClosedAction;
-
             InitializeComponent();
-            DataContext = imagePreviewViewModel;
+            imagePreviewViewModel = (ImagePreviewViewModel)DataContext;
         }
 
-        // Use this to toggle Max/Restore.
-        public void MaximizeRestoreClick()
+        public string HeaderInfo
         {
-            if (WindowState == WindowState.Normal)
-            {
-                this.SizeToContent = SizeToContent.Manual;
-                this.MaxWidth = Double.PositiveInfinity;
-                this.MaxHeight = Double.PositiveInfinity;
-                this.Width = Double.NaN;
-                this.Height = Double.NaN;
-                WindowState = WindowState.Maximized;
-            }
-            else
-            {
-                WindowState = WindowState.Normal;
-            }
+            get { return SyvoMex.Main.TabPreviewImageHeaderInfo; }
         }
+
+        #region Event Handlers
 
         private void DecimalUpDownBlack_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
@@ -50,14 +45,9 @@ namespace SyvoMex.Modules.Main.Views
             Zoombox.FitToBounds();
         }
 
-        private void ZoomboxNoControls_OnLoaded(object sender, RoutedEventArgs e)
-        {
-            ZoomboxNoControls.FitToBounds();
-        }
-
         private void ButtonZoomIn_OnClick(object sender, RoutedEventArgs e)
         {
-            Zoombox.Zoom(0.40);
+            Zoombox.Zoom(0.4);
         }
 
         private void ButtonZoomOut_OnClick(object sender, RoutedEventArgs e)
@@ -70,9 +60,17 @@ namespace SyvoMex.Modules.Main.Views
             Zoombox.FitToBounds();
         }
 
-        private void ExternalPreviewViewOnClosed(object sender, EventArgs e)
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            this.windowClosedAction.Invoke();
+            if (imagePreviewViewModel.HasValidLicense && !imagePreviewViewModel.IsEvaluation)
+                return;
+            ButtonLaunchExternalPreview.Content = "Move to Second Monitor...";
+            if (imagePreviewViewModel.IsEvaluation)
+                return;
+            ButtonLaunchExternalPreview.IsEnabled = false;
+            CheckBoxHideControls.IsEnabled = false;
         }
+
+        #endregion
     }
 }

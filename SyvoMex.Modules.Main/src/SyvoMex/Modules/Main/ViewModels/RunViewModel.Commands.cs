@@ -245,7 +245,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 			}
 		}
 
-		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): RunViewModel.3-.7 hold the built copies.
+		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): the other RunViewModel pieces hold the built copies.
 #if RUNVIEWMODEL_ALTERNATIVE_API
 		private async Task DisposeCamera(ICameraDevice camera)
 		{
@@ -496,7 +496,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 			}
 		}
 
-		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): RunViewModel.3-.7 hold the built copies.
+		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): the other RunViewModel pieces hold the built copies.
 #if RUNVIEWMODEL_ALTERNATIVE_API
 		private async void OnRunOneAquisition(bool saveImages, AcquisitionOverrideSettingsEntity acquisitionOverrideSettingsEntity = null)
 		{
@@ -1233,7 +1233,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 			IsBusy = false;
 		}
 
-		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): RunViewModel.3-.7 hold the built copies.
+		// Second version of the camera/acquisition code, written against an API that does not exist (static camera classes, TestCamera/GetSingleFrame/GetAutomaticExposureImage, TaskUtilities, "aggregator"): the other RunViewModel pieces hold the built copies.
 #if RUNVIEWMODEL_ALTERNATIVE_API
 		private async Task<ICameraDevice> CreateCamera(bool isAutoStart)
 		{

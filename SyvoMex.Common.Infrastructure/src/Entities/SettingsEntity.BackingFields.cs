@@ -245,7 +245,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private double autoExposureTimeMinValueMilliseconds = 1d;
         private double autoExposureTimeMaxValueMilliseconds = 45000d;
 
-        // SettingsEntity.2.cs
+        // SettingsEntity.AutoExposureAndCooling.cs
         private double autoExposureRegulationMinStepMilliseconds = 1d;
         private double autoExposureRegulationMaxStepMilliseconds = 5000d;
         private double autoExposureRegulationThreshold = 0.05;
@@ -266,7 +266,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private int? latestImageKeogramHeight;
         private int? latestImageKeogramStartPointX;
 
-        // SettingsEntity.3.cs
+        // SettingsEntity.LatestImage.cs
         private int? latestImageKeogramStartPointY;
         private int latestImageJpgQuality;
         private bool saveLatestImage;
@@ -317,7 +317,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private double imageOverlayCardinalMarkerScaleFactor;
         private bool imageOverlayCardinalMarkerFlipEastWest;
 
-        // SettingsEntity.4.cs
+        // SettingsEntity.AcquisitionAdditional.cs
         private string darkFrameAdjustmentFileName;
         private string badPixelMapFileName;
         private bool captureSubframe;
@@ -353,7 +353,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private double imageProcessingAutoClipSettingBlackPointAdjustment = 0d;
         private double imageProcessingAutoClipSettingMidPointAdjustment = 0d;
 
-        // SettingsEntity.5.cs
+        // SettingsEntity.OutputImageAndFtp.cs
         private bool autoStretchAllowNegativeStretch;
         private bool autoStretchUseActiveImageAreaMask;
         private double imageProcessingFixedClipSettingBlackPointAdjustment = 0.02;
@@ -382,7 +382,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private string processedImageTextFontFamilyString;
         private string processedImageDateTimeFormatString = "yyyy-MM-dd HH:mm:ss";
 
-        // SettingsEntity.6.cs
+        // SettingsEntity.ImageConversionsAndDetection.cs
         private bool processedImageTextFontWeightBold;
         private System.Windows.TextAlignment processedImageTextAlignment;
         private int processedImageTextOriginX;
@@ -425,7 +425,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private int detectionCircularMaskCentreX = 1;
         private int detectionCircularMaskCentreY = 1;
 
-        // SettingsEntity.8.cs
+        // SettingsEntity.AutoContentAndFolders.cs
         private string imageProcessingOutputVideoName;
         private VideoOutputFormat imageProcessingOutputVideoFormat = VideoOutputFormat.Mp4;
         private int imageProcessingOutputVideoFramesPerSecond = 15;
@@ -458,7 +458,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private int imageAltAzMappingCenterPointX;
         private int imageAltAzMappingCenterPointY;
 
-        // SettingsEntity.10.cs
+        // SettingsEntity.RecoveryAndNotifications.cs
         private bool logVerbose;
         private bool logFtpOperation;
         private bool logRawImageArray;
@@ -497,7 +497,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private bool lastUsedCameraIsZwoCamera;
         private bool lastUsedCameraIsAltairCamera;
 
-        // SettingsEntity.11.cs
+        // SettingsEntity.LastUsedCameraAndUpgrades.cs
         private bool lastUsedCameraIsIndiGoCamera;
         private string lastUsedCameraName;
         private string lastUsedCameraSerial;
