@@ -14,8 +14,8 @@ class FrameStacker
     private readonly IExceptionHandlingService _exceptionHandlingService;
     private readonly IEventAggregator _eventAggregator;
     private SettingsEntity _settingsEntity;
-    private int _widthPixels;
-    private int _heightPixels;
+    private int _imagesPerStack;
+    private int _concurrentStacks;
     private int _expectedExposureCount;
     private int _viewportWidth;
     private int _viewportHeight;
@@ -28,32 +28,32 @@ class FrameStacker
     private double[,] _lastPixelYPerRaDecPixelY;
     private double[,] _lastPixelXPerRaDecPixelX;
 
-    private double _matrixOffs = 10;
+    private double _matrixReductionFactor = 10;
 
     public byte[] ResultPixels { get; set; }
 
-    internal FrameStacker(IAstroCalcService astroCalcService, IExceptionHandlingService exceptionHandlingService, IEventAggregator eventAggregator, SettingsEntity settings, int widthPixels, int heightPixels)
+    internal FrameStacker(IAstroCalcService astroCalcService, IExceptionHandlingService exceptionHandlingService, IEventAggregator eventAggregator, SettingsEntity settings, int imagesPerStack, int concurrentStacks)
     {
         _astroCalcService = astroCalcService;
         _exceptionHandlingService = exceptionHandlingService;
         _eventAggregator = eventAggregator;
 
-        Initialize(settings, widthPixels, heightPixels);
+        Initialize(settings, imagesPerStack, concurrentStacks);
     }
 
-    internal void Initialize(SettingsEntity settings, int widthPixels, int heightPixels)
+    internal void Initialize(SettingsEntity settings, int imagesPerStack, int concurrentStacks)
     {
         _settingsEntity = settings;
         _exposureLinearCombination = null;
         ResultPixels = null;
-        _heightPixels = heightPixels;
-        _widthPixels = widthPixels;
-        _expectedExposureCount = _widthPixels / _heightPixels;
+        _concurrentStacks = concurrentStacks;
+        _imagesPerStack = imagesPerStack;
+        _expectedExposureCount = _imagesPerStack / _concurrentStacks;
         _lastPixelXPerRaDecPixelX = null;
 
         _imageCoordinateMapper = new ImageAltAzMapper();
         _imageCoordinateMapper.SetMappingData(settings.ImageAltAzMappingPoints, settings.ImageOpticalCircleRadius);
-        _matrixOffs = _settingsEntity.LatestImageImageStackingMatrixReductionFactor;
+        _matrixReductionFactor = _settingsEntity.LatestImageImageStackingMatrixReductionFactor;
         _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Exposure manager initialized with new settings.", MessageOrigin.ImageStacking, LogSeverity.Info));
     }
     /// <summary>
@@ -62,10 +62,10 @@ class FrameStacker
     /// <param name="exposure">The image, represented as RGB-array.</param>
     /// <param name="widthPixels">Width of the image in pixels.</param>
     /// <param name="heightPixels">Height of the image in pixels.</param>
-    /// <param name="exposureMoveDegreesX">Scale factor for the motion matrix in x direction.</param>
-    /// <param name="exposureMoveDegreesY">Scale factor for the motion matrix in y direction.</param>
+    /// <param name="scaleX">Scale factor for the motion matrix in x direction.</param>
+    /// <param name="scaleY">Scale factor for the motion matrix in y direction.</param>
     /// <param name="observationSampleTime">Time the image was taken.</param>
-    internal void AccumulateFrame(byte[] exposure, int widthPixels, int heightPixels, double exposureMoveDegreesX, double exposureMoveDegreesY, DateTime observationSampleTime)
+    internal void AccumulateFrame(byte[] exposure, int widthPixels, int heightPixels, double scaleX, double scaleY, DateTime observationSampleTime)
     {
         _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("AddExposureToStack", MessageOrigin.ImageStacking, LogSeverity.Info));
         if (_exposureLinearCombination == null
@@ -76,18 +76,18 @@ class FrameStacker
             _viewportWidth = widthPixels;
             _viewportHeight = heightPixels;
             _currentExposureCount = 0;
-            InitializeStarRefXYFactors(exposureMoveDegreesX, exposureMoveDegreesY);
+            InitializeStarRefXYFactors(scaleX, scaleY);
             _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>("Inialized image alt/az mapping for moving stars.", MessageOrigin.ImageStacking, LogSeverity.Info));
         }
         _currentExposureCount++;
 
-        for (int j = 0; j < _heightPixels; j++)
+        for (int j = 0; j < _concurrentStacks; j++)
         {
             if (_exposureLinearCombination.ContainsKey(j))
             {
                 AddExposureLineToStack(exposure, observationSampleTime, _exposureLinearCombination[j]);
-                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Added a line from current image to line {0}.", j, _exposureLinearCombination[j].FrameCount), MessageOrigin.ImageStacking, LogSeverity.Info));
-                if (_exposureLinearCombination[j].FrameCount == _widthPixels)
+                _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Added a line from current image to line {0}.", j), MessageOrigin.ImageStacking, LogSeverity.Info));
+                if (_exposureLinearCombination[j].FrameCount == _imagesPerStack)
                 {
                     ResultPixels = _exposureLinearCombination[j].Pixels;
                     _exposureLinearCombination.Remove(j);
@@ -158,8 +158,8 @@ class FrameStacker
 
     private double GetPixelOffset(int imageX, int imageY, double[,] offsets)
     {
-        double pixelCoordDensityX = imageX / _matrixOffs;
-        double pixelCoordDensityY = imageY / _matrixOffs;
+        double pixelCoordDensityX = imageX / _matrixReductionFactor;
+        double pixelCoordDensityY = imageY / _matrixReductionFactor;
         int imageXFloor = (int)Math.Floor(pixelCoordDensityX);
         int imageXCeil = (int)Math.Ceiling(pixelCoordDensityX);
         int imageYFloor = (int)Math.Floor(pixelCoordDensityY);
@@ -184,7 +184,7 @@ class FrameStacker
         return (offs_x2 - offs_x1) / (x2 - x1) * (x - x1) + offs_x1;
     }
 
-    private void InitializeStarRefXYFactors(double exposureMoveDegreesX, double exposureMoveDegreesY)
+    private void InitializeStarRefXYFactors(double scaleX, double scaleY)
     {
         double maxPixelXPerRaDecPixelX = 0;
         double maxPixelYPerRaDecPixelY = 0;
@@ -194,8 +194,8 @@ class FrameStacker
         // it is then used in each image, to quickly map the new pixel coordinates for the stars.
         //
 
-        int mapWidth = (int)Math.Ceiling(_viewportWidth / _matrixOffs) + 1;
-        int mapHeight = (int)Math.Ceiling(_viewportHeight / _matrixOffs) + 1;
+        int mapWidth = (int)Math.Ceiling(_viewportWidth / _matrixReductionFactor) + 1;
+        int mapHeight = (int)Math.Ceiling(_viewportHeight / _matrixReductionFactor) + 1;
 
         _lastPixelYPerRaDecPixelY = new double[mapWidth, mapHeight];
         _lastPixelXPerRaDecPixelX = new double[mapWidth, mapHeight];
@@ -209,36 +209,36 @@ class FrameStacker
             {
                 double lastPixelYPerRaDecPixelY = 0d;
                 double lastPixelXPerRaDecPixelX = 0d;
-                int row = (int)(rowOffs * _matrixOffs * exposureMoveDegreesX);
-                int col = (int)(colOffs * _matrixOffs * exposureMoveDegreesY);
+                int row = (int)(rowOffs * _matrixReductionFactor * scaleX);
+                int col = (int)(colOffs * _matrixReductionFactor * scaleY);
                 double xoff = row - _settingsEntity.ImageAltAzMappingCenterPointX;
                 double yoff = col - _settingsEntity.ImageAltAzMappingCenterPointY;
-                double rx = Math.Sqrt(xoff * xoff + yoff * yoff);
-                if (rx < _settingsEntity.ImageOpticalCircleRadius)
+                double radius = Math.Sqrt(xoff * xoff + yoff * yoff);
+                if (radius < _settingsEntity.ImageOpticalCircleRadius)
                 {
                     double deg360Coordy = (Math.Atan2(xoff, yoff)) / (Math.PI/180);
 
-                    Tuple<double, double> radecs = _imageCoordinateMapper.GetAltAzFromCenterPixelOffsets((int)xoff, (int)yoff);
-                    if (radecs != null && radecs.Item1 >= 0 && radecs.Item1 < 90)
+                    Tuple<double, double> altAz = _imageCoordinateMapper.GetAltAzFromCenterPixelOffsets((int)xoff, (int)yoff);
+                    if (altAz != null && altAz.Item1 >= 0 && altAz.Item1 < 90)
                     {
                         //  Calculate RaDec from current point                      (Alt, Az as seen from center)
-                        Tuple<double, double> radecCenter = _astroCalcService.CalculateRaDecFromAltAz(radecs.Item1, radecs.Item2, _settingsEntity.ObservationLattitude, _settingsEntity.ObservationLongitude, now);
+                        Tuple<double, double> radecCenter = _astroCalcService.CalculateRaDecFromAltAz(altAz.Item1, altAz.Item2, _settingsEntity.ObservationLattitude, _settingsEntity.ObservationLongitude, now);
                         //  Calculate Alt, Az from Ra, Dec as seen from north.      (Alt, Az as seen from correct azimuth)
-                        Tuple<double, double> radecAzX1Y0 = _astroCalcService.CalculateAltAzFromRaDec(radecCenter.Item1, radecCenter.Item2, _settingsEntity.ObservationLattitude, _settingsEntity.ObservationLongitude, nowMinus1, false);
+                        Tuple<double, double> altAzOneMinuteEarlier = _astroCalcService.CalculateAltAzFromRaDec(radecCenter.Item1, radecCenter.Item2, _settingsEntity.ObservationLattitude, _settingsEntity.ObservationLongitude, nowMinus1, false);
 
-                        double raDist = radecs.Item1 - radecAzX1Y0.Item1;
-                        double decDist = radecs.Item2 - radecAzX1Y0.Item2;
-                        double distFactor = rx / (90 - radecs.Item1);
+                        double raDist = altAz.Item1 - altAzOneMinuteEarlier.Item1;
+                        double decDist = altAz.Item2 - altAzOneMinuteEarlier.Item2;
+                        double distFactor = radius / (90 - altAz.Item1);
                         double altDist = raDist * distFactor;
-                        double degToMove = rx - altDist;
+                        double degToMove = radius - altDist;
 
                         double rot = deg360Coordy + decDist;
                         // Take degree, convert to radians for trig functions.
                         double xOff = degToMove * Math.Sin(rot * 0.017453292519943295); 
                         double yOff = degToMove * Math.Cos(rot * 0.017453292519943295);
 
-                        double pixelX = (xOff - xoff) / exposureMoveDegreesX;
-                        double pixelY = (yOff - yoff) / exposureMoveDegreesY;
+                        double pixelX = (xOff - xoff) / scaleX;
+                        double pixelY = (yOff - yoff) / scaleY;
 
                         lastPixelXPerRaDecPixelX = pixelX;
                         lastPixelYPerRaDecPixelY = pixelY;
@@ -258,7 +258,7 @@ class FrameStacker
                 _lastPixelXPerRaDecPixelX[rowOffs, colOffs] = lastPixelXPerRaDecPixelX;
             }
         }
-        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Motion offset matrice calculated with 1px discretization. Drift over frame X: {0} Y {1}. Scale X: {2} Y: {3}", maxPixelXPerRaDecPixelX, maxPixelYPerRaDecPixelY, exposureMoveDegreesX, exposureMoveDegreesY), MessageOrigin.ImageStacking, LogSeverity.Info));
+        _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format("Motion offset matrice calculated with 1px discretization. Drift over frame X: {0} Y {1}. Scale X: {2} Y: {3}", maxPixelXPerRaDecPixelX, maxPixelYPerRaDecPixelY, scaleX, scaleY), MessageOrigin.ImageStacking, LogSeverity.Info));
     }
 
     private class PixelAccumulator
