@@ -293,9 +293,9 @@ namespace SyvoMex.Modules.Main.ViewModels
         /// <param name="santitize">This flag determines if the exported files should have sensitive data.</param>
         private async void ExportSettingsAndLogs(bool santitize)
         {
-            var fdb = new VistaFolderBrowserDialog();
-            fdb.ShowDialog();
-            if (string.IsNullOrWhiteSpace(fdb.SelectedPath))
+            var folderDialog = new VistaFolderBrowserDialog();
+            folderDialog.ShowDialog();
+            if (string.IsNullOrWhiteSpace(folderDialog.SelectedPath))
             {
                 return;
             }
@@ -303,7 +303,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             try
             {
                 var files = new List<String>();
-                var destination = new DirectoryInfo(fdb.SelectedPath);
+                var destination = new DirectoryInfo(folderDialog.SelectedPath);
                 if (destination.Exists)
                 {
                     var settings = await settingsService.LoadSettingsAsync();
@@ -313,28 +313,28 @@ namespace SyvoMex.Modules.Main.ViewModels
                     }
                     await settingsService.SaveSettingsAsync(settings, false, false, destination.FullName);
                     files.Add(GlobalConstants.InUseSettingsFileName);
-                    var @in = new FileInfo(Path.Combine(GlobalConstants.SettingsFileDirectoryFullPath, GlobalConstants.InUseExceptionLogFileName));
-                    if (@in.Exists)
+                    var exceptionLogFile = new FileInfo(Path.Combine(GlobalConstants.SettingsFileDirectoryFullPath, GlobalConstants.InUseExceptionLogFileName));
+                    if (exceptionLogFile.Exists)
                     {
-                        @in.CopyTo(Path.Combine(destination.FullName, @in.Name), true);
-                        files.Add(@in.Name);
+                        exceptionLogFile.CopyTo(Path.Combine(destination.FullName, exceptionLogFile.Name), true);
+                        files.Add(exceptionLogFile.Name);
                     }
-                    var to = new FileInfo(Path.Combine(GlobalConstants.SettingsFileDirectoryFullPath, GlobalConstants.InUseFtpLogFileName));
-                    if (to.Exists)
+                    var ftpLogFile = new FileInfo(Path.Combine(GlobalConstants.SettingsFileDirectoryFullPath, GlobalConstants.InUseFtpLogFileName));
+                    if (ftpLogFile.Exists)
                     {
-                        to.CopyTo(Path.Combine(destination.FullName, to.Name), true);
-                        files.Add(to.Name);
+                        ftpLogFile.CopyTo(Path.Combine(destination.FullName, ftpLogFile.Name), true);
+                        files.Add(ftpLogFile.Name);
                     }
 
                     // LoggingService writes to the settings folder when no logging directory is set.
                     var loggingDirectory = string.IsNullOrWhiteSpace(settingsService.CurrentSettings.LoggingDirectory) ? GlobalConstants.SettingsFileDirectoryFullPath : settingsService.CurrentSettings.LoggingDirectory;
-                    foreach (var mo in Enum.GetValues(typeof(MessageOrigin)))
+                    foreach (var messageOrigin in Enum.GetValues(typeof(MessageOrigin)))
                     {
-                        var @do = new FileInfo(Path.Combine(loggingDirectory, "Log" + mo.ToString() + ".txt"));
-                        if (@do.Exists)
+                        var logFile = new FileInfo(Path.Combine(loggingDirectory, "Log" + messageOrigin.ToString() + ".txt"));
+                        if (logFile.Exists)
                         {
-                            @do.CopyTo(Path.Combine(destination.FullName, @do.Name), true);
-                            files.Add(@do.Name);
+                            logFile.CopyTo(Path.Combine(destination.FullName, logFile.Name), true);
+                            files.Add(logFile.Name);
                         }
                     }
 
