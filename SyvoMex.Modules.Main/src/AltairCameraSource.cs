@@ -22,7 +22,7 @@ class AltairCameraSource
     {
         try
         {
-            await Task.Run(new Action(GetAsiCameras));
+            await Task.Run(new Action(GetAltairCameras));
         }
         catch (Exception ex)
         {
@@ -42,7 +42,7 @@ class AltairCameraSource
         return mCameras;
     }
 
-    private void GetAsiCameras()
+    private void GetAltairCameras()
     {
         mCameras.Clear();
         var cameras = Altaircam.EnumV2();

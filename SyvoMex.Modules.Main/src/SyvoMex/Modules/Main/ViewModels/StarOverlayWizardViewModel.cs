@@ -203,7 +203,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             AcquireImageCommand = new DelegateCommand(OnAcquireImages, () => !AcquisitionInProgress && !IsBusy);
             StopAcquireImageCommand = new DelegateCommand(OnStopAcquireImages, () => AcquisitionInProgress);
             ReloadStarsCommand = new DelegateCommand(OnReloadStars, () => !IsBusy);
-            MatchStarCommand = new DelegateCommand(OnMatchStar, CanExecuteMethod);
+            MatchStarCommand = new DelegateCommand(OnMatchStar, CanMatchStar);
             DeleteSelectedMatchedStarsCommand = new DelegateCommand(OnDeleteSelectedMatchedStars, () => !IsBusy);
             SaveParametersToSettingsCommand = new DelegateCommand(OnSaveParametersToSettings, () => !IsBusy);
 
@@ -213,7 +213,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             ClearStarOverlayCommand = new DelegateCommand(OnClearStarOverlay, () => !IsBusy);
         }
 
-        private bool CanExecuteMethod()
+        private bool CanMatchStar()
         {
             if (!IsBusy && imageAcquired && selectedStar != null)
                 return !String.IsNullOrWhiteSpace(SelectedPoint);
@@ -277,14 +277,14 @@ namespace SyvoMex.Modules.Main.ViewModels
                     this.imageAltAzMapper = new ImageAltAzMapper();
                     if (this.matchedStars.Count > 3 && OpticalCircleRadius > 0 && this.opticalCenterX > 0 && this.opticalCenterY > 0)
                     {
-                        var convertMatchedStarsToInputPoints = this.ConvertMatchedStarsToInputPoints();
+                        var inputPoints = this.ConvertMatchedStarsToInputPoints();
                         Point fittedZenithPoint = new Point(0.0, 0.0);
                         string altAzMappingPointsString = string.Empty;
                         var success = await Task.Run(() =>
                             this.imageAltAzMapper.CreateAltAzMapping(
                                 new Point(this.opticalCenterX, this.opticalCenterY),
                                 this.OpticalCircleRadius,
-                                convertMatchedStarsToInputPoints,
+                                inputPoints,
                                 iterationCount: 100000,
                                 out fittedZenithPoint,
                                 out altAzMappingPointsString)
@@ -367,8 +367,8 @@ namespace SyvoMex.Modules.Main.ViewModels
             {
                 var p = selectedPoint.Split(',');
                 Point imageLocation = new Point(Convert.ToInt32(p[0]), Convert.ToInt32(p[1]));
-                var alm = this.starOverlayImageEntity!.TryGetObservationUtcDateTime();
-                Tuple<double, double> rdDeg = astroCalcService.CalculateAltAzFromRaDec(selectedStar.GetRaForDate(alm), selectedStar.GetDecForDate(alm), this.starOverlayImageEntity.SiteLatitude, this.starOverlayImageEntity.SiteLongitude, alm);
+                var observationUtc = this.starOverlayImageEntity!.TryGetObservationUtcDateTime();
+                Tuple<double, double> altAz = astroCalcService.CalculateAltAzFromRaDec(selectedStar.GetRaForDate(observationUtc), selectedStar.GetDecForDate(observationUtc), this.starOverlayImageEntity.SiteLatitude, this.starOverlayImageEntity.SiteLongitude, observationUtc);
 
                 //Remove entry for same star first
                 var foundItem = matchedStars.FirstOrDefault(x => x.Name == selectedStar.DisplayName);
@@ -376,8 +376,8 @@ namespace SyvoMex.Modules.Main.ViewModels
 
                 //Add new one
                 var newMatch = new MatchStarEntity(
-                    rdDeg.Item1,
-                    rdDeg.Item2,
+                    altAz.Item1,
+                    altAz.Item2,
                     selectedStar.DisplayName,
                     imageLocation);
                 MatchedStars.Add(newMatch);
@@ -399,7 +399,7 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         private void OnDeleteSelectedMatchedStars()
         {
-            bool copyProcessed = false;
+            bool anyDeleted = false;
             var toDelete = new List<MatchStarEntity>();
             foreach (var p in MatchedStars)
             {
@@ -412,11 +412,11 @@ namespace SyvoMex.Modules.Main.ViewModels
             foreach (var p in toDelete)
             {
                 MatchedStars.Remove(p);
-                copyProcessed = true;
+                anyDeleted = true;
             }
 
 
-            if (copyProcessed)
+            if (anyDeleted)
             {
                 this.imageAltAzMapper = new ImageAltAzMapper();
                 UpdateCanvasItemsFlag = !UpdateCanvasItemsFlag;
@@ -544,14 +544,14 @@ namespace SyvoMex.Modules.Main.ViewModels
 
         protected string? GetOpenFilePath(string initialDirectory, string defaultExtension, string filter)
         {
-            var ofg = new OpenFileDialog();
-            ofg.InitialDirectory = initialDirectory;
-            ofg.DefaultExt = defaultExtension;
-            ofg.Filter = filter;
-            ofg.CheckPathExists = true;
-            if (ofg.ShowDialog() == true)
+            var openFileDialog = new OpenFileDialog();
+            openFileDialog.InitialDirectory = initialDirectory;
+            openFileDialog.DefaultExt = defaultExtension;
+            openFileDialog.Filter = filter;
+            openFileDialog.CheckPathExists = true;
+            if (openFileDialog.ShowDialog() == true)
             {
-                return ofg.FileName;
+                return openFileDialog.FileName;
             }
             return null;
         }
