@@ -274,19 +274,19 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref aquisitionInProgress, value);
-                ((DelegateCommand)AutoStartCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)AbortAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)SearchForConnectedSxCamerasCommand).RaiseCanExecuteChanged();
+                AutoStartCommand.RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                AbortAquisitionCommand.RaiseCanExecuteChanged();
+                SearchForConnectedSxCamerasCommand.RaiseCanExecuteChanged();
                 SearchForConnectedZwoCamerasCommand.RaiseCanExecuteChanged();
                 SearchForConnectedSvBonyCamerasCommand.RaiseCanExecuteChanged();
                 SearchForConnectedQhyCamerasCommand.RaiseCanExecuteChanged();
                 SearchForConnectedAltairCamerasCommand.RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)StopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)SelectAscomCameraCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)SelectIndiGoCameraCommand).RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
+                StopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
+                SelectAscomCameraCommand.RaiseCanExecuteChanged();
+                SelectIndiGoCameraCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -296,14 +296,14 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref processingInProgress, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)AbortAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)SearchForConnectedSxCamerasCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)StopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)SelectAscomCameraCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)SelectIndiGoCameraCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                AbortAquisitionCommand.RaiseCanExecuteChanged();
+                SearchForConnectedSxCamerasCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
+                StopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
+                SelectAscomCameraCommand.RaiseCanExecuteChanged();
+                SelectIndiGoCameraCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -406,9 +406,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isAscomCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
         public bool IsRawFileReaderCamera
@@ -417,9 +417,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isRawFileReaderCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -429,9 +429,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isIndiGoCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -447,9 +447,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isSxCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -459,9 +459,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isZwoCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -471,9 +471,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isSvBonyCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -483,9 +483,9 @@ namespace SyvoMex.Modules.Main.ViewModels
             set
             {
                 SetProperty(ref isQhyCamera, value);
-                ((DelegateCommand)RunAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)RunOneAquisitionCommand).RaiseCanExecuteChanged();
-                ((DelegateCommand)LoopSingleAcquisitionsCommand).RaiseCanExecuteChanged();
+                RunAquisitionCommand.RaiseCanExecuteChanged();
+                RunOneAquisitionCommand.RaiseCanExecuteChanged();
+                LoopSingleAcquisitionsCommand.RaiseCanExecuteChanged();
             }
         }
         #endregion
