@@ -225,14 +225,14 @@ class AcquisitionController
               Stopwatch integrationTime = Stopwatch.StartNew();
               if (_settingsEntity.RestartSystemIfExposureTimeIsExceeded)
                 exceptionTimer.Change( //only change to change next trigger event
-                    (int)((exposureCalculationResult.ExposureTimeInSeconds + _settingsEntity.RestartSystemIfExposureTimeIsExceededSeconds) * 1000d), -1);
+                    (int)((exposureCalculationResult.ExposureTimeInSeconds + _settingsEntity.RestartSystemIfExposureTimeIsExceededSeconds) * 1000d), Timeout.Infinite);
               _eventAggregator.GetEvent<ExposureTimeChangedEvent>().Publish(exposureCalculationResult.ExposureTimeInSeconds);
               _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Exposing, exposureCalculationResult.ExposureTimeInSeconds));
               ImageEntity imageEntity =
                   await camera.CaptureImage(exposureCalculationResult.ExposureTimeInSeconds,
                                             _gainCalculator.GetGainToUse(_settingsEntity),
                                             cancellationToken, false, null);
-              exceptionTimer.Change(-1, -1); //change to not fire anymore
+              exceptionTimer.Change(Timeout.Infinite, Timeout.Infinite); //change to not fire anymore
               Stopwatch durantionTimeCorrection = Stopwatch.StartNew();
               _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(string.Format(@"Exposure time requested…: {0}", exposureCalculationResult.ExposureTimeInSeconds), MessageOrigin.Acquisition, LogSeverity.Info));
               _eventAggregator.GetEvent<CameraTemperatureUpdateEvent>().Publish(imageEntity?.CameraTemperature);
@@ -305,7 +305,7 @@ class AcquisitionController
             catch (TaskCanceledException)
             {
               exposureTimeHasReachedFirstTarget = false;
-              exceptionTimer.Change(-1, -1); //change to not fire anymore
+              exceptionTimer.Change(Timeout.Infinite, Timeout.Infinite); //change to not fire anymore
             }
           }
           else
@@ -334,7 +334,7 @@ class AcquisitionController
         }
         catch (Exception e)
         {
-          exceptionTimer.Change(-1, -1); //change to not fire anymore
+          exceptionTimer.Change(Timeout.Infinite, Timeout.Infinite); //change to not fire anymore
           exposureTimeHasReachedFirstTarget = false;
           _exceptionCountWithinOperation++;
           _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Error, 0));

@@ -23,10 +23,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             var stringBuilder = new System.Text.StringBuilder();
             var fontSize = 8 + Application.Current.MainWindow.FontSize + GlobalConstants.FontSizeDecrease;
 
-            foreach (var i in new double[] {fontSize})
-            {
-                stringBuilder.Append("GUI Font Size: " + i);
-            }
+            stringBuilder.Append("GUI Font Size: " + fontSize);
 
             stringBuilder.Append($"\nSummary of current Run Mode under '{settings.ContinuousAcquisitionMode}'");
 
@@ -219,7 +216,7 @@ namespace SyvoMex.Modules.Main.ViewModels
             if (settings.RestartApplicationAfterRestartSystemFails)
             {
                 // Wait the number of seconds requested then restart the application.
-                restartApplicationAfterSystemFailureTimer.Change(settings.RestartApplicationAfterRestartSystemFailsSeconds * 1000, -1);
+                restartApplicationAfterSystemFailureTimer.Change(settings.RestartApplicationAfterRestartSystemFailsSeconds * 1000, Timeout.Infinite);
             }
         }
 
@@ -234,7 +231,7 @@ namespace SyvoMex.Modules.Main.ViewModels
                 if (settings.RestartApplicationAfterRestartSystemFails)
                 {
                     // Wait the number of seconds requested then restart the application.
-                    restartApplicationAfterSystemFailureTimer.Change(settings.RestartApplicationAfterRestartSystemFailsSeconds * 1000, -1);
+                    restartApplicationAfterSystemFailureTimer.Change(settings.RestartApplicationAfterRestartSystemFailsSeconds * 1000, Timeout.Infinite);
                 }
             }
         }
