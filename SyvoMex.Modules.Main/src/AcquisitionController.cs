@@ -106,7 +106,7 @@ class AcquisitionController
 
       #region acquisition loop
 
-      bool exposureTimeHasReachedFirstTarget = false;
+      bool isExposureTimeOnlyCapture = false;
       int offsetWaitTime = 0;
 
       while (true)
@@ -115,7 +115,7 @@ class AcquisitionController
         {
           //***** check contiuous acquisition mode and prepare acquisition ***
 
-          if (!exposureTimeHasReachedFirstTarget)
+          if (!isExposureTimeOnlyCapture)
             offsetWaitTime = 0;
           bool acquisitionRequired = CheckForAcquisition();
           string operationStatusReason = "";
@@ -249,7 +249,7 @@ class AcquisitionController
                 if (!(_settingsEntity.ExposureMode == ExposureMode.MedianTracker && _settingsEntity.DiscardImagesUntilExposureTimeIsCorrect &&
                       !exposureCalculationResult.HasReachedFirstTarget))
                 {
-                  if (!exposureTimeHasReachedFirstTarget)
+                  if (!isExposureTimeOnlyCapture)
                     await CreateAndSaveImageToFile(imageEntity, settings, saveImage, _preDarkImageEntity, null);
                 }
                 else
@@ -260,7 +260,7 @@ class AcquisitionController
 
               durantionTimeCorrection.Stop();
               integrationTime.Stop();
-              exposureTimeHasReachedFirstTarget = false;
+              isExposureTimeOnlyCapture = false;
               //***** pause after acquisition ***
               const int minTime = 100; //server has problem with too short durations
               long calculatedWaitTime = 0;
@@ -285,7 +285,7 @@ class AcquisitionController
                   if (_settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisition &&
                       calculatedWaitTime > ((exposureCalculationResult.ExposureTimeInSeconds * 1000d) + _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs * 2)) //do it only for sufficient long pauses
                   {
-                    exposureTimeHasReachedFirstTarget = true;
+                    isExposureTimeOnlyCapture = true;
                     offsetWaitTime += _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs;
                     _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Pausing, _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs / 1000d));
                     _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(@"Robin: I'm going to sleep for at least " + _settingsEntity.UsePauseIntervalForExposurTimeOnlyAcquisitionPauseMs.ToString(), MessageOrigin.Acquisition, LogSeverity.Info));
@@ -304,7 +304,7 @@ class AcquisitionController
             }
             catch (TaskCanceledException)
             {
-              exposureTimeHasReachedFirstTarget = false;
+              isExposureTimeOnlyCapture = false;
               exceptionTimer.Change(Timeout.Infinite, Timeout.Infinite); //change to not fire anymore
             }
           }
@@ -312,7 +312,7 @@ class AcquisitionController
           {
             double? cameraTemp = await camera.GetCcdTemperature();
             _eventAggregator.GetEvent<CameraTemperatureUpdateEvent>().Publish(cameraTemp);
-            exposureTimeHasReachedFirstTarget = false;
+            isExposureTimeOnlyCapture = false;
             if (_stopIssuedFlag)
             {
               _eventAggregator.GetEvent<LogMessageEvent>().Publish(new Tuple<string, MessageOrigin, LogSeverity>(ResourceStore.LookupString(51114), MessageOrigin.Acquisition, LogSeverity.Status));
@@ -335,7 +335,7 @@ class AcquisitionController
         catch (Exception e)
         {
           exceptionTimer.Change(Timeout.Infinite, Timeout.Infinite); //change to not fire anymore
-          exposureTimeHasReachedFirstTarget = false;
+          isExposureTimeOnlyCapture = false;
           _exceptionCountWithinOperation++;
           _eventAggregator.GetEvent<AcquisitionStatusChangedEvent>().Publish(new Tuple<AcquisitionStatus, double>(AcquisitionStatus.Error, 0));
           if (_exceptionCountWithinOperation > _settingsEntity.MaxContinuousExceptionCount ||
