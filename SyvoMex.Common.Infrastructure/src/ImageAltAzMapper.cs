@@ -128,12 +128,12 @@ namespace SyvoMex.Common.Infrastructure
 
                     int x = (int)Convert.ToDouble(values[2], CultureInfo.InvariantCulture);
                     int y = (int)Convert.ToDouble(values[3], CultureInfo.InvariantCulture);
-                    double az = Convert.ToDouble(values[0], CultureInfo.InvariantCulture);
-                    double alt = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
+                    double alt = Convert.ToDouble(values[0], CultureInfo.InvariantCulture);
+                    double az = Convert.ToDouble(values[1], CultureInfo.InvariantCulture);
                     double distFromCenter = Convert.ToDouble(values[4], CultureInfo.InvariantCulture);
                     double angleFromVertical = Convert.ToDouble(values[5], CultureInfo.InvariantCulture);
 
-                    newList.Add(new ImageAltAzMappingPoint(x, y, az, alt, distFromCenter, angleFromVertical));
+                    newList.Add(new ImageAltAzMappingPoint(x, y, alt, az, distFromCenter, angleFromVertical));
                 }
             }
             catch (Exception ex)

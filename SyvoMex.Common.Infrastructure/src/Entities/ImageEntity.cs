@@ -22,7 +22,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
     public Dictionary<Tuple<int, bool, int>, ImageStatistics> ImageStatistics = new Dictionary<Tuple<int, bool, int>, ImageStatistics>();
 
     public ImageEntity(int[] imageData, int bitsPerPixel, int imageWidth, int imageHeight, float pixelWidth, float pixelHeight, string cameraName, CameraSensorType cameraSensorType, double exposureTime,
-      bool? hasHasReachedMaxExposureTime, string observedObject, string creator, string telescope, string filter, string observer, string utcObservationDateTime, string observationDateTime, double observationLatitude,
+      bool? hasReachedMaxExposureTime, string observedObject, string creator, string telescope, string filter, string observer, string utcObservationDateTime, string observationDateTime, double observationLatitude,
       double observationLongitude, DateTime? sunriseDateTime, DateTime? sunsetDateTime, double? gain, double? cameraTemperature, Header fitsHeader = null, double imageCentreRa = Double.NaN, double imageCentreDec = Double.NaN,
       ObservingConditionsEntity observingConditions = null, string imageMarkerString = null, ImageMaskEntity imageMaskEntity = null, Dictionary<string, string> additionalData = null)
     {
@@ -54,7 +54,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
       this.ImageObservingConditions = observingConditions;
       this.SunriseDateTime = sunriseDateTime;
       this.SunsetDateTime = sunsetDateTime;
-      this.HasReachedMaxExposureTime = hasHasReachedMaxExposureTime;
+      this.HasReachedMaxExposureTime = hasReachedMaxExposureTime;
       this.ImageMarkerString = imageMarkerString;
       this.ImageMaskEntity = imageMaskEntity;
       this.AdditionalData = additionalData;
@@ -148,11 +148,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
     public DateTime TryGetObservationUtcDateTime()
     {
-      DateTime.TryParseExact(this.UtcObservationDateTime, new[] { "s", GlobalConstants.FitsDateTimeFormat }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var observationDateTimeLocal);
-      if (observationDateTimeLocal != DateTime.MinValue) return observationDateTimeLocal;
-      DateTime.TryParseExact(this.UtcObservationDateTime, new[] { "s", "yyyy-MM-ddTHH-mm-ss.fff" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out observationDateTimeLocal);
-      if (observationDateTimeLocal == DateTime.MinValue) DateTime.TryParse(this.UtcObservationDateTime, out observationDateTimeLocal);
-      return observationDateTimeLocal;
+      DateTime.TryParseExact(this.UtcObservationDateTime, new[] { "s", GlobalConstants.FitsDateTimeFormat }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var observationDateTimeUtc);
+      if (observationDateTimeUtc != DateTime.MinValue) return observationDateTimeUtc;
+      DateTime.TryParseExact(this.UtcObservationDateTime, new[] { "s", "yyyy-MM-ddTHH-mm-ss.fff" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out observationDateTimeUtc);
+      if (observationDateTimeUtc == DateTime.MinValue) DateTime.TryParse(this.UtcObservationDateTime, out observationDateTimeUtc);
+      return observationDateTimeUtc;
     }
 
     public DateTime TryGetObservationLocalDateTime()

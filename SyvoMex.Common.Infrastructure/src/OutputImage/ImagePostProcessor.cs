@@ -404,9 +404,9 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 count += histogram[i];
             }
 
-            var mm = GetMedianAndMean(stretchedHistogram, count);
+            var medianAndMean = GetMedianAndMean(stretchedHistogram, count);
 
-            return new Tuple<double, double, int?[]>(mm.Item1, mm.Item2, newValues);
+            return new Tuple<double, double, int?[]>(medianAndMean.Item1, medianAndMean.Item2, newValues);
         }
 
         private double GetDarkClipPointFirstPeak(long[] originalHistogram, int requiredDropPercent, double? adjustment, int maxClipValuePercent)

@@ -332,11 +332,11 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 var pixels = outputImageWidth * outputImageHeight;
                 Parallel.For(0, pixels, new ParallelOptions { MaxDegreeOfParallelism = settings.MaxDegreeOfParallelism }, pixel =>
                 {
-                    var outputX = (int)Math.Truncate(((pixel / (double)internalImageWidth)));
-                    var outputY = pixel - outputX * internalImageWidth;
+                    var outputY = (int)Math.Truncate(((pixel / (double)internalImageWidth)));
+                    var outputX = pixel - outputY * internalImageWidth;
                     
-                    var bufferLocation = ((outputX + headerHeightPixel) * internalStride) + (outputY * 3);
-                    var rgbValues = GetScaledRgbValuesForPixel(outputY, outputX, image.ImageData, image.ImageWidth, image.ImageHeight, xScalingRatio,
+                    var bufferLocation = ((outputY + headerHeightPixel) * internalStride) + (outputX * 3);
+                    var rgbValues = GetScaledRgbValuesForPixel(outputX, outputY, image.ImageData, image.ImageWidth, image.ImageHeight, xScalingRatio,
                         yScalingRatio, image.BitsPerPixel, image.CameraSensorType,
                         minValue, maxValue, bayerOffsets, monoCosmeticCorrectionFactor, colorCosmeticCorrectionFactor, colorSmoothingFactor);
                     //Write values to buffer then do the rest in a Parallel.For
@@ -1268,17 +1268,17 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 var bayerOffsetX = bayerOffsets.Item1;
                 var bayerOffsetY = bayerOffsets.Item2;
 
-                var isPositionXPixelEven = nearestOriginalPixelY % 2 == 0;
-                var isPositionYPixelEven = nearestOriginalPixelX % 2 == 0;
+                var isRowEven = nearestOriginalPixelY % 2 == 0;
+                var isColumnEven = nearestOriginalPixelX % 2 == 0;
 
                 //Confirmed 23/09/17 that this logic is correct - see GetBayerOffsetFromCameraSensorType() -
                 if (bayerOffsetX == 1)
                 {
-                    isPositionYPixelEven = !isPositionYPixelEven;
+                    isColumnEven = !isColumnEven;
                 }
                 if (bayerOffsetY == 1)
                 {
-                    isPositionXPixelEven = !isPositionXPixelEven;
+                    isRowEven = !isRowEven;
                 }
                 /*
                  * Pixel locations for bayer offset
@@ -1290,36 +1290,36 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 var actualPixelLocation = (nearestOriginalPixelY * originalImageWidth) + nearestOriginalPixelX;
                 var actualPixelLocationNorthX = ((nearestOriginalPixelY - 1) * originalImageWidth) + nearestOriginalPixelX;
                 var actualPixelLocationSouthX = ((nearestOriginalPixelY + 1) * originalImageWidth) + nearestOriginalPixelX;
-                string debug = string.Empty;
+                string bayerColour = string.Empty;
                 
                 //red
-                if (isPositionYPixelEven && isPositionXPixelEven)
+                if (isColumnEven && isRowEven)
                 {
-                    debug = "R";
+                    bayerColour = "R";
                     rValue = imageData[actualPixelLocation];
                     gValue = GetValueFromSurroundingPixel(imageData[actualPixelLocation - 1], imageData[actualPixelLocationNorthX], imageData[actualPixelLocation + 1], imageData[actualPixelLocationSouthX], colorSmoothingFactor);
                     bValue = GetValueFromSurroundingPixel(imageData[actualPixelLocationNorthX - 1], imageData[actualPixelLocationSouthX - 1], imageData[actualPixelLocationNorthX + 1], imageData[actualPixelLocationSouthX + 1], colorSmoothingFactor);
                 }
                 //blue
-                if (!isPositionYPixelEven && !isPositionXPixelEven)
+                if (!isColumnEven && !isRowEven)
                 {
-                    debug = "B";
+                    bayerColour = "B";
                     bValue = imageData[actualPixelLocation];
                     gValue = GetValueFromSurroundingPixel(imageData[actualPixelLocation - 1], imageData[actualPixelLocationNorthX], imageData[actualPixelLocation + 1], imageData[actualPixelLocationSouthX], colorSmoothingFactor);
                     rValue = GetValueFromSurroundingPixel(imageData[actualPixelLocationNorthX - 1], imageData[actualPixelLocationSouthX - 1], imageData[actualPixelLocationNorthX + 1], imageData[actualPixelLocationSouthX + 1], colorSmoothingFactor);
                 }
                 //green Row1            
-                if (!isPositionYPixelEven && isPositionXPixelEven)
+                if (!isColumnEven && isRowEven)
                 {
-                    debug = "G";
+                    bayerColour = "G";
                     gValue = imageData[actualPixelLocation];
                     bValue = GetValueFromSurroundingPixel(imageData[actualPixelLocationNorthX], imageData[actualPixelLocationSouthX], colorSmoothingFactor);
                     rValue = GetValueFromSurroundingPixel(imageData[actualPixelLocation - 1], imageData[actualPixelLocation + 1], colorSmoothingFactor);
                 }
                 //green Row2
-                if (isPositionYPixelEven && !isPositionXPixelEven)
+                if (isColumnEven && !isRowEven)
                 {
-                    debug = "G";
+                    bayerColour = "G";
                     gValue = imageData[actualPixelLocation];
                     rValue = GetValueFromSurroundingPixel(imageData[actualPixelLocationNorthX], imageData[actualPixelLocationSouthX], colorSmoothingFactor);
                     bValue = GetValueFromSurroundingPixel(imageData[actualPixelLocation - 1], imageData[actualPixelLocation + 1], colorSmoothingFactor);
@@ -1366,16 +1366,16 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                     {
                         double colorFactor = (double)colorSmoothingFactor;
                         //for these smoothed colors, we check whether the color is more than the colorSmoothingFactor % above the average, in which case, it is replaced by the average.
-                        if (debug == "G" && gValue > (colorFactor * grayAverage))
+                        if (bayerColour == "G" && gValue > (colorFactor * grayAverage))
                         {
                             gValue = grayAverage;
                         }
 
-                        if (debug == "R" && rValue > (colorFactor * grayAverage))
+                        if (bayerColour == "R" && rValue > (colorFactor * grayAverage))
                         {
                             rValue = grayAverage;
                         }
-                        if (debug == "B" && bValue > (colorFactor * grayAverage))
+                        if (bayerColour == "B" && bValue > (colorFactor * grayAverage))
                         {
                             bValue = grayAverage;
                         }
@@ -1539,29 +1539,29 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 return stretchTargetDay;
             }
 
-            var minuteUTCTime = (int)imageDateTimeUtc.ToLocalTime().TimeOfDay.TotalMinutes;
+            var localMinuteOfDay = (int)imageDateTimeUtc.ToLocalTime().TimeOfDay.TotalMinutes;
 
-            var midDayStart = (int)tzSunriseSunset.Item1 + settings.StretchTargetTransitionOffsetMinutes - settings.StretchTargetTransitionPeriodMinutes / 2;
-            var midDayEnd = (int)tzSunriseSunset.Item1 + settings.StretchTargetTransitionOffsetMinutes + settings.StretchTargetTransitionPeriodMinutes / 2;
-            var midNightStart = (int)tzSunriseSunset.Item2 - settings.StretchTargetTransitionOffsetMinutes - settings.StretchTargetTransitionPeriodMinutes / 2;
-            var midNightEnd = (int)tzSunriseSunset.Item2 - settings.StretchTargetTransitionOffsetMinutes + settings.StretchTargetTransitionPeriodMinutes / 2;
+            var sunriseTransitionStart = (int)tzSunriseSunset.Item1 + settings.StretchTargetTransitionOffsetMinutes - settings.StretchTargetTransitionPeriodMinutes / 2;
+            var sunriseTransitionEnd = (int)tzSunriseSunset.Item1 + settings.StretchTargetTransitionOffsetMinutes + settings.StretchTargetTransitionPeriodMinutes / 2;
+            var sunsetTransitionStart = (int)tzSunriseSunset.Item2 - settings.StretchTargetTransitionOffsetMinutes - settings.StretchTargetTransitionPeriodMinutes / 2;
+            var sunsetTransitionEnd = (int)tzSunriseSunset.Item2 - settings.StretchTargetTransitionOffsetMinutes + settings.StretchTargetTransitionPeriodMinutes / 2;
             
             //If Night just return nighttime
-            if (minuteUTCTime <= midDayStart || minuteUTCTime >= midNightEnd)
+            if (localMinuteOfDay <= sunriseTransitionStart || localMinuteOfDay >= sunsetTransitionEnd)
             {
                 return stretchTargetNight;
             }
             
             //if starting phase morning return mixture of the two
-            if (minuteUTCTime > midDayStart && minuteUTCTime < midDayEnd)
+            if (localMinuteOfDay > sunriseTransitionStart && localMinuteOfDay < sunriseTransitionEnd)
             {
-                return GetInterpolatedValue(midDayStart, stretchTargetNight, midDayEnd, stretchTargetDay, minuteUTCTime);
+                return GetInterpolatedValue(sunriseTransitionStart, stretchTargetNight, sunriseTransitionEnd, stretchTargetDay, localMinuteOfDay);
             }
             
             //if ending phase return mixture of the two
-            if (minuteUTCTime > midNightStart && minuteUTCTime < midNightEnd)
+            if (localMinuteOfDay > sunsetTransitionStart && localMinuteOfDay < sunsetTransitionEnd)
             {
-                return GetInterpolatedValue(midNightStart, stretchTargetDay, midNightEnd, stretchTargetNight, minuteUTCTime);
+                return GetInterpolatedValue(sunsetTransitionStart, stretchTargetDay, sunsetTransitionEnd, stretchTargetNight, localMinuteOfDay);
             }
             
             //if its still day return day
