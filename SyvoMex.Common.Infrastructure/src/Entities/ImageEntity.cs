@@ -176,7 +176,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
     public async Task<int[]> GetHistogram(int bitResolution, bool useImageMask, int pixelSaturationCutoffPercent = 100)
     {
-      var resultTask = Task.Run(async () =>
+      return await Task.Run(async () =>
       {
         var dictionaryKey = new Tuple<int, bool>(bitResolution, useImageMask && this.HasImageMask);
         var statisticsKey = new Tuple<int, bool, int>(bitResolution, useImageMask && this.HasImageMask, pixelSaturationCutoffPercent);
@@ -252,7 +252,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
           return histogramBuilder;
         }
       });
-      return await resultTask;
     }
 
     public async Task<ImageStatistics> GetImageStatistics(int bitResolution, bool useImageMask, int pixelSaturationCutoffPercent = 100)
@@ -270,7 +269,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
     {
       if (this.imageDataTwoDimensional != null) return this.imageDataTwoDimensional;
 
-      var resultTask = Task.Run(() =>
+      return await Task.Run(() =>
       {
         var tempTwoDimensionalArray = new int[this.ImageWidth, this.ImageHeight];
         var counter = 0;
@@ -286,13 +285,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
         this.imageDataTwoDimensional = tempTwoDimensionalArray;
         return tempTwoDimensionalArray;
       });
-
-      return await resultTask;
     }
 
     private async Task<double> GetNormalisedMedian(int[] histogram, int bitResolution, int histogramSum)
     {
-      var resultTask = Task.Run(() =>
+      return await Task.Run(() =>
       {
         var histogramSize = (int)Math.Pow(2, bitResolution);
         var medianIndex = histogramSum / 2.0;
@@ -307,13 +304,11 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
         return 1.0;
       });
-
-      return await resultTask;
     }
 
     public async Task<Tuple<double, double>> CalculateStandardDeviationAndMean()
     {
-      var resultTask = Task.Run(() =>
+      return await Task.Run(() =>
       {
         var numberOfPixels = this.ImageWidth * this.ImageHeight;
         double sum = 0;
@@ -328,8 +323,6 @@ namespace SyvoMex.Common.Infrastructure.Entities
 
         return new Tuple<double, double>(Math.Sqrt(sumVarianceSquared / numberOfPixels), mean);
       });
-
-      return await resultTask;
     }
 
     private bool IsInsideAutoExposureCalculationCircle(Point pointToCheck, Point centrePoint, int radius)

@@ -6,8 +6,7 @@ namespace SyvoMex.Common.Infrastructure.PropertyGridCustomEditors
     {
        internal static string GetObservingConditionsSourceStringFromAscomChooser(string existingSourceString)
         {
-            string sourceString = ObservingConditions.Choose(existingSourceString);
-            return sourceString;
+            return ObservingConditions.Choose(existingSourceString);
         }
     }
 }
