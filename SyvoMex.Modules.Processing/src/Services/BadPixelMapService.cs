@@ -14,6 +14,7 @@ using SyvoMex.Common.Infrastructure.Interfaces;
 using SyvoMex.Common.Infrastructure.OutputImage;
 using Prism.Events;
 using SyvoMex.Common.Localization;
+using SyvoMex.Modules.Processing.ImageProcesses;
 
 namespace SyvoMex.Modules.Processing.Services
 {
@@ -134,13 +135,13 @@ namespace SyvoMex.Modules.Processing.Services
             {
                 await Task.Run(() =>
                 {
-                    var bpMinusSigma = _standardDeviation * coldPixelThresholdSigma;
-                    var dpMinusSigma = _standardDeviation * hotPixelThresholdSigma;
-                    _coldPixel = _brightPixel.Where(bp => bp.Deviation > dpMinusSigma)
+                    var coldPixelThreshold = _standardDeviation * coldPixelThresholdSigma;
+                    var hotPixelThreshold = _standardDeviation * hotPixelThresholdSigma;
+                    _hotPixel = _brightPixel.Where(bp => bp.Deviation > hotPixelThreshold)
                         .Select(bp => new KeyValuePairSerializable<int, int>(bp.X, bp.Y)).ToList();
-                    _hotPixel = _darkPixel.Where(bp => bp.Deviation > bpMinusSigma)
+                    _coldPixel = _darkPixel.Where(bp => bp.Deviation > coldPixelThreshold)
                         .Select(bp => new KeyValuePairSerializable<int, int>(bp.X, bp.Y)).ToList();
-                    BadPixelMapInUse = new BadPixelMap(_coldPixel, _hotPixel);
+                    BadPixelMapInUse = new BadPixelMap(_hotPixel, _coldPixel);
                 });
             }
         }
@@ -227,7 +228,7 @@ namespace SyvoMex.Modules.Processing.Services
 
         public async Task<ImageEntity> ApplyBadPixelMap(ImageEntity imageToProcess, bool useMultiCoreProcessing, int maxDegreeOfParallelism)
         {
-            SortedList<int, int> processingSequence = new SortedList<int, int> { { 1, 19 } };
+            SortedList<int, int> processingSequence = new SortedList<int, int> { { 1, ApplyBadPixelMapRepair.Id } };
             List<ImageProcessingParameterEntry> imageParameters = new List<ImageProcessingParameterEntry>
             {
                 new ImageProcessingParameterEntry(1, ImageProcessingParameters.BadPixelMap.Id, _badPixelMap)
