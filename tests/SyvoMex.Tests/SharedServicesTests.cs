@@ -376,7 +376,7 @@ namespace SyvoMex.Tests
             Set("eventAggregator", new EventAggregator());
             Set("observingConditionsService", new FixedObservingConditions(conditions));
             Set("currentTriggerActionExtractedValues", extractedValues);
-            Set("oFileSointLock", new object());
+            Set("lastOpenImageFileLock", new object());
             return service;
         }
 

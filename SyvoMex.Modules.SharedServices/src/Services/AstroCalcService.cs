@@ -568,16 +568,16 @@ namespace SyvoMex.Modules.SharedServices.Services
             double julianCenturiesSinceJ2000 = (utcDateTime.ToOADate() + 2415018.5 - 2451545) / 36525;
 
             // Earth orbit information
-            var sunDataRow = this.planetInfoDataset.Object.First(s => s.Name == "Earth");
+            var earthDataRow = this.planetInfoDataset.Object.First(s => s.Name == "Earth");
             // First throws InvalidOperationException when no row is named "Earth"; with zero
             // adjustments, Earth's position comes back heliocentric.
-            var sunLocation =
-                this.CalculatePosition(julianCenturiesSinceJ2000, sunDataRow, 0, 0, 0);
+            var earthLocation =
+                this.CalculatePosition(julianCenturiesSinceJ2000, earthDataRow, 0, 0, 0);
 
             // The sun is seen from the earth in the opposite direction
-            var sunX = -sunLocation.HeliocentricX;
-            var sunY = -sunLocation.HeliocentricY;
-            var sunZ = -sunLocation.HeliocentricZ;
+            var sunX = -earthLocation.HeliocentricX;
+            var sunY = -earthLocation.HeliocentricY;
+            var sunZ = -earthLocation.HeliocentricZ;
             // The Sun's vector is minus Earth's heliocentric vector; its RA is the atan2 angle
             // shifted into 0..360, and its declination is atan2 of z over the horizontal length.
             var sunRaDegrees = Math.Atan2(sunY, sunX) * 180 / Math.PI;
@@ -607,9 +607,9 @@ namespace SyvoMex.Modules.SharedServices.Services
                         this.CalculatePosition(
                             julianCenturiesSinceJ2000,
                             planet,
-                            sunLocation.HeliocentricX,
-                            sunLocation.HeliocentricY,
-                            sunLocation.HeliocentricZ));
+                            earthLocation.HeliocentricX,
+                            earthLocation.HeliocentricY,
+                            earthLocation.HeliocentricZ));
                 }
             }
 

@@ -55,8 +55,8 @@ namespace SyvoMex.Modules.SharedServices.Services
         private void HandleExceptionUsingPolicy(Exception exception, ExceptionHandlingPolicy exceptionHandlingPolicy, Window callingWindow)
         {
             var shutdownApplicationAfterHandlingException = false;
-            var repeatPreviousAppState = false;
-            var logExceptionToFile = false;
+            var notifyOnly = false;
+            var logOnly = false;
             var rethrowException = false;
 
             switch (exceptionHandlingPolicy)
@@ -64,10 +64,10 @@ namespace SyvoMex.Modules.SharedServices.Services
                 case ExceptionHandlingPolicy.RecoverOnly:
                     return;
                 case ExceptionHandlingPolicy.LogRecover:
-                    logExceptionToFile = true;
+                    logOnly = true;
                     break;
                 case ExceptionHandlingPolicy.NotifyRecover:
-                    repeatPreviousAppState = true;
+                    notifyOnly = true;
                     break;
                 case ExceptionHandlingPolicy.LogNotifyShutdown:
                     shutdownApplicationAfterHandlingException = true;
@@ -78,12 +78,12 @@ namespace SyvoMex.Modules.SharedServices.Services
             }
 
             ///Display the error message if the policy indicates so.
-            if (!logExceptionToFile)
+            if (!logOnly)
                 DisplayErrorMessage(exception, callingWindow);
 
             ///Log the exception to file unless the policy indicates otherwise.
-            if (!repeatPreviousAppState)
-                LogExceptionToFile(exception, logExceptionToFile, shutdownApplicationAfterHandlingException);
+            if (!notifyOnly)
+                LogExceptionToFile(exception, logOnly, shutdownApplicationAfterHandlingException);
 
             ///Shutdown the application if the policy indicates so.
             if (shutdownApplicationAfterHandlingException)

@@ -26,7 +26,7 @@ namespace SyvoMex.Modules.SharedServices.Services
     {
         #region Private Members
         // Object Lock
-        private readonly object oFileSointLock = new object();
+        private readonly object lastOpenImageFileLock = new object();
 
         //The event aggregator for global events
         private readonly IEventAggregator eventAggregator;
@@ -170,7 +170,7 @@ namespace SyvoMex.Modules.SharedServices.Services
         /// <param name="newLastOpenImageFile">An object containing the current image taken.</param>
         internal void ActionForOpenImageFile(ImageEntity newLastOpenImageFile)
         {
-            lock (oFileSointLock)
+            lock (lastOpenImageFileLock)
             {
                 LastOpenImageFile = newLastOpenImageFile; 
             }
@@ -213,10 +213,10 @@ namespace SyvoMex.Modules.SharedServices.Services
             currentTriggerActionExtractedValues.Clear();
 
             // First evaluate all triggers that extract values from files
-            foreach (var lCurrentTime in lTriggers.Where(x => (x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"regex:") || (x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"readfile:")))
+            foreach (var trigger in lTriggers.Where(x => (x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(RegexExtractionHandlerIndicatorString) || (x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(FileReadExtractionHandlerIdicatorString)))
                 try
                 {
-                    EvaluateTriggerCondition(lCurrentTime);
+                    EvaluateTriggerCondition(trigger);
                 }
                 catch (Exception e)
                 {
@@ -226,10 +226,10 @@ namespace SyvoMex.Modules.SharedServices.Services
                 }
 
             // Then evaluate all other triggers
-            foreach (var lCurrentTime in lTriggers.Where(x => !(x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"regex:") && !(x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(@"readfile:")))
+            foreach (var trigger in lTriggers.Where(x => !(x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(RegexExtractionHandlerIndicatorString) && !(x.TriggerActionFileName ?? string.Empty).ToLower().StartsWith(FileReadExtractionHandlerIdicatorString)))
                 try
                 {
-                    EvaluateTriggerCondition(lCurrentTime);
+                    EvaluateTriggerCondition(trigger);
                 }
                 catch (Exception e)
                 {
