@@ -116,7 +116,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
                 int maxLines = (int)imageProcessEntity.GetInputParameterById(ImageProcessingParameters.HoughTransformMaximumLines.Id);
 
-                int[,] inputImageArray = (int[,])await imageProcessEntity.OriginalImageEntity.GetImageDataTwoDimensional();
+                int[,] inputImageArray = await imageProcessEntity.OriginalImageEntity.GetImageDataTwoDimensional();
 
                 return HoughLinesAccumulate(inputImageArray, accumulatorMinimum, maxLines, imageProcessEntity.OriginalImageEntity.ImageWidth, imageProcessEntity.OriginalImageEntity.ImageHeight);
             });

@@ -59,7 +59,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
             int bitDepth = (int)Math.Pow(2, imageEntity.BitsPerPixel) - 1;
 
             double midPointCoefficient = 2 * histogramStretchMidPoint - 1;
-            double midPointCoefficientAlternative = histogramStretchMidPoint - 1; ;
+            double midPointCoefficientAlternative = histogramStretchMidPoint - 1;
             // Null marks a value not yet computed; a pixel value above the maximum would index
             // past the end of the table.
             int?[] valuesTransformationTable = new int?[bitDepth + 1];
@@ -101,7 +101,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
             int bitDepth = (int)Math.Pow(2, imageEntity.BitsPerPixel) - 1;
 
             double midPointCoefficient = 2 * histogramStretchMidPoint - 1;
-            double midPointCoefficientAlternative = histogramStretchMidPoint - 1; ;
+            double midPointCoefficientAlternative = histogramStretchMidPoint - 1;
             // Every possible value is precomputed so that the parallel loop below only reads this
             // table.
             int[] valuesTransformationTable = new int[bitDepth + 1];

@@ -1755,7 +1755,7 @@ namespace SyvoMex.Modules.SharedServices.Services
       }
 
       if ((settings.KeepOriginalFiles) ||
-          ((settings.CameraTypeInUse == CameraType.RawFileReader) && ((bool)settings.RawFileReaderCameraArchiveOriginal)))
+          ((settings.CameraTypeInUse == CameraType.RawFileReader) && settings.RawFileReaderCameraArchiveOriginal))
       {
         try
         {
