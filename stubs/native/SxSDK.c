@@ -1,6 +1,6 @@
 /*
  * Device stand-in for the Starlight Xpress camera SDK library (SxSDK): one simulated monochrome
- * camera with a cooler behind the functions ZenraRio (part 006) declares, so ZenraRio and the
+ * camera with a cooler behind the functions ZenraRio declares, so ZenraRio and the
  * program's SX camera code run without the hardware. sxExposePixels waits the exposure time; the
  * pixels read back are the synthetic sky of synthetic.h scaled by the exposure time (SX cameras have
  * no gain). Temperatures are passed as (degrees C + 273) * 10, as ZenraRio expects.

@@ -16,7 +16,7 @@ using Xunit;
 namespace SyvoMex.Tests
 {
     /// <summary>
-    /// Part 004: the image processes on small synthetic images, a chain, bad-pixel maps, star trails
+    /// SyvoMex.Modules.Processing: the image processes on small synthetic images, a chain, bad-pixel maps, star trails
     /// and video (ffmpeg), each through ImageProcessingService.
     /// StarRemove and LineCrawler use System.Windows.Point (WPF), and BadPixelMapService implements
     /// an interface naming ImageSource (WPF), so those cannot run here. Of folder processing

@@ -22,7 +22,7 @@ using Xunit;
 namespace SyvoMex.Tests
 {
     /// <summary>
-    /// The shared services (part 005) that run without WPF and SettingsEntity: FITS files, FTP upload,
+    /// The shared services (SyvoMex.Modules.SharedServices) that run without WPF and SettingsEntity: FITS files, FTP upload,
     /// OpenWeatherMap, sun/moon/planet positions and trigger evaluation.
     /// </summary>
     public class SharedServicesTests : IDisposable

@@ -12,7 +12,7 @@ using Xunit;
 namespace SyvoMex.Tests
 {
     /// <summary>
-    /// The rules carried by the shared types of part 002 that other parts rest on: the FITS keyword map
+    /// The rules carried by the shared types of SyvoMex.Common.Infrastructure that the other projects rest on: the FITS keyword map
     /// of the observing conditions, the weather view's value list, the duplicate-key sort of the folder
     /// management, the strongest-first order of Hough lines, the file-name time stamps and the FTP data
     /// that the settings export removes.
