@@ -287,14 +287,13 @@ namespace ZenraRio
                 int hw = 0;
                 int j = 0;
                 ushort model = SxSDKAccess.sxGetCameraModel(exposureInfo.camHandle);
-                UInt16 xadd = (UInt16)1;
-                UInt16 width = (UInt16)(exposureInfo.imageWidth * xadd);
-                UInt16 height = (UInt16)(exposureInfo.imageHeight / xadd);
-                UInt16 xoffset = (UInt16)(exposureInfo.xOffset * xadd);
-                UInt16 yoffset = (UInt16)(exposureInfo.yOffset / xadd);
+                UInt16 width = exposureInfo.imageWidth;
+                UInt16 height = exposureInfo.imageHeight;
+                UInt16 xoffset = exposureInfo.xOffset;
+                UInt16 yoffset = exposureInfo.yOffset;
                 hw = width / 2;
 
-                res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, (UInt16)SxSDKAccess.CCD_WIPE_ALL, (UInt16)(exposureInfo.useGuider ? 1 : 0));
+                res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, SxSDKAccess.CCD_WIPE_ALL, (UInt16)(exposureInfo.useGuider ? 1 : 0));
                 if (!exposureInfo.useGated)
                     res = SxSDKAccess.sxExposePixels(exposureInfo.camHandle, exposureInfo.flags, (UInt16)(exposureInfo.useGuider ? 1 : 0), xoffset, yoffset,
                            width, height, exposureInfo.xBin, exposureInfo.yBin, exposureInfo.exposureTime);
@@ -354,14 +353,13 @@ namespace ZenraRio
                 int hw = 0;
                 int j = 0;
                 ushort model = SxSDKAccess.sxGetCameraModel(exposureInfo.camHandle);
-                UInt16 xadd = (UInt16)1;
-                UInt16 width = (UInt16)(exposureInfo.imageWidth * xadd);
-                UInt16 height = (UInt16)(exposureInfo.imageHeight / xadd);
-                UInt16 xoffset = (UInt16)(exposureInfo.xOffset * xadd);
-                UInt16 yoffset = (UInt16)(exposureInfo.yOffset / xadd);
+                UInt16 width = exposureInfo.imageWidth;
+                UInt16 height = exposureInfo.imageHeight;
+                UInt16 xoffset = exposureInfo.xOffset;
+                UInt16 yoffset = exposureInfo.yOffset;
                 hw = width / 2;
 
-                res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, (UInt16)SxSDKAccess.CCD_FLAGS_NOWIPE_FRAME, (UInt16)(exposureInfo.useGuider ? 1 : 0));
+                res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, SxSDKAccess.CCD_FLAGS_NOWIPE_FRAME, (UInt16)(exposureInfo.useGuider ? 1 : 0));
                 res = SxSDKAccess.sxLatchPixels(exposureInfo.camHandle, exposureInfo.flags, (UInt16)(exposureInfo.useGuider ? 1 : 0), xoffset, yoffset,
                            width, height, exposureInfo.xBin, exposureInfo.yBin);
 
@@ -408,7 +406,7 @@ namespace ZenraRio
 
             try
             {
-                res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, (UInt16)SxSDKAccess.CCD_WIPE_ALL, (UInt16)(exposureInfo.useGuider ? 1 : 0));
+                res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, SxSDKAccess.CCD_WIPE_ALL, (UInt16)(exposureInfo.useGuider ? 1 : 0));
                 sxUtilities.setTimer(exposureInfo.camHandle, exposureInfo.exposureTime);
                 if (waitForExposureCompleted)
                     while (SxSDKAccess.sxGetTimer(exposureInfo.camHandle) != 0) { };
@@ -488,15 +486,15 @@ namespace ZenraRio
             Byte coolerON = 0;
             if (coolerInfo.coolerON)
                 coolerON = 1;
-            int sismp = Marshal.SizeOf(statusTemp);
-            IntPtr tmppnt = Marshal.AllocHGlobal(sismp);
-            int sisbp = Marshal.SizeOf(coolerON);
-            IntPtr bytepnt = Marshal.AllocHGlobal(sisbp);
+            int temperatureSize = Marshal.SizeOf(statusTemp);
+            IntPtr temperaturePointer = Marshal.AllocHGlobal(temperatureSize);
+            int statusSize = Marshal.SizeOf(coolerON);
+            IntPtr statusPointer = Marshal.AllocHGlobal(statusSize);
             try
             {
-                coolerInfo.result = SxSDKAccess.sxSetCooler(coolerInfo.camHandle, coolerON, setTemp, bytepnt, tmppnt);
-                statusTemp = Marshal.ReadInt16(tmppnt);
-                coolerON = Marshal.ReadByte(bytepnt, 0);
+                coolerInfo.result = SxSDKAccess.sxSetCooler(coolerInfo.camHandle, coolerON, setTemp, statusPointer, temperaturePointer);
+                statusTemp = Marshal.ReadInt16(temperaturePointer);
+                coolerON = Marshal.ReadByte(statusPointer, 0);
                 if (coolerON > 0)
                     coolerInfo.coolerState = true;
                 else
@@ -505,8 +503,8 @@ namespace ZenraRio
             }
             finally
             {
-                Marshal.FreeHGlobal(tmppnt);
-                Marshal.FreeHGlobal(bytepnt);
+                Marshal.FreeHGlobal(temperaturePointer);
+                Marshal.FreeHGlobal(statusPointer);
             }
             return coolerInfo;
         }
@@ -517,20 +515,20 @@ namespace ZenraRio
             Byte coolerState = 0;
             Single currentTemperature = 100;
             int result;
-            int sismp = Marshal.SizeOf(statusTemp);
-            IntPtr tmppnt = Marshal.AllocHGlobal(sismp);
-            int sisbp = Marshal.SizeOf(coolerState);
-            IntPtr bytepnt = Marshal.AllocHGlobal(sisbp);
+            int temperatureSize = Marshal.SizeOf(statusTemp);
+            IntPtr temperaturePointer = Marshal.AllocHGlobal(temperatureSize);
+            int statusSize = Marshal.SizeOf(coolerState);
+            IntPtr statusPointer = Marshal.AllocHGlobal(statusSize);
             try
             {
-                result = SxSDKAccess.sxGetCoolerTemp(camHandle, bytepnt, tmppnt);
-                statusTemp = Marshal.ReadInt16(tmppnt);
+                result = SxSDKAccess.sxGetCoolerTemp(camHandle, statusPointer, temperaturePointer);
+                statusTemp = Marshal.ReadInt16(temperaturePointer);
                 currentTemperature = (Single)((statusTemp - 2730) / 10.0);
             }
             finally
             {
-                Marshal.FreeHGlobal(tmppnt);
-                Marshal.FreeHGlobal(bytepnt);
+                Marshal.FreeHGlobal(temperaturePointer);
+                Marshal.FreeHGlobal(statusPointer);
             }
             return currentTemperature;
         }
