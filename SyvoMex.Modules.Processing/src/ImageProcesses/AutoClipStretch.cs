@@ -118,10 +118,10 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
             // A null from TargetBrightness stays null after the addition, because lifted double?
             // arithmetic propagates null.
-            double? whitepointDouble = TargetBrightness(histogram, 5) + blackPointAdjustment;
+            double? adjustedBlackPoint = TargetBrightness(histogram, 5) + blackPointAdjustment;
             // May return a null value if overexposed and rejected. Display unadjusted image if this is the case
 
-            double? blackpointDouble = whitepointDouble;
+            double? blackpointDouble = adjustedBlackPoint;
 
             if (blackpointDouble == null)
             {

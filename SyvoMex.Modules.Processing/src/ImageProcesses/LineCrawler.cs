@@ -265,7 +265,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
         private void FollowLine(int line_x, int line_y, int dx, int dy, List<MeteorCandidateEntity> candidateList)
         {
-            var foundLine = this.FollowLinePart2(line_x, line_y, dx, dy);
+            var foundLine = this.TraceLine(line_x, line_y, dx, dy);
 
             if (foundLine.Count > 0)
             {
@@ -321,7 +321,7 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
             }
         }
 
-        private List<Tuple<Point, int>> FollowLinePart2(int line_x, int line_y, int dx, int dy)
+        private List<Tuple<Point, int>> TraceLine(int line_x, int line_y, int dx, int dy)
         {
             int x = line_x;
             int y = line_y;
