@@ -7,6 +7,7 @@
  * Each value comes from GetCorrectedPixelValue.
  */
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using SyvoMex.Common.External;
 using SyvoMex.Common.Infrastructure;
@@ -81,32 +82,27 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
 
         private void RepairPixelsParallel(int[] imageData, BadPixelMap badPixelMap, int imageWidth, int imageHeight, CameraSensorType cameraSensorType, int maxDegreeOfParallelism)
         {
-            // Parallel.For returns only when every hot pixel is done, so the cold pass below
+            // The hot pass returns only when every hot pixel is written back, so the cold pass
             // always starts afterwards.
-            int[] hotValues = new int[badPixelMap.HotPixel.Count];
-            Parallel.For(0, badPixelMap.HotPixel.Count, new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism }, i =>
-            {
-                KeyValuePairSerializable<int, int> hotPixel = badPixelMap.HotPixel[i];
-                hotValues[i] = GetCorrectedPixelValue(hotPixel.Key, hotPixel.Value, imageData, imageWidth, imageHeight, cameraSensorType);
-            });
-            for (int i = 0; i < hotValues.Length; i++)
-            {
-                KeyValuePairSerializable<int, int> hotPixel = badPixelMap.HotPixel[i];
-                int index = hotPixel.Value * imageWidth + hotPixel.Key;
-                imageData[index] = hotValues[i];
-            }
+            RepairPixelListParallel(badPixelMap.HotPixel, imageData, imageWidth, imageHeight, cameraSensorType, maxDegreeOfParallelism);
+            RepairPixelListParallel(badPixelMap.ColdPixel, imageData, imageWidth, imageHeight, cameraSensorType, maxDegreeOfParallelism);
+        }
 
-            int[] coldValues = new int[badPixelMap.ColdPixel.Count];
-            Parallel.For(0, badPixelMap.ColdPixel.Count, new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism }, i =>
+        /// <summary>
+        /// Every corrected value is computed from the image as it stands before this pass and only
+        /// then written back, so a neighbour that is itself in the list is read unrepaired by all
+        /// threads alike.
+        /// </summary>
+        private void RepairPixelListParallel(List<KeyValuePairSerializable<int, int>> pixels, int[] imageData, int imageWidth, int imageHeight, CameraSensorType cameraSensorType, int maxDegreeOfParallelism)
+        {
+            int[] correctedValues = new int[pixels.Count];
+            Parallel.For(0, pixels.Count, new ParallelOptions { MaxDegreeOfParallelism = maxDegreeOfParallelism }, i =>
             {
-                KeyValuePairSerializable<int, int> coldPixel = badPixelMap.ColdPixel[i];
-                coldValues[i] = GetCorrectedPixelValue(coldPixel.Key, coldPixel.Value, imageData, imageWidth, imageHeight, cameraSensorType);
+                correctedValues[i] = GetCorrectedPixelValue(pixels[i].Key, pixels[i].Value, imageData, imageWidth, imageHeight, cameraSensorType);
             });
-            for (int i = 0; i < coldValues.Length; i++)
+            for (int i = 0; i < correctedValues.Length; i++)
             {
-                KeyValuePairSerializable<int, int> coldPixel = badPixelMap.ColdPixel[i];
-                int index = coldPixel.Value * imageWidth + coldPixel.Key;
-                imageData[index] = coldValues[i];
+                imageData[pixels[i].Value * imageWidth + pixels[i].Key] = correctedValues[i];
             }
         }
 
