@@ -131,10 +131,15 @@ namespace SyvoMex
         /// <param name="e"></param>
         void HandleDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
-            // Every unhandled UI-thread exception is passed to the resolved service with the
-            // NotifyRecover policy and tagged as General origin.
+            // Before the bootstrapper has run there is no service locator, so the exception stays
+            // unhandled and ends the program with its own message.
+            if (loggingService == null) return;
+
+            // Every later unhandled UI-thread exception is passed to the resolved service with the
+            // NotifyRecover policy and tagged as General origin, and the program goes on.
             ServiceLocator.Current.TryResolve<IExceptionHandlingService>().HandleException(e.Exception,
             ExceptionHandlingPolicy.NotifyRecover, MessageOrigin.General, null);
+            e.Handled = true;
         }
 
         private bool SetSettingsFileNameIfValid(string fileNameToCheck, string origin)

@@ -291,7 +291,7 @@ namespace ZenraRio
                 UInt16 height = exposureInfo.imageHeight;
                 UInt16 xoffset = exposureInfo.xOffset;
                 UInt16 yoffset = exposureInfo.yOffset;
-                hw = width / 2;
+                hw = width / exposureInfo.xBin / 2;
 
                 res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, SxSDKAccess.CCD_WIPE_ALL, (UInt16)(exposureInfo.useGuider ? 1 : 0));
                 if (!exposureInfo.useGated)
@@ -314,9 +314,9 @@ namespace ZenraRio
                     UInt16[] expPixels = new UInt16[numberOfPixels];
                     for (j = 0; j < numberOfPixels; j++)
                         expPixels[j] = pixelBuffer[j];
-                    for (y = 0; y < height; y++)
+                    for (y = 0; y < height / exposureInfo.yBin; y++)
                     {
-                        k = y * width;
+                        k = y * (width / exposureInfo.xBin);
                         m = k;
                         for (w = 0; w < hw; w++)
                         {
@@ -357,7 +357,7 @@ namespace ZenraRio
                 UInt16 height = exposureInfo.imageHeight;
                 UInt16 xoffset = exposureInfo.xOffset;
                 UInt16 yoffset = exposureInfo.yOffset;
-                hw = width / 2;
+                hw = width / exposureInfo.xBin / 2;
 
                 res = SxSDKAccess.sxClearPixels(exposureInfo.camHandle, SxSDKAccess.CCD_FLAGS_NOWIPE_FRAME, (UInt16)(exposureInfo.useGuider ? 1 : 0));
                 res = SxSDKAccess.sxLatchPixels(exposureInfo.camHandle, exposureInfo.flags, (UInt16)(exposureInfo.useGuider ? 1 : 0), xoffset, yoffset,
@@ -376,9 +376,9 @@ namespace ZenraRio
                     UInt16[] expPixels = new UInt16[numberOfPixels];
                     for (j = 0; j < numberOfPixels; j++)
                         expPixels[j] = pixelBuffer[j];
-                    for (y = 0; y < height; y++)
+                    for (y = 0; y < height / exposureInfo.yBin; y++)
                     {
-                        k = y * width;
+                        k = y * (width / exposureInfo.xBin);
                         m = k;
                         for (w = 0; w < hw; w++)
                         {

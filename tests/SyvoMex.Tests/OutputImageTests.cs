@@ -157,6 +157,10 @@ namespace SyvoMex.Tests
             Assert.Equal(1, statistics.NormalisedMax, 6);
             Assert.Equal((10 + 20 + 30 + 40 + 4 * 255) / 8d / 255, statistics.NormalisedMean, 4);
             Assert.Equal(50, statistics.PixelSaturationLevelPercent, 6);
+
+            // the mean of a multi-megapixel image keeps its precision
+            var large = await Image(Enumerable.Repeat(201, 2000 * 2000).ToArray(), 2000, 2000).GetImageStatistics(8, false);
+            Assert.Equal(201 / 255d, large.NormalisedMean, 4);
         }
 
         [Fact]

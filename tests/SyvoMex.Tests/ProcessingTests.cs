@@ -180,6 +180,11 @@ namespace SyvoMex.Tests
             var output = result.ProcessedImageEntity.ImageData;
             Assert.True(output[16 * 32 + 16] > 50);
             Assert.Equal(0, output[2 * 32 + 2]);
+
+            // bright coefficients of several amplified layers at one pixel stay within the bit depth
+            var amplified = await Run(Wavelet.Id, Image(Filled(32, 32, (x, y) => x == 16 && y == 16 ? 255 : 0), 32, 32), null,
+                (ImageProcessingParameters.WaveletLevelMultiplicators, new[] { 3.0, 3.0 }), (ImageProcessingParameters.WaveletLevelThresholdSigmaMultiple, 1));
+            Assert.Equal(255, amplified.ProcessedImageEntity.ImageData.Max());
         }
 
         [Fact]

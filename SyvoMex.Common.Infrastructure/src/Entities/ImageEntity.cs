@@ -187,7 +187,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         var histogramResolution = (int)Math.Pow(2, bitResolution);
         var minImageValue = Int32.MaxValue;
         var maxImageValue = 0;
-        float totalValue = 0;
+        double totalValue = 0;
         var histogramBuilder = new int[histogramResolution];
         var bitDifference = this.BitsPerPixel - bitResolution;
         var numberOfPixelsInActiveArea = 0;

@@ -48,7 +48,7 @@ namespace SyvoMex.Common.Infrastructure.Entities
         private int rawFileReaderCameraBitDepth = 14;
         #endregion
         private IndigoServerConnectionEntity indigoServerConnectionOverrideEntity = new IndigoServerConnectionEntity();
-        private int indigoServerConnectionTimeoutSeconds = 10000;
+        private int indigoServerConnectionTimeoutSeconds = 10;
 
         #region QHY Camera Settings
         private int qhyCameraGain = 1;

@@ -512,7 +512,7 @@ namespace SyvoMex.Common.Infrastructure.OutputImage
                 int newI = (int)((i - (blackPointCutOff * adjustmentForMaxPixelValue)) * factor);
                 newI = newI > adjustmentForMaxPixelValue ? adjustmentForMaxPixelValue : newI;
                 newI = newI < 0 ? 0 : newI;
-                newHistogram[newI] = histogram[i];
+                newHistogram[newI] += histogram[i];
             }
             return newHistogram;
         }

@@ -155,11 +155,10 @@ namespace SyvoMex.Modules.Processing.ImageProcesses
                         // a value of 40 becomes 0 and 41 is kept.
                         imageDatum = imageDatum < threshold ? 0 : imageDatum;
                         // Scaled values are truncated and capped per layer, e.g. 8 bits, 200 × 1.5
-                        // = 300 → 255. Only each layer's share is capped; the running sum across
-                        // layers is stored without a cap.
+                        // = 300 → 255, and the running sum across layers is capped the same way.
                         var additionalImageData = (int)(imageDatum * LevelMultiplicator[layer]);
                         additionalImageData = additionalImageData > maxImageData ? maxImageData : additionalImageData;
-                        convertedImageData[i] += additionalImageData;
+                        convertedImageData[i] = Math.Min(convertedImageData[i] + additionalImageData, maxImageData);
 
                     }
                 }

@@ -61,6 +61,10 @@ namespace SyvoMex.Modules.SharedServices.Services
         private int mNumOfContinousTaskFailures;
         private bool mObservingConditionsUpdateRunning;
         /// <summary>
+        /// The latest update, awaited before a Stopped status disconnects the sources.
+        /// </summary>
+        private Task mObservingConditionsUpdate = Task.CompletedTask;
+        /// <summary>
         /// Keeps the critical log message to one per failure streak.
         /// </summary>
         private bool mObservingConditionsUpdateOverdueNotificationIssued;
@@ -101,8 +105,9 @@ namespace SyvoMex.Modules.SharedServices.Services
 
         /// <summary>
         /// A non-Stopped status starts polling once: the first update runs immediately on the thread
-        /// pool and the timer is armed for the next one. A Stopped status stops the timer and
-        /// disconnects. None and Ftp sources never start polling.
+        /// pool and the timer is armed for the next one when it has ended. A Stopped status stops
+        /// the timer, waits for a running update and disconnects. None and Ftp sources never start
+        /// polling.
         /// </summary>
         private async void OnOperationStatusChanged(OperationStatus operationStatus)
         {
@@ -112,9 +117,6 @@ namespace SyvoMex.Modules.SharedServices.Services
             {
                 mObservingConditionsUpdateRunning = true;
                 Task.Run(new Action(DoBackgroundWork));
-                // One-shot arming: with 30 seconds configured the tick comes 30000 ms later, and
-                // the tick handler re-arms itself after each update.
-                mUpdateTimer.Change(mObservingConditionsUpdateFrequencyMillis, -1);
             }
 
             if ((operationStatus == OperationStatus.Stopped) && mObservingConditionsUpdateRunning)
@@ -123,6 +125,7 @@ namespace SyvoMex.Modules.SharedServices.Services
                 // arrives.
                 mUpdateTimer.Change(-1, -1);
                 mObservingConditionsUpdateRunning = false;
+                await mObservingConditionsUpdate;
                 await Disconnect(false);
             }
         }
@@ -169,20 +172,22 @@ namespace SyvoMex.Modules.SharedServices.Services
 
         /// <summary>
         /// Awaiting the update before re-arming spaces updates by the configured interval measured
-        /// from the end of the previous one.
+        /// from the end of the previous one, so two updates never overlap. One-shot arming: with
+        /// 30 seconds configured the tick comes 30000 ms later. Once a Stopped status has arrived,
+        /// a tick does nothing and a finished update arms no further tick.
         /// </summary>
         private async void OnUpdateTimerTick(object state)
         {
-            mObservingConditionsUpdateRunning = true;
-            await UpdateObservingConditions();
-            mUpdateTimer.Change(mObservingConditionsUpdateFrequencyMillis, -1);
+            if (!mObservingConditionsUpdateRunning) return;
+            await (mObservingConditionsUpdate = UpdateObservingConditions());
+            if (mObservingConditionsUpdateRunning) mUpdateTimer.Change(mObservingConditionsUpdateFrequencyMillis, -1);
         }
 
         private void DoBackgroundWork()
         {
             // Any error is handled inside UpdateObservingConditions, which publishes and logs it
-            // itself.
-            UpdateObservingConditions();
+            // itself. The first update runs as a tick does, so it arms the next tick when it ends.
+            OnUpdateTimerTick(null);
         }
 
         private AscomObservingConditionsSource GetObservingConditionsSourceFromAscomDeviceId(string ascomDeviceId)
